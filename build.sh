@@ -7,5 +7,16 @@ mkdir -p bin/Tests
 gcc -shared -fPIC -O2 -Wall -o bin/libmsidll.so stubs/msi/msi.c $(pkg-config --cflags --libs libmsi-1.0)
 cp bin/libmsidll.so bin/Tests/
 dotnet build MSIGenerator.sln -nologo -v:minimal
+# The template MSI that a profile's BasicMSIPath names, built from its .idt tables.
+005_BusinessLayer/Templates/make-template.sh bin/Templates/BasicClean.msi
+005_BusinessLayer/Templates/make-template.sh bin/Tests/Templates/BasicClean.msi
+# Stand-ins for the tools the program runs: 7z.exe where SevenZip looks for it, makecab.exe on PATH.
+for dir in bin bin/Tests; do
+  for arch in x64 x32; do
+    mkdir -p "$dir/Tools/7Zip/$arch"
+    cp stubs/7zip/7z.exe "$dir/Tools/7Zip/$arch/7z.exe"
+  done
+done
+export PATH="$PWD/stubs/makecab:$PATH"
 cd bin/Tests
 MONO_IOMAP=all mono runner/xunit.console.exe MSIGenerator.Tests.dll -parallel none -noshadow

@@ -4,14 +4,19 @@ namespace BusinessLayer.Common
     {
         // Fields
         Exclusion,
-        Inclusion
+        Inclusion,
+        Exclude = Exclusion,
+        Include = Inclusion
     }
 
     public enum AppliedToTypeForAppSetting
     {
         // Fields
         ValueContent,
-        ValueName
+        ValueName,
+        Name = ValueName,
+        SectionKey = ValueName,
+        SectionValue = ValueContent
     }
 
     /// <summary>
@@ -22,7 +27,11 @@ namespace BusinessLayer.Common
         // Fields
         Desktop = 2,
         QuickLaunch = 3,
-        Uninstall = 4
+        Uninstall = 4,
+        DesktopShortcuts = Desktop,
+        QuickLaunchShortcuts = QuickLaunch,
+        QuickLounch = QuickLaunch,
+        UninstallShortcut = Uninstall
     }
 
     /// <summary>

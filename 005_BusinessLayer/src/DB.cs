@@ -4,7 +4,6 @@ using System.Linq;
 
 using MSILayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.ValueTypes;
 
 using BusinessLayer.Configurations;
 using BusinessLayer.Tables;
@@ -25,7 +24,6 @@ using BusinessLayer.Tables.Registry.RemoveRegistry;
 using BusinessLayer.Tables.Services;
 using BusinessLayer.Tables.Wise;
 using BusinessLayer.Utils;
-using BusinessLayer.Utils.Sequences;
 
 namespace BusinessLayer
 {
@@ -177,13 +175,13 @@ namespace BusinessLayer
           {
             Property,
             Directory,
-            IniFile,
-            RemoveFile,
-            Shortcut,
-            Registry,
-            RemoveRegistry,
-            Environment,
-            ServiceInstall
+            IniFile as IParseStrategy,
+            RemoveFile as IParseStrategy,
+            Shortcut as IParseStrategy,
+            Registry as IParseStrategy,
+            RemoveRegistry as IParseStrategy,
+            Environment as IParseStrategy,
+            ServiceInstall as IParseStrategy
           };
       }
     }

@@ -157,7 +157,13 @@ namespace BusinessLayer
         /// 10 - Any
         /// </summary>
         [XmlEnum("10")]
-        Any = 10
+        Any = 10,
+
+        /// <summary>
+        /// 11 - All: the count of every item in the FilesInfo and RegistryValuesInfo statistics
+        /// </summary>
+        [XmlEnum("11")]
+        All = 11
     } // enum State
 
     /// <summary>
@@ -258,6 +264,11 @@ namespace BusinessLayer
         /// <summary>
         /// Application virtualization package. AppV 5 and later
         /// </summary>
-        Appv5
+        Appv5,
+
+        /// <summary>
+        /// Service pack: the diff is applied on top of the tables of the profile's basic package
+        /// </summary>
+        Sp
     }
 }

@@ -15,7 +15,6 @@ using BusinessLayer.MsiParser.Interfaces;
 using BusinessLayer.MsmPool.Interfaces;
 using BusinessLayer.MsmPool;
 using MSILayer;
-using MSILayer.ColumnDataTypes;
 using System.IO;
 using System.Xml;
 

@@ -35,7 +35,13 @@ namespace ZetaLongPaths
             }
         }
 
-        public DateTime LastWriteTime => _info.LastWriteTime;
+        public DateTime LastWriteTime
+        {
+            get { return _info.LastWriteTime; }
+            set { _info.LastWriteTime = value; }
+        }
+
+        public DateTime CreationTime => _info.CreationTime;
 
         public Native.FileAttributes Attributes
         {

@@ -54,7 +54,12 @@ namespace BusinessLayer.Common.Configurations
             None,
             Scanning,
             Complete,
-            Error
+            Error,
+            NotScanned = None,
+            Running = Scanning,
+            Scanned = Complete,
+            Completed = Complete,
+            Finished = Complete
         }
 
         public enum SnapshotStepType : byte

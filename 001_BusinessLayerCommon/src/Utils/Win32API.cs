@@ -169,6 +169,11 @@ namespace BusinessLayer.Common.Utils
             public string SzTypeName;
         }
 
+        /// <summary>
+        /// The result of a registry function that succeeded.
+        /// </summary>
+        public const int ERROR_SUCCESS = 0;
+
         [DllImport("advapi32.dll")]
         public static extern int RegQueryValueEx(UIntPtr hKey, string valueName, UInt32 reserved, out UInt32 type, byte[] data, ref UInt32 dataSize);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]

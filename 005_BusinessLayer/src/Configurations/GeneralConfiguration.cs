@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Shell;
 using System.Xml.Linq;
-using BusinessLayer.Appv;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;

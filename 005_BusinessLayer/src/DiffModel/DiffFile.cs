@@ -50,9 +50,9 @@ namespace BusinessLayer.DiffModel
         public bool Is64Bit
         {
             // Any architecture other than x64 reads as 32-bit, and setting false always stores
-            // x32.
+            // x86.
             get { return Architecture == MachineArchitecture.x64; }
-            set { Architecture = value ? MachineArchitecture.x64 : MachineArchitecture.x32; }
+            set { Architecture = value ? MachineArchitecture.x64 : MachineArchitecture.x86; }
         }
 
         [XmlElement("localdrives")]

@@ -68,7 +68,10 @@ namespace BusinessLayer.DiffModel
             Disabled,
 
             /// <summary> Start by unknown type. </summary>
-            Unknown
+            Unknown,
+
+            /// <summary> The snapshot gave no start mode. </summary>
+            DoesNotExist
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
 using ZetaLongPaths;
+using Native = ZetaLongPaths.Native;
 using BusinessLayer.Configurations;
 using log4net;
 using System.Reflection;

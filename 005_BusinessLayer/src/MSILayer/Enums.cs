@@ -9,21 +9,30 @@ namespace MSILayer
     public enum RegistryRoots
     {
         /// <summary>HKCU for a per-user installation, HKLM for a per-machine one.</summary>
-        HKMU = -1,
-        UserRoot = HKMU,
+        UserRoot = -1,
         HKCR = 0,
         Hkcr = HKCR,
         ClassesRoot = HKCR,
         HKey_Classes_Root = HKCR,
         rrHKCR = HKCR,
         HkcrRoot = HKCR,
+        /// <summary>
+        /// Verb.cs names the root of its extension and ProgId keys so, and its comments give it as
+        /// Root=0 ("Select * from registry where Root=0 ..."): those keys live under HKCR.
+        /// </summary>
+        HKeyLocalMachine = HKCR,
+        /// <summary>
+        /// RegistryParsing.cs names HKCR so: it compares it with the roots of CLSID\, TypeLib\,
+        /// AppID\, Interface\ and ".ext" keys, which the captured registry always puts under
+        /// HKEY_CLASSES_ROOT.
+        /// </summary>
+        HKMU = HKCR,
         HKCU = 1,
         CurrentUser = HKCU,
         rrHKCU = HKCU,
         HkcuRoot = HKCU,
         HKLM = 2,
         LocalMachine = HKLM,
-        HKeyLocalMachine = HKLM,
         HKEY_LOCAL_MACHINE = HKLM,
         rrHKLM = HKLM,
         HklmRoot = HKLM,

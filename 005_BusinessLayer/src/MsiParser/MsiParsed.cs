@@ -12,6 +12,7 @@ using Tordadex.MsiEditor;
 using MSILayer;
 using WindowsInstaller;
 using ZetaLongPaths;
+using Native = ZetaLongPaths.Native;
 using MachineConfiguration = BusinessLayer.Utils.MachineConfiguration;
 
 namespace BusinessLayer.MsiParser

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Serialization;
-using BusinessLayer.Common.App;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Tables.Core;
 using BusinessLayer.Tables.Schema;

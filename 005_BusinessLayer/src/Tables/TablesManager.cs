@@ -15,6 +15,7 @@ using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.Printers;
 using BusinessLayer.MsiParser;
 using BusinessLayer.MsmPool;
+using MsmApply = BusinessLayer.MsmPool.MsmApply;
 using BusinessLayer.Tables.Base;
 using BusinessLayer.Tables.Core;
 using BusinessLayer.Tables.Core.Directory.ParseStrategies;
@@ -489,7 +490,7 @@ namespace BusinessLayer.Tables
 					info.ShortFilenames = false;
 					// Every build gets a fresh package code, in upper-case braced form such as
 					// {XXXXXXXX-...}.
-					info.PackageCode = Guid.NewGuid().ToString("B").ToUpperInvariant();
+					info.PackageCode = System.Guid.NewGuid().ToString("B").ToUpperInvariant();
 					info.CreatingApplication = "MSI Generator";
 					info.LastSavedBy = Environment.GetEnvironmentVariable("USERNAME");
 					info.Compressed = ProfileConfiguration.CurrentProfile.IsCompress2InternalCab ||

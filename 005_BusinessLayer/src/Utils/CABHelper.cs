@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using File = System.IO.File;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -15,6 +16,7 @@ using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.MsmPool;
+using MsmApply = BusinessLayer.MsmPool.MsmApply;
 using BusinessLayer.Tables;
 using BusinessLayer.Tables.FileSystem;
 using DataLayer;
@@ -95,7 +97,7 @@ namespace BusinessLayer.Utils
         /// </summary>
         public static bool MakeFewCabs(ref int disk, out List<CabinetData> cabNames)
         {
-            string tempFolder = ZlpPathHelper.Combine(TempCabFolder, Guid.NewGuid().ToString());
+            string tempFolder = ZlpPathHelper.Combine(TempCabFolder, System.Guid.NewGuid().ToString());
             if (!ZlpIOHelper.DirectoryExists(tempFolder))
                 ZlpIOHelper.CreateDirectory(tempFolder);
             _processes = Process.GetProcesses();
@@ -726,7 +728,7 @@ namespace BusinessLayer.Utils
                     {
                         uint bytesNeeded = 1024;
 
-                        if (Win32Api.EnumProcessModules(myProcess.Handle, modulePointer, 1024, ref bytesNeeded))
+                        if (Win32Api.EnumProcessModules(myProcess.Handle, modulePointer, 1024, out bytesNeeded))
                         {
                             for (int j = 0; j < (bytesNeeded / IntPtr.Size); j++)
                             {

@@ -13,6 +13,13 @@ namespace WindowsInstaller
   public interface Database
   {
     /// <summary>
+    /// The summary information of the database; UpdateCount is how many properties may be
+    /// changed, 0 to only read them.
+    /// </summary>
+    [IndexerName("SummaryInformation")]
+    SummaryInfo this[[In] int UpdateCount] { [MethodImpl(MethodImplOptions.PreserveSig), DispId(2)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+
+    /// <summary>
     /// Writes all changes made since the database was opened.
     /// </summary>
     [MethodImpl(MethodImplOptions.PreserveSig)]

@@ -9,6 +9,12 @@ namespace MSILayer.ColumnDataTypes
         private readonly string _value;
 
         /// <param name="value">The column text.</param>
+        public DefaultDir(string value)
+            : this(value, false)
+        {
+        }
+
+        /// <param name="value">The column text.</param>
         /// <param name="compressed">Whether the names are already in the "short|long" form; both forms are read alike.</param>
         public DefaultDir(string value, bool compressed)
         {

@@ -9,5 +9,13 @@ namespace MSILayer.ColumnDataTypes
             : base(value)
         {
         }
+
+        /// <summary>
+        /// Text converts to the column value; null stays null.
+        /// </summary>
+        public static implicit operator Formatted(string value)
+        {
+            return value == null ? null : new Formatted(value);
+        }
     }
 }

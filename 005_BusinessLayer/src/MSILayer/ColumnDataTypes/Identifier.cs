@@ -30,6 +30,13 @@ namespace MSILayer.ColumnDataTypes
 
         /// <param name="value">The text of the identifier.</param>
         /// <param name="defaultValue">The text taken when value is null.</param>
+        public Identifier(string value, string defaultValue)
+            : this(value, defaultValue, false)
+        {
+        }
+
+        /// <param name="value">The text of the identifier.</param>
+        /// <param name="defaultValue">The text taken when value is null.</param>
         /// <param name="isKey">Whether the identifier is the key of its row.</param>
         public Identifier(string value, string defaultValue, bool isKey)
         {
@@ -42,6 +49,15 @@ namespace MSILayer.ColumnDataTypes
         public static implicit operator Identifier(string value)
         {
             return value == null ? null : new Identifier(value);
+        }
+
+        /// <summary>
+        /// The text of the identifier, so that an identifier can be passed where a name is
+        /// expected.
+        /// </summary>
+        public static implicit operator string(Identifier value)
+        {
+            return ReferenceEquals(value, null) ? null : value._value;
         }
 
         public static bool operator ==(Identifier left, Identifier right)

@@ -9,5 +9,13 @@ namespace MSILayer.ColumnDataTypes
             : base(value)
         {
         }
+
+        /// <summary>
+        /// Text converts to the column value; null stays null.
+        /// </summary>
+        public static implicit operator RegPath(string value)
+        {
+            return value == null ? null : new RegPath(value);
+        }
     }
 }

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Utils;
-using DB;
+using static BusinessLayer.DB;
 using log4net;
 using MSILayer;
 

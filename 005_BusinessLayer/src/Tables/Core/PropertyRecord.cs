@@ -1,6 +1,6 @@
 using System;
 using BusinessLayer.Common.Utils;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 

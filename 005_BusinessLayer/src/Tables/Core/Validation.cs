@@ -1,5 +1,4 @@
 using System;
-using BusinessLayer.Common.App;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Factories;

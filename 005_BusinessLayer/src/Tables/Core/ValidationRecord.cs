@@ -1,8 +1,5 @@
 using System;
-using BusinessLayer.Common.App;
 using BusinessLayer.Common.Configurations;
-using BusinessLayer.Common.Messaging.Exceptions;
-using BusinessLayer.Common.Migrations;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Tables.Factories;
 using BusinessLayer.Tables.Interfaces;

@@ -13,12 +13,9 @@ namespace BusinessLayer.Tables.Factories
             throw new System.NotSupportedException();
         }
 
-        /// <summary>
-        /// The arguments are not used; the result is a default Pair.
-        /// </summary>
         public Pair<Identifier, TKey2> CreateKey(Identifier first, TKey2 second)
         {
-            return new Pair<Identifier, TKey2>();
+            return new Pair<Identifier, TKey2>(first, second);
         }
     }
 }

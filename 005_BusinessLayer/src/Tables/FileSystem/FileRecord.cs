@@ -11,6 +11,7 @@ using DataLayer;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using ZetaLongPaths;
+using Native = ZetaLongPaths.Native;
 using BC = BusinessLayer.Common.Utils;
 using SqlConstructor = DataLayer.DataHelper.SqlConstructor;
 using FileAttributes = MSILayer.FileAttributes;
@@ -408,14 +409,14 @@ namespace BusinessLayer.Tables.FileSystem
 
 			// An oversized file skips the read-only, hidden and system mapping, so those bits are
 			// lost for it.
-			if (info.Length > GeneralConfiguration.CabMaxSize)
+			if ((ulong)info.Length > GeneralConfiguration.CabMaxSize)
 			{
 				msiAttributes = FileAttributes.msidbFileAttributesNoncompressed;
 
 				return msiAttributes;
 			}
 
-			msiAttributes |= (attributes & Native.FileAttributes.ReadOnly) != 0
+			msiAttributes |= (attributes & Native.FileAttributes.Readonly) != 0
 			                 	? FileAttributes.msidbFileAttributesReadOnly
 			                 	: FileAttributes.Empty;
 

@@ -13,6 +13,7 @@ namespace BusinessLayer.Tables.FileSystem
     using BusinessLayer.Common.Messaging;
     using BusinessLayer.Configurations;
     using BusinessLayer.MsmPool;
+    using MsmApply = BusinessLayer.MsmPool.MsmApply;
     using BusinessLayer.Tables.Factories;
     using BusinessLayer.Tables.Interfaces;
     using BusinessLayer.Tables.Registry;
@@ -301,7 +302,7 @@ namespace BusinessLayer.Tables.FileSystem
             // Work is needed only for added or modified files that go into a cabinet, or for files
             // extracted from merge modules.
             if (DB.File.Any(row => ((row.Value.PersistAction == RecordAction.Add) || (row.Value.PersistAction == RecordAction.Modify)) && !row.Value.IsNotInCab) 
-                || MsmPool.MsmApply.SelectedMsmItems.ExtractedFilesCount > 0)
+                || MsmApply.SelectedMsmItems.ExtractedFilesCount > 0)
             {
                 int diskId = 1;
                 // A transform must not reuse the DiskIds of the source package, so new cabinets

@@ -1,5 +1,5 @@
 using System;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 

@@ -1,5 +1,5 @@
 using System;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 
@@ -10,6 +10,12 @@ namespace BusinessLayer.Tables.FileSystem
     /// </summary>
     internal class MsiFileHashRecord : RecordBase, IRecord
     {
+        /// <summary>
+        /// Persist action of a row read from a package: it is already there and is written only
+        /// once it changes.
+        /// </summary>
+        public const RecordAction ParseInitState = RecordAction.Not;
+
         /// <summary>
         /// File key
         /// </summary>

@@ -1,7 +1,6 @@
 using BusinessLayer.Common.Utils;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.MSITypes;
 
 namespace BusinessLayer.Tables.Misc
 {

@@ -5,7 +5,6 @@ using BusinessLayer.Utils;
 using DataLayer;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.MSITypes;
 
 namespace BusinessLayer.Tables.Misc
 {

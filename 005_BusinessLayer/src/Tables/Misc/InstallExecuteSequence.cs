@@ -13,7 +13,6 @@ using BusinessLayer.Tables.Misc.Interfaces;
 using BusinessLayer.Tables.NET;
 using BusinessLayer.Tables.Registry;
 using BusinessLayer.Tables.Services;
-using BusinessLayer.Tables.UI;
 using BusinessLayer.Utils;
 using DataLayer;
 using Tordadex.MsiEditor;

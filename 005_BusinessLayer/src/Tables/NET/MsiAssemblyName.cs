@@ -7,7 +7,7 @@ using BusinessLayer.Utils;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using DataLayer;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using System.Reflection;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Utils;
@@ -103,9 +103,9 @@ namespace BusinessLayer.Tables.NET
 
     private void AddRecord(Identifier component, String name, String value)
     {
-      // The composite key pairs the component with the value, not the attribute name, so two
-      // attributes of one component with the same value share a key and the later one replaces the
-      // earlier one.
+      // The composite key pairs the component with the value, not the attribute name; when two
+      // attributes of one component have the same value, NewCompositeUniqueKey numbers the second
+      // key, so both rows are kept.
       Pair<Identifier, String> cKey = NewCompositeUniqueKey(component.ToString(), value);
       this[cKey] = new MsiAssemblyNameRecord(component, name, value);
     }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-using BusinessLayer.Common.MSI;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Exceptions;
 using BusinessLayer.Tables.Factories;

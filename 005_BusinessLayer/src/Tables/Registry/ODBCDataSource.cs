@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BusinessLayer.Configurations;
-using BusinessLayer.Interfaces;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Exceptions;
 using BusinessLayer.Tables.Interfaces;

@@ -13,9 +13,7 @@ namespace BusinessLayer.Tables.Registry {
     using BusinessLayer.MsiParser.Interfaces;
     using BusinessLayer.Tables.Core;
     using BusinessLayer.Tables.Core.Directory;
-    using BusinessLayer.Tables.Enums;
     using BusinessLayer.Tables.Exceptions;
-    using BusinessLayer.Tables.Extensions;
     using BusinessLayer.Tables.FileSystem;
     using BusinessLayer.Tables.FileSystem.IniFile;
     using BusinessLayer.Tables.FileSystem.RemoveFile;

@@ -11,7 +11,7 @@ using BusinessLayer.Tables.Factories;
 using BusinessLayer.Tables.Interfaces;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using log4net;
 using MSILayer;
 using MSILayer.ColumnDataTypes;

@@ -1,11 +1,9 @@
 using System;
-using BusinessLayer.Tables.Idts;
 using BusinessLayer.Utils;
 using DataLayer;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using BusinessLayer.Common.Utils;
-using MSILayer.StatementExecutors.PStatementPool;
 
 namespace BusinessLayer.Tables.Registry
 {

@@ -86,7 +86,7 @@ namespace BusinessLayer.Tables.Services
             var r = DB.Registry.AddRecord(RegistryRoots.LocalMachine,
                 @"Software\[Manufacturer]\[ProductName]\Environment",
                 record.RealName,
-                "1");
+                "1", null);
             var c = DB.Component.AddRecord("Environment_" + record.RealName,
                 (Identifier)"TARGETDIR",
                 r,

@@ -1,5 +1,5 @@
 using BusinessLayer.Common.Utils;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;
@@ -74,7 +74,7 @@ namespace BusinessLayer.Tables.Wise
             };
 
             // The table name here must stay equal to TableName.
-            return DataLayer.DataHelper.DataHelper.SetData(hDatabase, "WiseMediaOptions", sqlConstr, true);
+            return DataLayer.DataHelper.SetData(hDatabase, "WiseMediaOptions", sqlConstr, true);
         }
     }
 }

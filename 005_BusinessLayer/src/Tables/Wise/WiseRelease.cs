@@ -1,5 +1,5 @@
 using BusinessLayer.Common.Utils;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;
@@ -147,7 +147,7 @@ namespace BusinessLayer.Tables.Wise
             };
 
             // The table name must stay equal to TableName.
-            return DataLayer.DataHelper.DataHelper.SetData(hDatabase, "WiseRelease", sqlConstr, true);
+            return DataLayer.DataHelper.SetData(hDatabase, "WiseRelease", sqlConstr, true);
         }
     }
 }

@@ -2,7 +2,7 @@ using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.Tables.Base;
 using BusinessLayer.Utils;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;
@@ -101,7 +101,7 @@ namespace BusinessLayer.Tables.Wise
                 new SqlConstructor() { Field = "Attributes", IsKey = false, Type = "Num", Value = ((int)Attributes).ToString()}
              };
 
-            return DataLayer.DataHelper.DataHelper.SetData(hDatabase, "WiseReleaseMedia", sqlConstr, true);
+            return DataLayer.DataHelper.SetData(hDatabase, "WiseReleaseMedia", sqlConstr, true);
         }
     }
 }

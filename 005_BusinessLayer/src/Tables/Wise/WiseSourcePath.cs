@@ -1,7 +1,7 @@
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Utils;
-using DataLayer.DataHelper;
+using DataLayer; using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;
@@ -126,7 +126,7 @@ namespace BusinessLayer.Tables.Wise
                 new SqlConstructor() { Field = "Attributes", IsKey = false, Type = "Num", Value = Attributes.ToString() }
             };
 
-            return DataLayer.DataHelper.DataHelper.SetData(hDatabase, "WiseSourcePath", sqlConstr);
+            return DataLayer.DataHelper.SetData(hDatabase, "WiseSourcePath", sqlConstr);
         }
     }
 

@@ -11,7 +11,6 @@ using DataLayer;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using ZetaLongPaths;
-using Directory = BusinessLayer.Tables.Core.Directory.Directory;
 
 namespace BusinessLayer.Tables.FileSystem.RemoveFile
 {

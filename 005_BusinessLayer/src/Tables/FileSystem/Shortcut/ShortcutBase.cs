@@ -8,9 +8,8 @@ using System.Reflection;
 using System.Xml.Linq;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
-using BusinessLayer.Descriptions;
-using BusinessLayer.Resources;
 using BusinessLayer.Tables.Core;
+using BusinessLayer.Tables.Core.Directory;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;
 using DataLayer;
@@ -120,7 +119,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
                     {
                         if (icon == null)
                         {
-                            if (!String.IsNullOrEmpty(shortcutInfo.ExtraxtedIconPath) && File.Exists(shortcutInfo.ExtraxtedIconPath))
+                            if (!String.IsNullOrEmpty(shortcutInfo.ExtraxtedIconPath) && System.IO.File.Exists(shortcutInfo.ExtraxtedIconPath))
                             {
                                 iconId = DB.Icon.AddRecord(shortcutInfo.ExtraxtedIconPath);
                                 // A standalone .ico holds a single icon, so the index is reset to

@@ -558,16 +558,16 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             switch (root)
             {
                 case RegistryRoots.rrHKCR:
-                    root1 = Registry.ClassesRoot;
+                    root1 = Microsoft.Win32.Registry.ClassesRoot;
                     break;
                 case RegistryRoots.rrHKCU:
-                    root1 = Registry.CurrentUser;
+                    root1 = Microsoft.Win32.Registry.CurrentUser;
                     break;
                 case RegistryRoots.rrHKLM:
-                    root1 = Registry.LocalMachine;
+                    root1 = Microsoft.Win32.Registry.LocalMachine;
                     break;
                 case RegistryRoots.rrHKU:
-                    root1 = Registry.Users;
+                    root1 = Microsoft.Win32.Registry.Users;
                     break;
                 default:
                     root1 = null;

@@ -88,7 +88,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
 
                 // -1 marks "no root resolved yet"; RegistryRootSet is expected to overwrite both
                 // key and root.
-                MSILayer.RegistryRoots root = unchecked((MSILayer.RegistryRoots)-1);
+                MSILayer.RegistryRoots root = unchecked((MSILayer.RegistryRoots)(-1));
                 string key = string.Empty;
                 RegistryRootSet(processedKey, ref key, ref root);
                 SetKey(regKey, path, key, root, isMovedKey, isKey6432, isShared);
@@ -445,7 +445,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             if (isCs)
             {
                 string rootKey = string.Empty;
-                MSILayer.RegistryRoots root = unchecked((MSILayer.RegistryRoots)-1);
+                MSILayer.RegistryRoots root = unchecked((MSILayer.RegistryRoots)(-1));
                 RegistryRootSet(realKey, ref rootKey, ref root);
                 RegistryKey toplevel;
                 switch (root)

@@ -57,7 +57,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                             ((UniqueIdentifier)record.Name).ToString().CompareTo(nodeId) == 0))
                         regIDKey = DB.Registry.AddRecord(RegistryRoots.CurrentUser,
                           @"Software\[Manufacturer]\[ProductName]\Environment",
-                          node.Attribute("id").Value, "1");
+                          node.Attribute("id").Value, "1", null);
                     if (!DB.Component.ContainsKey(componentId))
                     {
                         // The marker may already exist from an earlier run, so its identifier is
@@ -165,7 +165,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
         {
             bool isPath = false;
             Identifier dirId = null;
-            var nval = val.EndsWith(@"\") ? _formattedHelper.ParseString(val) : _formattedHelper.ParseString(val, null, false, out dirId, false, true, false);
+            var nval = val.EndsWith(@"\") ? _formattedHelper.ParseString(val, null) : _formattedHelper.ParseString(val, null, false, out dirId, false, true, false);
 
             if (dirId != null && nval.StartsWith("[#"))
             {

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using BusinessLayer.Configurations;
-using BusinessLayer.Drivers;
 using BusinessLayer.DiffModel;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Tables.Registry;

@@ -7,13 +7,11 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 using BusinessLayer.Common;
-using BusinessLayer.Common.Collections;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 using BusinessLayer.MsiParser;
-using BusinessLayer.Tables.Core.Backup;
 using BusinessLayer.Tables.Core.Directory.CustomDirParsing;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Tables.Misc;
@@ -1251,7 +1249,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             }
         }
 
-        public static void IsUserPart(string directoryId, bool perUser, IEnumerable<FileInfo> files)
+        public static void IsUserPart(string directoryId, bool perUser, IEnumerable<FileInfo> files = null)
         {
             string uniqueKey = directoryId;
 

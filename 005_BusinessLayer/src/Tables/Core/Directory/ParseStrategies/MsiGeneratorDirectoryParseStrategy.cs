@@ -5,7 +5,6 @@ using ZetaLongPaths;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using BusinessLayer.Common.Errors;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;

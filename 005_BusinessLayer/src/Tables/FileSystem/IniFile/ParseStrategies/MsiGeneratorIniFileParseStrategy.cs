@@ -7,7 +7,6 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Configurations;
 using BusinessLayer.Tables.Core;
-using BusinessLayer.Tables.Core.ComplexProperty;
 using BusinessLayer.Tables.Core.Directory;
 using BusinessLayer.Tables.Core.Directory.ParseStrategies;
 using BusinessLayer.Utils;

@@ -6,7 +6,6 @@ using BusinessLayer.Configurations;
 using BusinessLayer.Tables.Core.Directory;
 using BusinessLayer.Tables.Interfaces;
 using ZetaLongPaths;
-using Directory = BusinessLayer.Tables.Core.Directory.Directory;
 using FileInfo = BusinessLayer.Tables.Core.Directory.FileInfo;
 
 namespace BusinessLayer.Tables.FileSystem.RemoveFile.ParseStrategies

@@ -185,7 +185,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 					}
 				}
 
-				Identifier timeout = ColumnDataTypes.Identifier.TARGETDIR;
+				Identifier timeout = MSILayer.ColumnDataTypes.Identifier.TARGETDIR;
 				// Cross references are suppressed while the argument string is formatted.
 				formattedHelper.SuppressCrossReferences = true;
 				args = formattedHelper.ParseString(args, null, false, out timeout, false, true, false);
