@@ -211,7 +211,9 @@ namespace BusinessLayer
         /// <summary>
         /// Second snpashot is unpacked, but first snapshot is corrupted and not unpacked
         /// </summary>
-        SecondSnapshotCorrupted = 2
+        SecondSnapshotCorrupted = 2,
+        Ok = NoErrors,
+        FailedFirst = FirstSnapshotCorrupted
     }
 
   /// <summary>

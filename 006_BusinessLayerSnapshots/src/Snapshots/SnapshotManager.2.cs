@@ -14,21 +14,15 @@ using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
-using BusinessLayer.Environment;
-using BusinessLayer.Files;
 using BusinessLayer.Permissions;
-using BusinessLayer.Shortcuts;
 using BusinessLayer.Snapshots.Snapshots.Attributes;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
-using BusinessLayer.Snapshots.MachineConfiguration;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;
-using BusinessLayer.WinSystemInfo;
 
 using log4net;
 using ZetaLongPaths;
-using BusinessLayer.Snapshots.ExternalTools.SnapShotTomcatProxy;
 using System.Threading;
 
 #endregion
@@ -482,7 +476,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 // permissions and machine configuration go onto the object, not the XML.
                 DiffFile diffToSave = serializer.GetObjModel(diffFile.Root);
 
-                diffToSave.FillAppSettings(ProfileConfiguration.CurrentProfile);
+                diffToSave.FillAppSettings(ProfileConfiguration.CurrentProfile, null);
 
 
                 //BW cancelled ? exit

@@ -81,7 +81,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                         // only when both its id and its ancestor path equal the ones built above.
                         // The comparison is ordinal-culture CompareTo and is case-sensitive.
                         var elements = root.Descendants(elementNodeName)
-                                       .Where(elementC => elementC.Attribute("id").Value == containerId)
+                                       .Where(elementC => elementC.Attribute("id").Value == element.Attribute("id").Value)
                                        .Select(elementE => new
                                        {
                                            elementE,
@@ -114,16 +114,16 @@ namespace BusinessLayer.Snapshots.Snapshots
                         .Reverse()
                         );
 
-                // An empty container is looked up among root's elementNodeName nodes by the same
+                // An empty container is looked up among root's containerNodeName nodes by the same
                 // id-plus-path rule. Again, only the first match is marked.
-                var containersNoElements = root.Descendants(elementNodeName)
+                var containersNoElements = root.Descendants(containerNodeName)
                        .Where(element => element.Attribute("id").Value == containerId)
                        .Select(containerNoElements => new
                        {
                            containerNoElements,
                            containerNoElementsAncestors =
                             string.Join(@"\",
-                               container.AncestorsAndSelf(containerNodeName)
+                               containerNoElements.AncestorsAndSelf(containerNodeName)
                                 .Select(e => e.Attribute(ancestorAttribute).Value.TrimEnd('\\')).ToArray().Reverse())
                        })
                        .Where(a => a.containerNoElementsAncestors.CompareTo(containerAncestors) == 0)
@@ -471,7 +471,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                         // content. For example, {"a","b[1]"} gives "a[~]b[\[]1[\]]".
                         for (int i = 0; i < rezultArray.Length; i++)
                         {
-                            var str = rezultArray[i].Replace("[", "[\\[]").Replace("]", "[\\]]");
+                            var str = Regex.Replace(rezultArray[i], @"[\[\]]", bracket => bracket.Value == "[" ? @"[\[]" : @"[\]]");
                             if (i != 0) value += @"[~]";
                             value += str;
                         }
@@ -512,7 +512,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                                     break;
                             }
 
-                            IntPtr phkResult;
+                            UIntPtr phkResult;
                             // Opened with access mask 1 (KEY_QUERY_VALUE), which is enough for
                             // reading.
                             var ret = Win32Api.RegOpenKeyEx(longPtr, keName, 0, 1, out phkResult);
@@ -523,7 +523,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                                 // element gets no type and no checksum.
                                 uint lpcbData = 4096;
                                 byte[] lpData = new byte[lpcbData];
-                                ret = Win32Api.RegQueryValueEx(phkResult, valueName, 0, ref valType,
+                                ret = Win32Api.RegQueryValueEx(phkResult, valueName, 0, out valType,
                                     lpData, ref lpcbData);
                                 if (ret == Win32Api.ERROR_SUCCESS)
                                 {

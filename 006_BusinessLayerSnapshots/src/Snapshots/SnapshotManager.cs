@@ -19,7 +19,6 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
 using System.Security.Permissions;
 using System.Security.Principal;
-using BusinessLayer.SystemMonitor;
 using SnapshotTools = BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using Native = ZetaLongPaths.Native;
 

@@ -158,7 +158,7 @@ namespace BusinessLayer.Tables.Registry {
         protected List<IMsiRegistryItem> VendorRegKeys {
             get;
             private set;
-        }
+        } = new List<IMsiRegistryItem>();
 
         /// <summary>
         /// Created on first read, so callers never see null unless null is assigned.

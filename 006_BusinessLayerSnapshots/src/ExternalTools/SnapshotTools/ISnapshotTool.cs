@@ -13,7 +13,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
         /// <summary>
         /// Removes what the tool left for this snapshot id in the directory.
         /// </summary>
-        void CleanUp(string snapshotDirPath, int snapshotId);
+        void CleanUp(string snapshotDirPath, int snapshotId = 0);
 
         [Obsolete("Old logic. Not used anymore", true)]
         bool CreateSnapShot(string snapshotDirPath, int snapshotId, bool copyFiles);

@@ -6,6 +6,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
     public enum ExlusionListItemType
     {
         Exclusion,
-        Inclusion
+        Inclusion,
+        Exclude = Exclusion,
+        Include = Inclusion
     }
 }
