@@ -11,6 +11,7 @@ namespace AppV5FormatConverter
     using System.Security;
     using System.Xml.Linq;
     using AppV5FormatConverter.Exceptions;
+    using BusinessLayer;
     using BusinessLayer.Common.Utils;
     using BusinessLayer.DiffModel;
     using BusinessLayer.TreeProcessing.ImportExport;
@@ -205,7 +206,7 @@ namespace AppV5FormatConverter
         private static List<TFile> GetFilesIncluded(TDirectory directory)
         {
             return directory.Files
-                .Where(file => file.Included == IncExcl.Inclusion)
+                .Where(file => file.Included == IncExcl.Include)
                 .Select(file => file)
                 .ToList();
         }
@@ -213,13 +214,13 @@ namespace AppV5FormatConverter
         private static bool HasFilesIncluded(TDirectory directory)
         {
             return directory.Files.Count != 0 &&
-                   directory.Files.Any(file => file.Included == IncExcl.Inclusion);
+                   directory.Files.Any(file => file.Included == IncExcl.Include);
         }
 
         private static bool HasRealFilesIncluded(TDirectory directory)
         {
             return directory.Files.Any(
-                file => file.Included == IncExcl.Inclusion
+                file => file.Included == IncExcl.Include
                         && file.Shortcut == null
                         && !file.SourcePath.EndsWith(".lnk", StringComparison.InvariantCultureIgnoreCase));
         }
@@ -503,7 +504,7 @@ namespace AppV5FormatConverter
 
             // Only included keys that hold at least one value are written. Included keys without
             // values produce no RegistryKey element.
-            ReadOnlyCollection<TRegKey> regKeys = diff.Registry.GetAllKeys(currKey => currKey.Values.Count > 0 && currKey.Included == IncExcl.Inclusion);
+            ReadOnlyCollection<TRegKey> regKeys = diff.Registry.GetAllKeys(currKey => currKey.Values.Count > 0 && currKey.Included == IncExcl.Include);
             regKeys.ToArray().ForEach(
                 regKey =>
                     {
@@ -515,11 +516,11 @@ namespace AppV5FormatConverter
                                 {
                                     var xmlValue = regValue.XmlValue;
 
-                                    if (regValue.RegType == RegistryDataType.Dword)
+                                    if (regValue.RegType == RegistryDataType.REG_DWORD)
                                     {
                                         xmlValue = this.GetNewDwordValue(xmlValue);
                                     }
-                                    else if (regValue.RegType == RegistryDataType.String)
+                                    else if (regValue.RegType == RegistryDataType.REG_SZ)
                                     {
                                         // Only String values get path substitution. DWORDs are
                                         // normalized, and other types are written as stored.

@@ -3,10 +3,11 @@ using System.ComponentModel;
 using System.Media;
 using System.Windows;
 
-using AppV5Builder;
+using AppV5FormatConverter;
 
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
+using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 
 using GalaSoft.MvvmLight.Messaging;
@@ -75,7 +76,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
             try
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Debug, string.Format("AppV packaging starting")));
-                MgpToLibVConverter converter = new MgpToLibVConverter(diffFileModel, resultPath);
+                MgpToAppV5PackageConverter.Initialize(GeneralConfiguration.SequencerKeyName, GeneralConfiguration.AppV5KeyPath);
+                MgpToAppV5PackageConverter converter = new MgpToAppV5PackageConverter { SourcePackagePath = GeneralConfiguration.DiffFileLocation, DestinationPackagePath = resultPath };
                 // The handler is attached only for the duration of ConvertPackage. If it throws,
                 // the detach below is skipped, but the converter is local, so nothing else holds
                 // the subscription.

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Media;
 using System.Windows;
 
-using AppV5Builder;
 
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.DiffModel;
