@@ -6,7 +6,15 @@ namespace BusinessLayer.Common
         Exclusion,
         Inclusion,
         Exclude = Exclusion,
-        Include = Inclusion
+        Include = Inclusion,
+        // The include/exclude forms: Yes/No is an item's incl flag, Move excludes and Copy includes.
+        No = Exclusion,
+        Yes = Inclusion,
+        Move = Exclusion,
+        Copy = Inclusion,
+        // The exclusion item editors.
+        EXCLUDE = Exclusion,
+        INCLUDE = Inclusion
     }
 
     public enum AppliedToTypeForAppSetting
@@ -55,7 +63,27 @@ namespace BusinessLayer.Common
         FileExtension,
         Shortcuts,
         IniFiles,
-        AppendedFiles
+        AppendedFiles,
+        // The kinds of a profile's shortcut rules (ProfileSettingsWrapper).
+        DirBlackList,
+        StartMenuBlackList,
+        StartMenuWhiteList,
+        DesktopWhiteList,
+        QuickLaunchWhiteList,
+        // Other names the settings windows use for the five lists.
+        AppSettings = AppSetting,
+        APP_SETTING = AppSetting,
+        FileList = AppSetting,
+        FileTypes = FileExtension,
+        Shortcut = Shortcuts,
+        ShortCut = Shortcuts,
+        IniFile = IniFiles,
+        INI_FILE = IniFiles,
+        IniFileList = IniFiles,
+        AppendedFile = AppendedFiles,
+        AppendFile = AppendedFiles,
+        APPENDED_FILE = AppendedFiles,
+        AppendedIniFileList = AppendedFiles
     }
     public enum SummaryId
     {

@@ -400,12 +400,12 @@ namespace MSIGeneratorWPF
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
-            var cmsiWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSINewWrapper;
+            var cmsiWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSIWrapper;
             if (cmsiWrapper != null && cmsiWrapper.ApplicationWrapper != null)
                 cmsiWrapper.ApplicationWrapper.UpdateProfileList();
-            var wroaWrapper = Pools.GetWrapper(FormName.WaitingForUserActionNew) as WaitingForUserActionNewWrapper;
+            var wroaWrapper = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (wroaWrapper != null)
-                wroaWrapper.UpdateExcList();
+                wroaWrapper.Context.UpdateExcList();
             Pools.Close(FormName.Configuration);
         }
 

@@ -237,7 +237,7 @@ namespace MSIGeneratorWPF
                 return;
             }
 
-            IConfigurationWrapper config = Pools.GetWrapper(FormName.Configuration_v3_0);
+            IConfigurationWrapper config = (IConfigurationWrapper)Pools.GetWrapper(FormName.Configuration_v3_0);
             config.Persist();
 
             // When a restart is requested, a new instance of this executable is started first and
@@ -311,7 +311,7 @@ namespace MSIGeneratorWPF
                 return;
             }
 
-            IConfigurationWrapper config = Pools.GetWrapper(FormName.Configuration_v3_0);
+            IConfigurationWrapper config = (IConfigurationWrapper)Pools.GetWrapper(FormName.Configuration_v3_0);
             config.Persist();
         }
 
@@ -402,7 +402,7 @@ namespace MSIGeneratorWPF
 
             // Nothing is deleted unless the user confirms with OK; cancel or closing the box
             // leaves the profile untouched.
-            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), isCancel: true);
+            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), false, true);
             if (result.ButtonClicked != MessageBoxResult.OK)
             {
                 return;
@@ -484,7 +484,7 @@ namespace MSIGeneratorWPF
         {
             // Confirmation is asked before the wrapper or folder is checked, so the user may
             // confirm and then see the folder warning instead.
-            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), isCancel: true);
+            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), false, true);
             if (result.ButtonClicked != MessageBoxResult.OK)
             {
                 return;
@@ -545,11 +545,11 @@ namespace MSIGeneratorWPF
                 createMSIWrapper.ApplicationWrapper.UpdateProfileList();
             }
 
-            WaitingForUserActionWrapper_v3_0 waitingActionWrapper = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            WaitingForUserActionWrapper waitingActionWrapper = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
 
             if (waitingActionWrapper != null)
             {
-                waitingActionWrapper.UpdateExcList();
+                waitingActionWrapper.Context.UpdateExcList();
             }
             Pools.Close(FormName.Configuration_v3_0);
         }
@@ -632,7 +632,7 @@ namespace MSIGeneratorWPF
                     (ZlpIOHelper.GetFiles(configWrapper.SnapShotFolder, "*.mgsn").Any() ||
                      ZlpIOHelper.GetFiles(ZlpPathHelper.Combine(configWrapper.SnapShotFolder, SnapshotConfiguration.SetupCaptureFolderName), "*.mgsn").Any()))
                 {
-                    MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"), Messages.GetText("MoveSnapShotMessage"), isCancel:true);
+                    MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"), Messages.GetText("MoveSnapShotMessage"), false, true);
 
                     if (result.ButtonClicked == MessageBoxResult.OK)
                     {

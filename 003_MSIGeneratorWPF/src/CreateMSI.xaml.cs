@@ -12,7 +12,7 @@ using BusinessLayer;
 using BusinessLayer.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Snapshots;
-using BusinessLayer.Utils.FileSystemMonitor;
+using static BusinessLayer.Utils.FileSystemMonitor;
 using Microsoft.Win32;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.ValidationRules;
@@ -20,6 +20,7 @@ using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Licensing;
 using BusinessLayer.Common.Configurations;
 using TextBox = System.Windows.Controls.TextBox;
+using MsmPool = BusinessLayer.MsmPool;
 
 using System.Diagnostics;
 namespace MSIGeneratorWPF
@@ -998,7 +999,7 @@ namespace MSIGeneratorWPF
             {
                 if (createMsiWrapper != null)
                 {
-                    waitingForUserActionWrapper.LoadFoundList();
+                    waitingForUserActionWrapper.WaitingForUserActionModel.LoadFoundList();
                     // Only MSIs that were found and checked during monitoring are offered. The
                     // first one becomes the vendor MSI. The configured vendor name is set only
                     // outside silent mode, and only if it is empty.

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.BAL;
+using TreeViewItem = System.Windows.Controls.TreeViewItem;
 
 namespace MSIGeneratorWPF
 {

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Text;
 using System.IO;
 using System.Diagnostics;
-using BusinessLayer.Common.Logging;
 using System.Reflection;
 using log4net;
 using BusinessLayer.Configurations;
@@ -98,7 +97,7 @@ namespace MSIGeneratorWPF
 
                 // CancelAsync only sets a flag, so the event is signalled as well to wake a
                 // snapshot step that is waiting on it.
-                SnapshotMaker.resetEvent_Cancelled.Set();
+                SnapshotMaker.ResetEventCancelled.Set();
             }
         }
 
@@ -132,7 +131,7 @@ namespace MSIGeneratorWPF
             else
             {
                 Pools.BackgroundWorker.CancelAsync();
-                SnapshotMaker.resetEvent_Cancelled.Set();
+                SnapshotMaker.ResetEventCancelled.Set();
                 btnCancel.IsEnabled = false;
                 // While work is still running, isClosed tells the worker side that the window has
                 // gone and it must not continue the wizard.

@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Interop;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
-using MSIGeneratorWPF.Localization;
 using System.Windows.Media.Animation;
-using MSIGeneratorWPF.UIModels;
 
 namespace MSIGeneratorWPF
 {

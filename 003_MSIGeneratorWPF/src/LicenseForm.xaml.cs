@@ -6,11 +6,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
-using MSIGeneratorWPF.Localization;
 using BusinessLayer.Common.Utils;
 using System.IO;
 using System.Windows.Media.Animation;
-using MSIGeneratorWPF.UIModels;
 
 namespace MSIGeneratorWPF
 {
@@ -58,7 +56,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
+                dynamic create = Pools.Forms[FormName.CreateMSI];
                 create.btnFiles_Click(null, null);
             }
         }
@@ -68,7 +66,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
+                dynamic create = Pools.Forms[FormName.CreateMSI];
                 create.btnRegistry_Click(null, null);
             }
         }
@@ -78,7 +76,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
+                dynamic create = Pools.Forms[FormName.CreateMSI];
                 create.btnShortcuts_Click(null, null);
             }
         }
@@ -89,7 +87,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
+                dynamic create = Pools.Forms[FormName.CreateMSI];
                 create.btnPermiss_Click(null, null);
             }
         }

@@ -1,6 +1,7 @@
 #region Using Directives
 
 using MSIGeneratorWPF.BAL;
+using Wrappers = MSIGeneratorWPF.BAL.Wrappers;
 using MessageBox = System.Windows.MessageBox;
 
 using System;

@@ -8,7 +8,6 @@ using ZetaLongPaths;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
 using System.Windows;
-using BusinessLayer.Settings;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BusinessLayer.Configurations;
 using MSIGeneratorWPF.BAL;
-using MSIGeneratorWPF.Localization;
 
 namespace MSIGeneratorWPF
 {

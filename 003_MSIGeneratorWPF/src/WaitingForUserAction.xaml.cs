@@ -140,7 +140,7 @@ namespace MSIGeneratorWPF
                             SnapshotConfiguration.SnapShotFolder);
                     }
 
-                    wrapper.PersistFoundList();
+                    wrapper.WaitingForUserActionModel.PersistFoundList();
                 }
             }
 
@@ -201,7 +201,7 @@ namespace MSIGeneratorWPF
                         GeneralConfiguration.PackageName = this.tbxPackageName.Text.Trim();
                         GeneralConfiguration.InstallPath = this.tbxInstallPath.Text.Trim();
 
-                        frm.StopICMCreator();
+                        frm.Context.StopICMCreator();
 
                         Regex rgx = new Regex(@"[|\:\\/~]");
                         if (processOption.CompareTo("msi") == 0 && rgx.IsMatch(GeneralConfiguration.PackageName))
@@ -212,9 +212,9 @@ namespace MSIGeneratorWPF
 
                         this.gbError.Visibility = Visibility.Hidden;
 
-                        bool hasNotChecked = frm.ExcLists.Where(i => i.IsChecked).Count() <= 0;
+                        bool hasNotChecked = frm.Context.ExcLists.Where(i => i.IsChecked).Count() <= 0;
                         ExclusionList exclist = new ExclusionList();
-                        foreach (ExcList item in frm.ExcLists)
+                        foreach (ExcList item in frm.Context.ExcLists)
                         {
                             if (item.IsChecked || (!item.IsChecked && hasNotChecked && item.Name.CompareTo("BaseExclusionList") == 0))
                             {
@@ -400,7 +400,7 @@ namespace MSIGeneratorWPF
                     return;
                 }
 
-                wrapper.PersistFoundList();
+                wrapper.WaitingForUserActionModel.PersistFoundList();
             }
             catch (Exception ex)
             {

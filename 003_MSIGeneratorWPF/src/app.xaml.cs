@@ -19,6 +19,7 @@ using Microsoft.Win32;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
+using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.Configurations.Commands;
 using MSIGeneratorWPF.Licensing;
 using MSIGeneratorWPF.UI.Windows;

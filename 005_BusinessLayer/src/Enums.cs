@@ -84,6 +84,24 @@ namespace BusinessLayer
         TemporaryExclude = 2,
 
         #endregion
+
+        // Other names the callers use; XmlIgnore keeps them out of the XML mapping.
+        [XmlIgnore]
+        Included = Include,
+        [XmlIgnore]
+        Incl = Include,
+        [XmlIgnore]
+        Excluded = Exclude,
+        [XmlIgnore]
+        Excl = Exclude,
+        [XmlIgnore]
+        Inc = Include,
+        [XmlIgnore]
+        Inclusive = Include,
+        [XmlIgnore]
+        Exc = Exclude,
+        [XmlIgnore]
+        Exclusive = Exclude,
     }
 
     /// <summary>
@@ -163,7 +181,32 @@ namespace BusinessLayer
         /// 11 - All: the count of every item in the FilesInfo and RegistryValuesInfo statistics
         /// </summary>
         [XmlEnum("11")]
-        All = 11
+        All = 11,
+
+        // Other names the callers use; XmlIgnore keeps them out of the XML mapping.
+        [XmlIgnore]
+        Created = Added,
+        [XmlIgnore]
+        Updated = Changed,
+        [XmlIgnore]
+        Deleted = Removed,
+        [XmlIgnore]
+        AtomicUpdated = Appended,
+        // The editor's one-letter names (new, deleted, modified; F: appended, which the editor
+        // lists as modified too).
+        [XmlIgnore]
+        N = Added,
+        [XmlIgnore]
+        D = Removed,
+        [XmlIgnore]
+        M = Changed,
+        [XmlIgnore]
+        F = Appended,
+        // The icon converter's names: an edited or replaced file or value is a changed one.
+        [XmlIgnore]
+        Edited = Changed,
+        [XmlIgnore]
+        Replaced = Changed
     } // enum State
 
     /// <summary>
@@ -271,6 +314,13 @@ namespace BusinessLayer
         /// <summary>
         /// Service pack: the diff is applied on top of the tables of the profile's basic package
         /// </summary>
-        Sp
+        Sp,
+
+        // Other names the callers use.
+        MSI = Msi,
+        Standard = Msi,
+        MST = Mst,
+        App = Mst,
+        Tra = Mst
     }
 }

@@ -24,6 +24,7 @@ namespace ZetaLongPaths.Native
     public enum CreationDisposition : uint
     {
         New = 1,
+        CreateNew = New,
         CreateAlways = 2,
         OpenExisting = 3,
         OpenAlways = 4,

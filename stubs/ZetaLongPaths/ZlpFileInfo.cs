@@ -22,6 +22,8 @@ namespace ZetaLongPaths
 
         public string Extension => _info.Extension;
 
+        public string NameWithoutExtension => Path.GetFileNameWithoutExtension(_info.Name);
+
         public string DirectoryName => _info.DirectoryName;
 
         public ZlpDirectoryInfo Directory => new ZlpDirectoryInfo(_info.DirectoryName);

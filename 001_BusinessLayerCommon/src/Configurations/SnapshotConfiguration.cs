@@ -81,6 +81,23 @@ namespace BusinessLayer.Common.Configurations
 
             private bool isSelected;
 
+            public ScannedItem()
+            {
+            }
+
+            /// <summary>
+            /// A new item with the values of the given one, for a list of its own.
+            /// </summary>
+            public ScannedItem(ScannedItem item)
+            {
+                Name = item.Name;
+                Description = item.Description;
+                isSelected = item.IsSelected;
+                state = item.State;
+                SnapshotPath = item.SnapshotPath;
+                Type = item.Type;
+            }
+
             public string Name { get; set; }
             public string Description { get; set; }
 

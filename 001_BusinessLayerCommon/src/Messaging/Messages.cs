@@ -10,6 +10,15 @@ namespace BusinessLayer.Common.Messaging
     public static class Messages
     {
         /// <summary>
+        /// Identifiers of messages that callers pass to GetText by name.
+        /// </summary>
+        public const string SNAP1CRT_LABEL = "SNAP1CRT_LABEL";
+        public const string SNAP2CRT_LABEL = "SNAP2CRT_LABEL";
+        public const string CANCELLATION_PENDING = "CANCELLATION_PENDING";
+        public const string COMPLETED_OK = "COMPLETED_OK";
+        public const string LOG_CM = "LOG_CM";
+
+        /// <summary>
         /// Stores messages provider
         /// </summary>
         private static IMessageProvider _provider;

@@ -6,6 +6,14 @@ namespace BusinessLayer.Common.Utils
     public  static class StringExtensionMethods
     {
         /// <summary>
+        /// True when the string is null or empty (string.IsNullOrEmpty as an extension).
+        /// </summary>
+        public static bool IsNullOrEmpry(this string str)
+        {
+            return string.IsNullOrEmpty(str);
+        }
+
+        /// <summary>
         /// This method split the input string 
         /// </summary>
         /// <param name="str">Input string</param>

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 
 using BusinessLayer.Common;
-using BusinessLayer.Interfaces;
 
 namespace MSIGeneratorWPF.BAL
 {

@@ -11,11 +11,8 @@ namespace MSIGeneratorWPF.BAL
 
     using BusinessLayer;
     using BusinessLayer.Common.Messaging;
-    using BusinessLayer.Comparison.Snapshots;
     using BusinessLayer.Configurations;
     using BusinessLayer.DiffModel;
-    using BusinessLayer.Frx;
-    using BusinessLayer.Storage.RegistryHive;
     using BusinessLayer.Tables;
     using BusinessLayer.TreeProcessing.ImportExport;
     using BusinessLayer.Utils;

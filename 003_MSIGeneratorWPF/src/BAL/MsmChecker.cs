@@ -9,7 +9,6 @@ using PACE.Common.Logging;
 using BusinessLayer;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Utils;
-using BusinessLayer.Interfaces;
 using BusinessLayer.MsmPool;
 using BusinessLayer.MsmPool.Interfaces;
 using BusinessLayer.MsiParser.Interfaces;

@@ -59,7 +59,7 @@ namespace MSIGeneratorWPF.BAL
 						// For files, Path is the folder and Name and Extension split the file
 						// name: "C:\App\a.dll" gives "C:\App", "a" and ".dll".
 						return System.IO.Path.GetDirectoryName(baseElement.Path);
-					case PermissonType.Reg:
+					case PermissonType.RegKey:
 						return longKeyToShort.Replace(baseElement.Path, "HK$1$2");
 					default:
 						return baseElement.Path;
@@ -123,7 +123,7 @@ namespace MSIGeneratorWPF.BAL
 
 				return isInclude;
 			}
-			// Only enabled (not New) and visible rules change. A null value includes them if the
+			// Only enabled (not NA) and visible rules change. A null value includes them if the
 			// last stored state was null, and excludes them otherwise.
 			set
 			{
@@ -182,13 +182,13 @@ namespace MSIGeneratorWPF.BAL
 			}
 		}
 		/// <summary>
-		/// Rules in State.New are never changed by the parent's IsInclude setter.
+		/// Rules in State.NA (unchanged) are never changed by the parent's IsInclude setter.
 		/// </summary>
 		public bool IsEnabled
 		{
 			get
 			{
-				return baseElement.State != State.New;
+				return baseElement.State != State.NA;
 			}
 		}
 		/// <summary>

@@ -10,7 +10,6 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
-using MSIGeneratorWPF.Services;
 
 namespace MSIGeneratorWPF.BAL
 {

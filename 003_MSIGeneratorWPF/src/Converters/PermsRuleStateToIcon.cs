@@ -23,7 +23,7 @@ namespace MSIGeneratorWPF.Converters
                         return bitmapImage;
                     }
 
-                case State.Modified:
+                case State.Changed:
                     {
                         BitmapImage bitmapImage = new BitmapImage(
                             new Uri("/MsiGenerator;component/UI/Images/operation_edit_16x16.png",

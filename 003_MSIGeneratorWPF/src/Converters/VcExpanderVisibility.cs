@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using MSIGeneratorWPF.BAL;
+using TreeViewItem = System.Windows.Controls.TreeViewItem;
 using MSIGeneratorWPF.Utils;
 
 namespace MSIGeneratorWPF.Converters
@@ -27,7 +28,7 @@ namespace MSIGeneratorWPF.Converters
             if (item == null)
                 return null;
 
-            var expander = treeViewItem.FindChild<ToggleButton>("Expander");
+            var expander = FindFrameworkElementHelper.FindChild<ToggleButton>(treeViewItem, "Expander");
             if (expander == null)
                 return null;
 

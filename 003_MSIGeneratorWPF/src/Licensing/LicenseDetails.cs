@@ -72,6 +72,30 @@ namespace MSIGeneratorWPF.Licensing
             }
         }
 
+        /// <summary>
+        /// Validates the stored serial key again, even when it has not changed since the last
+        /// check (DateForLicensing may have moved on), and passes the result to
+        /// CurrentConfiguration.IsLicensed.
+        /// </summary>
+        public static void CheckLicense()
+        {
+            lastParsedKey = GeneralConfiguration.SerialKey;
+
+            if (IsLicenseStructureValidAndLicenseIsActive( lastParsedKey ))
+            {
+                if (_details == null)
+                    _details = new LicenseDetails();
+
+                _details.SetRestoredLicenseInfo( KeyValidationModel.GetLicenseDetails( lastParsedKey ) );
+            }
+            else
+            {
+                _details = new LicenseDetails();
+            }
+
+            CurrentConfiguration.IsLicensed = _details.IsLicensed;
+        }
+
     }
 
     public class LicenseDetails : INotifyPropertyChanged

@@ -9,7 +9,6 @@ using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using Tordadex.PACE.LicenseChecking;
 using PACE.Common.Logging;
-using PACE.Common.UI.Wpf.Commands;
 using MSIGeneratorWPF.BAL;
 using MessageBox = PACE.Common.MessageBox.PaceMessageBox;
 

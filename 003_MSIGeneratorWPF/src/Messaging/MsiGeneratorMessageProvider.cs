@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using MSIGeneratorWPF.Properties;
 using System.Xml;
 using System.Xml.Linq;
 using ZetaLongPaths;

@@ -19,6 +19,14 @@ namespace MSIGeneratorWPF.Utils
         }
 
         /// <summary>
+        /// Shows the normal cursor, for instance while a message interrupts a long action
+        /// </summary>
+        public OverrideCursor()
+            : this(null)
+        {
+        }
+
+        /// <summary>
         /// Release cursor
         /// </summary>
         public void Dispose()

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using BusinessLayer.Common.Configurations;
+using BusinessLayer.Configurations;
 using BusinessLayer.Utils;
 using ZetaLongPaths;
 

@@ -92,6 +92,7 @@ namespace BusinessLayer.Configurations
         public static string NewVersionString { get; set; }
         public static string DownloadProductUrl { get; set; }
         public static string ProductPadUrl { get; set; }
+        public static string BuyNowLink { get; set; }
         public static bool IsNewVersionAvailable { get; set; }
 
         public static string MstFilePath { get; set; }
@@ -196,6 +197,40 @@ namespace BusinessLayer.Configurations
         /// </summary>
         public static string StaticPackageName { get; private set; }
 
+        /// <summary>
+        /// The unique package name chosen when a capture starts (PackageName made unique in the
+        /// package folder).
+        /// </summary>
+        public static string GeneratedPackageName { get; set; }
+
+        /// <summary>
+        /// The project a new blank project is copied from: app setting "NewMgpTemplatePath"
+        /// (relative to the program folder), else Templates\template.mgp there.
+        /// </summary>
+        public static string NewMgpTemplatePath { get; private set; }
+
+        /// <summary>
+        /// The local user guide that the help menu opens (app setting "UserGuide", relative to the
+        /// program folder); empty when none is configured.
+        /// </summary>
+        public static string UserGuide { get; private set; }
+
+        /// <summary>
+        /// Whether the start checks the .NET Framework version (app setting "CheckNETVersion",
+        /// on unless set to false).
+        /// </summary>
+        public static bool CheckNETVersion { get; private set; }
+
+        /// <summary>
+        /// Support e-mail, online help and evaluation page.
+        /// </summary>
+        public static PaceCommonConfiguration PaceCommonConfiguration { get; private set; }
+
+        /// <summary>
+        /// The support desk account that feedback and error reports are sent to.
+        /// </summary>
+        public static ZendeskCredentials ZendeskCredentials { get; private set; }
+
         public static bool AutoInstall { get; set; }
         public static bool AutoMode { get; set; }
         public static bool UsePackDir { get; set; }
@@ -207,6 +242,10 @@ namespace BusinessLayer.Configurations
         public static bool CheckCurrentMachineExclusion { get; set; }
         public static string Option { get; set; }
         public static string DiffFileLocation { get; set; }
+        /// <summary>
+        /// The App-V package (.appv) to open instead of a project; null when a project is opened.
+        /// </summary>
+        public static string AppvFileLocation { get; set; }
         public static Mutex DiffFileMutex { get; set; }
         public static Mutex CreatePackageMutex { get; set; }
         public static string EditedValue { get; set; }
@@ -903,12 +942,34 @@ namespace BusinessLayer.Configurations
                 IsExpandedInfoPanel = !string.IsNullOrEmpty(val) && Convert.ToBoolean(val);
             }
 
+            var newMgpTemplatePath = config.AppSettings.Settings["NewMgpTemplatePath"];
+            NewMgpTemplatePath = ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                newMgpTemplatePath != null && !string.IsNullOrEmpty(newMgpTemplatePath.Value) ? newMgpTemplatePath.Value : ZlpPathHelper.Combine("Templates", "template.mgp"));
+            var userGuide = config.AppSettings.Settings["UserGuide"];
+            UserGuide = userGuide != null && !string.IsNullOrEmpty(userGuide.Value) ? ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, userGuide.Value) : string.Empty;
+            var checkNetVersion = config.AppSettings.Settings["CheckNETVersion"];
+            CheckNETVersion = checkNetVersion == null || string.IsNullOrEmpty(checkNetVersion.Value) || Convert.ToBoolean(checkNetVersion.Value);
+            PaceCommonConfiguration = new PaceCommonConfiguration
+            {
+                SupportEmail = config.AppSettings.Settings["SupportEmail"] != null ? config.AppSettings.Settings["SupportEmail"].Value : string.Empty,
+                HelpUrl = config.AppSettings.Settings["HelpUrl"] != null ? config.AppSettings.Settings["HelpUrl"].Value : string.Empty,
+                EvaluationUrl = config.AppSettings.Settings["EvaluationUrl"] != null ? config.AppSettings.Settings["EvaluationUrl"].Value : string.Empty
+            };
+            ZendeskCredentials = new ZendeskCredentials
+            {
+                Url = config.AppSettings.Settings["ZendeskUrl"] != null ? config.AppSettings.Settings["ZendeskUrl"].Value : string.Empty,
+                User = config.AppSettings.Settings["ZendeskUser"] != null ? config.AppSettings.Settings["ZendeskUser"].Value : string.Empty,
+                Token = config.AppSettings.Settings["ZendeskToken"] != null ? config.AppSettings.Settings["ZendeskToken"].Value : string.Empty
+            };
+
             ProductPadUrl = string.Empty;
             var productPadUrl = config.AppSettings.Settings["ProductPadUrl"];
             if (productPadUrl != null && !string.IsNullOrEmpty(productPadUrl.Value))
             {
                 ProductPadUrl = productPadUrl.Value;
             }
+            var buyNowLink = config.AppSettings.Settings["BuyNowLink"];
+            BuyNowLink = buyNowLink != null ? buyNowLink.Value : string.Empty;
             
             AppvGeneratorExe = config.AppSettings.Settings["AppvCreatorExe"] == null ? "App-V Generator.exe" : config.AppSettings.Settings["AppvCreatorExe"].Value;
             AppvGeneratorDirName = config.AppSettings.Settings["AppvCreatorPath"] == null ? "App-V Generator" : config.AppSettings.Settings["AppvCreatorPath"].Value;
@@ -1221,7 +1282,38 @@ namespace BusinessLayer.Configurations
             CmeFileCreated = 5,
             MsmChecked = 6,
             SysTracerSnapShotCreated = 7,
-            MstCreated = 8
+            MstCreated = 8,
+            // The command-line run modes that CmdArgs.Parse sets.
+            Auto = 9,
+            ModAuto = 10,
+            NoAuto = 11,
+            Standard = 12,
+            // Names the old editor window and the package builders use: Snapshot goes back to the
+            // start (no snapshot taken), Install to the install step after the first snapshot,
+            // MsmPool ends the merge-module search, ModeFinish ends an MSI build and CreateMsi an
+            // MST build.
+            Snapshot = None,
+            Install = FirstSnapShotCreated,
+            MsmPool = MsmChecked,
+            ModeFinish = MSICreated,
+            CreateMsi = MstCreated,
+            // Names the old capture windows use: Snap1 once the first snapshot is taken, Cme and
+            // CompareSnapshots while both snapshots are there, Msi once the diff file is made,
+            // SysTracerStep1 after a standalone snapshot, Unknown back at the start.
+            Snap1 = FirstSnapShotCreated,
+            Cme = SecondSnapShotCreated,
+            CompareSnapshots = SecondSnapShotCreated,
+            Msi = DiffFileCreated,
+            SysTracerStep1 = SysTracerSnapShotCreated,
+            Unknown = None
+        }
+
+        /// <summary>
+        /// The values of <see cref="RezultType"/>: 2 builds a transform of the vendor package.
+        /// </summary>
+        public static class MsiType
+        {
+            public const int MstOfMsi = 2;
         }
     }
 }

@@ -16,6 +16,8 @@ namespace BusinessLayer.Configurations
         UpdateFiles = 4,
         AddFiles = 8,
         AddRegistry = 16,
-        UpdateRegistry = 32
+        UpdateRegistry = 32,
+        AddReg = AddRegistry,
+        UpdateReg = UpdateRegistry
     }
 }

@@ -7,6 +7,7 @@ using BusinessLayer.DiffModel.EnvVars;
 using BusinessLayer.DiffModel.NetConn;
 using BusinessLayer.DiffModel.Printers;
 using BusinessLayer.Permissions;
+using BusinessLayer.ThinAppDiffParser;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils.Interfaces;
 using BusinessLayer.Utils.MachineConfiguration;
@@ -95,6 +96,11 @@ namespace BusinessLayer.DiffModel
 
         [XmlElement("summary")]
         public SummaryInfo Summary { get; set; }
+
+        /// <summary>
+        /// The ThinApp settings of the project; null when it has none (it is then not written).
+        /// </summary>
+        public ThinAppParams ThinAppParams { get; set; }
 
         public void PostDeserialized()
         {

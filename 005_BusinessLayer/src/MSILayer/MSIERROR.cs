@@ -9,6 +9,7 @@ namespace MSILayer
         ERROR_SUCCESS = 0,
         MSI_OK = ERROR_SUCCESS,
         OK = ERROR_SUCCESS,
+        Ok = ERROR_SUCCESS,
         ERROR_INVALID_HANDLE = 6,
         ERROR_INVALID_PARAMETER = 87,
         ERROR_OPEN_FAILED = 110,

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace MSILayer
 {
@@ -36,5 +37,12 @@ namespace MSILayer
         public bool ShortFilenames { get; set; }
         public bool Compressed { get; set; }
         public bool AdminImage { get; set; }
+
+        /// <summary>
+        /// Set when the summary was edited in the editor after it was loaded, so that closing the
+        /// project asks to save it; it is not stored with the project.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsChanged { get; set; }
     }
 }

@@ -75,7 +75,7 @@ namespace MSIGeneratorWPF.BAL.Controls
         /// </summary>
         private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var treeViewItem = sender as TreeViewItem;
+            var treeViewItem = sender as System.Windows.Controls.TreeViewItem;
             if (treeViewItem != null)
             {
                 treeViewItem.Focus();

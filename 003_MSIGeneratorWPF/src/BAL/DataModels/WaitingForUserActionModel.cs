@@ -6,7 +6,6 @@ using BusinessLayer.Utils;
 using MSILayer;
 using MSIGeneratorWPF.BAL.Wrappers;
 using PACE.Common.Logging;
-using PACE.Common.MsiDllWrapper;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -233,7 +232,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                 // MsiGetProductInfo returns 1605 when the product code is not registered with
                 // Windows Installer, so any other result, including success or a buffer-size
                 // answer, counts as installed.
-                return msiState != 1605; //ERROR_UNKNOWN_PRODUCT = 1605
+                return (int)msiState != 1605; //ERROR_UNKNOWN_PRODUCT = 1605
             }
             catch (Exception)
             {

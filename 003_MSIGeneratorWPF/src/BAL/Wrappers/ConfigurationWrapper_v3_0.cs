@@ -555,7 +555,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // The licence message is refreshed after the culture switch so that it is rebuilt in
             // the newly selected language. It is skipped if the configuration form or its licence
             // context is not available.
-            Configuration_v3_0 confiruration = Pools.Forms[FormName.Configuration_v3_0] as Configuration_v3_0;
+            Configuration_v3_0 confiruration = Pools.Forms.ContainsKey(FormName.Configuration_v3_0) ? Pools.Forms[FormName.Configuration_v3_0] as Configuration_v3_0 : null;
             if (confiruration != null)
             {
                 Licensing.ProductDetails details = confiruration.msigenCtrl.DataContext as Licensing.ProductDetails;

@@ -7,16 +7,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     using System.IO;
     using System.Windows;
     using BusinessLayer;
-    using MSIGeneratorWPF.Localization;
     using MSIGeneratorWPF.UI;
     using System.Windows.Controls;
-    using AppV5DataProvider;
     using System.Windows.Automation;
     using System.Windows.Automation.Peers;
-	using BusinessLayer.Types;
     using MSILayer;
     using log4net;
-    using AppV5Writer;
     using ZetaLongPaths;
     using Microsoft.VisualBasic.Logging;
     
@@ -28,7 +24,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public enum CreateMsiTabs
 		{
             File,
-            Registry
+            Registry,
+            FileSystem = File
 		}
 
         public enum SortDirectionType

@@ -1,12 +1,9 @@
 using System.Windows;
 using BusinessLayer;
-using BusinessLayer.CompressionCAB;
 using BusinessLayer.Configurations;
 using BusinessLayer.TreeProcessing.ImportExport;
-using BusinessLayer.TreeProcessing.NodeProcessing;
 using BusinessLayer.Utils;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
-using MSIGeneratorWPF.DAL;
 using MSIGeneratorWPF.Utils;
 using System;
 using System.Collections;

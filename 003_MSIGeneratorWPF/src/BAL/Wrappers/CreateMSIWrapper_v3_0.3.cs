@@ -15,17 +15,10 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
-using BusinessLayer.MSI;
-using BusinessLayer.MSI.v5;
-using BusinessLayer.MSI.v5.Registry;
 using BusinessLayer.Snapshots;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
-using VALLETOR.Logging;
-using MSIGenerator.Wrappers;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
-using MSIGeneratorWPF.Infrastructure.Controls.Treeview;
-using MSIGeneratorWPF.Localization;
 using MSIGeneratorWPF.Utils;
 using ZetaLongPaths;
 

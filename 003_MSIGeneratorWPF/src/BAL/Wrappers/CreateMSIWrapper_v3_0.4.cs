@@ -11,25 +11,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 	using System.Windows.Input;
 	using Microsoft.Win32;
 	using Forms = System.Windows.Forms;
-	using MSIGeneratorWPF.BAL.RelayCommands;
-	using MSIGeneratorWPF.DAL;
 	using BusinessLayer.Configurations;
 	using BusinessLayer.DiffModel;
-	using MSIGeneratorWPF.MainFrame;
-	using MSIGeneratorWPF.Properties;
 	using MSIGeneratorWPF.Utils;
     using BusinessLayer;
-    using BusinessLayer.TreeProcessing.TreeUtils;
     using BusinessLayer.TreeProcessing.ImportExport;
-    using MSIGeneratorWPF.Quality.Input;
-    using MSIGeneratorWPF.Localization.Logic;
     using BusinessLayer.Common.Messaging;
 	using BusinessLayer.Common.Configurations;
-	using MSIGenerator;
-    using BusinessLayer.MsiProject;
-	using BusinessLayer.Common.IO;
-    using MSIGenerator.Packager;
-    using BusinessLayer.MsiProject.MsiAuthoring;
     #endregion
 		
 	public partial class CreateMSIWrapper_v3_0 : BasicWrapper

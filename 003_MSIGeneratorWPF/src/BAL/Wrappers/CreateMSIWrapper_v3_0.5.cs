@@ -19,10 +19,10 @@ using BusinessLayer.Configurations.CustomConfig;
 using BusinessLayer.DiffModel;
 using BusinessLayer.ExternalTools;
 using BusinessLayer.MsmPool;
+using MsmApply = BusinessLayer.MsmPool.MsmApply;
 using BusinessLayer.Utils;
 using Microsoft.Win32;
 using MSIGeneratorWPF.Licensing;
-using MSIGeneratorWPF.Localization;
 using MSIGeneratorWPF.Utils;
 using ZetaLongPaths;
 using ZetaLongPaths.Native;
@@ -98,7 +98,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private void SaveFoundFileXml()
         {
 
-            var form = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            var form = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (form == null)
             {
                 return;
@@ -131,7 +131,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
             // Paths are made relative only for writing; the collection's paths are turned back to
             // absolute right after serialization, so the in-memory paths stay absolute.
-            form.MakeRelativePath(ref file);
+            form.WaitingForUserActionModel.MakeRelativePath(ref file);
             var fileInfo = new ZlpFileInfo(path);
             using (var fileHandle = fileInfo.CreateHandle(
                 CreationDisposition.CreateNew,
@@ -142,7 +142,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 serializer.Serialize(stream, file);
             }
 
-            form.MakeAbsolutePath(ref file);
+            form.WaitingForUserActionModel.MakeAbsolutePath(ref file);
         }
 
         /// <summary>
@@ -463,12 +463,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     appv5Path += ".appv";
                 }
                 
-                AppV5Maker.BuildAppV5
+                DataModels.AppV5Maker.BuildAppV5
                     (
-                        GeneralConfiguration.SequencerKeySearchString,
-                        GeneralConfiguration.AppV5SequencerPathPattern,
-                        GeneralConfiguration.DiffFileLocation,
-                        appv5Path
+                        diffModel,
+                        appv5Path,
+                        PackageContextManager.Instance.GetContext()
                     );
 
             }

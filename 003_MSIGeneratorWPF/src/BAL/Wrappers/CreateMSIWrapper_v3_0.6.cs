@@ -9,23 +9,14 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MSIGeneratorWPF.BAL.TemplatesConverter;
-using MSIGeneratorWPF.Localization;
-using Win32;
 using MSIGeneratorWPF.BAL.Controls;
 
 using BusinessLayer;
 using BusinessLayer.Common;
-using BusinessLayer.Common.Common;
 using BusinessLayer.Common.Messaging;
-using BusinessLayer.Common.UI;
 using BusinessLayer.Configurations;
-using BusinessLayer.FileHelpers;
-using BusinessLayer.Generals;
-using BusinessLayer.RegistryStructures;
 using BusinessLayer.TreeProcessing.ImportExport;
-using MSIGeneratorWPF.BAL.Controls.Prerequisites;
-using MSIGeneratorWPF.Properties;
+using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 // Exclude TNode from name conflict with TFSUtils.TNode
 using TNode = BusinessLayer.TreeProcessing.ImportExport.TNode; 
 
@@ -285,7 +276,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             if (ListViewIsChecked)
             {
-                ObservableCollection<TreeViewItemShortNew> lvItems = currentTab == TabView.Local
+                ObservableCollection<TreeViewItemShortNew> lvItems = currentTab == CreateMsiTabs.File
                                                                          ? lvItemsLocalDrives
                                                                          : lvItemsRegistry;
 

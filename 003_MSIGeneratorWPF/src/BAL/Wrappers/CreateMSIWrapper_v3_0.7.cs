@@ -15,32 +15,19 @@ using System.Windows.Data;
 using System.Windows.Forms;
 using System.Windows.Input;
 using BusinessLayer;
-using BusinessLayer.Build;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
-using BusinessLayer.DiffFilter;
 using BusinessLayer.DiffModel;
-using BusinessLayer.Logging;
-using BusinessLayer.Registry;
-using BusinessLayer.Registry.RegistrySnapshotDifferenceWithoutUAC;
-using BusinessLayer.Settings;
 using BusinessLayer.Snapshots;
 using BusinessLayer.TreeProcessing;
 using BusinessLayer.TreeProcessing.ImportExport;
-using BusinessLayer.UICommon;
 using BusinessLayer.Utils;
-using MSIGeneratorWPF.BAL.Shortcut;
-using MSIGeneratorWPF.BAL.UacProviders;
-using MSIGeneratorWPF.Properties;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using MessageBox = System.Windows.Forms.MessageBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using ListView = System.Windows.Controls.ListView;
-using TablePacking = BusinessLayer.BusinessLayerResultsPacking.TablePacking;
-using Vellato.MSIGeneratorWPF.BAL.Registry;
 using System.Diagnostics;
-using BusinessLayer.TableSerialization;
 using Microsoft.Win32;
 using ZetaLongPaths;
 
@@ -146,11 +133,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                 // Refiltering runs before the per-type flags below are copied, so
                                 // the pass sees the flags as they were before this change unless
                                 // ListViewFiltering reads the boxes themselves.
-                                createMSIWrapper.ListViewFiltering(inclusionFilter:true);
+                                createMSIWrapper.ListViewFiltering(true, false);
                             }
                             if (operationName.Equals("Excl"))
                             {
-                                createMSIWrapper.ListViewFiltering(exclusionFilter:true);
+                                createMSIWrapper.ListViewFiltering(false, true);
                             }
                             // Only individual boxes push their state into the wrapper flags; the
                             // "All" box (list not null) never does.
@@ -228,7 +215,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             bool isFilteredExcl;
             SortDirectionType sortDirection;
 
-            public event PropertyChangedEventHandler PropertyChanged;
+            PropertyChangedEventHandler kl;
         }
         #endregion
 

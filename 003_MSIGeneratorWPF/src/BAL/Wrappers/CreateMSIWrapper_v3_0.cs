@@ -1,28 +1,10 @@
 using BusinessLayer;
-using BusinessLayer.Common.Logging;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using BusinessLayer.Diff;
 using BusinessLayer.DiffModel;
-using BusinessLayer.Packaging;
-using BusinessLayer.Rebuild;
-using BusinessLayer.Repository.Registry.PureRegistry;
 using BusinessLayer.Snapshots;
 using BusinessLayer.TreeProcessing.ImportExport;
-using BusinessLayer.UtilityClasses;
-using MSIGenerator.BAL.UtilityClasses;
-using MSIGenerator.Configuration.RecentProjects;
-using MSIGenerator.Configurations;
-using MSIGenerator.DAL.UtilityClasses;
-using MSIGenerator.Helpers;
-using MSIGenerator.Helpers.CommandArguments;
-using MSIGenerator.Helpers.CommandManager;
-using MSIGenerator.NewSnapshot_DiffProcess;
 using MSIGeneratorWPF.Configurations;
-using MSIGeneratorWPF.Forms;
-using MSIGeneratorWPF.Forms.SnapshotDiff;
-using MSIGeneratorWPF.Localization;
-using MSILayer.WPI;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -35,11 +17,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using ZetaLongPaths;
-using BusinessLayer.Serializer;
 using BusinessLayer.Common;
-using BusinessLayer.UtilityClasses_BC;
-using MSIGenerator.FLEXnet;
-using MSIGeneratorWPF.Forms.CommandsContextMenu;
 
 namespace MSIGeneratorWPF.BAL.Wrappers {
 	public partial class CreateMSIWrapper_v3_0 : BasicWrapper {

@@ -35,6 +35,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 	{
 		#region Fields
 
+		private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
 		private XmlDocument _xmlDocument;
 		private XmlNodeList _root;
 		private static long _nodeIds;

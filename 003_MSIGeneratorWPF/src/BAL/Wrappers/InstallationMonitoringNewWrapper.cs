@@ -147,7 +147,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // Pools.BackgroundWorker must be set before this is called.
             IsEnabled = !Pools.BackgroundWorker.IsBusy;
 
-            var localWrapper = Pools.GetWrapper(FormName.WaitingForUserActionNew) as WaitingForUserActionNewWrapper;
+            var localWrapper = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (localWrapper != null)
             {
                 if (localWrapper.LogInstallationMonitoring != null)
@@ -545,7 +545,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             Mouse.OverrideCursor = null;
 
             HasError = false;
-            var localWrapper = Pools.GetWrapper(FormName.WaitingForUserActionNew) as WaitingForUserActionNewWrapper;
+            var localWrapper = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (localWrapper == null)
             {
                 return;
@@ -554,7 +554,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // same error is not reported again, and Next is skipped.
             foreach (var snapshotLog in localWrapper.LogInstallationMonitoring)
             {
-                if (snapshotLog.Type == ProcessState.Error)
+                if (snapshotLog.Type == LogType.Error)
                 {
                     HasError = true;
                     ErrorText = snapshotLog.StepForShow;
@@ -626,7 +626,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     overwriteRersult = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"),
                         string.Format(Messages.GetText("SnapshotNameOverwriteText"), PackageName),
-                        showCancelButton: true);
+                        useMinWidthWorkAround: true);
                     // Cancel keeps both files and returns false, and every caller then stops its
                     // own action.
                     if (overwriteRersult.ButtonClicked == System.Windows.MessageBoxResult.Cancel)
@@ -684,7 +684,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 return;
             }
-            Pools.Show(FormName.WaitingForUserActionNew);
+            Pools.Show(FormName.WaitingForUserAction);
             var wrapper = Pools.Forms[FormName.InstallationMonitoringNew] as Window;
             wrapper.Hide();
         }
@@ -747,7 +747,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     wrapper.Hide();
                 }
-                Pools.Show(FormName.WaitingForUserActionNew);
+                Pools.Show(FormName.WaitingForUserAction);
             }
         }
 
@@ -797,9 +797,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     PackageName = FileSystemHelper.GetFileNameWithoutExtension(InstallationFile);
                 }
                 // Keeps the next screen's copy of the name and installer in step with this one.
-                if (Pools.Wrappers.ContainsKey(FormName.WaitingForUserActionNew))
+                if (Pools.Wrappers.ContainsKey(FormName.WaitingForUserAction))
                 {
-                    var localWrapper = Pools.Wrappers[FormName.WaitingForUserActionNew] as WaitingForUserActionNewWrapper;
+                    var localWrapper = Pools.Wrappers[FormName.WaitingForUserAction] as WaitingForUserActionWrapper;
                     if (localWrapper != null)
                     {
                         localWrapper.PackageName = this.PackageName;

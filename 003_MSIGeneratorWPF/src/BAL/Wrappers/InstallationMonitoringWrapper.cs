@@ -15,18 +15,14 @@ using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.ExternalTools;
-using BusinessLayer.FolderProfile;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Utils;
-using BusinessLayer.Utils.MsiDiffData.Entities;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using PACE.Common;
 using PACE.Common.MessageBox;
-using MSIGeneratorWPF.Localization;
 using MSIGeneratorWPF.Utils;
-using MSIGeneratorWPF.Views;
 using ZetaLongPaths;
 using MessageBox = System.Windows.MessageBox;
 
@@ -46,6 +42,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		private string errorText;
 		private bool isSnapshotNameNotUnique;
 		private bool isSnapshotNameTooLong;
+		private Timer processTimer;
 		#endregion
 
 		#region Public Properties
@@ -488,6 +485,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             OnPropertyChanged(new PropertyChangedEventArgs("ProgressBarText"));
 
 			IsSnapShotComplited = true;
+			StopTimer();
 
 			Mouse.OverrideCursor = null;//Change cursor to default
 			HasError = false;
@@ -535,6 +533,20 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 		public void DiffFileCreated(string diffFilePath)
 		{
+			StopTimer();
+		}
+
+		/// <summary>
+		/// The current-machine exclusion is written: the run is over, so its clock stops and the
+		/// create-package lock and the resume entry go.
+		/// </summary>
+		public void CmeCreated()
+		{
+			StopTimer();
+			IsEnabled = !Pools.BackgroundWorker.IsBusy;
+			SnapInfo = SnapInfo + " " + Messages.GetText("DONE");
+			Mouse.OverrideCursor = null;
+			Helper.RemoveRunOnceKey();
 		}
 
 		#endregion
@@ -642,6 +654,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		/// </summary>
 		public void ProcessCanceled()
 		{
+			StopTimer();
 			Helper.RemoveRunOnceKey();
 			if (Pools.Forms.ContainsKey(FormName.InstallationMonitoring))
 			{
@@ -656,6 +669,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 		public void ProcessError(Exception error)
 		{
+			StopTimer();
 			Helper.RemoveRunOnceKey();
 		}
 
@@ -680,7 +694,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					window.Hide();
 					Mouse.OverrideCursor = null;
 				}
-				if (Pools.Forms.TryGetValue(FormName.SelectMode, out window) && window.IsVisible)
+				if (Pools.Forms.TryGetValue(FormName.SelectPackagingMetod, out window) && window.IsVisible)
 				{
 					window.Hide();
 					Mouse.OverrideCursor = null;
@@ -830,6 +844,74 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		}
 
 		/// <summary>
+		/// The folder the current-machine exclusion (&lt;machine name&gt;.cme) is written to: the
+		/// standard exclusion folder, where a capture looks for it. It is created when missing.
+		/// </summary>
+		public static string CreateCmePath()
+		{
+			string cmePath = GeneralConfiguration.StandardExclusionFilesFolder;
+			if (!ZlpIOHelper.DirectoryExists(cmePath))
+			{
+				ZlpIOHelper.CreateDirectory(cmePath);
+			}
+			return cmePath;
+		}
+
+		/// <summary>
+		/// Sets the window up for the next step: "Snap1Clear" before the first snapshot,
+		/// "Snap2Clear" before the second, "CompareStarted" when two snapshots are compared. What
+		/// the last step showed (its time, its error, its done mark) is cleared.
+		/// </summary>
+		public void SetVisibility(string state)
+		{
+			HasError = false;
+			ErrorText = string.Empty;
+			SnapTime = string.Empty;
+			ProcessTime = null;
+			switch (state)
+			{
+				case "Snap1Clear":
+					IsSnapShotComplited = false;
+					SnapInfo = Messages.GetText(Messages.SNAP1CRT_LABEL);
+					break;
+				case "Snap2Clear":
+					IsSnapShotComplited = false;
+					SnapInfo = Messages.GetText(Messages.SNAP2CRT_LABEL);
+					break;
+			}
+		}
+
+		/// <summary>
+		/// Shows the time since the process started in ProcessTime, once a second, until the step
+		/// ends.
+		/// </summary>
+		public void StartTimer()
+		{
+			StopTimer();
+			processTimer = new Timer(Tick, null, 0, 1000);
+		}
+
+		private void StopTimer()
+		{
+			if (processTimer != null)
+			{
+				processTimer.Dispose();
+				processTimer = null;
+			}
+		}
+
+		/// <summary>
+		/// Hours are left out while they are zero, as in the snapshot progress.
+		/// </summary>
+		private void Tick(object data)
+		{
+			TimeSpan t = DateTime.Now.Subtract(GeneralConfiguration.ProccesStartTime);
+			ProcessTime = (t.Hours == 0 ? string.Empty : t.Hours.ToString("D2", CultureInfo.InvariantCulture) + ":")
+						  + t.Minutes.ToString("D2", CultureInfo.InvariantCulture) + ":"
+						  + t.Seconds.ToString("D2", CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>
 		/// The warning is set false first so that the following assignment raises a change event
 		/// whenever the name is empty. Uniqueness is checked only when the snapshot folder exists,
 		/// and the comparison ignores case against "&lt;name&gt;.mgsn".
@@ -851,11 +933,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		/// The generator items are created fresh on each enumeration, so the view gets new objects
 		/// each time the window is shown.
 		/// </summary>
-		private IEnumerable<ScannedItem> ScannedItemsByGenerator()
+		private IEnumerable<SnapshotConfiguration.ScannedItem> ScannedItemsByGenerator()
 		{
-			yield return new ScannedItem(SnapshotConfiguration.PermissionsSnapshot);
-			yield return new ScannedItem(SnapshotConfiguration.ServicesSnapshot);
-			yield return new ScannedItem(SnapshotConfiguration.DevicesSnapshot);
+			yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.PermissionsSnapshot);
+			yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.ServicesSnapshot);
+			yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.DevicesSnapshot);
 		}
 
 		void GetScannedItems()

@@ -108,7 +108,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public void SnapshotStarted(int snapshotId)
         {
             IsEnabled = !Pools.BackgroundWorker.IsBusy;
-            var waitingForUserActionWrapperV30 = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            var waitingForUserActionWrapperV30 = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (waitingForUserActionWrapperV30 != null && waitingForUserActionWrapperV30.LogInstallationMonitoring != null)
                 waitingForUserActionWrapperV30.LogInstallationMonitoring.Clear();
         }
@@ -465,7 +465,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             IsSnapShotComplited = true;
             Mouse.OverrideCursor = null;
             HasError = false;
-            var waitingForUserActionWrapperV30 = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            var waitingForUserActionWrapperV30 = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
 
             if (waitingForUserActionWrapperV30 == null)
                 return;
@@ -600,7 +600,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             if (!ActualizeSnapshotName())
                 return;
 
-            Pools.Show(FormName.WaitingForUserAction_v3_0);
+            Pools.Show(FormName.WaitingForUserAction);
             var waitForm = Pools.Forms[FormName.InstallationMonitoring_v3_0];
             waitForm.Hide();
         }
@@ -659,7 +659,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     Mouse.OverrideCursor = null;
                 }
 
-                Pools.Show(FormName.WaitingForUserAction_v3_0);
+                Pools.Show(FormName.WaitingForUserAction);
             }
         }
 
@@ -715,9 +715,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
                 // The chosen file and package name are mirrored to the waiting-for-user window if
                 // that window's wrapper already exists.
-                if (Pools.Wrappers.ContainsKey(FormName.WaitingForUserAction_v3_0))
+                if (Pools.Wrappers.ContainsKey(FormName.WaitingForUserAction))
                 {
-                    var wrapper = Pools.Wrappers[FormName.WaitingForUserAction_v3_0] as WaitingForUserActionWrapper_v3_0;
+                    var wrapper = Pools.Wrappers[FormName.WaitingForUserAction] as WaitingForUserActionWrapper;
                     if (wrapper != null)
                     {
                         wrapper.PackageName = PackageName;
@@ -749,7 +749,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             if (Pools.Forms.ContainsKey(FormName.InstallationMonitoring_v3_0))
             {
-                var installationMonitoring = Pools.Forms[FormName.InstallationMonitoring_v3_0] as InstallationMonitoring_v3_0;
+                var installationMonitoring = Pools.Forms[FormName.InstallationMonitoring_v3_0] as InstallationMonitoring;
                 if (installationMonitoring != null)
                     installationMonitoring.Hide();
             }
@@ -911,11 +911,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// <summary>
         /// A fixed set of three items is produced lazily, each time the view enumerates it.
         /// </summary>
-        private IEnumerable<ScannedItem> ScannedItemsByGenerator()
+        private IEnumerable<SnapshotConfiguration.ScannedItem> ScannedItemsByGenerator()
         {
-            yield return new ScannedItem(SnapshotConfiguration.PermissionsSnapshot);
-            yield return new ScannedItem(SnapshotConfiguration.ServicesSnapshot);
-            yield return new ScannedItem(SnapshotConfiguration.DevicesSnapshot);
+            yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.PermissionsSnapshot);
+            yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.ServicesSnapshot);
+            yield return new SnapshotConfiguration.ScannedItem(SnapshotConfiguration.DevicesSnapshot);
         }
 
         /// <summary>

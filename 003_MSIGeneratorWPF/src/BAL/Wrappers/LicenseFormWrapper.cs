@@ -40,7 +40,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         // view only license links
         public bool IsBuyNowAvailable => true;
         public string BuyNowUrl => IsBuyNowAvailable ? GeneralConfiguration.BuyNowLink : string.Empty;
-        public string FullEvaluationUrl => IsBuyNowAvailable ? GeneralConfiguration.EvaluationUrl : string.Empty;
+        public string FullEvaluationUrl => IsBuyNowAvailable ? GeneralConfiguration.PaceCommonConfiguration.EvaluationUrl : string.Empty;
 
         /// <summary>
         /// The getter reports false whenever the license is active, so the stored flag only shows
@@ -121,7 +121,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 IncludedRegistriesOverLimit = diff.Registry.IncludedRegistriesCount > MaxRegestries;
                 // Only shortcuts marked as included count; a snapshot with 4 included and 10
                 // excluded shortcuts is over the limit of 3.
-                var shortcatsCount = diff.LocalDrives.GetShortcuts().Count(el => el.Included == IncExcl.Included);
+                var shortcatsCount = diff.LocalDrives.GetShortcuts().Count(el => el.LnkFile.Included == IncExcl.Include);
                 IncludedShortcutsOverLimit = shortcatsCount > MaxShortcut;
 
                 // Permissions and merge modules are always cleared here, whatever the snapshot

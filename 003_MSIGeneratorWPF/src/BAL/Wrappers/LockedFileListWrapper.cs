@@ -130,7 +130,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             dispatcher = Dispatcher.CurrentDispatcher;
             if (Pools.Forms.ContainsKey(FormName.LockedFileList))
             {
-                if (Pools.Forms[FormName.LockedFileList] is LockedFileListWindow lockedFileListWindow)
+                if (Pools.Forms[FormName.LockedFileList] is LockedFileList lockedFileListWindow)
                 {
                     dispatcher = lockedFileListWindow.LockedFilesFormDispatcher;
                 }
@@ -213,7 +213,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             dispatcher = Dispatcher.CurrentDispatcher;
             if (Pools.Forms.ContainsKey(FormName.LockedFileList))
             {
-                if (Pools.Forms[FormName.LockedFileList] is LockedFileListWindow lockedFileListWindow)
+                if (Pools.Forms[FormName.LockedFileList] is LockedFileList lockedFileListWindow)
                 {
                     dispatcher = lockedFileListWindow.LockedFilesFormDispatcher;
                 }

@@ -1,11 +1,7 @@
 using BusinessLayer.Configurations;
-using BusinessLayer.MSMProcessing;
-using BusinessLayer.MSMProcessing.AutoMsmMapping;
 using BusinessLayer.Snapshots;
-using BusinessLayer.TreeProcessing.Registry;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
-using BusinessLayer.Interfaces;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {

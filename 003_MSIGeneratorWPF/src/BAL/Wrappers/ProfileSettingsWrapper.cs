@@ -855,6 +855,21 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
         }
 
+        public string PathToLog
+        {
+            get
+            {
+                return this.profileConfiguration.PathToLog;
+            }
+
+            set
+            {
+                this.profileConfiguration.PathToLog = value;
+
+                this.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("PathToLog"));
+            }
+        }
+
         public bool ProgId
         {
             get

@@ -15,6 +15,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
         #region Fields (1) 
 
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
         /// <summary>
         /// Flag. if true, then wrapper fills values automaticaly, 
         /// and set locking text panel on the form

@@ -199,7 +199,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // open leaves the startup entry in place.
             this.RemoveRunOnceKey();
             GeneralConfiguration.DiffFileLocation = msiGenProjectPath;
-            Pools.Show(FormName.CreateMSINew);
+            Pools.Show(FormName.CreateMSI);
 
             Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
             selectModeNew.Hide();
@@ -336,7 +336,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             if (Pools.BackgroundWorker != null && Pools.BackgroundWorker.IsBusy)
             {
                 Pools.BackgroundWorker.CancelAsync();
-                SnapshotMaker.resetEvent_Cancelled.Set();
+                SnapshotMaker.ResetEventCancelled.Set();
             }
 
             Pools.Close();
@@ -403,7 +403,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     }
 
                     GeneralConfiguration.DiffFileLocation = ofd.FileName;
-                    Pools.Show(FormName.CreateMSINew);
+                    Pools.Show(FormName.CreateMSI);
 
                     Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
                     selectModeNew.Hide();
@@ -411,7 +411,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     this.UpdateDataAfterOpenCreateMsiForm(ofd.FileName);
 
                     // After UpdateDataAfterOpenCreateMsiForm only now we can get actual data from createMSiNewForm to update recent projects list 
-                    CreateMSINewWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSINewWrapper;
+                    CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
                     if (createMsiNewWrapper == null)
                     {
                         return;
@@ -430,7 +430,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // If 'CreateMSiNew' form was left in bad state, then it's HomeScreen should be shown after opening it
             if (GeneralConfiguration.CreateMsiNewFormHasProblem)
             {
-                CreateMSINewWrapper createMsiWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSINewWrapper;
+                CreateMSIWrapper createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
                 if (createMsiWrapper != null)
                 {
                     createMsiWrapper.HomeScreen(null);
@@ -476,7 +476,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 }
 
                 GeneralConfiguration.DiffFileLocation = SnapShotList[index].FullName;
-                Pools.Show(FormName.CreateMSINew);
+                Pools.Show(FormName.CreateMSI);
 
                 Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
                 selectModeNew.Hide();
@@ -484,7 +484,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 this.UpdateDataAfterOpenCreateMsiForm(SnapShotList[index].FullName);
 
                 // After UpdateDataAfterOpenCreateMsiForm only now we can get actual data from createMSiNewForm to update recent projects list 
-                CreateMSINewWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSINewWrapper;
+                CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
                 if (createMsiNewWrapper == null)
                 {
                     return;
@@ -537,7 +537,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             GeneralConfiguration.IsSysTracer = true;
 
-            Pools.Show(FormName.WaitingForUserActionNew);
+            Pools.Show(FormName.WaitingForUserAction);
 
             Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
             selectModeNew.Hide();

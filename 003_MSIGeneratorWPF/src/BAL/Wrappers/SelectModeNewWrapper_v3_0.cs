@@ -5,19 +5,12 @@ using System.Windows.Input;
 using System.ComponentModel;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Configurations;
-using BusinessLayer.Common.IO;
-using BusinessLayer.Common.Log;
-using BusinessLayer.ExternalTools.ExtractShortcutTool;
 using BusinessLayer.Snapshots;
-using Common.IO;
 using log4net;
-using MSIGeneratorWPF.BAL.Loggers;
-using MSIGeneratorWPF.BAL.Wrappers.Data;
 using MSIGeneratorWPF.Utils;
 using BusinessLayer;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using BusinessLayer.Settings;
 using Microsoft.Win32;
 using System.Windows;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
@@ -327,7 +320,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
       if ((null != Pools.BackgroundWorker) && (Pools.BackgroundWorker.IsBusy))
       {
         Pools.BackgroundWorker.CancelAsync();
-        SnapshotMaker.resetEvent_Cancelled.Set();
+        SnapshotMaker.ResetEventCancelled.Set();
       }
 
       Pools.Close();
@@ -524,7 +517,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
       RemoveRunOnceKey();
       GeneralConfiguration.IsSysTracer = true;
-      Pools.Show(FormName.WaitingForUserAction_v3_0);
+      Pools.Show(FormName.WaitingForUserAction);
       Window currentForm = Pools.Forms[FormName.SelectModeNew_v3_0];
       currentForm.Hide();
     }

@@ -6,21 +6,17 @@ using System.Linq;
 using System.Windows.Input;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
-using BusinessLayer.SnapShots;
 using Microsoft.Win32;
 using PACE.Common.Logging;
 using System.Windows;
 using BusinessLayer.Common.Messaging;
 using MSIGeneratorWPF.UI;
-using MSIGeneratorWPF.UI.Forms;
-using MSIGeneratorWPF.UI.Forms.CreateMSIDialog;
 using System.Text.RegularExpressions;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Utils;
 using MSIGeneratorWPF.Utils;
-using BusinessLayer.Common.Managers;
 using MSIGeneratorWPF.UI.Wizards;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
@@ -37,6 +33,22 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			{
 				isButtonsEnabled = value;
 				OnPropertyChanged("IsButtonsEnabled");
+			}
+		}
+
+		private bool permission = SnapshotConfiguration.ScanPermissions;
+
+		/// <summary>
+		/// Whether the snapshots taken from here scan permissions; it starts as the snapshot
+		/// settings have it, and the settings window sets it when they are saved.
+		/// </summary>
+		public bool Permission
+		{
+			get { return permission; }
+			set
+			{
+				permission = value;
+				OnPropertyChanged("Permission");
 			}
 		}
 
@@ -758,7 +770,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				wrapper.IsSnapShotComplited = false;
 
                 var manager = new SnapshotFacade(wrapper);
-                manager.CreateSnapshot(SnapshotConfiguration.SnapShotFolder, 1, isSnap1: true);
+                manager.CreateSnapshot(SnapshotConfiguration.SnapShotFolder, 1, true);
 
 			}
 		}
@@ -873,5 +885,97 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		{
 			SnapshotCommandExecute("Snapshotting");
 		}
+
+		#region The old mode selection window (SelectMode.xaml)
+
+		private bool option1 = true;
+		private bool option2;
+		private bool option3;
+		private bool option4;
+		private bool option5;
+		private string diffFileLocation;
+		private DispatchedObservableCollection<ExcList> excLists;
+
+		/// <summary>
+		/// Option 1: capture an installation into a new package (the one chosen at first).
+		/// </summary>
+		public bool Option1
+		{
+			get { return option1; }
+			set { option1 = value; OnPropertyChanged("Option1"); }
+		}
+
+		/// <summary>
+		/// Option 2: open an existing difference file.
+		/// </summary>
+		public bool Option2
+		{
+			get { return option2; }
+			set { option2 = value; OnPropertyChanged("Option2"); }
+		}
+
+		/// <summary>
+		/// Option 3: make the current-machine exclusion.
+		/// </summary>
+		public bool Option3
+		{
+			get { return option3; }
+			set { option3 = value; OnPropertyChanged("Option3"); }
+		}
+
+		/// <summary>
+		/// Option 4: take a standalone snapshot.
+		/// </summary>
+		public bool Option4
+		{
+			get { return option4; }
+			set { option4 = value; OnPropertyChanged("Option4"); }
+		}
+
+		/// <summary>
+		/// Option 5: compare two standalone snapshots.
+		/// </summary>
+		public bool Option5
+		{
+			get { return option5; }
+			set { option5 = value; OnPropertyChanged("Option5"); }
+		}
+
+		/// <summary>
+		/// The difference file that option 2 opens.
+		/// </summary>
+		public string DiffFileLocation
+		{
+			get { return diffFileLocation; }
+			set { diffFileLocation = value; OnPropertyChanged("DiffFileLocation"); }
+		}
+
+		/// <summary>
+		/// The index of the package type chosen for the difference file of option 2; the first type
+		/// unless another is chosen.
+		/// </summary>
+		public int SelectedFileType { get; set; }
+
+		/// <summary>
+		/// The exclusion list files (.exl) of the standard exclusion folder that option 5 can
+		/// compare with; read on first use.
+		/// </summary>
+		public DispatchedObservableCollection<ExcList> ExcLists
+		{
+			get
+			{
+				if (excLists == null)
+				{
+					excLists = new DispatchedObservableCollection<ExcList>();
+					if (ZetaLongPaths.ZlpIOHelper.DirectoryExists(GeneralConfiguration.StandardExclusionFilesFolder))
+					{
+						excLists.AddRange(ZetaLongPaths.ZlpIOHelper.GetFiles(GeneralConfiguration.StandardExclusionFilesFolder, "*.exl").Select(file => new ExcList(file.FullName)));
+					}
+				}
+				return excLists;
+			}
+		}
+
+		#endregion
 	}
 }

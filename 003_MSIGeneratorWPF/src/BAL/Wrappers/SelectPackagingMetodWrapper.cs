@@ -1,15 +1,12 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using BusinessLayer.BLDiffDetails;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using BusinessLayer.LegacyConsoleCode;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using MSIGeneratorWPF.Utils;
 using ZetaLongPaths;
-using BusinessLayer.Workers;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -63,7 +60,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         private void CreateNewMgp(Object param)
         {
-            SelectModeNewWrapper_v3_0 selectWrapper = Pools.Wrappers[FormName.SelectModeNew_v3_0] as SelectModeNewWrapper_v3_0;
+            SelectModeNewWrapper_v3_0 selectWrapper = Pools.GetWrapper(FormName.SelectModeNew_v3_0) as SelectModeNewWrapper_v3_0;
             if (selectWrapper == null)
                 return;
 
@@ -132,11 +129,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 // DiffFileLocation has to be set before the editor is shown, since the editor
                 // reads the current project from it.
                 GeneralConfiguration.DiffFileLocation = diffPath;
-                Pools.Show(FormName.CreateMSI_v3_0);
+                Pools.Show(FormName.CreateMSI);
                 Window forms = Pools.Forms[FormName.SelectPackagingMetod];
                 forms.Hide();
 
-                CreateMSIWrapper_v3_0 createMSIWrap = Pools.GetWrapper(FormName.CreateMSI_v3_0) as CreateMSIWrapper_v3_0;
+                CreateMSIWrapper createMSIWrap = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
                 if (createMSIWrap == null)
                     return;
 
@@ -186,7 +183,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             bool v = (Boolean) args.NewValue;
             if (v == false) return;
 
-            SnapshotConfiguration.ProgressState.Reset();
+            BusinessLayer.Common.Configurations.SnapshotConfiguration.ProgressState.Reset();
             GeneralConfiguration.FillPackageTypeInWaitingForUserForm = false;
         }
         /// <summary>
@@ -211,7 +208,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 return;
             GeneralConfiguration.IsSysTracer = false;
 
-            WaitingForUserActionWrapper_v3_0 waitWrap = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            WaitingForUserActionWrapper waitWrap = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
 
             if (waitWrap == null)
                 return;
@@ -236,7 +233,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             Mouse.OverrideCursor = Cursors.Wait;
 
             // Marks the waiting form as monitoring; the snapshot path sets this to false instead.
-            waitWrap.IsMonitoringStarted = true;
+            waitWrap.MonitoringWrapper.IsMonitoringStarted = true;
         }
 
         /// <summary>
@@ -279,14 +276,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             FirstSnapshotPrepareStart(selectModeWrapp);
 
-            WaitingForUserActionWrapper_v3_0 waitWrap = Pools.GetWrapper(FormName.WaitingForUserAction_v3_0) as WaitingForUserActionWrapper_v3_0;
+            WaitingForUserActionWrapper waitWrap = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
             if (waitWrap == null)
                 return;
 
-            waitWrap.IsMonitoringStarted = false;
+            waitWrap.MonitoringWrapper.IsMonitoringStarted = false;
             using (new OverrideCursor(Cursors.Wait))
             {
-                Pools.Show(FormName.InstallationMonitoring_v3_0);
+                Pools.Show(FormName.InstallationMonitoring);
                 Window forma = Pools.Forms[FormName.SelectPackagingMetod];
                 forma.Hide();
             }
@@ -306,7 +303,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 Pools.BackgroundWorker.CancelAsync();
             else
             {
-                Pools.Show(FormName.SelectModeNew_v3_0);
+                Pools.Show(FormName.SelectMode);
                 Window formToHide = Pools.Forms[FormName.SelectPackagingMetod];
                 formToHide.Hide();
             }
@@ -361,7 +358,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
 
             BusinessLayer.Common.Configurations.SnapshotConfiguration.SnapShotFolder = path;
-            InstallationMonitoringWrapper_v3_0 imonWrap = Pools.GetWrapper(FormName.InstallationMonitoring_v3_0) as InstallationMonitoringWrapper_v3_0;
+            InstallationMonitoringWrapper imonWrap = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
             if (imonWrap == null)
                 return;
             using (new OverrideCursor(Cursors.Wait))

@@ -19,7 +19,6 @@ using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.ExternalTools;
 using BusinessLayer.Snapshots;
-using BusinessLayer.Snapshots.Comparer.Tasks;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Utils;
 using Microsoft.Win32;
@@ -28,7 +27,6 @@ using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers.Helpers;
 using MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction;
 using MSIGeneratorWPF.Utils;
-using MSIGeneratorWPF.UtilsAddition;
 using PACE.Common.Logging;
 using PACE.Common.MessageBox;
 using TranslationByMarkupExtension;
@@ -223,6 +221,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             FileSystemMonitor.Instance.LogFileAdded += this.FileAdded;
 
             this.WaitingForUserActionModel = new WaitingForUserActionModel();
+            // The progress of the second snapshot and of the compare is polled on this thread.
+            this.WaitingForUserActionModel.ProgressThread = new Thread(this.UpdateProgress);
 
             this.MonitoringWrapper = new WaitMonitoringWrapper(this.WaitingForUserActionModel, Context);
 

@@ -11,7 +11,6 @@ namespace MSIGeneratorWPF.UI.Settings
     using BusinessLayer.Common.Messaging;
     using BusinessLayer.Snapshots.Snapshots.Filtering;
 
-    using PACE.Common.Utilities;
 
     using MSIGeneratorWPF.BAL;
     using System.Windows.Controls;

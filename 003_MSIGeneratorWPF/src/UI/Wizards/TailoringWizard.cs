@@ -110,7 +110,7 @@ namespace MSIGeneratorWPF.UI.Wizards
                 if (context.IsEditorStartNeeded)
                 {
                     // Tailoring wizard has been started from Main view 
-                    if (!MsiEditorTool.StartEditor(context.MstFilePath, context.MsiFilePath))
+                    if (!MsiEditorTool.Instance.IsAvailible)
                     {
                         // Here warning show if there is no installed editor
                         PaceMessageBox.Show("Warning",
@@ -118,6 +118,7 @@ namespace MSIGeneratorWPF.UI.Wizards
                                                  PaceMessageBoxButtons.OK,
                                                  PaceMessageBoxImage.Warning);
                     }
+                    MsiEditorTool.Instance.Start(context.MstFilePath);
                 }
             }
         }

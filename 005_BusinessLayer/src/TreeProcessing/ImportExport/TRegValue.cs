@@ -188,6 +188,41 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         [XmlIgnore]
         public TRegKey ParentKey { get; set; }
 
+        private bool isVisibleIncl = true;
+
+        private bool isVisibleExcl = true;
+
+        /// <summary>
+        /// Whether the value shows in the editor's included tree. As for files and keys, setting
+        /// it to true shows the parent key and its ancestors there too.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsVisibleIncl
+        {
+            get { return isVisibleIncl; }
+            set
+            {
+                isVisibleIncl = value;
+                if (value && ParentKey != null && !ParentKey.IsVisibleIncl)
+                    ParentKey.IsVisibleIncl = true;
+            }
+        }
+
+        /// <summary>
+        /// Whether the value shows in the editor's excluded tree; true shows its ancestors there too.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsVisibleExcl
+        {
+            get { return isVisibleExcl; }
+            set
+            {
+                isVisibleExcl = value;
+                if (value && ParentKey != null && !ParentKey.IsVisibleExcl)
+                    ParentKey.IsVisibleExcl = true;
+            }
+        }
+
         public override string FullPath
         {
             get

@@ -47,7 +47,12 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
             /// <summary>
             /// Instrumentation with SysTracer monitoring.
             /// </summary>
-            InstrumentationAndSysTracerMonitoring
+            InstrumentationAndSysTracerMonitoring,
+            /// <summary>
+            /// The names the home screen's commands pass for SD and MF.
+            /// </summary>
+            Snapshotting = SD,
+            Monitoring = MF
         }
 
         public static PackagingMethodEnum PackagingMethod { get; set; }

@@ -8,6 +8,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         Exclusion,
         Inclusion,
         Exclude = Exclusion,
-        Include = Inclusion
+        Include = Inclusion,
+        // The old wait screen's name for a rule that excludes what matches its pattern.
+        SimpleStringDependent = Exclusion
     }
 }

@@ -8,6 +8,7 @@ using BusinessLayer.Enums.AppV;
 using BusinessLayer.TreeProcessing.ImportExport;
 using MSIGeneratorWPF.BAL.DataModels;
 using PACE.Common.MessageBox;
+using CreateMsiTabs = MSIGeneratorWPF.BAL.Wrappers.CreateMSIWrapper_v3_0.CreateMsiTabs;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 {

@@ -1,31 +1,9 @@
-using BusinessLayer.Basics;
-using BusinessLayer.Init;
 using BusinessLayer.Common.Configurations;
-using BusinessLayer.Common.FileSystemUtils;
-using BusinessLayer.PackageCreation;
-using BusinessLayer.Fenveto;
-using BusinessLayer.Utilities.Interfaces;
-using BusinessLayer.Common.Events;
-using BusinessLayer.Common.Extensions;
-using BusinessLayer.Common.Manageres;
-using BusinessLayer.Monitor;
-using BusinessLayer.SBApplications.Mapping;
-using BusinessLayer.Utilities;
-using BusinessLayer.Windows.ShortcutsMenu;
 using GalaSoft.MvvmLight.Messaging;
-using MSIGenerator.Dispatching;
 using MSIGeneratorWPF.BAL.DataModels;
-using MSIGeneratorWPF.Configuration;
-using MSIGeneratorWPF.UI.Helpers;
 using BusinessLayer.Configurations;
 using BusinessLayer.Common.Messaging;
-using MSIGeneratorWPF.Localization;
 using MSIGeneratorWPF.Utils;
-using MSIGeneratorWPF.BAL.Wrappers.MessageBoxes;
-using BusinessLayer.Windows;
-using BusinessLayer.Monitor;
-
-using SBHelperClasses = BusinessLayer.SBApplications.AdditionalClasses;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.Helpers
 {

@@ -5,6 +5,8 @@ using System.Windows.Data;
 using System.Windows.Input;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
+using Header = MSIGeneratorWPF.BAL.Wrappers.CreateMSIWrapper_v3_0.Header;
+using TreeViewItem = System.Windows.Controls.TreeViewItem;
 
 namespace MSIGeneratorWPF.UI.MainTabs.Registry
 {

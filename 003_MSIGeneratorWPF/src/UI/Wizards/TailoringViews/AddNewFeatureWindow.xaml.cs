@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using BusinessLayer.Helpers;
 using MSIGeneratorWPF.UI.Wizards.Tailoring;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;

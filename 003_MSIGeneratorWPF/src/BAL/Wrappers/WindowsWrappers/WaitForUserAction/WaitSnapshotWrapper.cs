@@ -3,31 +3,19 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using BusinessLayer.Basics;
-using BusinessLayer.Init;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Events;
-using BusinessLayer.Common.Exceptions.Triggers;
-using BusinessLayer.PackageCreation;
-using BusinessLayer.Fenveto;
 using BusinessLayer.Snapshots;
 using GalaSoft.MvvmLight.Messaging;
 using MSIGeneratorWPF.BAL.DataModels;
-using MSIGeneratorWPF.BAL.Process.CompareTasks;
-using MSIGeneratorWPF.Configuration;
 using MSIGeneratorWPF.UI.Windows;
 using PACE.Common.Logging;
 using BusinessLayer.Configurations;
 using BusinessLayer.Common.Messaging;
-using MSIGeneratorWPF.Localization;
 using System.Windows.Controls;
 using MSIGeneratorWPF.Utils;
-using MSIGeneratorWPF.BAL.Wrappers.MessageBoxes;
-using BusinessLayer.Monitor;
 using System.Collections.Generic;
 using System.Linq;
-using BusinessLayer.Basics;
-using BusinessLayer.Monitor;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
 {
@@ -160,6 +148,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
         public void ProcessError(Exception error)
         {
             Helper.RemoveRunOnceKey();
+        }
+
+        /// <summary>
+        /// This wrapper takes the snapshots of a capture and compares them into a diff file; it
+        /// starts no current-machine exclusion, so there is nothing to go on with.
+        /// </summary>
+        public void CmeCreated()
+        {
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+// Replacement for Microsoft.WindowsAPICodePack.Dialogs.CommonFileDialogResult (Windows API Code Pack): how a file dialog was closed.
+namespace Microsoft.WindowsAPICodePack.Dialogs
+{
+    public enum CommonFileDialogResult
+    {
+        None,
+        Ok,
+        Cancel
+    }
+}
