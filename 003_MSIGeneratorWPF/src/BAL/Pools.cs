@@ -21,20 +21,20 @@ namespace MSIGeneratorWPF.BAL
 
         static Pools()
         {
-            Forms = new Dictionary<FormName, Window>();
-            Wrappers = new Dictionary<FormName, BasicWrapper>();
+            Forms = new FormTable<Window>();
+            Wrappers = new FormTable<BasicWrapper>();
             BackgroundWorker = new BackgroundWorker();
         }
 
         /// <summary>
-        /// The open (shown or hidden) windows.
+        /// The open (shown or hidden) windows; a form without one gives null.
         /// </summary>
-        public static Dictionary<FormName, Window> Forms { get; private set; }
+        public static FormTable<Window> Forms { get; private set; }
 
         /// <summary>
-        /// The wrappers created so far.
+        /// The wrappers created so far; a form without one gives null.
         /// </summary>
-        public static Dictionary<FormName, BasicWrapper> Wrappers { get; private set; }
+        public static FormTable<BasicWrapper> Wrappers { get; private set; }
 
         /// <summary>
         /// The worker of the long job that is running (snapshot, compare, build); closing the
@@ -354,6 +354,23 @@ namespace MSIGeneratorWPF.BAL
                 default:
                     throw new NotSupportedException(string.Format("The form {0} is not in this build.", name));
             }
+        }
+    }
+
+    /// <summary>
+    /// Windows or wrappers by form. Reading a form that has none gives null, as the callers of
+    /// Pools.Forms[...] and Pools.Wrappers[...] expect.
+    /// </summary>
+    public class FormTable<TValue> : Dictionary<FormName, TValue> where TValue : class
+    {
+        public new TValue this[FormName name]
+        {
+            get
+            {
+                TValue value;
+                return TryGetValue(name, out value) ? value : null;
+            }
+            set { base[name] = value; }
         }
     }
 }
