@@ -56,7 +56,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                dynamic create = Pools.Forms[FormName.CreateMSI];
+                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 create.btnFiles_Click(null, null);
             }
         }
@@ -66,7 +66,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                dynamic create = Pools.Forms[FormName.CreateMSI];
+                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 create.btnRegistry_Click(null, null);
             }
         }
@@ -76,7 +76,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                dynamic create = Pools.Forms[FormName.CreateMSI];
+                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 create.btnShortcuts_Click(null, null);
             }
         }
@@ -87,7 +87,7 @@ namespace MSIGeneratorWPF
             if (!LicenseFormWrapper.IsShowingOnStart)
             {
                 Close();
-                dynamic create = Pools.Forms[FormName.CreateMSI];
+                CreateMSI create = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 create.btnPermiss_Click(null, null);
             }
         }
