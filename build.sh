@@ -10,8 +10,10 @@ dotnet build MSIGenerator.sln -nologo -v:minimal
 # The template MSI that a profile's BasicMSIPath names, built from its .idt tables.
 005_BusinessLayer/Templates/make-template.sh bin/Templates/BasicClean.msi
 005_BusinessLayer/Templates/make-template.sh bin/Tests/Templates/BasicClean.msi
-# Stand-ins for the tools the program runs: 7z.exe where SevenZip looks for it, makecab.exe on PATH.
+# Stand-ins for the tools the program runs: 7z.exe where SevenZip looks for it, MsmApply.exe in the program
+# folder, makecab.exe on PATH.
 for dir in bin bin/Tests; do
+  cp stubs/MsmApply/MsmApply.exe "$dir/MsmApply.exe"
   for arch in x64 x32; do
     mkdir -p "$dir/Tools/7Zip/$arch"
     cp stubs/7zip/7z.exe "$dir/Tools/7Zip/$arch/7z.exe"
