@@ -75,17 +75,7 @@ namespace BusinessLayer.Snapshots
                                      new SnapshotManager().CreateSnapShot(workingFolder, snapshotId, snapshotPath, worker, copyFiles);
                                      e.Cancel = worker.CancellationPending;
                                  };
-            worker.RunWorkerCompleted += (sender, e) =>
-                                             {
-                                                 if (e.Error != null)
-                                                     _notify.ProcessError(e.Error);
-                                                 else if (e.Cancelled)
-                                                     _notify.ProcessCanceled();
-                                                 else if (!ZlpIOHelper.FileExists(mgsnPath))
-                                                     _notify.ProcessError(new FileNotFoundException("The snapshot was not created.", mgsnPath));
-                                                 else
-                                                     _notify.SnapshotCreated(snapshotId);
-                                             };
+            worker.RunWorkerCompleted += (sender, e) => Completed(e, mgsnPath, "The snapshot was not created.", () => _notify.SnapshotCreated(snapshotId));
 
             _notify.SnapshotStarted(snapshotId, worker);
             worker.RunWorkerAsync();
@@ -132,17 +122,7 @@ namespace BusinessLayer.Snapshots
                                                                    _appSettingsOptions, worker, secondFolder, sysDiffFileLocation, unpackResult);
                                      e.Cancel = worker.CancellationPending;
                                  };
-            worker.RunWorkerCompleted += (sender, e) =>
-                                             {
-                                                 if (e.Error != null)
-                                                     _notify.ProcessError(e.Error);
-                                                 else if (e.Cancelled)
-                                                     _notify.ProcessCanceled();
-                                                 else if (string.IsNullOrEmpty(diffFileName) || !ZlpIOHelper.FileExists(diffFileName))
-                                                     _notify.ProcessError(new FileNotFoundException("The diff file was not created.", diffFileName));
-                                                 else
-                                                     _notify.DiffFileCreated(diffFileName);
-                                             };
+            worker.RunWorkerCompleted += (sender, e) => Completed(e, diffFileName, "The diff file was not created.", () => _notify.DiffFileCreated(diffFileName));
 
             _notify.CompareStarted(worker);
             worker.RunWorkerAsync();
@@ -169,17 +149,7 @@ namespace BusinessLayer.Snapshots
                                      new SnapshotManager().CmeCreate(snapshotDirPath, cmePath, worker);
                                      e.Cancel = worker.CancellationPending;
                                  };
-            worker.RunWorkerCompleted += (sender, e) =>
-                                             {
-                                                 if (e.Error != null)
-                                                     _notify.ProcessError(e.Error);
-                                                 else if (e.Cancelled)
-                                                     _notify.ProcessCanceled();
-                                                 else if (!ZlpIOHelper.FileExists(cmeFile))
-                                                     _notify.ProcessError(new FileNotFoundException("The current-machine exclusion was not created.", cmeFile));
-                                                 else
-                                                     _notify.CmeCreated();
-                                             };
+            worker.RunWorkerCompleted += (sender, e) => Completed(e, cmeFile, "The current-machine exclusion was not created.", _notify.CmeCreated);
 
             _notify.CompareStarted(worker);
             worker.RunWorkerAsync();
@@ -192,6 +162,22 @@ namespace BusinessLayer.Snapshots
         public static void CleanUp(string snapshotDirPath, int snapshotId = 0)
         {
             SnapshotManager.CleanUp(snapshotDirPath, snapshotId);
+        }
+
+        /// <summary>
+        /// The end of a worker: its error, its cancel, an error when the file it was to make is
+        /// missing, else done.
+        /// </summary>
+        private void Completed(RunWorkerCompletedEventArgs e, string filePath, string missingMessage, Action done)
+        {
+            if (e.Error != null)
+                _notify.ProcessError(e.Error);
+            else if (e.Cancelled)
+                _notify.ProcessCanceled();
+            else if (string.IsNullOrEmpty(filePath) || !ZlpIOHelper.FileExists(filePath))
+                _notify.ProcessError(new FileNotFoundException(missingMessage, filePath));
+            else
+                done();
         }
 
         private static BackgroundWorker CreateWorker()

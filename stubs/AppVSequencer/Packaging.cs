@@ -50,19 +50,16 @@ namespace Microsoft.ApplicationVirtualization.Packaging
     {
         /// <param name="packageId">The package's identity.</param>
         /// <param name="saveMode">How the package file is written.</param>
-        /// <param name="option">Passed false by the converter; the stand-in only records it.</param>
+        /// <param name="option">Passed false by the converter; the stand-in does not use it.</param>
         public PackagerParameters(Guid packageId, SaveMode saveMode, bool option)
         {
             this.PackageId = packageId;
             this.SaveMode = saveMode;
-            this.Option = option;
         }
 
         internal Guid PackageId { get; private set; }
 
         internal SaveMode SaveMode { get; private set; }
-
-        internal bool Option { get; private set; }
     }
 
     public enum SaveMode

@@ -1,17 +1,12 @@
 // Replacement for Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog (Windows API Code Pack): the folder picker, over the WinForms folder browser.
-using System;
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
-    public class CommonOpenFileDialog : IDisposable
+    public class CommonOpenFileDialog
     {
-        public CommonOpenFileDialog()
-        {
-        }
-
         /// <summary>
-        /// The dialog picks a folder instead of a file.
+        /// The dialog picks a folder (the only kind that the program asks for).
         /// </summary>
         public bool IsFolderPicker { get; set; }
 
@@ -20,48 +15,27 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         public string Title { get; set; }
 
         /// <summary>
-        /// The chosen folder (or file) after the dialog was closed with OK.
+        /// The chosen folder after the dialog was closed with OK.
         /// </summary>
         public string FileName { get; private set; }
 
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
             {
-                using (FolderBrowserDialog dialog = new FolderBrowserDialog())
-                {
-                    dialog.Description = Title ?? string.Empty;
-                    dialog.ShowNewFolderButton = true;
-                    if (!string.IsNullOrEmpty(InitialDirectory))
-                    {
-                        dialog.SelectedPath = InitialDirectory;
-                    }
-                    if (dialog.ShowDialog() != DialogResult.OK)
-                    {
-                        return CommonFileDialogResult.Cancel;
-                    }
-                    FileName = dialog.SelectedPath;
-                    return CommonFileDialogResult.Ok;
-                }
-            }
-            using (OpenFileDialog dialog = new OpenFileDialog())
-            {
-                dialog.Title = Title ?? string.Empty;
+                dialog.Description = Title ?? string.Empty;
+                dialog.ShowNewFolderButton = true;
                 if (!string.IsNullOrEmpty(InitialDirectory))
                 {
-                    dialog.InitialDirectory = InitialDirectory;
+                    dialog.SelectedPath = InitialDirectory;
                 }
                 if (dialog.ShowDialog() != DialogResult.OK)
                 {
                     return CommonFileDialogResult.Cancel;
                 }
-                FileName = dialog.FileName;
+                FileName = dialog.SelectedPath;
                 return CommonFileDialogResult.Ok;
             }
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

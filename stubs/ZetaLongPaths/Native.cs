@@ -8,7 +8,6 @@ namespace ZetaLongPaths.Native
     {
         GenericRead = 0x80000000,
         GenericWrite = 0x40000000,
-        GenericExecute = 0x20000000,
         GenericAll = 0x10000000
     }
 
@@ -38,15 +37,8 @@ namespace ZetaLongPaths.Native
         Hidden = 0x00000002,
         System = 0x00000004,
         Directory = 0x00000010,
-        Archive = 0x00000020,
-        Device = 0x00000040,
         Normal = 0x00000080,
-        Temporary = 0x00000100,
-        SparseFile = 0x00000200,
         ReparsePoint = 0x00000400,
-        Compressed = 0x00000800,
-        Offline = 0x00001000,
-        NotContentIndexed = 0x00002000,
-        Encrypted = 0x00004000
+        NotContentIndexed = 0x00002000
     }
 }

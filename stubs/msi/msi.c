@@ -48,9 +48,6 @@ typedef struct {
     gpointer obj;            /* LibmsiDatabase / LibmsiQuery / LibmsiRecord / LibmsiSummaryInfo */
     gboolean executed;       /* view: executed and not closed */
     LibmsiDatabase *own_db;  /* summary info opened from a path: its database, committed on persist */
-    guint stream_field;      /* record: field being read by MsiRecordReadStream */
-    GBytes *stream;          /* record: that field's contents */
-    gsize stream_pos;
 } Handle;
 
 static GRecMutex lock;
@@ -83,13 +80,6 @@ static Handle *get(MSIHANDLE h, int type)
     if (h == 0 || h >= table_size || table[h].type != type)
         return NULL;
     return &table[h];
-}
-
-static void reset_stream(Handle *e)
-{
-    g_clear_pointer(&e->stream, g_bytes_unref);
-    e->stream_field = 0;
-    e->stream_pos = 0;
 }
 
 /* ---- conversions ---- */
@@ -162,7 +152,6 @@ EXPORT UINT MsiCloseHandle(MSIHANDLE h)
         return ERROR_SUCCESS;
     if (h >= table_size || table[h].type == H_FREE)
         return ERROR_INVALID_HANDLE;
-    reset_stream(&table[h]);
     g_object_unref(table[h].obj);
     g_clear_object(&table[h].own_db);
     memset(&table[h], 0, sizeof(Handle));
@@ -432,7 +421,6 @@ EXPORT UINT MsiRecordSetInteger(MSIHANDLE hRecord, UINT iField, INT iValue)
         return ERROR_INVALID_HANDLE;
     if (iField > libmsi_record_get_field_count(r->obj))
         return ERROR_INVALID_PARAMETER;
-    reset_stream(r);
     ok = iValue == MSI_NULL_INTEGER ? libmsi_record_set_string(r->obj, iField, NULL)
                                     : libmsi_record_set_int(r->obj, iField, iValue);
     return ok ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
@@ -448,7 +436,6 @@ EXPORT UINT MsiRecordSetStringW(MSIHANDLE hRecord, UINT iField, const gunichar2 
         return ERROR_INVALID_HANDLE;
     if (iField > libmsi_record_get_field_count(r->obj) || (szValue && !s))
         return ERROR_INVALID_PARAMETER;
-    reset_stream(r);
     return libmsi_record_set_string(r->obj, iField, s && *s ? s : NULL) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
 }
 
@@ -462,50 +449,9 @@ EXPORT UINT MsiRecordSetStreamW(MSIHANDLE hRecord, UINT iField, const gunichar2 
         return ERROR_INVALID_HANDLE;
     if (iField == 0 || iField > libmsi_record_get_field_count(r->obj))
         return ERROR_INVALID_PARAMETER;
-    reset_stream(r);  /* a NULL path only rewinds the stream */
-    if (!szFilePath)
-        return ERROR_SUCCESS;
     if (!file)
         return ERROR_INVALID_PARAMETER;
     return libmsi_record_load_stream(r->obj, iField, file) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
-}
-
-EXPORT UINT MsiRecordReadStream(MSIHANDLE hRecord, UINT iField, char *szDataBuf, DWORD *pcbDataBuf)
-{
-    LOCKED;
-    Handle *r = get(hRecord, H_RECORD);
-    gsize size, n;
-    const char *data;
-
-    if (!r)
-        return ERROR_INVALID_HANDLE;
-    if (!pcbDataBuf || iField == 0 || iField > libmsi_record_get_field_count(r->obj))
-        return ERROR_INVALID_PARAMETER;
-    if (!r->stream || r->stream_field != iField) {
-        GInputStream *in = libmsi_record_get_stream(r->obj, iField);
-        GByteArray *bytes = g_byte_array_new();
-        guint8 chunk[65536];
-        gssize got;
-        if (!in) {
-            g_byte_array_unref(bytes);
-            return ERROR_INVALID_DATATYPE;
-        }
-        while ((got = g_input_stream_read(in, chunk, sizeof chunk, NULL, NULL)) > 0)
-            g_byte_array_append(bytes, chunk, got);
-        g_object_unref(in);
-        reset_stream(r);
-        r->stream = g_byte_array_free_to_bytes(bytes);
-        r->stream_field = iField;
-    }
-    data = g_bytes_get_data(r->stream, &size);
-    n = size - r->stream_pos;
-    if (szDataBuf) {
-        n = MIN(n, *pcbDataBuf);
-        memcpy(szDataBuf, data + r->stream_pos, n);
-        r->stream_pos += n;
-    }
-    *pcbDataBuf = (DWORD)n;
-    return ERROR_SUCCESS;
 }
 
 /* ---- summary information ---- */

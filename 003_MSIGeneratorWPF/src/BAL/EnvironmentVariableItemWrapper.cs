@@ -1,4 +1,3 @@
-using BusinessLayer;
 using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.EnvVars;
 
@@ -44,11 +43,6 @@ namespace MSIGeneratorWPF.BAL
                     OnPropertyChanged("Value");
                 }
             }
-        }
-
-        public State State
-        {
-            get { return modelItem.State; }
         }
 
         /// <summary>

@@ -240,7 +240,7 @@ namespace MSIGeneratorWPF.BAL
                     // is skipped.
                     if (regKey != null)
                     {
-                        CreateMsiViewModelHelper.InclExclForKeyAndAllSubKeys(regKey, incl);
+                        wrapper.InclExclForKeyAndAllSubKeys(regKey, incl);
                     }
                 }
 

@@ -1,4 +1,3 @@
-using BusinessLayer;
 using BusinessLayer.DiffModel;
 
 namespace MSIGeneratorWPF.BAL
@@ -28,11 +27,6 @@ namespace MSIGeneratorWPF.BAL
                     OnPropertyChanged("Name");
                 }
             }
-        }
-
-        public State State
-        {
-            get { return modelItem.State; }
         }
 
         /// <summary>

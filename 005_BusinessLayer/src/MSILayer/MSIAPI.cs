@@ -87,9 +87,6 @@ namespace MSILayer
         [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiRecordSetStreamW")]
         public static extern MSIERROR MsiRecordSetStream(IntPtr hRecord, uint iField, string szFilePath);
 
-        [DllImport(MsiDll, EntryPoint = "MsiRecordReadStream")]
-        public static extern MSIERROR MsiRecordReadStream(IntPtr hRecord, uint iField, byte[] szDataBuf, ref uint pcbDataBuf);
-
         [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetSummaryInformationW")]
         public static extern MSIERROR MsiGetSummaryInformation(IntPtr hDatabase, string szDatabasePath, uint uiUpdateCount, ref IntPtr phSummaryInfo);
 

@@ -21,11 +21,6 @@ namespace MSILayer
         {
             get { return _fields[column]; }
         }
-
-        internal IEnumerable<MsiField> Fields
-        {
-            get { return _fields.Values; }
-        }
     }
 
     /// <summary>

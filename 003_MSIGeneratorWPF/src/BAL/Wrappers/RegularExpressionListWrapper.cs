@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Windows.Controls;
-using System.Windows.Data;
 using BusinessLayer.Common;
+using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {
@@ -48,22 +48,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         public ListSortDirection? Sort(string propertyName, ListView listView)
         {
-            ICollectionView view = listView.ItemsSource != null
-                                       ? CollectionViewSource.GetDefaultView(listView.ItemsSource)
-                                       : listView.Items;
-
-            var direction = ListSortDirection.Ascending;
-            if (view.SortDescriptions.Count > 0
-                && view.SortDescriptions[0].PropertyName == propertyName
-                && view.SortDescriptions[0].Direction == ListSortDirection.Ascending)
-            {
-                direction = ListSortDirection.Descending;
-            }
-
-            view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(new SortDescription(propertyName, direction));
-            view.Refresh();
-            return direction;
+            return CreateMsiViewModelHelper.SortListView(listView, propertyName);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using BusinessLayer;
 using BusinessLayer.TreeProcessing.ImportExport;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
@@ -37,11 +36,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public string Target
         {
             get { return shortcut.Target; }
-        }
-
-        public State State
-        {
-            get { return shortcut.LnkFile.State; }
         }
 
         public bool IsChecked

@@ -11,23 +11,34 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 {
     /// <summary>
     /// The dialog that adds a property to the captured changes. A property of the same name
-    /// already in the list is replaced.
+    /// already in the list is replaced. The directory dialog is the same dialog over the directories.
     /// </summary>
     internal class AddNewPropertyViewModel : BasicWrapper
     {
         private readonly ObservableCollection<PropertyItem> _properties;
         private readonly Action<PropertyItem> _onAdded;
+        private readonly string _kind;
+        private readonly ItemCapturedState _newState;
         private string _name;
         private string _value;
         private ICommand _addCommand;
 
         public AddNewPropertyViewModel(ObservableCollection<PropertyItem> properties, Action<PropertyItem> onAdded)
+            : this(properties, onAdded, "property", ItemCapturedState.Added)
+        {
+        }
+
+        /// <param name="kind">What a row is, for the log.</param>
+        /// <param name="newState">The state of a row that replaces none; a replacing row is Modified.</param>
+        protected AddNewPropertyViewModel(ObservableCollection<PropertyItem> properties, Action<PropertyItem> onAdded, string kind, ItemCapturedState newState)
         {
             if (properties == null)
                 throw new ArgumentNullException("properties");
 
             _properties = properties;
             _onAdded = onAdded;
+            _kind = kind;
+            _newState = newState;
         }
 
         public string Name
@@ -51,7 +62,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
         }
 
         /// <summary>
-        /// Adds the property and closes the dialog given as the command parameter.
+        /// Adds the row and closes the dialog given as the command parameter.
         /// </summary>
         public ICommand AddCommand
         {
@@ -60,12 +71,12 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 
         private void Add(object parameter)
         {
-            Logger.Log(LogLevel.Info, string.Format("[UserAction] Adding property {0} {1}", Name, Value));
+            Logger.Log(LogLevel.Info, string.Format("[UserAction] Adding {0} {1} {2}", _kind, Name, Value));
             var existing = _properties.FirstOrDefault(item => item.Name == Name);
             var newItem = new PropertyItem
             {
                 Name = Name,
-                CapturedState = existing == null ? ItemCapturedState.Added : ItemCapturedState.Modified,
+                CapturedState = existing == null ? _newState : ItemCapturedState.Modified,
                 OldValue = existing == null ? string.Empty : existing.OldValue,
                 NewValue = Value
             };
