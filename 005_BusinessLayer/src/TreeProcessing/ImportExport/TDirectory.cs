@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
-using BusinessLayer.Enums.AppV;
 using BusinessLayer.Utils.Interfaces;
 using ZetaLongPaths;
 
@@ -169,27 +167,6 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
 		[XmlIgnore]
 		public TDirectory ParentDirectory { get; set; }
-
-		private AppVIsolationModeEnum appvIsolationMode;
-
-		/// <summary>
-		/// How an App-V 5 package virtualizes the folder (the editor's context menu sets it); the
-		/// default, Merge, is not written. A change marks the project as changed.
-		/// </summary>
-		[XmlAttribute("appvIsolationMode")]
-		[DefaultValue(AppVIsolationModeEnum.Merge)]
-		public AppVIsolationModeEnum AppvIsolationMode
-		{
-			get { return appvIsolationMode; }
-			set
-			{
-				if (appvIsolationMode != value)
-				{
-					DiffModel.DiffFile.IsChanged = true;
-					appvIsolationMode = value;
-				}
-			}
-		}
 
 		/// <summary>
 		/// Counts included, not removed files in this folder and all subfolders.

@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Xml.Serialization;
+using BusinessLayer.Enums.AppV;
 
 namespace BusinessLayer.TreeProcessing.ImportExport
 {
@@ -115,6 +117,27 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
         [XmlAttribute("id")]
         public string ID { get; set; }
+
+        AppVIsolationModeEnum appvIsolationMode;
+
+        /// <summary>
+        /// How an App-V 5 package virtualizes a folder or a key (the editor's context menu sets it);
+        /// the default, Merge, is not written. A change marks the project as changed.
+        /// </summary>
+        [XmlAttribute("appvIsolationMode")]
+        [DefaultValue(AppVIsolationModeEnum.Merge)]
+        public AppVIsolationModeEnum AppvIsolationMode
+        {
+            get { return appvIsolationMode; }
+            set
+            {
+                if (appvIsolationMode != value)
+                {
+                    DiffModel.DiffFile.IsChanged = true;
+                    appvIsolationMode = value;
+                }
+            }
+        }
 
         #endregion
     }

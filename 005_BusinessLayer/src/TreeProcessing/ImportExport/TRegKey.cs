@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Xml.Serialization;
 using BusinessLayer.Common.Messaging;
-using BusinessLayer.Enums.AppV;
 
 namespace BusinessLayer.TreeProcessing.ImportExport
 {
@@ -151,27 +149,6 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
         [XmlIgnore]
         public TRegKey ParentKey { get; set; }
-
-        private AppVIsolationModeEnum appvIsolationMode;
-
-        /// <summary>
-        /// How an App-V 5 package virtualizes the key (the editor's context menu sets it); the
-        /// default, Merge, is not written. A change marks the project as changed.
-        /// </summary>
-        [XmlAttribute("appvIsolationMode")]
-        [DefaultValue(AppVIsolationModeEnum.Merge)]
-        public AppVIsolationModeEnum AppvIsolationMode
-        {
-            get { return appvIsolationMode; }
-            set
-            {
-                if (appvIsolationMode != value)
-                {
-                    DiffModel.DiffFile.IsChanged = true;
-                    appvIsolationMode = value;
-                }
-            }
-        }
 
         /// <summary>
         /// The topmost key, found by following ParentKey to the end.
