@@ -1,6 +1,7 @@
 using System;
 using BusinessLayer.Common.Utils;
-using DataLayer; using static DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 

@@ -1,5 +1,6 @@
 using System;
-using DataLayer; using static DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 

@@ -10,7 +10,7 @@ using BusinessLayer.Tables.Core;
 using ZetaLongPaths;
 using MSILayer.ColumnDataTypes;
 using DataLayer;
-using DataLayer; using static DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer;
 using BusinessLayer.Common.Messaging;
 

@@ -7,7 +7,7 @@ using BusinessLayer.Utils;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using DataLayer;
-using DataLayer; using static DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using System.Reflection;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Utils;

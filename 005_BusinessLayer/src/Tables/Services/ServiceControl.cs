@@ -17,7 +17,7 @@ using MSILayer;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Common.Messaging;
 using DataLayer;
-using DataLayer; using static DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 
 namespace BusinessLayer.Tables.Services
 {

@@ -1,5 +1,6 @@
 using BusinessLayer.Common.Utils;
-using DataLayer; using static DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;

@@ -1,7 +1,8 @@
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Utils;
-using DataLayer; using static DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using System;

@@ -5,7 +5,7 @@ using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Interfaces;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer; using static DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using Tordadex.MsiEditor;
 using MSILayer;
 using MSILayer.ColumnDataTypes;

@@ -1,7 +1,8 @@
 using System;
 using System.Globalization;
 using BusinessLayer.Common.Utils;
-using DataLayer; using static DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 
