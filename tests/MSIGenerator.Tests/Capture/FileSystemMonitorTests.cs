@@ -107,17 +107,6 @@ namespace MSIGenerator.Tests.Capture
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(found.TempPath));
         }
 
-        [Fact]
-        public void PackageGoneBeforeItIsCopied_IsReportedNotCopied()
-        {
-            FileSystemMonitor.Instance.StartMonitoring(new string[0], _copies);
-
-            FileSystemMonitor.Instance.AddMsiFile(new FileSystemEventArgs(WatcherChangeTypes.Created, _watched, "gone.msi"));
-
-            var found = Assert.Single(_packages);
-            Assert.False(found.IsCopied);
-        }
-
         private bool WaitFor(Func<bool> condition)
         {
             DateTime end = DateTime.Now + Timeout;

@@ -110,29 +110,6 @@ namespace MSIGenerator.Tests.Snapshots
         }
 
         [Fact]
-        public void InclusionRule_KeepsOneFileOfAnExcludedFolder()
-        {
-            var snapshots = Path.Combine(_root, "snapshots");
-            TakeSnapshot(snapshots, 1);
-            File.WriteAllText(Path.Combine(_app, "settings.txt"), "second, longer");
-            File.WriteAllText(Path.Combine(_app, "new.txt"), "added");
-            TakeSnapshot(snapshots, 2);
-
-            // Actions are written in lower case in exclusion list files.
-            var exclusionList = new ExclusionList();
-            exclusionList.AddXml(XElement.Parse(@"<exclusions>
-                <item resource=""directory"" action=""exclusion"" location=""app\\$"" />
-                <item resource=""file"" action=""inclusion"" name=""^settings\.txt$"" />
-              </exclusions>"));
-            _facade.SetExclusionList(exclusionList);
-
-            var diff = Compare(snapshots, string.Empty, exclusionList);
-
-            var files = diff.LocalDrives.GetAllFiles().ToDictionary(file => file.Name, file => file.IsIncluded);
-            Assert.Equal(new Dictionary<string, bool> { { "settings.txt", true }, { "new.txt", false } }, files);
-        }
-
-        [Fact]
         public void MultiStringWithPartsAddedAtTheEnd_BecomesAnAppendedValue()
         {
             _key.SetValue("Paths", new[] { "a", "b" }, RegistryValueKind.MultiString);

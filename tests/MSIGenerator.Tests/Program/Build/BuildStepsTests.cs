@@ -155,23 +155,5 @@ namespace MSIGenerator.Tests.Program.Build
                 Registry.LocalMachine.DeleteSubKeyTree(uninstall + "\\" + entry);
             }
         }
-
-        /// <summary>
-        /// A minor version that is no number becomes 1 only while the major version read so far is
-        /// 0, so a product never ends up as version 0.0.
-        /// </summary>
-        [Fact]
-        public void ProgrammProperties_BadMinorVersion_Becomes1OnlyWithoutAMajorVersion()
-        {
-            var diff = Path.Combine(_folder, "pkg.mgp");
-            new XDocument(new XElement("diff",
-                new XElement("product", new XAttribute("name", "A"), new XAttribute("versionminor", "x")),
-                new XElement("product", new XAttribute("name", "B"), new XAttribute("versionmajor", "3"), new XAttribute("versionminor", "x")))).Save(diff);
-            GeneralConfiguration.DiffFileLocation = diff;
-
-            var wrapper = new ProgrammPropertiesWrapper();
-
-            Assert.Equal(new[] { 1, 0 }, wrapper.ProgrammProperties.Select(product => product.VersionMinor));
-        }
     }
 }

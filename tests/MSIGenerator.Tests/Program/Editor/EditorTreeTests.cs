@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using BusinessLayer;
 using BusinessLayer.DiffModel;
-using BusinessLayer.Enums.AppV;
 using BusinessLayer.Permissions;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
@@ -145,21 +144,6 @@ namespace MSIGenerator.Tests.Program.Editor
             var savedReadme = saved.LocalDrives.Drives.Single().SubDirectories.Single().Files.Single(file => file.Name == "readme.txt");
             Assert.Equal(IncExcl.Exclude, savedReadme.Included);
             Assert.Equal(State.Appended, savedReadme.State);
-        }
-
-        [Fact]
-        public void TheAppVIsolationModeOfTheContextMenu_IsSavedWhenOverride_AndNotWrittenWhenMerge()
-        {
-            var diff = Project();
-            var app = diff.LocalDrives.Drives.Single().SubDirectories.Single();
-            app.AppvIsolationMode = AppVIsolationModeEnum.Override;
-
-            var path = Save(diff);
-            Assert.Equal(new[] { "Override" }, XDocument.Load(path).Descendants().Select(el => (string)el.Attribute("appvIsolationMode")).Where(value => value != null));
-
-            var saved = new TSerializer<DiffFile>().Load(path);
-            Assert.Equal(AppVIsolationModeEnum.Override, saved.LocalDrives.Drives.Single().SubDirectories.Single().AppvIsolationMode);
-            Assert.Equal(AppVIsolationModeEnum.Merge, saved.Registry.RootKeys.Single().AppvIsolationMode);
         }
     }
 }

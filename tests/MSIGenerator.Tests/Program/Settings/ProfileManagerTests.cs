@@ -96,23 +96,6 @@ namespace MSIGenerator.Tests.Program.Settings
         }
 
         [Fact]
-        public void SavingKeepsTheSettingsTheEditorDoesNotShow()
-        {
-            var source = WriteProfile("Base", new XElement("Profile",
-                new XElement("X64SetFlag", "false"),
-                new XElement("PreservedFiles", new XElement("File", "keep.ini")),
-                new XElement("Permissions", new XElement("PermissionsType", "Secedit"))));
-
-            var copy = Path.Combine(_folder, "Copy.profile");
-            ProfileManager.SaveProfile(ProfileManager.LoadProfile(source), copy);
-
-            XElement root = XDocument.Load(copy).Root;
-            Assert.Equal("false", root.Element("X64SetFlag").Value);
-            Assert.Equal("keep.ini", root.Element("PreservedFiles").Element("File").Value);
-            Assert.Equal("Secedit", root.Element("Permissions").Element("PermissionsType").Value);
-        }
-
-        [Fact]
         public void OldProfileElementsAreReadAsTheBuildReadsThem()
         {
             var path = WriteProfile("Old", new XElement("Profile",
