@@ -40,6 +40,19 @@ namespace MSIGeneratorWPF.UI.Files
 			}
 		}
 
+		/// <summary>
+		/// The view shows when its radio button is checked; its included tree then takes the focus,
+		/// so the editor's focus flags (and with them its context menu) follow the view.
+		/// </summary>
+		private void Control_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			var wrapper = DataContext as CreateMSIWrapper;
+			if (wrapper != null && IsVisible)
+			{
+				wrapper.GetFocusTreeViewInCheckedButtonCommand.Execute(tvInclFiles);
+			}
+		}
+
 		private void Item_ContextMenuOpening(object sender, ContextMenuEventArgs contextMenuEventArgs)
 		{
 			// A non-FrameworkElement source gets no custom menu.

@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 using BusinessLayer;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
+using MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction;
 using MSILayer;
 using ZetaLongPaths;
 
@@ -226,6 +228,27 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     CurrentVendorMsiInfo = new VendorMsiInfo(GeneralConfiguration.VendorMsiFileName);
                 }
                 OnPropertyChanged("SelectedDetectedMsi");
+            }
+        }
+
+        /// <summary>
+        /// Lets the user pick a vendor MSI that the capture did not find, as the capture's wait
+        /// screen does (<see cref="ContextWaitForUserActionWrapper.AddNewBasicMsiFile"/>); it is
+        /// listed first and chosen.
+        /// </summary>
+        public ICommand SelectBasicMsiFileCommand
+        {
+            get { return new BaseCommand(SelectBasicMsiFile); }
+        }
+
+        private void SelectBasicMsiFile(object args)
+        {
+            string mstFilePath = MstFilePath;
+            string mstFileName = null;
+            int index = SelectedDetectedMsi;
+            if (new ContextWaitForUserActionWrapper().AddNewBasicMsiFile(DetectedMsi, ref mstFilePath, ref mstFileName, ref index, false))
+            {
+                SelectedDetectedMsi = index;
             }
         }
 

@@ -102,6 +102,17 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
             }
         }
 
+        private void Control_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // Shown by its radio button, the view gives its included tree the focus, so the
+            // editor's focus flags and context menu follow the view.
+            var createMsiWrapper = DataContext as CreateMSIWrapper;
+            if (createMsiWrapper != null && IsVisible)
+            {
+                createMsiWrapper.GetFocusTreeViewInCheckedButtonCommand.Execute(tvInclRegistry);
+            }
+        }
+
         private void Item_ContextMenuOpening(object sender, ContextMenuEventArgs contextMenuEventArgs)
         {
             var element = contextMenuEventArgs.Source as FrameworkElement;
