@@ -402,7 +402,7 @@ namespace MSIGeneratorWPF
 
             // Nothing is deleted unless the user confirms with OK; cancel or closing the box
             // leaves the profile untouched.
-            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), false, true);
+            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), isCancel: true);
             if (result.ButtonClicked != MessageBoxResult.OK)
             {
                 return;
@@ -484,7 +484,7 @@ namespace MSIGeneratorWPF
         {
             // Confirmation is asked before the wrapper or folder is checked, so the user may
             // confirm and then see the folder warning instead.
-            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), false, true);
+            MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), isCancel: true);
             if (result.ButtonClicked != MessageBoxResult.OK)
             {
                 return;
@@ -632,7 +632,7 @@ namespace MSIGeneratorWPF
                     (ZlpIOHelper.GetFiles(configWrapper.SnapShotFolder, "*.mgsn").Any() ||
                      ZlpIOHelper.GetFiles(ZlpPathHelper.Combine(configWrapper.SnapShotFolder, SnapshotConfiguration.SetupCaptureFolderName), "*.mgsn").Any()))
                 {
-                    MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"), Messages.GetText("MoveSnapShotMessage"), false, true);
+                    MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"), Messages.GetText("MoveSnapShotMessage"), isCancel:true);
 
                     if (result.ButtonClicked == MessageBoxResult.OK)
                     {

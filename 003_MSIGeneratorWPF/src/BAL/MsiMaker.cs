@@ -205,7 +205,7 @@ namespace MSIGeneratorWPF.BAL
             // build still takes the success path below; only a cancel reaches this branch.
             if (e.Cancelled || e.Error != null)
             {
-                if (Pools.Forms.ContainsKey(FormName.CreateMSI))
+                if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
                 {
                     var form = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                     if (form == null)
@@ -234,7 +234,7 @@ namespace MSIGeneratorWPF.BAL
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
             // Finish mode is set even when the CreateMSI form is missing or is not a CreateMSI.
             GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.ModeFinish;
-            if (Pools.Forms.ContainsKey(FormName.CreateMSI))
+            if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
             {
                 var form = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 if (form == null)

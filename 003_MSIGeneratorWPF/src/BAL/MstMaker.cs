@@ -159,7 +159,7 @@ namespace MSIGeneratorWPF.BAL
             // takes this branch.
             if (e.Cancelled || (e.Error != null))
             {
-                if (Pools.Forms.ContainsKey(FormName.CreateMSI))
+                if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
                 {
                     var wndCreateMsi = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                     if (wndCreateMsi == null)
@@ -192,7 +192,7 @@ namespace MSIGeneratorWPF.BAL
 
             GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.CreateMsi;
 
-            if (Pools.Forms.ContainsKey(FormName.CreateMSI))
+            if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
             {
                 var wndCreateMsi = Pools.Forms[FormName.CreateMSI] as CreateMSI;
                 if (wndCreateMsi == null)

@@ -192,13 +192,18 @@ namespace MSIGeneratorWPF.BAL
         /// <summary>
         /// The names under which a form stands: the editor is FormName.CreateMSI and, for the
         /// callers of its variants, FormName.CreateMSI_v3_0 and FormName.CreateMSINew, with one
-        /// wrapper and one window.
+        /// wrapper and one window; the home screen is FormName.SelectMode and
+        /// FormName.SelectModeNew_v3_0.
         /// </summary>
         private static FormName[] SameForm(FormName name)
         {
             if (name == FormName.CreateMSI || name == FormName.CreateMSI_v3_0 || name == FormName.CreateMSINew)
             {
                 return new[] { FormName.CreateMSI, FormName.CreateMSI_v3_0, FormName.CreateMSINew };
+            }
+            if (name == FormName.SelectMode || name == FormName.SelectModeNew_v3_0)
+            {
+                return new[] { FormName.SelectMode, FormName.SelectModeNew_v3_0 };
             }
             return new[] { name };
         }
@@ -220,6 +225,7 @@ namespace MSIGeneratorWPF.BAL
             switch (name)
             {
                 case FormName.SelectMode:
+                case FormName.SelectModeNew_v3_0:
                     return new SelectModeWrapper();
                 case FormName.LicenseForm:
                     return new LicenseFormWrapper();
@@ -258,14 +264,11 @@ namespace MSIGeneratorWPF.BAL
                     return new SelectPackagingMetodWrapper();
                 case FormName.InstallationMonitoringNew:
                     return new InstallationMonitoringNewWrapper();
-                // Variants without a window of their own: the packaging-method window uses
-                // SelectModeNew_v3_0's helpers, the others only reach each other.
+                // Variants without a window of their own, which only reach each other.
                 case FormName.InstallationMonitoring_v3_0:
                     return new InstallationMonitoringWrapper_v3_0();
                 case FormName.SelectModeNew:
                     return new SelectModeNewWrapper();
-                case FormName.SelectModeNew_v3_0:
-                    return new SelectModeNewWrapper_v3_0();
                 // The settings: both settings windows edit one wrapper (see SettingsWrapper).
                 case FormName.Configuration:
                 case FormName.Configuration_v3_0:
@@ -294,6 +297,7 @@ namespace MSIGeneratorWPF.BAL
             switch (name)
             {
                 case FormName.SelectMode:
+                case FormName.SelectModeNew_v3_0:
                     return new StartScreenWindow();
                 case FormName.LicenseForm:
                     return new LicenseForm();

@@ -47,6 +47,21 @@ namespace BusinessLayer.ExternalTools
             p.Start();
         }
 
+        /// <summary>
+        /// Opens the package with its transform in the editor: the package, then the transform,
+        /// on its command line. False when no editor is installed.
+        /// </summary>
+        public static bool StartEditor(string mstPath, string msiPath)
+        {
+            if (!Instance.IsAvailible) return false;
+
+            Process p = Instance.PrepareProcess(msiPath);
+            p.StartInfo.Arguments += string.Format(" \"{0}\"", mstPath);
+            Log.Info(string.Format("Run MSI Editor from {0} for path {1} with transform {2}", Instance._exePath, msiPath, mstPath));
+            p.Start();
+            return true;
+        }
+
         public static MsiEditorTool Instance
         {
             get { return _instance; }

@@ -46,6 +46,11 @@ namespace MSIGeneratorWPF.BAL.DataModels
         /// </summary>
         public Thread ProgressThread = null;
 
+        /// <summary>
+        /// What the progress thread runs; each start makes a new thread of it, as a thread runs once.
+        /// </summary>
+        public ThreadStart UpdateProgress;
+
         public void CopyCabFiles(MonitoringFile file)
         {
             // The flag is set before copying, so a failed copy is not retried by UpdateStatus.

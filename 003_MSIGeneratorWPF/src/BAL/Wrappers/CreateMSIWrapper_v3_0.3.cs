@@ -81,19 +81,20 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             int tabIndex = -1;
 
-            // The tab index follows the node kind: files use tab 0, keys tab 1, and directories
-            // and drive letters tab 2. Any other kind stops here before the form is filled.
+            // The tab follows the node kind: the form's tabs are in ResourceType order, and the
+            // tab's index is the kind of the rule it adds. Any other kind stops here before the
+            // form is filled.
             switch (SelectedItem.DiffFileNode.ItemType)
             {
                 case TNode.NodeType.DriveLetter:
                 case TNode.NodeType.Directory:
-                    tabIndex = 2;
+                    tabIndex = (int)ResourceType.Directory;
                     break;
                 case TNode.NodeType.File:
-                    tabIndex = 0;
+                    tabIndex = (int)ResourceType.File;
                     break;
                 case TNode.NodeType.Key:
-                    tabIndex = 1;
+                    tabIndex = (int)ResourceType.Registry;
                     break;
             }
 

@@ -98,7 +98,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private void SaveFoundFileXml()
         {
 
-            var form = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
+            var form = Pools.Wrappers[FormName.WaitingForUserAction] as WaitingForUserActionWrapper;
             if (form == null)
             {
                 return;

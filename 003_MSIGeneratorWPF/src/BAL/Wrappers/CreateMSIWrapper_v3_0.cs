@@ -74,6 +74,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers {
 			// code resets them.
 			CheckForMsmResetEventNewDesign = new ManualResetEventSlim(true);
 			CheckForLicenseResetEventNewDesign = new ManualResetEventSlim(true);
+			// This is the editor that Pools opens, so the builds wait on its events and report to it.
+			GeneralConfiguration.NewDesigned = true;
 		}
 
 	

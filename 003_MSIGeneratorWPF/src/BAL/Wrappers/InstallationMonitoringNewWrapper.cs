@@ -626,7 +626,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     overwriteRersult = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("APP_NAME"),
                         string.Format(Messages.GetText("SnapshotNameOverwriteText"), PackageName),
-                        useMinWidthWorkAround: true);
+                        showCancelButton: true);
                     // Cancel keeps both files and returns false, and every caller then stops its
                     // own action.
                     if (overwriteRersult.ButtonClicked == System.Windows.MessageBoxResult.Cancel)

@@ -221,7 +221,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             FileSystemMonitor.Instance.LogFileAdded += this.FileAdded;
 
             this.WaitingForUserActionModel = new WaitingForUserActionModel();
-            // The progress of the second snapshot and of the compare is polled on this thread.
+            // The progress of the second snapshot and of the compare is polled on a thread of its own.
+            this.WaitingForUserActionModel.UpdateProgress = this.UpdateProgress;
             this.WaitingForUserActionModel.ProgressThread = new Thread(this.UpdateProgress);
 
             this.MonitoringWrapper = new WaitMonitoringWrapper(this.WaitingForUserActionModel, Context);
@@ -1750,11 +1751,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             this.Context.IsCompareComplited = false;
             GeneralConfiguration.ProccesStartTime = DateTime.Now;
 
-            // A thread can be started only once, so it is started only if it is not already
-            // running; a thread that has already finished would throw here.
+            // A thread runs only once, so each start makes a new one, unless one is still running.
             if (!this.WaitingForUserActionModel.ProgressThread.IsAlive)
             {
-                this.WaitingForUserActionModel.ProgressThread.Start();
+                (this.WaitingForUserActionModel.ProgressThread = new Thread(this.UpdateProgress)).Start();
             }
 
             this.Context.SetExclusions();

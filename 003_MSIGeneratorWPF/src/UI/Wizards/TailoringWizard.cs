@@ -110,7 +110,7 @@ namespace MSIGeneratorWPF.UI.Wizards
                 if (context.IsEditorStartNeeded)
                 {
                     // Tailoring wizard has been started from Main view 
-                    if (!MsiEditorTool.Instance.IsAvailible)
+                    if (!MsiEditorTool.StartEditor(context.MstFilePath, context.MsiFilePath))
                     {
                         // Here warning show if there is no installed editor
                         PaceMessageBox.Show("Warning",
@@ -118,7 +118,6 @@ namespace MSIGeneratorWPF.UI.Wizards
                                                  PaceMessageBoxButtons.OK,
                                                  PaceMessageBoxImage.Warning);
                     }
-                    MsiEditorTool.Instance.Start(context.MstFilePath);
                 }
             }
         }

@@ -45,6 +45,16 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                                   : Path.ChangeExtension(GeneralConfiguration.DiffFileLocation, Path.GetExtension(ProfileConfiguration.CurrentProfile.BasicMSIPath));
             }
 
+            // The App-V 5 package too, unless its name or folder was chosen before.
+            if (string.IsNullOrEmpty(Appv5PackageFolder))
+            {
+                Appv5PackageFolder = Path.GetDirectoryName(GeneralConfiguration.DiffFileLocation);
+            }
+            if (string.IsNullOrEmpty(Appv5PackageName))
+            {
+                Appv5PackageName = Path.GetFileNameWithoutExtension(GeneralConfiguration.DiffFileLocation);
+            }
+
             if (DetectedMsi.Any())
             {
                 SelectedDetectedMsi = 0;
@@ -286,6 +296,29 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             {
                 GeneralConfiguration.AppVGenerator.AppvPackageName = value;
                 OnPropertyChanged("AppvPackageName");
+            }
+        }
+
+        /// <summary>
+        /// Where the App-V 5 build writes its package (the folder and the name, ".appv" added).
+        /// </summary>
+        public string Appv5PackageFolder
+        {
+            get { return GeneralConfiguration.AppVGenerator.Appv5PackageFolder; }
+            set
+            {
+                GeneralConfiguration.AppVGenerator.Appv5PackageFolder = value;
+                OnPropertyChanged("Appv5PackageFolder");
+            }
+        }
+
+        public string Appv5PackageName
+        {
+            get { return GeneralConfiguration.AppVGenerator.Appv5PackageName; }
+            set
+            {
+                GeneralConfiguration.AppVGenerator.Appv5PackageName = value;
+                OnPropertyChanged("Appv5PackageName");
             }
         }
 

@@ -257,10 +257,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                 timeToSet = timeToSet.AddMinutes(-Int32.Parse(c[1]));
                 GeneralConfiguration.ProccesStartTime = timeToSet.AddSeconds(-Int32.Parse(c[2]));
 
-                // The progress thread is started only once; a Thread cannot be restarted after it
-                // ends.
+                // A thread runs only once, so each start makes a new one, unless one is still running.
                 if (!_model.ProgressThread.IsAlive)
-                    _model.ProgressThread.Start();
+                    (_model.ProgressThread = new System.Threading.Thread(_model.UpdateProgress)).Start();
             }
         }
     }
