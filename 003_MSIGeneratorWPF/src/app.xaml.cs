@@ -473,6 +473,7 @@ namespace MSIGeneratorWPF
             };
 
             AutoMonitoring.OnExecute += () => Pools.Create(FormName.WaitingForUserAction);
+            AutoMonitoring.OnExecute += () => ((WaitingForUserActionWrapper)Pools.GetWrapper(FormName.WaitingForUserAction)).MonitoringWrapper.IsMonitoringStarted = true;
             OpenDiffFile.OnExecute += () => Pools.Create(FormName.CreateMSI);
         }
 

@@ -46,16 +46,24 @@ namespace MSIGeneratorWPF.BAL
         }
 
         /// <summary>
+        /// Whether the package that licenseFormWrapper counted is over a trial limit.
+        /// </summary>
+        public static bool IsOverLimits(LicenseFormWrapper licenseFormWrapper)
+        {
+            return licenseFormWrapper != null &&
+                   (licenseFormWrapper.IncludedFilesOverLimit || licenseFormWrapper.IncludedRegistriesOverLimit ||
+                    licenseFormWrapper.IncludedShortcutsOverLimit || licenseFormWrapper.IncludedPermissionsOverLimit ||
+                    licenseFormWrapper.IncludedMsmOverLimit);
+        }
+
+        /// <summary>
         /// Sets the licence events that the build workers of the open editors wait on; an editor
         /// whose wrapper does not exist has no build waiting. The over-limit flags read false
         /// once a licence is active, so only an unlicensed package over the limits is cancelled.
         /// </summary>
         private static void ReleaseBuild(LicenseFormWrapper licenseFormWrapper)
         {
-            if (licenseFormWrapper != null &&
-                (licenseFormWrapper.IncludedFilesOverLimit || licenseFormWrapper.IncludedRegistriesOverLimit ||
-                 licenseFormWrapper.IncludedShortcutsOverLimit || licenseFormWrapper.IncludedPermissionsOverLimit ||
-                 licenseFormWrapper.IncludedMsmOverLimit))
+            if (IsOverLimits(licenseFormWrapper))
             {
                 LicenseFormWrapper.IsCancel = true;
             }

@@ -20,6 +20,8 @@ namespace MSIGeneratorWPF.BAL
     using log4net;
 
     using MSIGeneratorWPF.BAL.Wrappers;
+    using MSIGeneratorWPF.Configurations;
+    using MSIGeneratorWPF.Licensing;
 
     using ZetaLongPaths;
 
@@ -184,6 +186,27 @@ namespace MSIGeneratorWPF.BAL
         /// </param>
         private static void BackgroundWorkerDoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
+            try
+            {
+                // The trial limits of the editor's build hold here too: an unlicensed project over
+                // them is not built. They count the project that TablesManager then builds.
+                CreateMSIInput input = (CreateMSIInput)e.Argument;
+                GeneralConfiguration.DiffFileLocation = input.DiffFileLocation;
+                GeneralConfiguration.DiffFileModel = GeneralConfiguration.DiffFileModel ?? new TSerializer<DiffFile>().Load(input.DiffFileLocation);
+                TordadexLicense.CheckLicense();
+                if (LicenseChecker.IsOverLimits(new LicenseFormWrapper()))
+                {
+                    e.Cancel = true;
+                    return;
+                }
+
+                BuildMsi(CmdArgs.profileName, input.DiffFileLocation, input.MsiFileName);
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex.Message, ex);
+                e.Cancel = true;
+            }
         }
 
         /// <summary>

@@ -64,10 +64,26 @@ namespace MSIGeneratorWPF.BAL
         }
 
         /// <summary>
+        /// Creates the window of the form (and its wrapper) and shows it: the start and the command
+        /// line go on with the form's job at once, and the editor loads its project, and becomes a
+        /// licence window's owner, only once it is visible. The licence form is only created: the
+        /// start's licence gate shows it modally. An open window is kept.
+        /// </summary>
+        public static Window Create(FormName name)
+        {
+            Window window = CreateHidden(name);
+            if (name != FormName.LicenseForm)
+            {
+                window.Show();
+            }
+            return window;
+        }
+
+        /// <summary>
         /// Creates the window of the form (and its wrapper) without showing it; an open window is
         /// kept.
         /// </summary>
-        public static Window Create(FormName name)
+        private static Window CreateHidden(FormName name)
         {
             Window window;
             if (Forms.TryGetValue(name, out window))
@@ -106,7 +122,7 @@ namespace MSIGeneratorWPF.BAL
         /// </summary>
         public static void Show(FormName name)
         {
-            Window window = Create(name);
+            Window window = CreateHidden(name);
             if ((name == FormName.LicenseForm && LicenseFormWrapper.IsShowingOnStart)
                 || name == FormName.LockedFileList || name == FormName.Msm
                 || name == FormName.CreateDirectoryForListView)
@@ -123,7 +139,7 @@ namespace MSIGeneratorWPF.BAL
         /// </summary>
         public static bool? ShowDialog(FormName name)
         {
-            Window window = Create(name);
+            Window window = CreateHidden(name);
             Window owner = Application.Current == null ? null : Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w != window);
             if (owner != null)
             {

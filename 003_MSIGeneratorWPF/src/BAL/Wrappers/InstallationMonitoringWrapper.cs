@@ -43,6 +43,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		private bool isSnapshotNameNotUnique;
 		private bool isSnapshotNameTooLong;
 		private Timer processTimer;
+		private ExclusionList exclusionList;
+		private int snapshotId;
 		#endregion
 
 		#region Public Properties
@@ -99,6 +101,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		/// </summary>
 		public void SnapshotStarted(int snapshotId)
 		{
+			this.snapshotId = snapshotId;
 			IsEnabled = !Pools.BackgroundWorker.IsBusy;
 			this.installLog.Clear();
 		}
@@ -489,6 +492,20 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 			Mouse.OverrideCursor = null;//Change cursor to default
 			HasError = false;
+			// An automatic run (-a1, -snapshot) ends with its snapshot; after snapshot 2 (-a2) the
+			// snapshots are compared first, filtered by the exclusion list that the run merged.
+			if (GeneralConfiguration.AutoMode && snapshotId == 2)
+			{
+				var facade = new SnapshotFacade(this);
+				facade.SetExclusionList(exclusionList);
+				facade.CompareSnapshots(SnapshotConfiguration.SnapShotFolder, GeneralConfiguration.DiffFileLocation, string.Empty);
+				return;
+			}
+			if (GeneralConfiguration.AutoMode)
+			{
+				AutoClose(true);
+				return;
+			}
 			if (!(Pools.GetWrapper(FormName.WaitingForUserAction) is WaitingForUserActionWrapper))
 				return;
 			var select = Pools.GetWrapper(FormName.SelectMode) as SelectModeWrapper;
@@ -534,6 +551,31 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		public void DiffFileCreated(string diffFilePath)
 		{
 			StopTimer();
+			if (GeneralConfiguration.AutoMode)
+			{
+				AutoClose(true);
+			}
+		}
+
+		/// <summary>
+		/// Ends an automatic run: the window writes result.ok or result.failed and closes the
+		/// program, beside the snapshots after snapshot 1, beside the diff file after snapshot 2.
+		/// </summary>
+		private void AutoClose(bool isOk)
+		{
+			var window = Pools.Forms[FormName.InstallationMonitoring] as InstallationMonitoring;
+			if (window == null)
+			{
+				return;
+			}
+			if (snapshotId == 2)
+			{
+				window.AutoClose2(isOk);
+			}
+			else
+			{
+				window.AutoClose1(isOk);
+			}
 		}
 
 		/// <summary>
@@ -671,6 +713,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		{
 			StopTimer();
 			Helper.RemoveRunOnceKey();
+			if (GeneralConfiguration.AutoMode)
+			{
+				AutoClose(false);
+			}
 		}
 
 		/// <summary>
@@ -725,6 +771,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 		public void SetExclusionList(ExclusionList exclusionList)
 		{
+			this.exclusionList = exclusionList;
 		}
 
 		void FileDialogCommand(object args)

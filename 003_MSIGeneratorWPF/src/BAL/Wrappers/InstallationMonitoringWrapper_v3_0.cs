@@ -803,7 +803,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         }
 
         private Thread progressThread;
-        private ExclusionList _exclusionList;
+        public ExclusionList _exclusionList;
         private bool isFolderExist;
         private string processTime;
         private string snapInfo;

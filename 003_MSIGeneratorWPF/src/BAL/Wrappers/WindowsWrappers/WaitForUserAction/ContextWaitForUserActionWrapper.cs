@@ -10,6 +10,7 @@ using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
 using BusinessLayer.Utils;
 using Microsoft.Win32;
+using MSIGeneratorWPF.Configurations.Commands;
 using PACE.Common.Logging;
 using ZetaLongPaths;
 
@@ -18,22 +19,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
     /// <summary>
     /// The state that the parts of the wait screen share while an installation is captured or two
     /// snapshots are compared: how far the run got, its error, the exclusion lists to choose from
-    /// and the exclusion rules the compare filters the diff with.
+    /// and the exclusion rules the compare filters the diff with (_exclusionList, made by
+    /// SetExclusions or given by SetExclusionList). The snapshot state, the error and the rules are
+    /// those of the monitoring wrapper it extends.
     /// </summary>
-    public class ContextWaitForUserActionWrapper : BasicWrapper
+    public class ContextWaitForUserActionWrapper : InstallationMonitoringWrapper_v3_0
     {
         private readonly DispatchedObservableCollection<ExcList> excLists = new DispatchedObservableCollection<ExcList>();
-        private bool isSnapShotComplited;
         private bool isCompareComplited;
         private bool isProcessStarted;
-        private bool hasError;
-        private string errorText;
-
-        /// <summary>
-        /// The rules the next compare filters the diff with; made by SetExclusions or given by
-        /// SetExclusionList.
-        /// </summary>
-        public ExclusionList _exclusionList;
 
         /// <summary>
         /// The exclusion list files (.exl) of the standard exclusion folder; the checked ones are
@@ -42,32 +36,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
         public DispatchedObservableCollection<ExcList> ExcLists
         {
             get { return excLists; }
-        }
-
-        /// <summary>
-        /// Whether two standalone snapshots are compared rather than an installation captured.
-        /// </summary>
-        public bool IsSysTracer
-        {
-            get { return GeneralConfiguration.IsSysTracer; }
-            set
-            {
-                GeneralConfiguration.IsSysTracer = value;
-                OnPropertyChanged("IsSysTracer");
-            }
-        }
-
-        public bool IsSnapShotComplited
-        {
-            get { return isSnapShotComplited; }
-            set
-            {
-                if (value != isSnapShotComplited)
-                {
-                    isSnapShotComplited = value;
-                    OnPropertyChanged("IsSnapShotComplited");
-                }
-            }
         }
 
         public bool IsCompareComplited
@@ -96,32 +64,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             }
         }
 
-        public bool HasError
-        {
-            get { return hasError; }
-            set
-            {
-                if (value != hasError)
-                {
-                    hasError = value;
-                    OnPropertyChanged("HasError");
-                }
-            }
-        }
-
-        public string ErrorText
-        {
-            get { return errorText; }
-            set
-            {
-                if (value != errorText)
-                {
-                    errorText = value;
-                    OnPropertyChanged("ErrorText");
-                }
-            }
-        }
-
         /// <summary>
         /// Reads the exclusion list files of the standard exclusion folder again.
         /// </summary>
@@ -143,7 +85,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
 
         /// <summary>
         /// Makes the rules of the next compare: those of the checked exclusion lists (of the list
-        /// named BaseExclusionList when none is checked), and rules that keep the program's own
+        /// named BaseExclusionList when none is checked), those that the command line merged
+        /// (GeneralConfiguration.ExclusionList), and rules that keep the program's own
         /// folders out of the diff: the program folder, the snapshot folder, the program's log file
         /// and the folder of the diff file, each only when an earlier rule does not cover it.
         /// </summary>
@@ -155,6 +98,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             {
                 exclusionList.AddFile(item.Path);
             }
+            exclusionList.AddXml(GeneralConfiguration.ExclusionList);
 
             string appFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
             exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(appFolder) + "$", string.Empty, string.Empty);
@@ -178,11 +122,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                 exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(diffFolder), string.Empty, string.Empty);
             }
 
-            _exclusionList = exclusionList;
-        }
-
-        public void SetExclusionList(ExclusionList exclusionList)
-        {
             _exclusionList = exclusionList;
         }
 
@@ -240,7 +179,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
 
         /// <summary>
         /// Opens the diff file the run made in the editor and leaves the wait screen. When another
-        /// window has the diff file open already, the user is told so and the wait screen stays.
+        /// window has the diff file open already, the user is told so and the wait screen stays. An
+        /// unattended capture (-a4) then builds as an automatic build does (AutoCreateMSI), the
+        /// package type and vendor MSI of its command line included; when the build is over, the
+        /// result is written beside the snapshots and the program closes.
         /// </summary>
         public void GoNext()
         {
@@ -260,6 +202,18 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                 window.Hide();
             }
             Helper.SetNewestPathOfDiffFileOnTop(diffFile);
+            if (GeneralConfiguration.IsSilenceMode)
+            {
+                var editor = (CreateMSIWrapper)Pools.GetWrapper(FormName.CreateMSI);
+                editor.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == "CreatePackageIsRunning" && !editor.CreatePackageIsRunning)
+                    {
+                        (Pools.Forms[FormName.InstallationMonitoring] as InstallationMonitoring)?.AutoClose1(true);
+                    }
+                };
+                new AutoCreateMSI().Execute();
+            }
         }
     }
 }
