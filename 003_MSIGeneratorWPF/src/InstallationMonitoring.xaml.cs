@@ -60,9 +60,9 @@ namespace MSIGeneratorWPF
 
                 // Navigation stays disabled until the snapshot work enables it, so the user cannot
                 // leave mid-run.
-                btnNext.IsEnabled = false;
+                btnNext.SetBinding(IsEnabledProperty, "IsSnapShotComplited");
 
-                btnBack.IsEnabled = false;
+                btnBack.SetBinding(IsEnabledProperty, "IsSnapShotComplited");
 
                 btnFinish.IsEnabled = false;
 
@@ -333,13 +333,14 @@ namespace MSIGeneratorWPF
 
                     // Option "1" and "3" choose the two layouts of the waiting form; any other
                     // value leaves it unchanged.
+                    // The wait screen of this version (InstallAndConfigureWindow) lays itself out.
                     if (GeneralConfiguration.Option.CompareTo("1") == 0)
                     {
-                        WFUA.SetVisibility(false);
+                        WFUA?.SetVisibility(false);
                     }
                     else if (GeneralConfiguration.Option.CompareTo("3") == 0)
                     {
-                        WFUA.SetVisibility(true);
+                        WFUA?.SetVisibility(true);
                     }
 
                     this.Hide();
@@ -447,11 +448,11 @@ namespace MSIGeneratorWPF
 
                 if (GeneralConfiguration.Option.CompareTo("1") == 0)
                 {
-                    WFUA.SetVisibility(false);
+                    WFUA?.SetVisibility(false);
                 }
                 else if (GeneralConfiguration.Option.CompareTo("3") == 0)
                 {
-                    WFUA.SetVisibility(true);
+                    WFUA?.SetVisibility(true);
                 }
 
                 this.Hide();
@@ -590,6 +591,8 @@ namespace MSIGeneratorWPF
 
             if(sf == null)
             {
+                // The home screen of this version has no compare option: the compare screen opens instead.
+                wrapper.CompareSnapshotsCommand.Execute(null);
                 return;
             }
 
