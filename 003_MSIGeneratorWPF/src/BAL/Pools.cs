@@ -90,7 +90,9 @@ namespace MSIGeneratorWPF.BAL
             {
                 return window;
             }
-            BasicWrapper wrapper = GetWrapper(name);
+            // A window shared by several names gets the wrapper of its first name.
+            FormName[] sameForms = SameForm(name, true);
+            BasicWrapper wrapper = GetWrapper(sameForms[0]);
             window = CreateWindow(name);
             if (window.DataContext == null && wrapper != null)
             {
@@ -98,7 +100,6 @@ namespace MSIGeneratorWPF.BAL
             }
             // A window is dropped as soon as its closing is certain, so that a Closed handler
             // which closes the pool does not close it a second time.
-            FormName[] sameForms = SameForm(name);
             window.Closing += (sender, e) =>
             {
                 if (!e.Cancel)
@@ -156,7 +157,7 @@ namespace MSIGeneratorWPF.BAL
             Window window;
             if (Forms.TryGetValue(name, out window))
             {
-                Forget(SameForm(name), window);
+                Forget(SameForm(name, true), window);
                 window.Close();
             }
             foreach (FormName sameForm in SameForm(name))
@@ -208,16 +209,17 @@ namespace MSIGeneratorWPF.BAL
         /// <summary>
         /// The names under which a form stands: the editor is FormName.CreateMSI and, for the
         /// callers of its variants, FormName.CreateMSI_v3_0 and FormName.CreateMSINew, with one
-        /// wrapper and one window; the home screen is FormName.SelectMode and
-        /// FormName.SelectModeNew_v3_0.
+        /// wrapper and one window. The home screen's window is FormName.SelectMode and
+        /// FormName.SelectModeNew_v3_0 (with SelectMode's wrapper); the wrapper of the second name
+        /// stays the v3_0 helpers that its callers cast it to.
         /// </summary>
-        private static FormName[] SameForm(FormName name)
+        private static FormName[] SameForm(FormName name, bool window = false)
         {
             if (name == FormName.CreateMSI || name == FormName.CreateMSI_v3_0 || name == FormName.CreateMSINew)
             {
                 return new[] { FormName.CreateMSI, FormName.CreateMSI_v3_0, FormName.CreateMSINew };
             }
-            if (name == FormName.SelectMode || name == FormName.SelectModeNew_v3_0)
+            if (window && (name == FormName.SelectMode || name == FormName.SelectModeNew_v3_0))
             {
                 return new[] { FormName.SelectMode, FormName.SelectModeNew_v3_0 };
             }
@@ -241,7 +243,6 @@ namespace MSIGeneratorWPF.BAL
             switch (name)
             {
                 case FormName.SelectMode:
-                case FormName.SelectModeNew_v3_0:
                     return new SelectModeWrapper();
                 case FormName.LicenseForm:
                     return new LicenseFormWrapper();
@@ -280,11 +281,15 @@ namespace MSIGeneratorWPF.BAL
                     return new SelectPackagingMetodWrapper();
                 case FormName.InstallationMonitoringNew:
                     return new InstallationMonitoringNewWrapper();
-                // Variants without a window of their own, which only reach each other.
+                // Variants without a window of their own (SelectModeNew_v3_0 shows the home screen):
+                // the packaging-method window and the editor use SelectModeNew_v3_0's helpers, the
+                // others only reach each other.
                 case FormName.InstallationMonitoring_v3_0:
                     return new InstallationMonitoringWrapper_v3_0();
                 case FormName.SelectModeNew:
                     return new SelectModeNewWrapper();
+                case FormName.SelectModeNew_v3_0:
+                    return new SelectModeNewWrapper_v3_0();
                 // The settings: both settings windows edit one wrapper (see SettingsWrapper).
                 case FormName.Configuration:
                 case FormName.Configuration_v3_0:
