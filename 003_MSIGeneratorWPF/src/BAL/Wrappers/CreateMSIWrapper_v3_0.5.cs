@@ -462,7 +462,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     appv5Path += ".appv";
                 }
-                
+
+                // The App-V 5 worker waits on the same licence step as the MSI build.
+                CheckForLicenseResetEventNewDesign.Reset();
+                LicenseChecker.CheckLicense(ShowLicenseWindow);
                 DataModels.AppV5Maker.BuildAppV5
                     (
                         diffModel,
