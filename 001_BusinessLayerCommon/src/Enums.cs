@@ -4,27 +4,14 @@ namespace BusinessLayer.Common
     {
         // Fields
         Exclusion,
-        Inclusion,
-        Exclude = Exclusion,
-        Include = Inclusion,
-        // The include/exclude forms: Yes/No is an item's incl flag, Move excludes and Copy includes.
-        No = Exclusion,
-        Yes = Inclusion,
-        Move = Exclusion,
-        Copy = Inclusion,
-        // The exclusion item editors.
-        EXCLUDE = Exclusion,
-        INCLUDE = Inclusion
+        Inclusion
     }
 
     public enum AppliedToTypeForAppSetting
     {
         // Fields
         ValueContent,
-        ValueName,
-        Name = ValueName,
-        SectionKey = ValueName,
-        SectionValue = ValueContent
+        ValueName
     }
 
     /// <summary>
@@ -35,11 +22,7 @@ namespace BusinessLayer.Common
         // Fields
         Desktop = 2,
         QuickLaunch = 3,
-        Uninstall = 4,
-        DesktopShortcuts = Desktop,
-        QuickLaunchShortcuts = QuickLaunch,
-        QuickLounch = QuickLaunch,
-        UninstallShortcut = Uninstall
+        Uninstall = 4
     }
 
     /// <summary>
@@ -69,21 +52,7 @@ namespace BusinessLayer.Common
         StartMenuBlackList,
         StartMenuWhiteList,
         DesktopWhiteList,
-        QuickLaunchWhiteList,
-        // Other names the settings windows use for the five lists.
-        AppSettings = AppSetting,
-        APP_SETTING = AppSetting,
-        FileList = AppSetting,
-        FileTypes = FileExtension,
-        Shortcut = Shortcuts,
-        ShortCut = Shortcuts,
-        IniFile = IniFiles,
-        INI_FILE = IniFiles,
-        IniFileList = IniFiles,
-        AppendedFile = AppendedFiles,
-        AppendFile = AppendedFiles,
-        APPENDED_FILE = AppendedFiles,
-        AppendedIniFileList = AppendedFiles
+        QuickLaunchWhiteList
     }
     public enum SummaryId
     {

@@ -570,7 +570,7 @@ namespace MSIGeneratorWPF
                 if (regExpWrapper != null)
                 {
                     regExpWrapper.RegExps = confWrapper.AppendedFileRegExps;
-                    regExpWrapper.FormType = RegExpType.APPENDED_FILE;
+                    regExpWrapper.FormType = RegExpType.AppendedFiles;
                 }
             }
             Pools.Show(FormName.RegularExpressionList);
@@ -585,7 +585,7 @@ namespace MSIGeneratorWPF
                 if (regExpWrapper != null)
                 {
                     regExpWrapper.RegExps = confWrapper.IniFileRegExps;
-                    regExpWrapper.FormType = RegExpType.INI_FILE;
+                    regExpWrapper.FormType = RegExpType.IniFiles;
                 }
             }
             Pools.Show(FormName.RegularExpressionList);
@@ -815,7 +815,7 @@ namespace MSIGeneratorWPF
                 if (regExpWrapper != null)
                 {
                     regExpWrapper.RegExps = confWrapper.AppSettingRegExps;
-                    regExpWrapper.FormType = RegExpType.APP_SETTING;
+                    regExpWrapper.FormType = RegExpType.AppSetting;
                 }
             }
             Pools.Show(FormName.RegularExpressionList);

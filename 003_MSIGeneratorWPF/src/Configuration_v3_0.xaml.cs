@@ -815,7 +815,7 @@ namespace MSIGeneratorWPF
                 if (wrapper != null)
                 {
                     wrapper.RegExps = configWrapper.AppendedFileRegExps;
-                    wrapper.FormType = RegExpType.AppendedFile;
+                    wrapper.FormType = RegExpType.AppendedFiles;
                 }
             }
             Pools.Show(FormName.RegularExpressionList);
@@ -837,7 +837,7 @@ namespace MSIGeneratorWPF
                 if (wrapper != null)
                 {
                     wrapper.RegExps = configWrapper.IniFileRegExps;
-                    wrapper.FormType = RegExpType.IniFile;
+                    wrapper.FormType = RegExpType.IniFiles;
                 }
             }
             Pools.Show(FormName.RegularExpressionList);

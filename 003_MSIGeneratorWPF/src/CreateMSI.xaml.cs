@@ -582,7 +582,7 @@ namespace MSIGeneratorWPF
                 var worker = Pools.BackgroundWorker;
                 if (mode.Equals("5"))
                 {
-                    GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.Snapshot;
+                    GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.None;
                     wrapper.SnapInfo = Messages.GetText("SNAP1CRT_LABEL");
                     wrapper.SetVisibility("Snap1Clear");
                 }
@@ -593,7 +593,7 @@ namespace MSIGeneratorWPF
                 var worker = Pools.BackgroundWorker;
                 wrapper.SetVisibility("Snap2Clear");
                 SnapshotFacade.CleanUp(SnapshotConfiguration.SnapShotFolder, 2);
-                GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.Install;
+                GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.FirstSnapShotCreated;
                 Pools.Show(FormName.WaitingForUserAction);
                 var form = Pools.Forms[FormName.WaitingForUserAction] as WaitingForUserAction;
                 form.btnBack.IsEnabled = false;
@@ -820,15 +820,15 @@ namespace MSIGeneratorWPF
                 MoveOfLockedFile(appLogSequence, appLogSequenceAfter);
                 var fileContent = File.ReadAllText(appLogSequenceAfter);
 
-                if (fileContent.Contains(Messages.GetText("COMPLETED_OK")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.MSI)
+                if (fileContent.Contains(Messages.GetText("COMPLETED_OK")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.Msi)
                 {
                     isOk = true;
                 }
-                else if (fileContent.Contains(Messages.GetText("CREATE_MST")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.MST)
+                else if (fileContent.Contains(Messages.GetText("CREATE_MST")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.Mst)
                 {
                     isOk = true;
                 }
-                else if (fileContent.Contains(Messages.GetText("ERR_MST_NO_DATA")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.MST)
+                else if (fileContent.Contains(Messages.GetText("ERR_MST_NO_DATA")) && GeneralConfiguration.PackageType == BusinessLayer.PackageType.Mst)
                 {
                     isOk = true;
                 }

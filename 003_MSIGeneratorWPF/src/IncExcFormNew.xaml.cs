@@ -196,7 +196,7 @@ namespace MSIGeneratorWPF
                 {
                     // Excluding uses Move while including uses Copy, so the two directions are not
                     // mirror images.
-                    fnWrapper.MoveItem(treeViewItem, ActionType.Move);
+                    fnWrapper.MoveItem(treeViewItem, ActionType.Exclusion);
                     // The trees are rebuilt before searching, so the lookups below run against the
                     // refreshed collections.
                     fnWrapper.RefreshView(true, true);
@@ -213,7 +213,7 @@ namespace MSIGeneratorWPF
                 }
                 else if (tvActive.Name.ToLower() == "tvexcl")
                 {
-                    fnWrapper.MoveItem(treeViewItem, ActionType.Copy);
+                    fnWrapper.MoveItem(treeViewItem, ActionType.Inclusion);
                     fnWrapper.RefreshView(true, true);
                     itemShort = fnWrapper.FindNearestItemByPath(fnWrapper.TvItemsExcl, path, treeViewItem.NodeName);
                     if (itemShort != null)
@@ -440,7 +440,7 @@ namespace MSIGeneratorWPF
                 if (item.NodeName == "key" || item.NodeName == "value" ||
                 item.NodeName == "file" || item.NodeName == "dir")
                 {
-                    fnWrapper.MoveItem(item, ActionType.Move);
+                    fnWrapper.MoveItem(item, ActionType.Exclusion);
                     fnWrapper.RefreshView(true, false);
                 }
             }
@@ -566,15 +566,15 @@ namespace MSIGeneratorWPF
             IncExcl searchIn;
             if (tvActive.Name == "tvIncl")
             {
-                searchIn = IncExcl.Incl;
+                searchIn = IncExcl.Include;
             }
             else if (tvActive.Name == "tvExcl")
             {
-                searchIn = IncExcl.Excl;
+                searchIn = IncExcl.Exclude;
             }
             else
             {
-                searchIn = IncExcl.Incl;
+                searchIn = IncExcl.Include;
             }
 
             switch (treeViewItem.NodeName.ToLower())
@@ -1080,11 +1080,11 @@ namespace MSIGeneratorWPF
             IncExcl searchIn;
             if (tvActive.Name == "tvExcl")
             {
-                searchIn = IncExcl.Excl;
+                searchIn = IncExcl.Exclude;
             }
             else
             {
-                searchIn = IncExcl.Incl;
+                searchIn = IncExcl.Include;
             }
             string regFilePath = string.Empty;
             StreamWriter writer = null;

@@ -47,7 +47,7 @@ namespace MSIGeneratorWPF
                 // SysTracer runs keep whatever label the wrapper already holds.
                 if (!wrapper.IsSysTracer)
                 {
-                    wrapper.SnapInfo = GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.Snap1 ? Messages.GetText(BusinessLayer.Common.Messaging.Messages.SNAP2CRT_LABEL) : Messages.GetText(BusinessLayer.Common.Messaging.Messages.SNAP1CRT_LABEL);
+                    wrapper.SnapInfo = GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.FirstSnapShotCreated ? Messages.GetText(BusinessLayer.Common.Messaging.Messages.SNAP2CRT_LABEL) : Messages.GetText(BusinessLayer.Common.Messaging.Messages.SNAP1CRT_LABEL);
                 }
 
                 spSnap2Done.Visibility = Visibility.Hidden;
@@ -120,7 +120,7 @@ namespace MSIGeneratorWPF
 
                 // In Cme mode the second snapshot data is removed before the application shuts
                 // down.
-                if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.Cme)
+                if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.SecondSnapShotCreated)
                 {
                     SnapshotFacade.CleanUp(BusinessLayer.Common.Configurations.SnapshotConfiguration.SnapShotFolder, 2);
                 }
@@ -318,7 +318,7 @@ namespace MSIGeneratorWPF
         {
             switch (GeneralConfiguration.CurrentMode)
             {
-                case GeneralConfiguration.ModeType.Snap1:
+                case GeneralConfiguration.ModeType.FirstSnapShotCreated:
 
                     var INSTMONK = (Pools.GetWrapper(FormName.InstallationMonitoring)) as InstallationMonitoringWrapper;
 
@@ -346,7 +346,7 @@ namespace MSIGeneratorWPF
 
                     break;
 
-                case GeneralConfiguration.ModeType.Cme:
+                case GeneralConfiguration.ModeType.SecondSnapShotCreated:
 
                     // Only option "3" builds the Cme output from the snapshot folder; every other
                     // option just hides this window.
@@ -368,7 +368,7 @@ namespace MSIGeneratorWPF
 
                     break;
 
-                case GeneralConfiguration.ModeType.Msi:
+                case GeneralConfiguration.ModeType.DiffFileCreated:
                     // Without an existing diff file, Next does nothing in Msi mode and the window
                     // stays visible.
                     if (File.Exists(GeneralConfiguration.DiffFileLocation))
@@ -405,7 +405,7 @@ namespace MSIGeneratorWPF
             var wrapper = (Pools.GetWrapper(FormName.InstallationMonitoring)) as InstallationMonitoringWrapper;
 
             // Back from Snap1 discards the first snapshot and returns to mode selection.
-            if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.Snap1)
+            if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.FirstSnapShotCreated)
             {
                 SnapshotFacade.CleanUp(BusinessLayer.Common.Configurations.SnapshotConfiguration.SnapShotFolder, 1);
 
@@ -420,7 +420,7 @@ namespace MSIGeneratorWPF
                 this.Hide();
             }
 
-            else if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.Msi && wrapper.IsSysTracer)
+            else if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.DiffFileCreated && wrapper.IsSysTracer)
             {
                 GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.None;
 
@@ -432,14 +432,14 @@ namespace MSIGeneratorWPF
 
             }
 
-            else if (GeneralConfiguration.CurrentMode != GeneralConfiguration.ModeType.SysTracerStep1)
+            else if (GeneralConfiguration.CurrentMode != GeneralConfiguration.ModeType.SysTracerSnapShotCreated)
             {
 
                 wrapper.SetVisibility("Snap2Clear");
 
                 SnapshotFacade.CleanUp(BusinessLayer.Common.Configurations.SnapshotConfiguration.SnapShotFolder, 2);
 
-                GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.Snap1;
+                GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.FirstSnapShotCreated;
 
                 Pools.Show(FormName.WaitingForUserAction);
 
@@ -457,7 +457,7 @@ namespace MSIGeneratorWPF
                 this.Hide();
             }
 
-            else if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.SysTracerStep1)
+            else if (GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.SysTracerSnapShotCreated)
             {
                 GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.None;
 

@@ -36,7 +36,7 @@ namespace MSIGeneratorWPF
 			// Bindings target the copy, so text boxes write straight into Item as the user types.
 			this.DataContext = Item;
 
-			var listAct = new DispatchedObservableCollection<ActionType>{ActionType.Include, ActionType.Exclude};
+			var listAct = new DispatchedObservableCollection<ActionType>{ActionType.Inclusion, ActionType.Exclusion};
 
 			this.cmdAction.ItemsSource = listAct;
 			this.cmdAction.SelectedItem = Item.Action;

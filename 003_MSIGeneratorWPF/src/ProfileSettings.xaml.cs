@@ -382,7 +382,7 @@ namespace MSIGeneratorWPF
                     // The list dialog receives this profile's shortcut expressions, and its type
                     // is set so that it treats them as shortcut filters.
                     regWrapper.RegExps = wrapper.ShortcutRegExps;
-                    regWrapper.FormType = RegExpType.Shortcut;
+                    regWrapper.FormType = RegExpType.Shortcuts;
                 }
             }
             // The dialog is shown even when a wrapper is missing. In that case it opens with

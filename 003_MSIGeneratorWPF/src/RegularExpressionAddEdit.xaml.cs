@@ -24,7 +24,7 @@ namespace MSIGeneratorWPF
                 // The inclusion/exclusion choice is hidden for file-type rules because their
                 // constructor call in btnSave_Click takes no ActionType.
                 var wrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
-                if (wrapper != null && wrapper.FormType != RegExpType.FileTypes)
+                if (wrapper != null && wrapper.FormType != RegExpType.FileExtension)
                 {
                     spInclusion.Visibility = Visibility.Visible;
                 }                
@@ -57,10 +57,10 @@ namespace MSIGeneratorWPF
                 {
                     switch (listWrapper.FormType)
                     {
-                        case RegExpType.AppSettings:
+                        case RegExpType.AppSetting:
                             if (configWrapper != null) configWrapper.AppSettingRegExps.Remove(listWrapper.SelectedRegExp);
                             break;
-                        case RegExpType.FileTypes:
+                        case RegExpType.FileExtension:
                             if (fileTypeWrapper != null) fileTypeWrapper.FileTypesRegExp.Remove(listWrapper.SelectedRegExp);
                             break;
                         case RegExpType.Shortcuts:
@@ -89,7 +89,7 @@ namespace MSIGeneratorWPF
                     // its type from the combo index cast to RegExpType.
                     switch (listWrapper.FormType)
                     {
-                        case RegExpType.AppSettings:
+                        case RegExpType.AppSetting:
                             if (configWrapper != null)
                                 configWrapper.AppSettingRegExps.Add(
                                     new RegularExpression((RegExpType)wrapper.SelectedRegExpType,
@@ -98,7 +98,7 @@ namespace MSIGeneratorWPF
                                                                        wrapper.SelectedAppliedTo), wrapper.RegExp,
                                                           wrapper.Description));
                             break;
-                        case RegExpType.FileTypes:
+                        case RegExpType.FileExtension:
                             if (fileTypeWrapper != null)
                                 fileTypeWrapper.FileTypesRegExp.Add(
                                     new RegularExpression((RegExpType)wrapper.SelectedRegExpType,

@@ -38,9 +38,9 @@ namespace MSIGeneratorWPF
                 }
                 else
                 {
-                    if (wrapper.FormType == RegExpType.ShortCut ||
-                        wrapper.FormType == RegExpType.IniFile ||
-                        wrapper.FormType == RegExpType.AppendFile)
+                    if (wrapper.FormType == RegExpType.Shortcuts ||
+                        wrapper.FormType == RegExpType.IniFiles ||
+                        wrapper.FormType == RegExpType.AppendedFiles)
                     {
                         // The Include column is declared with width 0 in the XAML, so it stays
                         // hidden unless the list is for shortcuts, INI files or appended files.
@@ -215,7 +215,7 @@ namespace MSIGeneratorWPF
                         }
                     }
                     break;
-                case RegExpType.FileTypes:
+                case RegExpType.FileExtension:
                     if (_frm != null)
                     {
                         foreach (RegularExpression _regexp in _selected)
@@ -224,7 +224,7 @@ namespace MSIGeneratorWPF
                         }
                     }
                     break;
-                case RegExpType.ShortCut:
+                case RegExpType.Shortcuts:
                     if (_frm != null)
                     {
                         foreach (RegularExpression _regexp in _selected)
@@ -233,7 +233,7 @@ namespace MSIGeneratorWPF
                         }
                     }
                     break;
-                case RegExpType.IniFile:
+                case RegExpType.IniFiles:
                     if (_configFrm != null)
                     {
                         foreach (RegularExpression _regexp in _selected)
@@ -242,7 +242,7 @@ namespace MSIGeneratorWPF
                         }
                     }
                     break;
-                case RegExpType.AppendFile:
+                case RegExpType.AppendedFiles:
                     if (_configFrm != null)
                     {
                         foreach (RegularExpression _regexp in _selected)

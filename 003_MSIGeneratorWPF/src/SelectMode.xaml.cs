@@ -288,7 +288,7 @@ namespace MSIGeneratorWPF
                 // The application folder is anchored at both ends. This filter matches only that
                 // exact directory, not the directories under it.
                 el.Add("directory",
-                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Include,
+                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Inclusion,
                         "^" + BL.Common.Utils.PathUtils.ReplaceRegexSpecialSymbols(appLocationPath) + "$",
                         string.Empty,
                         string.Empty);
@@ -300,13 +300,13 @@ namespace MSIGeneratorWPF
                 // the folder and every path below it. This keeps the snapshot data out of its own
                 // comparison.
                 el.Add("directory",
-                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Include,
+                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Inclusion,
                         "^" + BL.Common.Utils.PathUtils.ReplaceRegexSpecialSymbols(tbFirstSnapshotLocation.Text),
                         string.Empty,
                         string.Empty);
 
                 el.Add("directory",
-                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Include,
+                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Inclusion,
                         "^" + BL.Common.Utils.PathUtils.ReplaceRegexSpecialSymbols(tbSecondSnapshotLocation.Text),
                         string.Empty,
                         string.Empty);
@@ -323,7 +323,7 @@ namespace MSIGeneratorWPF
                             && !programLogFolder.StartsWith(snapshotPath1Folder))
                     )
                         el.Add("file",
-                            BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Include,
+                            BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Inclusion,
                             "^" + BL.Common.Utils.PathUtils.ReplaceRegexSpecialSymbols(programLogFolder),
                             "^" + BL.Configurations.GeneralConfiguration.AppLogFileName + "$",
                             string.Empty);
@@ -342,13 +342,13 @@ namespace MSIGeneratorWPF
                             && !temporaryFilesLocation.StartsWith(snapshotPath1Folder))
                    )
                         el.Add("directory",
-                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Include,
+                        BusinessLayer.Snapshots.Snapshots.Filtering.ExlusionListItemType.Inclusion,
                         "^" + BL.Common.Utils.PathUtils.ReplaceRegexSpecialSymbols(temporaryFilesLocation),
                         string.Empty,
                         string.Empty);
                 // The mode has to be set before the monitoring wrapper and facade are prepared,
                 // because this path does not go through the usual mode selection.
-                BC.GeneralConfiguration.CurrentMode = BL.Configurations.GeneralConfiguration.ModeType.CompareSnapshots; // required because when we bypass this form, we do it manually 
+                BC.GeneralConfiguration.CurrentMode = BL.Configurations.GeneralConfiguration.ModeType.SecondSnapShotCreated; // required because when we bypass this form, we do it manually 
 
                 var im = (BAL.Wrappers.InstallationMonitoringWrapper) BAL.Pools.GetWrapper(BAL.FormName.InstallationMonitoring);
                 im.SnapInfo = BL.Common.Messaging.Messages.GetText("COMPARE_LABEL");

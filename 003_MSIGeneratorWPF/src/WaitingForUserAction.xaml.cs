@@ -225,7 +225,7 @@ namespace MSIGeneratorWPF
                         string Appfolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                         exclist.Add(
                             "directory",
-                            ExlusionListItemType.SimpleStringDependent,
+                            ExlusionListItemType.Exclusion,
                             @"^" + PathUtils.ReplaceRegexSpecialSymbols(Appfolder) + @"$",
                             string.Empty,
                             string.Empty);
@@ -235,7 +235,7 @@ namespace MSIGeneratorWPF
                         {
                             exclist.Add(
                                 "directory",
-                                ExlusionListItemType.SimpleStringDependent,
+                                ExlusionListItemType.Exclusion,
                                 @"^" + PathUtils.ReplaceRegexSpecialSymbols(snapshotFolder),
                                 string.Empty,
                                 string.Empty);
@@ -248,7 +248,7 @@ namespace MSIGeneratorWPF
                             {
                                 exclist.Add(
                                     "file",
-                                    ExlusionListItemType.SimpleStringDependent,
+                                    ExlusionListItemType.Exclusion,
                                     @"^" + PathUtils.ReplaceRegexSpecialSymbols(logFilePath),
                                     "^" + GeneralConfiguration.AppLogFileName + "$",
                                     string.Empty);
@@ -262,7 +262,7 @@ namespace MSIGeneratorWPF
                             {
                                 exclist.Add(
                                     "directory",
-                                    ExlusionListItemType.SimpleStringDependent,
+                                    ExlusionListItemType.Exclusion,
                                     @"^" + PathUtils.ReplaceRegexSpecialSymbols(diffPath),
                                     string.Empty,
                                     string.Empty);
@@ -299,6 +299,27 @@ namespace MSIGeneratorWPF
             }
 
             this.Hide();
+        }
+
+        /// <summary>
+        /// Handles the ContentRendered event: the window follows the packages found while the
+        /// installation runs, and with MSI monitoring on the file system monitor starts on the
+        /// folders an installation unpacks to (Next, Back and Closed stop it).
+        /// </summary>
+        /// <param name="sender">The sender</param>
+        /// <param name="args">The event data</param>
+        private void Window_ContentRendered(object sender, EventArgs args)
+        {
+            var frm = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
+            if (frm != null)
+            {
+                frm.FoundFiles.CollectionChanged += this.FoundFilesCollectionChanged;
+            }
+
+            if (SnapshotConfiguration.MonitoringMsi)
+            {
+                FileSystemMonitor.Instance.StartMonitoring(this.GetMonitoringList(), Path.Combine(SnapshotConfiguration.SnapShotFolder, "found_files"));
+            }
         }
 
         private void FoundFilesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -546,7 +567,7 @@ namespace MSIGeneratorWPF
             ExternalSnapshotTool.Current.CleanUp(SnapshotConfiguration.SnapShotFolder, 1);
 
             // Back to Select Mode form
-            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.Unknown;
+            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.None;
             Pools.Show(FormName.SelectMode);
 
             this.Hide();

@@ -436,11 +436,11 @@ namespace MSIGeneratorWPF
                 string appDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                 // Path text is regex-escaped because exclusion entries are regular expressions,
                 // and backslashes or dots would otherwise be read as pattern syntax.
-                exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(appDirectory) + "$", string.Empty, string.Empty);
+                exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(appDirectory) + "$", string.Empty, string.Empty);
 
                 string snapshotFolder = !string.IsNullOrEmpty(SnapshotConfiguration.SnapShotFolder) ? ZlpPathHelper.GetFullPath(SnapshotConfiguration.SnapShotFolder) : "";
-                exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(SnapshotConfiguration.SySTracerSnapShotFolder1), string.Empty, string.Empty);
-                exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(SnapshotConfiguration.SySTracerSnapShotFolder2), string.Empty, string.Empty);
+                exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(SnapshotConfiguration.SySTracerSnapShotFolder1), string.Empty, string.Empty);
+                exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(SnapshotConfiguration.SySTracerSnapShotFolder2), string.Empty, string.Empty);
 
                 string logFolder = ZlpPathHelper.GetFullPath(Logger.PathToLog);
                 // The log file is excluded only when it is not already covered by the app-folder
@@ -450,7 +450,7 @@ namespace MSIGeneratorWPF
                 {
                     if (string.IsNullOrEmpty(snapshotFolder) || !logFolder.StartsWith(snapshotFolder))
                     {
-                        exclusionList.Add("file", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(logFolder), "^" + Logger.GetLogFileName() + "$", string.Empty);
+                        exclusionList.Add("file", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(logFolder), "^" + Logger.GetLogFileName() + "$", string.Empty);
                     }
                 }
 
@@ -461,7 +461,7 @@ namespace MSIGeneratorWPF
                 {
                     if (string.IsNullOrEmpty(snapshotFolder) || !diffFolder.StartsWith(snapshotFolder))
                     {
-                        exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(diffFolder), string.Empty, string.Empty);
+                        exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(diffFolder), string.Empty, string.Empty);
                     }
                 }
 

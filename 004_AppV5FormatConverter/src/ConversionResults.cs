@@ -7,11 +7,6 @@ namespace AppV5FormatConverter
     {
         NoErrors,
 
-        /// <summary>
-        /// The name AppV5Maker tests a finished conversion for.
-        /// </summary>
-        Success = NoErrors,
-
         SequenserNotFound,
         NoRequiredPermissions,
         UnauthorizedAccess,

@@ -84,24 +84,6 @@ namespace BusinessLayer
         TemporaryExclude = 2,
 
         #endregion
-
-        // Other names the callers use; XmlIgnore keeps them out of the XML mapping.
-        [XmlIgnore]
-        Included = Include,
-        [XmlIgnore]
-        Incl = Include,
-        [XmlIgnore]
-        Excluded = Exclude,
-        [XmlIgnore]
-        Excl = Exclude,
-        [XmlIgnore]
-        Inc = Include,
-        [XmlIgnore]
-        Inclusive = Include,
-        [XmlIgnore]
-        Exc = Exclude,
-        [XmlIgnore]
-        Exclusive = Exclude,
     }
 
     /// <summary>
@@ -181,32 +163,7 @@ namespace BusinessLayer
         /// 11 - All: the count of every item in the FilesInfo and RegistryValuesInfo statistics
         /// </summary>
         [XmlEnum("11")]
-        All = 11,
-
-        // Other names the callers use; XmlIgnore keeps them out of the XML mapping.
-        [XmlIgnore]
-        Created = Added,
-        [XmlIgnore]
-        Updated = Changed,
-        [XmlIgnore]
-        Deleted = Removed,
-        [XmlIgnore]
-        AtomicUpdated = Appended,
-        // The editor's one-letter names (new, deleted, modified; F: appended, which the editor
-        // lists as modified too).
-        [XmlIgnore]
-        N = Added,
-        [XmlIgnore]
-        D = Removed,
-        [XmlIgnore]
-        M = Changed,
-        [XmlIgnore]
-        F = Appended,
-        // The icon converter's names: an edited or replaced file or value is a changed one.
-        [XmlIgnore]
-        Edited = Changed,
-        [XmlIgnore]
-        Replaced = Changed
+        All = 11
     } // enum State
 
     /// <summary>
@@ -254,9 +211,7 @@ namespace BusinessLayer
         /// <summary>
         /// Second snpashot is unpacked, but first snapshot is corrupted and not unpacked
         /// </summary>
-        SecondSnapshotCorrupted = 2,
-        Ok = NoErrors,
-        FailedFirst = FirstSnapshotCorrupted
+        SecondSnapshotCorrupted = 2
     }
 
   /// <summary>
@@ -314,13 +269,6 @@ namespace BusinessLayer
         /// <summary>
         /// Service pack: the diff is applied on top of the tables of the profile's basic package
         /// </summary>
-        Sp,
-
-        // Other names the callers use.
-        MSI = Msi,
-        Standard = Msi,
-        MST = Mst,
-        App = Mst,
-        Tra = Mst
+        Sp
     }
 }

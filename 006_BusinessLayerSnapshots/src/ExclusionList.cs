@@ -44,7 +44,7 @@ namespace BusinessLayer.Snapshots
             _items.Add(new ExclusionListItem
                            {
                                Resource = resource,
-                               Action = action == ExlusionListItemType.Inclusion ? "Inclusion" : "Exclusion",
+                               Action = action.ToString(),
                                Location = location ?? string.Empty,
                                Name = name ?? string.Empty,
                                Value = value ?? string.Empty

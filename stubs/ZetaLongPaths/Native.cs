@@ -23,8 +23,7 @@ namespace ZetaLongPaths.Native
 
     public enum CreationDisposition : uint
     {
-        New = 1,
-        CreateNew = New,
+        CreateNew = 1,
         CreateAlways = 2,
         OpenExisting = 3,
         OpenAlways = 4,
@@ -34,7 +33,7 @@ namespace ZetaLongPaths.Native
     [Flags]
     public enum FileAttributes : uint
     {
-        Readonly = 0x00000001,
+        ReadOnly = 0x00000001,
         Hidden = 0x00000002,
         System = 0x00000004,
         Directory = 0x00000010,

@@ -9,6 +9,13 @@ namespace ZetaLongPaths
 {
     public static class ZlpIOHelper
     {
+        /// <summary>
+        /// Mono's FileStream leaves a handle that it was given open when it is disposed, so under
+        /// Mono the handles of <see cref="CreateFileHandle"/> share the file fully: a handle its
+        /// caller is done with does not keep the file from being opened again.
+        /// </summary>
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
         public static bool FileExists(string filePath)
         {
             return File.Exists(filePath);
@@ -145,7 +152,8 @@ namespace ZetaLongPaths
             Native.FileAccess fileAccess,
             Native.FileShare fileShare)
         {
-            var stream = new FileStream(filePath, ToMode(creationDisposition), ToAccess(fileAccess), (System.IO.FileShare)fileShare);
+            var share = IsMono ? System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete : (System.IO.FileShare)fileShare;
+            var stream = new FileStream(filePath, ToMode(creationDisposition), ToAccess(fileAccess), share);
             var handle = stream.SafeFileHandle;
             GC.SuppressFinalize(stream);
             return handle;
@@ -155,7 +163,7 @@ namespace ZetaLongPaths
         {
             switch (creationDisposition)
             {
-                case Native.CreationDisposition.New:
+                case Native.CreationDisposition.CreateNew:
                     return FileMode.CreateNew;
                 case Native.CreationDisposition.CreateAlways:
                     return FileMode.Create;

@@ -54,12 +54,7 @@ namespace BusinessLayer.Common.Configurations
             None,
             Scanning,
             Complete,
-            Error,
-            NotScanned = None,
-            Running = Scanning,
-            Scanned = Complete,
-            Completed = Complete,
-            Finished = Complete
+            Error
         }
 
         public enum SnapshotStepType : byte

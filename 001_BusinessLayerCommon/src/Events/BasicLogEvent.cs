@@ -7,16 +7,14 @@ namespace BusinessLayer.Common.Events
     public class BasicLogEvent
     {
         /// <summary>
-        /// The kind of a log line. Warn and Failed are the older names of Warning and Error.
+        /// The kind of a log line.
         /// </summary>
         public enum LogType
         {
             Info,
             Debug,
             Warning,
-            Error,
-            Warn = Warning,
-            Failed = Error
+            Error
         }
 
         public BasicLogEvent(LogType type, string step, string description)

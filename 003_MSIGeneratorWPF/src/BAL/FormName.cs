@@ -14,8 +14,6 @@ namespace MSIGeneratorWPF.BAL
         InstallationMonitoringNew,
         InstallationMonitoring_v3_0,
         WaitingForUserAction,
-        WaitingForUserActionNew,
-        WaitingForUserAction_v3_0,
         CreateMSI,
         CreateMSINew,
         CreateMSI_v3_0,

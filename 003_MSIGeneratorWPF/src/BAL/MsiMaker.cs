@@ -115,7 +115,7 @@ namespace MSIGeneratorWPF.BAL
                 // This overload works synchronously on the calling thread with no worker, and sets
                 // global configuration that stays in effect after it returns.
                 GeneralConfiguration.IsSilenceMode = true;
-                GeneralConfiguration.PackageType = PackageType.Standard;
+                GeneralConfiguration.PackageType = PackageType.Msi;
                 // With no profile path, the profile folder and default profile name already in
                 // GeneralConfiguration are used.
                 if (!string.IsNullOrEmpty(profilePath))
@@ -233,7 +233,7 @@ namespace MSIGeneratorWPF.BAL
 
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
             // Finish mode is set even when the CreateMSI form is missing or is not a CreateMSI.
-            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.ModeFinish;
+            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MSICreated;
             if (Pools.Forms.ContainsKey(FormName.CreateMSI))
             {
                 var form = Pools.Forms[FormName.CreateMSI] as CreateMSI;
@@ -446,7 +446,7 @@ namespace MSIGeneratorWPF.BAL
                 TFile diffFile = files.FirstOrDefault(item => item.FullPath.Equals(file.Location + "\\" + file.Name));
                 if (diffFile != null)
                 {
-                    diffFile.Included = IncExcl.Excluded;
+                    diffFile.Included = IncExcl.TemporaryExclude;
                 }
             }
         }
@@ -476,7 +476,7 @@ namespace MSIGeneratorWPF.BAL
                             item.FullPath.Equals(item.Root.Name + "\\" + regKeyPath, StringComparison.InvariantCultureIgnoreCase));
                     if (diffKey != null)
                     {
-                        diffKey.Included = IncExcl.Excluded;
+                        diffKey.Included = IncExcl.TemporaryExclude;
                     }
                 }
                 else
@@ -492,7 +492,7 @@ namespace MSIGeneratorWPF.BAL
                             && item.Name.Equals(reg.Name, StringComparison.InvariantCultureIgnoreCase));
                     if (diffValue != null)
                     {
-                        diffValue.Included = IncExcl.Excluded;
+                        diffValue.Included = IncExcl.TemporaryExclude;
                     }
                 }
             }
@@ -514,8 +514,8 @@ namespace MSIGeneratorWPF.BAL
         }
 
         /// <summary>
-        /// Every item still marked Excluded is set back to included, not only the ones excluded for
-        /// merge modules, so exclusions made earlier in the capture file are cleared too.
+        /// Every item still marked TemporaryExclude, excluded for merge modules by
+        /// ExcludeSelectedMsmResources, is set back to included; the user's own exclusions stay.
         /// </summary>
         private static void IncludeTemporaryExcludedResources(string diffFile)
         {
@@ -531,7 +531,7 @@ namespace MSIGeneratorWPF.BAL
             var files = diff.LocalDrives.GetFiles();
             foreach (var file in files)
             {
-                if (file.Included != IncExcl.Excluded)
+                if (file.Included != IncExcl.TemporaryExclude)
                 {
                     continue;
                 }
@@ -551,18 +551,18 @@ namespace MSIGeneratorWPF.BAL
 
         /// <summary>
         /// Walks the registry tree depth-first, one level of recursion per key level, restoring
-        /// keys and values marked Excluded.
+        /// keys and values marked TemporaryExclude.
         /// </summary>
         private static void IncludeTemporaryExcluded(TRegKey key)
         {
-            if (key.Included == IncExcl.Excluded)
+            if (key.Included == IncExcl.TemporaryExclude)
             {
                 key.IsIncluded = true;
             }
 
             foreach (var reg in key.Values)
             {
-                if (reg.Included == IncExcl.Excluded)
+                if (reg.Included == IncExcl.TemporaryExclude)
                 {
                     reg.IsIncluded = true;
                 }

@@ -77,7 +77,7 @@ namespace MSIGeneratorWPF.BAL
 			}
 
 			// The mode switches to MsmPool only on success, before the window opens.
-			BusinessLayer.Configurations.GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MsmPool;
+			BusinessLayer.Configurations.GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MsmChecked;
 			showMsm();
 
 			wrapper.CheckForMsmResetEventNewDesign.Set();

@@ -78,7 +78,7 @@ namespace MSIGeneratorWPF.BAL
                 // Silence mode is switched on before the profile and the difference file are
                 // loaded, so both are read under silent settings.
                 GeneralConfiguration.IsSilenceMode = true;
-                GeneralConfiguration.PackageType = PackageType.App;
+                GeneralConfiguration.PackageType = PackageType.Mst;
 
                 // With an empty profile path, the profile folder and default name keep whatever
                 // values they already held.
@@ -104,7 +104,7 @@ namespace MSIGeneratorWPF.BAL
 
                     MSILayer.SummaryInfo summary;
                     var error = facade.GetSummaryInfo(out summary);
-                    if (error != MSILayer.MSIERROR.Ok)
+                    if (error != MSILayer.MSIERROR.ERROR_SUCCESS)
                     {
                         throw new Exception("Couldn't read summary info from Vendor MSI");
                     }
@@ -190,7 +190,7 @@ namespace MSIGeneratorWPF.BAL
             // The worker has finished by now, so IsBusy is false and the wrapper is enabled.
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
 
-            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.CreateMsi;
+            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MstCreated;
 
             if (Pools.Forms.ContainsKey(FormName.CreateMSI))
             {

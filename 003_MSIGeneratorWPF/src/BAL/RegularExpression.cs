@@ -7,14 +7,9 @@ namespace MSIGeneratorWPF.BAL
     /// <summary>
     /// One rule of the regular expression lists that the settings windows edit: the snapshot
     /// settings' INI file, appended file and application setting rules and a profile's shortcut
-    /// and file type rules. Incl is the text "Inclusion" or "Exclusion" (empty for file type
-    /// rules), AppliedTo the name of what the rule is matched against.
+    /// and file type rules. Incl is the name of an ActionType value (empty for file type rules),
+    /// AppliedTo the name of what the rule is matched against.
     /// </summary>
-    /// <remarks>
-    /// The callers build Incl from an ActionType name (ToString, Enum.GetName), and ActionType has
-    /// several names per value; any of them is stored as "Inclusion" or "Exclusion", the texts the
-    /// lists are saved by.
-    /// </remarks>
     public class RegularExpression
     {
         /// <summary>
@@ -24,7 +19,7 @@ namespace MSIGeneratorWPF.BAL
         public RegularExpression(RegExpType type, string incl, string appliedTo, string regExp, string description)
         {
             Type = type;
-            Incl = InclText(incl);
+            Incl = incl;
             AppliedTo = appliedTo;
             RegExp = IsValidPattern(regExp) ? regExp : null;
             Description = description;
@@ -47,17 +42,6 @@ namespace MSIGeneratorWPF.BAL
         public string RegExp { get; private set; }
 
         public string Description { get; private set; }
-
-        private static string InclText(string incl)
-        {
-            ActionType action;
-            if (string.IsNullOrEmpty(incl) || !Enum.TryParse(incl, true, out action))
-            {
-                return incl;
-            }
-
-            return action == ActionType.Inclusion ? "Inclusion" : "Exclusion";
-        }
 
         private static bool IsValidPattern(string pattern)
         {

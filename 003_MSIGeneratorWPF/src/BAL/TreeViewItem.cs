@@ -79,10 +79,10 @@ namespace MSIGeneratorWPF.BAL
 		/// </summary>
 		public bool IsChecked
 		{
-			get { return _incl == ActionType.Yes; }
+			get { return _incl == ActionType.Inclusion; }
 			set
 			{
-				_incl = value ? ActionType.Yes : ActionType.No;
+				_incl = value ? ActionType.Inclusion : ActionType.Exclusion;
 				OnPropertyChanged(new PropertyChangedEventArgs("IsChecked"));
 
 				BasicWrapper wrapper;

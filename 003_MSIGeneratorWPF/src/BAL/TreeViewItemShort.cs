@@ -189,7 +189,7 @@ namespace MSIGeneratorWPF.BAL
 			Incl = incl;
 			if (DiffFileNode != null)
 			{
-				DiffFileNode.IsIncluded = incl == ActionType.Include;
+				DiffFileNode.IsIncluded = incl == ActionType.Inclusion;
 			}
 			if (Children == null)
 			{

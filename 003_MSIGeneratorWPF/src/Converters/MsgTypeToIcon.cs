@@ -24,7 +24,7 @@ namespace MSIGeneratorWPF.Converters
                         return bitmapImage;
                     }
 
-                case BasicLogEvent.LogType.Warn:
+                case BasicLogEvent.LogType.Warning:
                     {
                         BitmapImage bitmapImage = new BitmapImage(
                                     new Uri("/MsiGenerator;component/UI/Images/flag_orange.png",

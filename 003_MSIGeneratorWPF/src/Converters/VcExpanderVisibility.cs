@@ -36,7 +36,7 @@ namespace MSIGeneratorWPF.Converters
             // whose children are all files, or that has none, keeps a hidden (still space-taking)
             // expander.
             if (item.Children != null && item.Children.Any(el => el.DiffFileNode.ItemType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.Directory
-                          || el.DiffFileNode.ItemType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.Root))
+                          || el.DiffFileNode.ItemType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.Directory))
             {
                 expander.Visibility = Visibility.Visible;
             }

@@ -22,7 +22,7 @@ namespace MSIGeneratorWPF.Licensing
             }
             catch (Exception ex)
             {
-                Logger.Log( LogLevel.Warn, ex, "Invalid license key was entered!" );
+                Logger.Log( LogLevel.Warning, ex, "Invalid license key was entered!" );
                 return false;
             }
         }
@@ -37,7 +37,7 @@ namespace MSIGeneratorWPF.Licensing
             }
             catch (Exception ex )
             {
-                Logger.Log( LogLevel.Warn, ex, "Invalid license key was entered!" );
+                Logger.Log( LogLevel.Warning, ex, "Invalid license key was entered!" );
                 return false;
             }
 

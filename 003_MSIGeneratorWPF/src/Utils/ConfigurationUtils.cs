@@ -57,7 +57,7 @@ namespace MSIGeneratorWPF.Utils
                         case AppliedToTypeForShotcuts.Desktop:
                             shortcutLocation = ShortcutLocation.Desktop;
                             break;
-                        case AppliedToTypeForShotcuts.QuickLounch:
+                        case AppliedToTypeForShotcuts.QuickLaunch:
                             shortcutLocation = ShortcutLocation.QuickLaunch;
                             break;
                         case AppliedToTypeForShotcuts.Uninstall:

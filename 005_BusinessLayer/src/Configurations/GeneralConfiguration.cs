@@ -1287,25 +1287,7 @@ namespace BusinessLayer.Configurations
             Auto = 9,
             ModAuto = 10,
             NoAuto = 11,
-            Standard = 12,
-            // Names the old editor window and the package builders use: Snapshot goes back to the
-            // start (no snapshot taken), Install to the install step after the first snapshot,
-            // MsmPool ends the merge-module search, ModeFinish ends an MSI build and CreateMsi an
-            // MST build.
-            Snapshot = None,
-            Install = FirstSnapShotCreated,
-            MsmPool = MsmChecked,
-            ModeFinish = MSICreated,
-            CreateMsi = MstCreated,
-            // Names the old capture windows use: Snap1 once the first snapshot is taken, Cme and
-            // CompareSnapshots while both snapshots are there, Msi once the diff file is made,
-            // SysTracerStep1 after a standalone snapshot, Unknown back at the start.
-            Snap1 = FirstSnapShotCreated,
-            Cme = SecondSnapShotCreated,
-            CompareSnapshots = SecondSnapShotCreated,
-            Msi = DiffFileCreated,
-            SysTracerStep1 = SysTracerSnapShotCreated,
-            Unknown = None
+            Standard = 12
         }
 
         /// <summary>

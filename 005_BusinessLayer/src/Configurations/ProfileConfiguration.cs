@@ -631,7 +631,7 @@ namespace BusinessLayer.Configurations
 			// applyTo, the result is always true.
 			foreach (
 				ProfileConfiguration.ShortcutRegExp shRegExp in
-					ShortcutRegExps.Where(exps => exps.Incl == ActionType.Include && exps.AppliedTo == applyTo))
+					ShortcutRegExps.Where(exps => exps.Incl == ActionType.Inclusion && exps.AppliedTo == applyTo))
 			{
 				Regex re = shRegExp.RegExp;
 				// The path is lowercased with the current culture before matching, although the
@@ -649,7 +649,7 @@ namespace BusinessLayer.Configurations
 
 			foreach (
 				ProfileConfiguration.ShortcutRegExp shRegExp in
-					ShortcutRegExps.Where(exps => exps.Incl == ActionType.Exclude && exps.AppliedTo == applyTo))
+					ShortcutRegExps.Where(exps => exps.Incl == ActionType.Exclusion && exps.AppliedTo == applyTo))
 			{
 				Regex re = shRegExp.RegExp;
 				bool isMatch = re.Match(lnkPath.ToLower()).Success;

@@ -16,8 +16,6 @@ namespace BusinessLayer.Configurations
         UpdateFiles = 4,
         AddFiles = 8,
         AddRegistry = 16,
-        UpdateRegistry = 32,
-        AddReg = AddRegistry,
-        UpdateReg = UpdateRegistry
+        UpdateRegistry = 32
     }
 }

@@ -6,11 +6,6 @@ namespace BusinessLayer.Configurations
     public enum UnsupportedRegistryBehaviour
     {
         AddAsBinary = 0,
-
-        /// <summary>
-        /// The value is written in hex as binary: the same as AddAsBinary.
-        /// </summary>
-        ConvertToHex = AddAsBinary,
         Suppress = 1
     }
 }

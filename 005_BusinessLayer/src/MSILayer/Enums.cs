@@ -3,45 +3,16 @@ using System;
 namespace MSILayer
 {
     /// <summary>
-    /// Root column of the Registry and RemoveRegistry tables. Callers name the roots in several
-    /// ways; the aliases share the Windows Installer value.
+    /// Root column of the Registry and RemoveRegistry tables.
     /// </summary>
     public enum RegistryRoots
     {
         /// <summary>HKCU for a per-user installation, HKLM for a per-machine one.</summary>
         UserRoot = -1,
         HKCR = 0,
-        Hkcr = HKCR,
-        ClassesRoot = HKCR,
-        HKey_Classes_Root = HKCR,
-        rrHKCR = HKCR,
-        HkcrRoot = HKCR,
-        /// <summary>
-        /// Verb.cs names the root of its extension and ProgId keys so, and its comments give it as
-        /// Root=0 ("Select * from registry where Root=0 ..."): those keys live under HKCR.
-        /// </summary>
-        HKeyLocalMachine = HKCR,
-        /// <summary>
-        /// RegistryParsing.cs names HKCR so: it compares it with the roots of CLSID\, TypeLib\,
-        /// AppID\, Interface\ and ".ext" keys, which the captured registry always puts under
-        /// HKEY_CLASSES_ROOT.
-        /// </summary>
-        HKMU = HKCR,
         HKCU = 1,
-        CurrentUser = HKCU,
-        rrHKCU = HKCU,
-        HkcuRoot = HKCU,
         HKLM = 2,
-        LocalMachine = HKLM,
-        HKEY_LOCAL_MACHINE = HKLM,
-        rrHKLM = HKLM,
-        HklmRoot = HKLM,
-        Local = HKLM,
         HKU = 3,
-        Users = HKU,
-        rrHKU = HKU,
-        HkuRoot = HKU,
-        UserMachine = HKU,
         /// <summary>Not a root that a table can hold.</summary>
         Undefined = -2
     }
@@ -53,38 +24,16 @@ namespace MSILayer
     public enum ComponentAttributes : short
     {
         ComponentLocalOnly = 0,
-        SourceOnly = 1,
-        Optional = 2,
         RegistryKeyPath = 4,
-        REGISTRY_KEY_PATH = RegistryKeyPath,
-        REGISTRY = RegistryKeyPath,
-        Registry = RegistryKeyPath,
-        Registry32 = RegistryKeyPath,
-        SharedDllRefCount = 8,
         Permanent = 16,
         /// <summary>The key path is an ODBC data source, so no file is the key.</summary>
         ODBCDataSource = 32,
-        NoKeyPath = ODBCDataSource,
         Transitive = 64,
-        TRANSITIVE = Transitive,
-        TransitiveComponent = Transitive,
         NeverOverwrite = 128,
-        NEVEROVERWRITE = NeverOverwrite,
         Win64 = 256,
-        Msidbcomponentattribues64bit = Win64,
-        ComponentIs64Bit = Win64,
-        Is64Bit = Win64,
-        Component64bit = Win64,
-        Is64 = Win64,
-        X64Component = Win64,
-        FILE_ALWAYS64 = Win64,
-        DisableRegistryReflection = 512,
-        UninstallOnSupersedence = 1024,
         Shared = 2048,
         /// <summary>Not a Windows Installer attribute: no caller sets it, callers only compare with it.</summary>
-        AddToAllUsersProfile = 4096,
-        /// <summary>Adds no bit to the attributes.</summary>
-        MSIFILEHASH = 0
+        AddToAllUsersProfile = 4096
     }
 
     /// <summary>
@@ -97,9 +46,6 @@ namespace MSILayer
         msidbFileAttributesReadOnly = 1,
         msidbFileAttributesHidden = 2,
         msidbFileAttributesSystem = 4,
-        msidbFileAttributesVital = 512,
-        msidbFileAttributesChecksum = 1024,
-        msidbFileAttributesPatchAdded = 4096,
         msidbFileAttributesNoncompressed = 8192,
         msidbFileAttributesCompressed = 16384
     }
@@ -137,8 +83,7 @@ namespace MSILayer
     public enum RemoveFileInstallMode
     {
         OnInstall = 1,
-        OnRemove = 2,
-        OnBoth = 3
+        OnRemove = 2
     }
 
     /// <summary>
@@ -149,11 +94,8 @@ namespace MSILayer
     {
         None = 0,
         FavorSource = 1,
-        FollowParent = 2,
         FavorAdvertise = 4,
-        DisallowAdvertise = 8,
-        UIDisallowAbsent = 16,
-        NoUnsupportedAdvertise = 32
+        DisallowAdvertise = 8
     }
 
     /// <summary>
@@ -161,7 +103,6 @@ namespace MSILayer
     /// </summary>
     public enum MsiAssemblyAttributes
     {
-        DotNet = 0,
         Win32 = 1
     }
 
@@ -170,8 +111,6 @@ namespace MSILayer
     /// </summary>
     public enum MoveFileOptions
     {
-        Copy = 0,
-        Move = 1
     }
 
     /// <summary>
@@ -180,9 +119,7 @@ namespace MSILayer
     public enum ODBCDataSourceRegistration
     {
         Machine = 0,
-        User = 1,
-        user = User,
-        RegPerUser = User
+        User = 1
     }
 
     /// <summary>
@@ -214,9 +151,7 @@ namespace MSILayer
     {
         MSIDBOPEN_READONLY = 0,
         MSIDBOPEN_TRANSACT = 1,
-        MSIDBOPEN_DIRECT = 2,
-        MSIDBOPEN_CREATE = 3,
-        MSIDBOPEN_CREATEDIRECT = 4
+        MSIDBOPEN_CREATE = 3
     }
 
     /// <summary>
@@ -225,13 +160,7 @@ namespace MSILayer
     [Flags]
     public enum MsiTransformError
     {
-        None = 0,
-        AddExistingRow = 1,
-        DeleteMissingRow = 2,
-        AddExistingTable = 4,
-        DeleteMissingTable = 8,
-        UpdateMissingRow = 16,
-        ChangeCodePage = 32
+        None = 0
     }
 
     /// <summary>
@@ -240,12 +169,7 @@ namespace MSILayer
     [Flags]
     public enum MsiTransformValidate
     {
-        None = 0,
-        Language = 1,
-        Product = 2,
-        MajorVersion = 8,
-        MinorVersion = 16,
-        UpdateVersion = 32
+        None = 0
     }
 
     /// <summary>
@@ -267,7 +191,6 @@ namespace MSILayer
     /// </summary>
     public enum StandardSummaryProperty : uint
     {
-        Codepage = 1,
         Title = 2,
         Subject = 3,
         Author = 4,
@@ -281,7 +204,6 @@ namespace MSILayer
         LastSaveTime = 13,
         PageCount = 14,
         WordCount = 15,
-        CharacterCount = 16,
         CreatingApplication = 18,
         Security = 19
     }
@@ -292,7 +214,6 @@ namespace MSILayer
     public enum X64CheckMsi
     {
         DoNotAssess = 0,
-        AtLeastOneMsi = 1,
         AllMsi = 2
     }
 
@@ -302,7 +223,6 @@ namespace MSILayer
     public enum X64CheckShortcuts
     {
         DoNotAssess = 0,
-        AtLeastOneShortcut = 1,
         AllShortcuts = 2
     }
 

@@ -642,7 +642,7 @@ namespace BusinessLayer.MsiParser
 			foreach (IMsiRegistryItem registryItem in RegKeys)
 			{
 				// NOT GLOBAL
-				if (registryItem.Origin.Source != RegistrySourceType.Global)
+				if (registryItem.Origin.Source != RegistrySourceType.RegistryTable)
 				{
 					continue;
 				}

@@ -69,13 +69,13 @@ namespace BusinessLayer.MsiParser
 
                     return "HKLM";
 
-                case MSILayer.RegistryRoots.ClassesRoot:
+                case MSILayer.RegistryRoots.HKCR:
                     return "HKCR";
-                case MSILayer.RegistryRoots.CurrentUser:
+                case MSILayer.RegistryRoots.HKCU:
                     return "HKCU";
-                case MSILayer.RegistryRoots.LocalMachine:
+                case MSILayer.RegistryRoots.HKLM:
                     return "HKLM";
-                case MSILayer.RegistryRoots.UserMachine:
+                case MSILayer.RegistryRoots.HKU:
                     return "HKU";
 
             }

@@ -11,12 +11,6 @@ namespace BusinessLayer.MsiParser
         RegistryTable,
 
         /// <summary>
-        /// Written by the Registry table itself rather than derived from another table: the same
-        /// as RegistryTable
-        /// </summary>
-        Global = RegistryTable,
-
-        /// <summary>
         /// From Class TABLE
         /// </summary>
         ClassTable,

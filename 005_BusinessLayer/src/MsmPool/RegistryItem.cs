@@ -58,28 +58,28 @@ namespace BusinessLayer.MsmPool
                         root.Equals("hkey_local_machine", StringComparison.InvariantCultureIgnoreCase))
                     {
                         isRootKeyCalculated = true;
-                        rootKey = RegistryRoots.HklmRoot;
+                        rootKey = RegistryRoots.HKLM;
                         return rootKey;
                     }
                     if (root.Equals("hkcu", StringComparison.InvariantCultureIgnoreCase) ||
                         root.Equals("hkey_current_user", StringComparison.InvariantCultureIgnoreCase))
                     {
                         isRootKeyCalculated = true;
-                        rootKey = RegistryRoots.HkcuRoot;
+                        rootKey = RegistryRoots.HKCU;
                         return rootKey;
                     }
                     if (root.Equals("hkcr", StringComparison.InvariantCultureIgnoreCase) ||
                         root.Equals("hkey_classes_root", StringComparison.InvariantCultureIgnoreCase))
                     {
                         isRootKeyCalculated = true;
-                        rootKey = RegistryRoots.HkcrRoot;
+                        rootKey = RegistryRoots.HKCR;
                         return rootKey;
                     }
                     if (root.Equals("hku", StringComparison.InvariantCultureIgnoreCase) ||
                         root.Equals("hkey_users", StringComparison.InvariantCultureIgnoreCase))
                     {
                         isRootKeyCalculated = true;
-                        rootKey = RegistryRoots.HkuRoot;
+                        rootKey = RegistryRoots.HKU;
                         return rootKey;
                     }
                     // An unknown hive throws on every read, since nothing is cached on failure.

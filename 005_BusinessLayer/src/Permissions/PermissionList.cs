@@ -57,7 +57,7 @@ namespace BusinessLayer.Permissions
             // The state becomes Completed only when neither the global abort nor this instance's
             // abort was raised during either walk. Otherwise it goes back to None.
             SnapshotConfiguration.PermissionsSnapshot.State = !SnapshotConfiguration.AbortSnapshoting && !aborted
-                                                                  ? SnapshotConfiguration.ScanState.Completed
+                                                                  ? SnapshotConfiguration.ScanState.Complete
                                                                   : SnapshotConfiguration.ScanState.None;
         }
 

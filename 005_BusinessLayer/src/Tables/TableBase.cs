@@ -92,14 +92,14 @@ namespace BusinessLayer.Tables
             {
                 SummaryInfo _summaryInfo;
                 MSIERROR retVal = msi.GetSummaryInfo(out _summaryInfo);
-                if (retVal != MSIERROR.MSI_OK)
+                if (retVal != MSIERROR.ERROR_SUCCESS)
                 {
                     return retVal;
                 }
                 retVal = CreateTable(hDatabase, tableName, _summaryInfo.Schema, ref errorMessage);
                 return retVal;
             }
-            return MSIERROR.MSI_OK;
+            return MSIERROR.ERROR_SUCCESS;
         }
 
         private static MSIERROR CreateTable(System.IntPtr hDatabase, string tableName, int schema,
@@ -107,14 +107,14 @@ namespace BusinessLayer.Tables
         {
             if (schemas == null)
             {
-                return MSIERROR.MSI_ERROR;
+                return MSIERROR.ERROR_FUNCTION_FAILED;
             }
             // Picks the last schema entry whose MinSchema is at or below the package schema. This
             // assumes the entries are ordered by rising MinSchema.
             SchemaInfo schemaInfo = schemas.Schemas.LastOrDefault(info => info.MinSchema <= schema);
             if (schemaInfo == null)
             {
-                return MSIERROR.MSI_ERROR;
+                return MSIERROR.ERROR_FUNCTION_FAILED;
             }
             // Table names are matched case-sensitively here.
             SchemaTableInfo tableInfo = schemaInfo.Tables.FirstOrDefault(info => info.Name.Equals(tableName));
@@ -137,13 +137,13 @@ namespace BusinessLayer.Tables
                                        : string.Format(Messages.GetText("CreateTableErrorSchemaMSIMessage"), tableName,
                                                        schema, correctSchema.MinSchema);
                 }
-                return MSIERROR.MSI_ERROR;
+                return MSIERROR.ERROR_FUNCTION_FAILED;
             }
             string createSql = tableInfo.CreateTableSQL;
 
             System.IntPtr view;
             MSIERROR returnValue = MSIAPI.MsiDatabaseOpenView(hDatabase, createSql, out view);
-            if (returnValue != MSIERROR.MSI_OK)
+            if (returnValue != MSIERROR.ERROR_SUCCESS)
             {
                 // The view handle is closed on every exit path.
                 MSIAPI.MsiCloseHandle(view);
@@ -151,7 +151,7 @@ namespace BusinessLayer.Tables
             }
 
             returnValue = MSIAPI.MsiViewExecute(view, System.IntPtr.Zero);
-            if (returnValue != MSIERROR.MSI_OK)
+            if (returnValue != MSIERROR.ERROR_SUCCESS)
             {
                 MSIAPI.MsiViewClose(view);
                 MSIAPI.MsiCloseHandle(view);

@@ -82,12 +82,12 @@ namespace BusinessLayer.Tables
         {
             if (Values.All(HasPersistedRecords))
             {
-                return MSIERROR.MSI_OK;
+                return MSIERROR.ERROR_SUCCESS;
             }
 
             string errorMessage = string.Empty;
             MSIERROR result = CheckAndCreateTable(hDatabase, TableName, ref errorMessage);
-            if (result != MSIERROR.MSI_OK)
+            if (result != MSIERROR.ERROR_SUCCESS)
             {
                 log.ErrorFormat("Table '{0}' cannot be created ({1}). {2}", TableName, result, errorMessage);
                 return result;
@@ -114,7 +114,7 @@ namespace BusinessLayer.Tables
                 else
                 {
                     result = record.WriteToMSIDB(hDatabase);
-                    if (result != MSIERROR.MSI_OK)
+                    if (result != MSIERROR.ERROR_SUCCESS)
                     {
                         log.ErrorFormat("Record '{0}' of table '{1}' cannot be written ({2}).", record, TableName, result);
                         return result;
@@ -132,7 +132,7 @@ namespace BusinessLayer.Tables
                     }
                 }
             }
-            return MSIERROR.MSI_OK;
+            return MSIERROR.ERROR_SUCCESS;
         }
     }
 }

@@ -150,7 +150,7 @@ namespace BusinessLayer.Tables
 				// rows. For example, inserted rows with sequences 3, 7 and 5 give a counter of 8.
 				// If File has rows but none are inserts, Max throws on the empty sequence.
 				if (DB.File.Any())
-					FileSystem.File.Counter = DB.File.Values.Where(item => item.PersistAction == RecordAction.Insert).Max(item => item.Sequence) + 1;
+					FileSystem.File.Counter = DB.File.Values.Where(item => item.PersistAction == RecordAction.Create).Max(item => item.Sequence) + 1;
 			}
 
 			// A transform keeps the core tables already loaded from the vendor package, so only
@@ -269,7 +269,7 @@ namespace BusinessLayer.Tables
 			if (GeneralConfiguration.ActualSummaryInfo != null && string.Equals(GeneralConfiguration.ActualSummaryInfo.Platform, "Intel"))
 			{
 				foreach (var component in DB.Component.Values
-					.Where(el => el.PersistAction == RecordAction.Default && el.Attributes.HasFlag(ComponentAttributes.Component64bit))
+					.Where(el => el.PersistAction == RecordAction.Create && el.Attributes.HasFlag(ComponentAttributes.Win64))
 					.Select(component => new
 					{
 						component,
@@ -334,7 +334,7 @@ namespace BusinessLayer.Tables
 					})
 					.Where(a => a.recordInRegistryTable != null)
 					.Select(a => a.component))
-					component.Attributes ^= ComponentAttributes.Component64bit;
+					component.Attributes ^= ComponentAttributes.Win64;
 			}
 		}
 

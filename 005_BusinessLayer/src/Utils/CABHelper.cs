@@ -111,12 +111,12 @@ namespace BusinessLayer.Utils
             int lastSequence = 1;
             if (DB.PackageType == PackageType.Mst)
             {
-                if (DB.File.Any(item => item.Value.PersistAction == RecordAction.DoNotPersist))
+                if (DB.File.Any(item => item.Value.PersistAction == RecordAction.Not))
                 {
                     // For a transform, new sequences continue after the highest sequence among the
                     // untouched base-package files. For example, a maximum of 40 gives a start of
                     // 41.
-                    lastSequence = DB.File.Values.Where(item => item.PersistAction == RecordAction.DoNotPersist).Max(item => item.Sequence) + 1;
+                    lastSequence = DB.File.Values.Where(item => item.PersistAction == RecordAction.Not).Max(item => item.Sequence) + 1;
                 }
             }
 
@@ -151,7 +151,7 @@ namespace BusinessLayer.Utils
                         select file;
             foreach (FileRecord file in files)
             {
-                if (file.PersistAction != RecordAction.Insert && file.PersistAction != RecordAction.Update)
+                if (file.PersistAction != RecordAction.Create && file.PersistAction != RecordAction.Update)
                     continue;
                 if (file.IsNotInCab)
                     continue;
@@ -424,7 +424,7 @@ namespace BusinessLayer.Utils
             string orphanFileLocation;
             foreach (KeyValuePair<Identifier, FileRecord> iFile in DB.File)
             {
-                if (iFile.Value.PersistAction == RecordAction.DoNotPersist)
+                if (iFile.Value.PersistAction == RecordAction.Not)
                     continue;
                 orphanFileLocation= ZlpPathHelper.Combine(packagepath, DB.Directory.GetDirectoryIdPath(DB.Directory[DB.Component[iFile.Value.Component_].Directory].DirectoryId));
                 if (!ZlpIOHelper.DirectoryExists(orphanFileLocation))

@@ -530,7 +530,7 @@ namespace BusinessLayer.Utils
                     {
                         var componentArray = from comp in DB.Component.Values
                                              where comp.Directory == directory.DirectoryId
-                                             && (isShared || comp.Attributes.HasFlag(MSILayer.ComponentAttributes.Is64Bit) == is64)
+                                             && (isShared || comp.Attributes.HasFlag(MSILayer.ComponentAttributes.Win64) == is64)
                                              select comp;
 
                         ComponentRecord cr = componentArray.FirstOrDefault();

@@ -34,15 +34,15 @@ namespace BusinessLayer.Snapshots.Snapshots
         /// <summary>
         /// this method is used for comparing two snapshots and saving the diff file
         /// </summary>
-        public void Compare(string snapshotDirPath, ref string diffFileName, ExclusionList exclusionList, string cmePath, ShortcutExclusionOptions shortcutExclusionOptions, AppSettingsOptions appSettingsOptions, BackgroundWorker bw, string snapshotDirPath2, string sysDiffFileLocation, SnapshotUnpackResult unzippingError= SnapshotUnpackResult.Ok)
+        public void Compare(string snapshotDirPath, ref string diffFileName, ExclusionList exclusionList, string cmePath, ShortcutExclusionOptions shortcutExclusionOptions, AppSettingsOptions appSettingsOptions, BackgroundWorker bw, string snapshotDirPath2, string sysDiffFileLocation, SnapshotUnpackResult unzippingError= SnapshotUnpackResult.NoErrors)
         {
             try
             {
 
                 //Scenario when initial processing failed
-                if (unzippingError != SnapshotUnpackResult.Ok)
+                if (unzippingError != SnapshotUnpackResult.NoErrors)
                 {
-                    if (unzippingError == SnapshotUnpackResult.FailedFirst)
+                    if (unzippingError == SnapshotUnpackResult.FirstSnapshotCorrupted)
                         throw new ApplicationException(Messages.GetText("FirstSnapshotIsCorrupted"));
                     else
                         throw new ApplicationException(Messages.GetText("SecondSnapshotIsCorrupted"));
@@ -228,7 +228,7 @@ namespace BusinessLayer.Snapshots.Snapshots
 
                 // The external tool's compare starts here and can run alongside the in-process
                 // comparison below. Its results are merged only after Monitor.Wait returns.
-                SnapshotConfiguration.FileRegistryComparing.State = SnapshotConfiguration.ScanState.Running;
+                SnapshotConfiguration.FileRegistryComparing.State = SnapshotConfiguration.ScanState.Scanning;
                 if (snapshotDirPath2 != null)
                 {
                     if (ExternalSnapshotTool.Current.Use)
@@ -240,12 +240,12 @@ namespace BusinessLayer.Snapshots.Snapshots
                     ExternalSnapshotTool.Current.Compare(snapshotDirectory, null);
 
 
-                SnapshotConfiguration.MsiGenComparing.State = SnapshotConfiguration.ScanState.Running;
+                SnapshotConfiguration.MsiGenComparing.State = SnapshotConfiguration.ScanState.Scanning;
                 // Only the categories the external tool does not cover are compared here, so each
                 // category is produced by exactly one side.
                 CompareGenratorSnapshots(snapshot1, snapshot2, diffFile);
 
-                SnapshotConfiguration.MsiGenComparing.State = SnapshotConfiguration.ScanState.Finished;
+                SnapshotConfiguration.MsiGenComparing.State = SnapshotConfiguration.ScanState.Complete;
                 //BW cancelled ? exit
                 if (_backgroundWorker.CancellationPending)
                 {
@@ -280,7 +280,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 }
 
 
-                SnapshotConfiguration.FileRegistryComparing.State = SnapshotConfiguration.ScanState.Finished;
+                SnapshotConfiguration.FileRegistryComparing.State = SnapshotConfiguration.ScanState.Complete;
 
                 if (diffFile.Root == null)
                 {
@@ -403,7 +403,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 // starts from a clean state.
                 ExternalSnapshotTool.Current.Reset();
 
-                SnapshotConfiguration.FilteringProcess.State = SnapshotConfiguration.ScanState.Running;
+                SnapshotConfiguration.FilteringProcess.State = SnapshotConfiguration.ScanState.Scanning;
 
                 //-----------------Filtering files with exclusion list-----------------
                 if (exclusionList != null && exclusionList.Count > 0)
@@ -418,7 +418,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 if (_backgroundWorker.CancellationPending || SnapshotConfiguration.AbortSnapshoting)
                     return;
 
-                SnapshotConfiguration.FilteringProcess.State = SnapshotConfiguration.ScanState.Finished;
+                SnapshotConfiguration.FilteringProcess.State = SnapshotConfiguration.ScanState.Complete;
 
 
                 //-----------------Loading multistring appended and packages--
@@ -492,7 +492,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                     ZlpPathHelper.Combine(snapshotDirPath, "permission_snapshot_" + 2 + ".xml") :
                     ZlpPathHelper.Combine(snapshotDirPath2, "permission_snapshot_" + 1 + ".xml");
 
-                SnapshotConfiguration.PermissionsComparing.State = SnapshotConfiguration.ScanState.Running;
+                SnapshotConfiguration.PermissionsComparing.State = SnapshotConfiguration.ScanState.Scanning;
                 // The permission diff is computed only when both lists exist. Otherwise the diff
                 // file is saved without permissions.
                 if (ZlpIOHelper.FileExists(priviledgesPath1) && ZlpIOHelper.FileExists(priviledgesPath2))
@@ -509,7 +509,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                     // two stay consistent.
                     diffToSave.ExcludePermsForExclResources();
                 }
-                SnapshotConfiguration.PermissionsComparing.State = SnapshotConfiguration.ScanState.Finished;
+                SnapshotConfiguration.PermissionsComparing.State = SnapshotConfiguration.ScanState.Complete;
 
 
                 //-----------------Saving machine configuration-----------------

@@ -54,7 +54,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 drive.State = ScanState.Scanning;
                 var driveRoot = drive.Name.EndsWith("\\") ? drive.Name : drive.Name + "\\";
                 EnumFiles(driveRoot, localDrives, snapshotId, driveRoot);
-                drive.State = ScanState.Scanned;
+                drive.State = ScanState.Complete;
             }
             Log.Debug("------> Files are listed.");
         }
@@ -103,7 +103,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 {
                     Log.Debug(ex.Message + "\\n" + ex.StackTrace);
                 }
-                registryRoot.State = ScanState.Scanned;
+                registryRoot.State = ScanState.Complete;
             }
             Log.Debug("------> Registry is listed.");
         }

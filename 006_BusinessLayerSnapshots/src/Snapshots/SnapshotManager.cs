@@ -170,14 +170,14 @@ namespace BusinessLayer.Snapshots.Snapshots
                             {
                                 // The State check makes each section run at most once across loop
                                 // passes, even though the loop repeats every 200 ms.
-                                if (SnapshotConfiguration.ServicesSnapshot.IsSelected && SnapshotConfiguration.ServicesSnapshot.State == ScanState.NotScanned && !SnapshotConfiguration.AbortSnapshoting)
+                                if (SnapshotConfiguration.ServicesSnapshot.IsSelected && SnapshotConfiguration.ServicesSnapshot.State == ScanState.None && !SnapshotConfiguration.AbortSnapshoting)
                                 {
                                     SnapshotConfiguration.ServicesSnapshot.State = ScanState.Scanning;
                                     CreateServices(snapshotId, root);
-                                    SnapshotConfiguration.ServicesSnapshot.State = ScanState.Scanned;
+                                    SnapshotConfiguration.ServicesSnapshot.State = ScanState.Complete;
                                 }
 
-                                if (SnapshotConfiguration.DevicesSnapshot.IsSelected && SnapshotConfiguration.DevicesSnapshot.State == ScanState.NotScanned && !SnapshotConfiguration.AbortSnapshoting)
+                                if (SnapshotConfiguration.DevicesSnapshot.IsSelected && SnapshotConfiguration.DevicesSnapshot.State == ScanState.None && !SnapshotConfiguration.AbortSnapshoting)
                                 {
                                     SnapshotConfiguration.DevicesSnapshot.State = ScanState.Scanning;
 
@@ -190,17 +190,17 @@ namespace BusinessLayer.Snapshots.Snapshots
                                     if (!SnapshotConfiguration.AbortSnapshoting && SnapshotConfiguration.DevicesSnapshot.IsSelected && SnapshotConfiguration.DevicesSnapshot.State == ScanState.Scanning)
                                         CreateNetworkDrives (snapshotId, root);
                                     else
-                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.NotScanned;
+                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.None;
 
                                     if (!SnapshotConfiguration.AbortSnapshoting && SnapshotConfiguration.DevicesSnapshot.IsSelected && SnapshotConfiguration.DevicesSnapshot.State == ScanState.Scanning)
                                         CreateNetworkAdapters(snapshotId, root);
                                     else
-                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.NotScanned;
+                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.None;
 
                                     // Scanned is set only when every device step ran; a step
                                     // skipped partway leaves the state at NotScanned.
                                     if (SnapshotConfiguration.DevicesSnapshot.State == ScanState.Scanning)
-                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.Scanned;
+                                        SnapshotConfiguration.DevicesSnapshot.State = ScanState.Complete;
                                 }
 
                                 // The semaphor is shared with the external multi snapshot tool,
@@ -223,7 +223,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                                         semaphor.RegistryPermissionScan = true;
                                     }
                                 }
-                                if (!SnapshotTools.ExternalSnapshotTool.Current.IsPermissionSnapshotExternal && SnapshotConfiguration.PermissionsSnapshot.IsSelected && SnapshotConfiguration.PermissionsSnapshot.State == ScanState.NotScanned)
+                                if (!SnapshotTools.ExternalSnapshotTool.Current.IsPermissionSnapshotExternal && SnapshotConfiguration.PermissionsSnapshot.IsSelected && SnapshotConfiguration.PermissionsSnapshot.State == ScanState.None)
                                 {
                                     ScanPermissions(snapshotDirPath, snapshotId);
                                 }
@@ -273,7 +273,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                     var strMgsnPath = GeneralConfiguration.IsSysTracer ? pathForResult : pathForResult + "\\snapshot" + snapshotId + ".mgsn";
 
                     var sevenZipErrCode = SevenZip.ZipContent(snapshotDirPath, strMgsnPath, SevenZip.CompressionLevel.Normal);
-                    (SnapshotConfiguration.ZippingProcess).State = ScanState.Scanned;
+                    (SnapshotConfiguration.ZippingProcess).State = ScanState.Complete;
 
                     // A failed archive is removed so the existence checks on later runs do not
                     // treat it as a finished snapshot.
@@ -346,7 +346,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                 (SnapshotConfiguration.DeletingTrashProcess).State = ScanState.Scanning;
                 thread3.Start();
                 resetEventDelitingFinished.WaitOne();
-                (SnapshotConfiguration.DeletingTrashProcess).State = ScanState.Scanned;
+                (SnapshotConfiguration.DeletingTrashProcess).State = ScanState.Complete;
             }
         }
         #endregion

@@ -104,7 +104,7 @@ namespace MSIGenerator.Tests.BusinessLayer
         {
             AssertStopsAt("BusinessLayer.Configurations.ProfileConfiguration", () => table.WriteToMSIDB(handle));
             foreach (var record in records)
-                Assert.Equal(MSIERROR.MSI_OK, record.WriteToMSIDB(handle));
+                Assert.Equal(MSIERROR.ERROR_SUCCESS, record.WriteToMSIDB(handle));
         }
 
         private static List<Dictionary<string, object>> Rows(Msi msi, string table)
@@ -157,7 +157,7 @@ namespace MSIGenerator.Tests.BusinessLayer
                 Write(facade.Handle, DB.Directory, DB.Directory.Values);
                 Write(facade.Handle, DB.Component, DB.Component.Values);
                 Write(facade.Handle, DB.Registry, DB.Registry.Values);
-                Assert.Equal(MSIERROR.MSI_OK, facade.Commit());
+                Assert.Equal(MSIERROR.ERROR_SUCCESS, facade.Commit());
             }
 
             var msi = new Msi();

@@ -86,7 +86,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                 converter.ConversionProgressChanged -= MgpToAppVConverterOnConversionProgressChanged;
                 // Any result other than Success is reported with the same generic message at Info
                 // level.
-                if (result == ConversionResults.Success)
+                if (result == ConversionResults.NoErrors)
                 {
                     Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Debug, string.Format(Messages.GetText("OperationSuccessfully"))));
                 }

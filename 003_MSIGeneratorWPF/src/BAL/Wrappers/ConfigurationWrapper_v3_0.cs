@@ -495,17 +495,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     // Inclusion is shown as the text "Inclusion" or "Exclusion" because Persist
                     // converts it back by comparing against that text.
-                    appSettingRegExps.Add(new RegularExpression(RegExpType.FileList, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
+                    appSettingRegExps.Add(new RegularExpression(RegExpType.AppSetting, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
                 }
                 iniFileRegExps = new DispatchedObservableCollection<RegularExpression>();
                 foreach (SnapshotConfiguration.RegExpData exp in _iniFileRegExps)
                 {
-                    iniFileRegExps.Add(new RegularExpression(RegExpType.IniFileList, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
+                    iniFileRegExps.Add(new RegularExpression(RegExpType.IniFiles, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
                 }
                 appendedFileRegExps = new DispatchedObservableCollection<RegularExpression>();
                 foreach (SnapshotConfiguration.RegExpData exp in _appendedFileRegExps)
                 {
-                    appendedFileRegExps.Add(new RegularExpression(RegExpType.AppendedIniFileList, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
+                    appendedFileRegExps.Add(new RegularExpression(RegExpType.AppendedFiles, exp.IsInclusion ? "Inclusion" : "Exclusion", exp.AppliedTo, exp.Value, exp.Description));
                 }
                 UpdateProfiles();
                 UpdateExcList();

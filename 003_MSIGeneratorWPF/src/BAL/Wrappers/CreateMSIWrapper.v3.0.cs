@@ -24,8 +24,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public enum CreateMsiTabs
 		{
             File,
-            Registry,
-            FileSystem = File
+            Registry
 		}
 
         public enum SortDirectionType

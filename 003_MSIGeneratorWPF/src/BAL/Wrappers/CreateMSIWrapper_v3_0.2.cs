@@ -776,8 +776,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         public void UpdateFileInfo()
         {
-            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Incl);
-            ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Excl);
+            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+            ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
         }
 
         /// <summary>
@@ -786,8 +786,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         public void UpdateRegistryInfo()
         {
-            InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Incl);
-            ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Excl);
+            InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
+            ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclude);
         }
 
         public void Sort(string sortBy, string headerType)

@@ -92,7 +92,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 case TNode.NodeType.File:
                     tabIndex = 0;
                     break;
-                case TNode.NodeType.Key:
+                case TNode.NodeType.RegKey:
                     tabIndex = 1;
                     break;
             }
@@ -106,7 +106,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             var nameText = string.Empty;
             switch (SelectedItem.DiffFileNode.ItemType)
             {
-                case TNode.NodeType.Key:
+                case TNode.NodeType.RegKey:
                 case TNode.NodeType.Directory:
                     locationText = SelectedItem.ParentFullPath;
                     // An empty name becomes the match-all pattern ".*", so a root key or folder
@@ -434,11 +434,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
                     GeneralConfiguration.DiffFileModel = diffModel;
 
-                    InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Incl);
-                    ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Excl);
+                    InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+                    ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
 
-                    InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Incl);
-                    ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Excl);
+                    InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
+                    ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclude);
 
                     // Trees are built before the lists because both list sets are flattened from
                     // these trees.

@@ -58,11 +58,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 						// state is never shown.
 						if (item.IsChecked && item.Name.Equals("Modified"))
 						{
-							stateIncl.Add(State.F.ToString());
-							stateIncl.Add(State.M.ToString());
+							stateIncl.Add(State.Appended.ToString());
+							stateIncl.Add(State.Changed.ToString());
 						}
-						if (item.IsChecked && item.Name.Equals("Created")) stateIncl.Add(State.N.ToString());
-						if (item.IsChecked && item.Name.Equals("Deleted")) stateIncl.Add(State.D.ToString());
+						if (item.IsChecked && item.Name.Equals("Created")) stateIncl.Add(State.Added.ToString());
+						if (item.IsChecked && item.Name.Equals("Deleted")) stateIncl.Add(State.Removed.ToString());
 					}
 					//columns filtering
 					string dirColumnIncl = this.Headers[HeaderType.Directory].TextFilter;
@@ -139,11 +139,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					{
 						if (item.IsChecked && item.Name.Equals("Modified"))
 						{
-							stateExcl.Add(State.F.ToString());
-							stateExcl.Add(State.M.ToString());
+							stateExcl.Add(State.Appended.ToString());
+							stateExcl.Add(State.Changed.ToString());
 						}
-						if (item.IsChecked && item.Name.Equals("Created")) stateExcl.Add(State.N.ToString());
-						if (item.IsChecked && item.Name.Equals("Deleted")) stateExcl.Add(State.D.ToString());
+						if (item.IsChecked && item.Name.Equals("Created")) stateExcl.Add(State.Added.ToString());
+						if (item.IsChecked && item.Name.Equals("Deleted")) stateExcl.Add(State.Removed.ToString());
 					}
 					//columns filtering
 					string dirColumnExcl = this.Headers[HeaderType.Directory].TextFilterExcl;
@@ -216,11 +216,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					{
 						if (item.IsChecked && item.Name.Equals("Modified"))
 						{
-							stateIncl.Add(State.F.ToString());
-							stateIncl.Add(State.M.ToString());
+							stateIncl.Add(State.Appended.ToString());
+							stateIncl.Add(State.Changed.ToString());
 						}
-						if (item.IsChecked && item.Name.Equals("Created")) stateIncl.Add(State.N.ToString());
-						if (item.IsChecked && item.Name.Equals("Deleted")) stateIncl.Add(State.D.ToString());
+						if (item.IsChecked && item.Name.Equals("Created")) stateIncl.Add(State.Added.ToString());
+						if (item.IsChecked && item.Name.Equals("Deleted")) stateIncl.Add(State.Removed.ToString());
 					}
 					//columns filtering
 					string keyColumnIncl = HeadersRegistry[HeaderType.Key].TextFilter;
@@ -271,11 +271,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					{
 						if (item.IsChecked && item.Name.Equals("Modified"))
 						{
-							stateExcl.Add(State.F.ToString());
-							stateExcl.Add(State.M.ToString());
+							stateExcl.Add(State.Appended.ToString());
+							stateExcl.Add(State.Changed.ToString());
 						}
-						if (item.IsChecked && item.Name.Equals("Created")) stateExcl.Add(State.N.ToString());
-						if (item.IsChecked && item.Name.Equals("Deleted")) stateExcl.Add(State.D.ToString());
+						if (item.IsChecked && item.Name.Equals("Created")) stateExcl.Add(State.Added.ToString());
+						if (item.IsChecked && item.Name.Equals("Deleted")) stateExcl.Add(State.Removed.ToString());
 					}
 					//columns filtering
 					string keyColumnExcl = HeadersRegistry[HeaderType.Key].TextFilterExcl;
@@ -356,8 +356,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					// Drive and hive nodes are top-level entries, and a registry node cannot stay
 					// selected on the Files tab, so the selection falls back to the first included
 					// file item.
-					if (this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Drive || 
-						this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Hive)
+					if (this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory || 
+						this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
 					{
 						this.SelectedItem = null;
 					}

@@ -450,8 +450,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             SetVisibility(null, true, false);
             UpdateIsCheckedForShortcut();
-            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Inc);
-            ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exc);
+            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+            ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
 
             if (ApplicationWrapper.IsAppv5Checked)
             {
@@ -729,7 +729,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         throw new ArgumentException("Path to MSI is invalid");
                     }
-                    if (GeneralConfiguration.PackageType == PackageType.Tra)
+                    if (GeneralConfiguration.PackageType == PackageType.Mst)
                     {
                         throw new ArgumentException("Path to MST is invalid");
                     }
@@ -756,7 +756,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         throw new ArgumentException("Path to MSI is invalid");
                     }
-                    if (GeneralConfiguration.PackageType == PackageType.Tra)
+                    if (GeneralConfiguration.PackageType == PackageType.Mst)
                     {
                         throw new ArgumentException("Path to MST is invalid");
                     }
@@ -770,7 +770,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         throw new Exception("MSI file is Locked");
                     }
-                    if (GeneralConfiguration.PackageType == PackageType.Tra)
+                    if (GeneralConfiguration.PackageType == PackageType.Mst)
                     {
                         throw new Exception("MST file is Locked");
                     }
@@ -808,7 +808,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 MsiMaker.BuildMsi(propertyList);
             }
 
-            if (GeneralConfiguration.PackageType == PackageType.Tra)
+            if (GeneralConfiguration.PackageType == PackageType.Mst)
             {
                 GeneralConfiguration.MsiFileName = ApplicationWrapper.MstFilePath;
                 string msiFilePath;
@@ -913,7 +913,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             foreach (var prop in diffModel.AppSettings.Properties)
             {
                 if (!string.IsNullOrEmpty(prop.Name) &&
-                    (prop.Type != PropertyFound.PropertyFoundType.ChangedVMSI ||
+                    (prop.Type != PropertyFound.PropertyFoundType.VendorMSI ||
                      prop.MSI.Equals(vendorMSIName, StringComparison.OrdinalIgnoreCase)))
                 {
                     properties[prop.Name] = prop.Value;

@@ -193,14 +193,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // registry totals are never refreshed together.
             if (SelectedItem.DiffFileNode is TFile || SelectedItem.DiffFileNode is TDirectory)
             {
-                InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Inclusive);
-                ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclusive);
+                InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+                ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
             }
             
             if (SelectedItem.DiffFileNode is TRegValue || SelectedItem.DiffFileNode is TRegKey)
             {
-                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Inclusive);
-                ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclusive);
+                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
+                ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclude);
             }
             
             // This has to run after the include flags and the header counts are updated, so the
@@ -248,14 +248,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             
             if (SelectedItem.DiffFileNode is TFile || SelectedItem.DiffFileNode is TDirectory)
             {
-                InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Inclusive);
-                ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclusive);
+                InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+                ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
             }
             
             if (SelectedItem.DiffFileNode is TRegValue || SelectedItem.DiffFileNode is TRegKey)
             {
-                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Inclusive);
-                ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclusive);
+                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
+                ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclude);
             }
             
             ListViewFiltering(true, true);
@@ -477,7 +477,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // Resets the overwrite state before the files are added.
             TDirectory.OverwriteReset();
 
-            if (SelectedBranch == null || SelectedBranch.DiffFileNode.ItemType != TNode.NodeType.@Dir)
+            if (SelectedBranch == null || SelectedBranch.DiffFileNode.ItemType != TNode.NodeType.Directory)
                 return;
 
             var currentNode = SelectedBranch.DiffFileNode as TDirectory;
@@ -574,14 +574,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             ListViewFiltering(true, false);
 
             // Get Number of Included File by Extension and size
-            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Inclusive);
+            InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
         }
 
         private void ImportFolder(object args)
         {            
             TDirectory.OverwriteReset();
 
-            if (SelectedBranch == null || SelectedBranch.DiffFileNode.ItemType != TNode.NodeType.@Dir)
+            if (SelectedBranch == null || SelectedBranch.DiffFileNode.ItemType != TNode.NodeType.Directory)
                 return;
 
             var currentNode = SelectedBranch.DiffFileNode as TDirectory;
@@ -700,7 +700,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 ListViewFiltering(true, false);
 
                 // Get Number of Included Keys (regKey and regValue) and Values by type
-                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Inclusive);
+                InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
 
             }
         }
@@ -738,7 +738,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             // The choice offered to the user covers every directory that is not excluded, plus the
             // current item's excluded ancestors, up to but not including the first included one.
-            var ret = diffModel.LocalDrives.GetAllDirectoriesPaths(dir => dir.Included != IncExcl.Exclusive).ToList();
+            var ret = diffModel.LocalDrives.GetAllDirectoriesPaths(dir => dir.Included != IncExcl.Exclude).ToList();
 
             // Add parents up to the first included one
             TreeViewItemShortNew parentElement = currentItem.Parent;

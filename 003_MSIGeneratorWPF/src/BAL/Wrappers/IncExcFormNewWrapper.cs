@@ -224,15 +224,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		public void RegistryVisibility(TRegKey key)
 		{
 			//include visibility
-			if (IsCheckCreated && key.State == State.Created && key.Included == IncExcl.Included)
+			if (IsCheckCreated && key.State == State.Added && key.Included == IncExcl.Include)
 			{
 				key.IsVisibleIncl = true;
 			}
-			else if (IsCheckUpdated && key.State == State.Updated && key.Included == IncExcl.Included)
+			else if (IsCheckUpdated && key.State == State.Changed && key.Included == IncExcl.Include)
 			{
 				key.IsVisibleIncl = true;
 			}
-			else if (IsCheckDeleted && key.State == State.Deleted && key.Included == IncExcl.Included)
+			else if (IsCheckDeleted && key.State == State.Removed && key.Included == IncExcl.Include)
 			{
 				key.IsVisibleIncl = true;
 			}
@@ -242,15 +242,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			}
 
 			//exclude visibility
-			if (IsCheckCreated && key.State == State.Created && key.Included == IncExcl.Excluded)
+			if (IsCheckCreated && key.State == State.Added && key.Included == IncExcl.Exclude)
 			{
 				key.IsVisibleExcl = true;
 			}
-			else if (IsCheckUpdated && key.State == State.Updated && key.Included == IncExcl.Excluded)
+			else if (IsCheckUpdated && key.State == State.Changed && key.Included == IncExcl.Exclude)
 			{
 				key.IsVisibleExcl = true;
 			}
-			else if (IsCheckDeleted && key.State == State.Deleted && key.Included == IncExcl.Excluded)
+			else if (IsCheckDeleted && key.State == State.Removed && key.Included == IncExcl.Exclude)
 			{
 				key.IsVisibleExcl = true;
 			}
@@ -262,15 +262,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var value in key.Values)
 			{
 				//include visibility
-				if (IsCheckCreated && value.State == State.Created && value.Included == IncExcl.Included)
+				if (IsCheckCreated && value.State == State.Added && value.Included == IncExcl.Include)
 				{
 					value.IsVisibleIncl = true;
 				}
-				else if (IsCheckUpdated && value.State == State.Updated && value.Included == IncExcl.Included)
+				else if (IsCheckUpdated && value.State == State.Changed && value.Included == IncExcl.Include)
 				{
 					value.IsVisibleIncl = true;
 				}
-				else if (IsCheckDeleted && value.State == State.Deleted && value.Included == IncExcl.Included)
+				else if (IsCheckDeleted && value.State == State.Removed && value.Included == IncExcl.Include)
 				{
 					value.IsVisibleIncl = true;
 				}
@@ -280,15 +280,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				}
 
 				//exclude visibility
-				if (IsCheckCreated && value.State == State.Created && value.Included == IncExcl.Excluded)
+				if (IsCheckCreated && value.State == State.Added && value.Included == IncExcl.Exclude)
 				{
 					value.IsVisibleExcl = true;
 				}
-				else if (IsCheckUpdated && value.State == State.Updated && value.Included == IncExcl.Excluded)
+				else if (IsCheckUpdated && value.State == State.Changed && value.Included == IncExcl.Exclude)
 				{
 					value.IsVisibleExcl = true;
 				}
-				else if (IsCheckDeleted && value.State == State.Deleted && value.Included == IncExcl.Excluded)
+				else if (IsCheckDeleted && value.State == State.Removed && value.Included == IncExcl.Exclude)
 				{
 					value.IsVisibleExcl = true;
 				}
@@ -307,15 +307,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		public void FileSystemVisible(TDirectory dir)
 		{
 			//include visibility
-			if (IsCheckCreated && dir.State == State.Created && dir.Included == IncExcl.Included)
+			if (IsCheckCreated && dir.State == State.Added && dir.Included == IncExcl.Include)
 			{
 				dir.IsVisibleIncl = true;
 			}
-			else if (IsCheckUpdated && dir.State == State.Updated && dir.Included == IncExcl.Included)
+			else if (IsCheckUpdated && dir.State == State.Changed && dir.Included == IncExcl.Include)
 			{
 				dir.IsVisibleIncl = true;
 			}
-			else if (IsCheckDeleted && dir.State == State.Deleted && dir.Included == IncExcl.Included)
+			else if (IsCheckDeleted && dir.State == State.Removed && dir.Included == IncExcl.Include)
 			{
 				dir.IsVisibleIncl = true;
 			}
@@ -325,15 +325,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			}
 
 			//exclude visibility
-			if (IsCheckCreated && dir.State == State.Created && dir.Included == IncExcl.Excluded)
+			if (IsCheckCreated && dir.State == State.Added && dir.Included == IncExcl.Exclude)
 			{
 				dir.IsVisibleExcl = true;
 			}
-			else if (IsCheckUpdated && dir.State == State.Updated && dir.Included == IncExcl.Excluded)
+			else if (IsCheckUpdated && dir.State == State.Changed && dir.Included == IncExcl.Exclude)
 			{
 				dir.IsVisibleExcl = true;
 			}
-			else if (IsCheckDeleted && dir.State == State.Deleted && dir.Included == IncExcl.Excluded)
+			else if (IsCheckDeleted && dir.State == State.Removed && dir.Included == IncExcl.Exclude)
 			{
 				dir.IsVisibleExcl = true;
 			}
@@ -345,15 +345,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var file in dir.Files)
 			{
 				//include visibility
-				if (IsCheckCreated && file.State == State.Created && file.Included == IncExcl.Included)
+				if (IsCheckCreated && file.State == State.Added && file.Included == IncExcl.Include)
 				{
 					file.IsVisibleIncl = true;
 				}
-				else if (IsCheckUpdated && file.State == State.Updated && file.Included == IncExcl.Included)
+				else if (IsCheckUpdated && file.State == State.Changed && file.Included == IncExcl.Include)
 				{
 					file.IsVisibleIncl = true;
 				}
-				else if (IsCheckDeleted && file.State == State.Deleted && file.Included == IncExcl.Included)
+				else if (IsCheckDeleted && file.State == State.Removed && file.Included == IncExcl.Include)
 				{
 					file.IsVisibleIncl = true;
 				}
@@ -363,15 +363,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				}
 
 				//exclude visibility
-				if (IsCheckCreated && file.State == State.Created && file.Included == IncExcl.Excluded)
+				if (IsCheckCreated && file.State == State.Added && file.Included == IncExcl.Exclude)
 				{
 					file.IsVisibleExcl = true;
 				}
-				else if (IsCheckUpdated && file.State == State.Updated && file.Included == IncExcl.Excluded)
+				else if (IsCheckUpdated && file.State == State.Changed && file.Included == IncExcl.Exclude)
 				{
 					file.IsVisibleExcl = true;
 				}
-				else if (IsCheckDeleted && file.State == State.Deleted && file.Included == IncExcl.Excluded)
+				else if (IsCheckDeleted && file.State == State.Removed && file.Included == IncExcl.Exclude)
 				{
 					file.IsVisibleExcl = true;
 				}
@@ -440,8 +440,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 						if (nodes.Count > 0)
 						{
-							_tvItemsIncl = GetTreeViewItems(nodes[0].ChildNodes, ActionType.Include);
-							_tvItemsExcl = GetTreeViewItems(nodes[0].ChildNodes, ActionType.Exclude);
+							_tvItemsIncl = GetTreeViewItems(nodes[0].ChildNodes, ActionType.Inclusion);
+							_tvItemsExcl = GetTreeViewItems(nodes[0].ChildNodes, ActionType.Exclusion);
 						}
 
 						if (!String.IsNullOrEmpty(typeText))
@@ -460,7 +460,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 		public void MoveItem(TreeViewItemShort item, ActionType actionType)
 		{
-			if (actionType == ActionType.Exclude)
+			if (actionType == ActionType.Exclusion)
 			{
 				this.MoveItem(item, _tvItemsIncl, _tvItemsExcl, actionType);
 			}
@@ -605,8 +605,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 			foreach (var rootKey in tReg.RootKeys)
 			{
-				var treeView = this.BuildRegistryTreeItem(rootKey, ActionType.Include);
-				this.MoveItem(treeView, ActionType.Include);
+				var treeView = this.BuildRegistryTreeItem(rootKey, ActionType.Inclusion);
+				this.MoveItem(treeView, ActionType.Inclusion);
 
 				this.diffModel.Registry.AddKey(rootKey);
 			}
@@ -623,11 +623,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				case DiffType.Registry:
 					if (refreshIncl)
 					{
-						this.TvItemsIncl = GetRegistryTreeViewItemsFromModel(this.diffModel, ActionType.Include);
+						this.TvItemsIncl = GetRegistryTreeViewItemsFromModel(this.diffModel, ActionType.Inclusion);
 					}
 					if (refreshExcl)
 					{
-						this.TvItemsExcl = GetRegistryTreeViewItemsFromModel(this.diffModel, ActionType.Exclude);
+						this.TvItemsExcl = GetRegistryTreeViewItemsFromModel(this.diffModel, ActionType.Exclusion);
 					}
 					break;
 				case DiffType.File:
@@ -635,12 +635,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 					if (refreshIncl)
 					{
 						this.TvItemsIncl = GetFileTreeViewItemsFromModel(this.diffModel.LocalDrives.Drives,
-																ActionType.Include);
+																ActionType.Inclusion);
 					}
 					if (refreshExcl)
 					{
 						this.TvItemsExcl = GetFileTreeViewItemsFromModel(this.diffModel.LocalDrives.Drives,
-																ActionType.Exclude);
+																ActionType.Exclusion);
 					}
 					break;
 			}
@@ -1020,7 +1020,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var file in directory.Files)
 			{
 				if (!this.IsValidAction(file, actType)) continue;
-				if ((actType == ActionType.Include && file.IsVisibleIncl) || (actType == ActionType.Exclude && file.IsVisibleExcl))
+				if ((actType == ActionType.Inclusion && file.IsVisibleIncl) || (actType == ActionType.Exclusion && file.IsVisibleExcl))
 				{
 					if (tvItem.Children == null)
 					{
@@ -1039,7 +1039,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var subDirectory in directory.SubDirectories)
 			{
 				if (!this.IsValidAction(subDirectory, actType)) continue;
-				if ((actType == ActionType.Include && !subDirectory.IsVisibleIncl) || (actType == ActionType.Exclude && !subDirectory.IsVisibleExcl))
+				if ((actType == ActionType.Inclusion && !subDirectory.IsVisibleIncl) || (actType == ActionType.Exclusion && !subDirectory.IsVisibleExcl))
 				{
 					continue;
 				}
@@ -1218,12 +1218,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 										ancestor.Id,
 										ancestor.Name,
 										ancestor.Value,
-										(source.Incl == ActionType.Include) ? ActionType.Include : ancestor.Incl,
+										(source.Incl == ActionType.Inclusion) ? ActionType.Inclusion : ancestor.Incl,
 										ancestor.Act,
 										new DispatchedObservableCollection<TreeViewItemShort>(),
 										0, 0, ancestor.IsExpanded)
 			{ DiffFileNode = ancestor.DiffFileNode };
-			if (source.Incl == ActionType.Include)
+			if (source.Incl == ActionType.Inclusion)
 			{
 				treeViewItem.DiffFileNode.IsIncluded = true;
 			}
@@ -1261,7 +1261,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			for (var i = 0; i < diffNum; i++)
 			{
 				var missingItem = new TreeViewItemShort(item.NodeName, item.Id, item.Name, item.Value,
-										(ActionType.Include), item.Act,
+										(ActionType.Inclusion), item.Act,
 										new DispatchedObservableCollection<TreeViewItemShort>(), 0, 0, item.IsExpanded)
 				{ DiffFileNode = item.DiffFileNode };
 				// Each copied ancestor's model node is marked as included, because an included
@@ -1294,7 +1294,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var dir in dirs)
 			{
 				if (!this.IsValidAction(dir, actionType)) continue;
-				if ((actionType == ActionType.Include && !dir.IsVisibleIncl) || (actionType == ActionType.Exclude && !dir.IsVisibleExcl))
+				if ((actionType == ActionType.Inclusion && !dir.IsVisibleIncl) || (actionType == ActionType.Exclusion && !dir.IsVisibleExcl))
 				{
 					continue;
 				}
@@ -1320,7 +1320,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			foreach (var rootKey in diff.Registry.RootKeys)
 			{
 				if (!this.IsValidAction(rootKey, actionType)) continue;
-				if ((actionType == ActionType.Include && !rootKey.IsVisibleIncl) || (actionType == ActionType.Exclude && !rootKey.IsVisibleExcl))
+				if ((actionType == ActionType.Inclusion && !rootKey.IsVisibleIncl) || (actionType == ActionType.Exclusion && !rootKey.IsVisibleExcl))
 				{
 					continue;
 				}
@@ -1341,7 +1341,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				foreach (var value in registryKey.Values)
 				{
 					if (!this.IsValidAction(value, actionType)) continue;
-					if ((actionType == ActionType.Include && !value.IsVisibleIncl) || (actionType == ActionType.Exclude && !value.IsVisibleExcl))
+					if ((actionType == ActionType.Inclusion && !value.IsVisibleIncl) || (actionType == ActionType.Exclusion && !value.IsVisibleExcl))
 					{
 						continue;
 					}
@@ -1361,7 +1361,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				foreach (var subKey in registryKey.SubKeys)
 				{
 					if (!this.IsValidAction(subKey, actionType)) continue;
-					if ((actionType == ActionType.Include && !subKey.IsVisibleIncl) || (actionType == ActionType.Exclude && !subKey.IsVisibleExcl))
+					if ((actionType == ActionType.Inclusion && !subKey.IsVisibleIncl) || (actionType == ActionType.Exclusion && !subKey.IsVisibleExcl))
 					{
 						continue;
 					}
@@ -1386,7 +1386,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		/// </summary>
 		private bool IsValidAction(TNode node, ActionType actionType)
 		{
-			if (actionType == ActionType.Exclude && node.IsIncluded)
+			if (actionType == ActionType.Exclusion && node.IsIncluded)
 			{
 				if (node is TRegKey)
 				{
@@ -1407,7 +1407,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
 				return false;
 			}
-			if (actionType == ActionType.Include && !node.IsIncluded)
+			if (actionType == ActionType.Inclusion && !node.IsIncluded)
 			{
 				return false;
 			}
@@ -1417,15 +1417,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 		private string GetRegistryValue(TRegValue value)
 		{
 			string valueDisplay;
-			if (value.State == State.Updated)
+			if (value.State == State.Changed)
 			{
 				valueDisplay = !String.IsNullOrEmpty(value.OldText) ? " :: " + value.OldText : string.Empty;
 				valueDisplay += " :: " + value.Text;
 			}
-			else if (value.State == State.AtomicUpdated)
+			else if (value.State == State.Appended)
 			{
 				valueDisplay = value.AppendedText;
-				if (value.AppendType == RegistryAppendType.Back)
+				if (value.AppendType == RegistryAppendType.StringAppendedToBegin)
 				{
 					// The [~] marker shows where the appended part goes: the end for Back, the
 					// front for Front. It is added only if not already present.
@@ -1434,7 +1434,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 						valueDisplay += "[~]";
 					}
 				}
-				else if (value.AppendType == RegistryAppendType.Front)
+				else if (value.AppendType == RegistryAppendType.StringAppendedToEnd)
 				{
 					if (!valueDisplay.StartsWith("[~]"))
 					{
@@ -1546,13 +1546,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				var incl = element.Attributes["incl"] != null
 						? (ActionType)Convert.ToInt32(element.Attributes["incl"].Value)
 						: actionType;
-				if (actionType == ActionType.Include && incl == ActionType.Exclude)
+				if (actionType == ActionType.Inclusion && incl == ActionType.Exclusion)
 					continue;
 				// An included node still appears in the excluded tree when some descendant is
 				// excluded, so the excluded child has a path to hang under. This is a plain text
 				// search of the inner XML for incl="0", so any spacing or quoting other than
 				// exactly that is not matched.
-				if (actionType == ActionType.Exclude && incl == ActionType.Include)
+				if (actionType == ActionType.Exclusion && incl == ActionType.Inclusion)
 				{
 					var xml = element.InnerXml;
 					const string checkString = "incl" + "=" + "\"" + "0" + "\"";
@@ -1807,7 +1807,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 						{
 							// A user/machine group is shown only if at least one var below it has
 							// the incl value this tree wants ("0" for excluded, "1" for included).
-							var authol = actionType == ActionType.Exclude ? "0" : "1";
+							var authol = actionType == ActionType.Exclusion ? "0" : "1";
 							if (element.SelectNodes(".//var[@incl='" + authol + "']").Count > 0)
 							{
 								treeViewItems.Add(new TreeViewItemShort(element.Name, incl, GetTreeViewItems(element.ChildNodes, actionType), nodeId, nodeParentId,
@@ -2633,9 +2633,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				SetRootIds(this._root, 0);
 			}
 			TvItemsIncl.Clear();
-			TvItemsIncl = GetTreeViewItems(_root, ActionType.Include);
+			TvItemsIncl = GetTreeViewItems(_root, ActionType.Inclusion);
 			TvItemsExcl.Clear();
-			TvItemsExcl = GetTreeViewItems(_root, ActionType.Exclude);
+			TvItemsExcl = GetTreeViewItems(_root, ActionType.Exclusion);
 			NodesCount();
 		}
 

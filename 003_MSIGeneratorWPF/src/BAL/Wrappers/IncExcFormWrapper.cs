@@ -54,7 +54,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         node.Attributes["id"].Value,
                         node.Attributes["path"].Value,
                         node.Attributes["path"].Value ,
-                        (ActionType)(node.Attributes["incl"] != null ? Convert.ToInt32(node.Attributes["incl"].Value) : (int)ActionType.Yes),
+                        (ActionType)(node.Attributes["incl"] != null ? Convert.ToInt32(node.Attributes["incl"].Value) : (int)ActionType.Inclusion),
                         "",
                         node.Attributes["si"].Value,
                         GetTreeViewItems(node.ChildNodes, (parents + (string.IsNullOrEmpty(parents) ? "" : (parents.EndsWith(@"\") ? "" : @"\"))
@@ -80,7 +80,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         node.Attributes["id"].Value,
                         node.Attributes["name"].Value,
                         additionalInfo,
-                        "",node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Yes ? ActionType.Yes : ActionType.No) : ActionType.Yes,
+                        "",node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Inclusion ? ActionType.Inclusion : ActionType.Exclusion) : ActionType.Inclusion,
                         "",
                         node.Attributes["si"].Value,
                         null,
@@ -108,7 +108,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         node.Attributes["id"].Value,
                         node.Attributes["name"].Value,
                         descr,
-                        "", node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Yes ? ActionType.Yes : ActionType.No) : ActionType.Yes,
+                        "", node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Inclusion ? ActionType.Inclusion : ActionType.Exclusion) : ActionType.Inclusion,
                         "",
                         node.Attributes["si"].Value,
                         null,
@@ -138,7 +138,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         node.Attributes["id"].Value,
                         node.Attributes["name"].Value,
                         val,
-                        "", node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Yes ? ActionType.Yes : ActionType.No) : ActionType.Yes,
+                        "", node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Inclusion ? ActionType.Inclusion : ActionType.Exclusion) : ActionType.Inclusion,
                         "",
                         node.Attributes["si"].Value,
                         null,
@@ -152,7 +152,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         node.Attributes["id"].Value,
                         node.Attributes["name"].Value,
                         "",
-                        node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Yes ? ActionType.Yes : ActionType.No) : ActionType.Yes,
+                        node.Attributes["incl"] != null ? ((ActionType)Convert.ToInt32(node.Attributes["incl"].Value) == ActionType.Inclusion ? ActionType.Inclusion : ActionType.Exclusion) : ActionType.Inclusion,
                         node.Attributes["cp"] != null ? node.Attributes["cp"].Value : "",
                         node.Attributes["si"].Value,
                         null,
@@ -163,7 +163,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     // machine and user are grouping nodes, and their own name becomes the path
                     // prefix for their children.
-                    items.Add(new TreeViewItem(node.Name, ActionType.Yes, GetTreeViewItems(node.ChildNodes, nodeName), 
+                    items.Add(new TreeViewItem(node.Name, ActionType.Inclusion, GetTreeViewItems(node.ChildNodes, nodeName), 
                         (parents + (string.IsNullOrEmpty(parents) ? "" : @"\") + nodeName).ToUpper()));
                 }
 
@@ -291,7 +291,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
                 if (found && element.Attribute("incl") != null)
                 {
-                    element.Attribute("incl").Value = tv.Incl == ActionType.Yes ? "1" : "0";
+                    element.Attribute("incl").Value = tv.Incl == ActionType.Inclusion ? "1" : "0";
                 }
             }
 
@@ -369,7 +369,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         createMSIWrapper.IsEnableRegistry = regValues.Count() > 0;
                         // Counts assume every value element has an incl attribute, since a missing
                         // one throws here.
-                        createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; 
+                        createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; 
                     }
              }
         }
@@ -390,35 +390,35 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                      case DiffType.File:
                          var files = root.Descendants("file");
                          createMSIWrapper.IsEnableFile = files.Count() > 0;
-                         createMSIWrapper.InclFile = "(" + files.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclFile = "(" + files.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Registry:
                          var regValues = root.Descendants("value");
                          createMSIWrapper.IsEnableRegistry = regValues.Count() > 0;
-                         createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.EnvVar:
                          var envVars = root.Descendants("var");
                          createMSIWrapper.IsEnableEnvVars = envVars.Count() > 0;
-                         createMSIWrapper.InclEnvVars = "(" + envVars.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclEnvVars = "(" + envVars.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.NetworkDrive:
                          var drives = root.Descendants("drive");
                          createMSIWrapper.IsEnableNetDrives = drives.Count() > 0;
-                         createMSIWrapper.InclNetDrives = "(" + drives.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclNetDrives = "(" + drives.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Service:
                          var services = root.Descendants("service");
                          createMSIWrapper.IsEnableServices = services.Count() > 0;
-                         createMSIWrapper.InclServices = "(" + services.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclServices = "(" + services.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Printer:
                          var printers = root.Descendants("printer");
                          var printersDrivers = root.Descendants("printer_driver");
 
                          createMSIWrapper.IsEnablePrinters = printers.Count() + printersDrivers.Count() > 0;
-                         int inclPrinters = printers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count();
-                         int inclPrintDrivers = printersDrivers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count();
+                         int inclPrinters = printers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
+                         int inclPrintDrivers = printersDrivers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
                          createMSIWrapper.InclPrinters = "(" + (inclPrinters + inclPrintDrivers) + ")"; ;
                          break;
                      case DiffType.NetworkCon:
@@ -428,8 +428,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                          var netAdapters = root.Descendants("netAdapter");
 
                          createMSIWrapper.IsEnableNetConns = netConnections.Count() + netAdapters.Count() > 0;
-                         createMSIWrapper.InclNetConns = "(" + (netConnections.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count()
-                             + netAdapters.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Yes).ToString()) == 0).Count()) + ")"; ;
+                         createMSIWrapper.InclNetConns = "(" + (netConnections.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()
+                             + netAdapters.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()) + ")"; ;
                          break;   
                  }
         }       

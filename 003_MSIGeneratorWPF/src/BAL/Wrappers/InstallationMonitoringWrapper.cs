@@ -500,7 +500,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			// and the method returns before Next or the reboot key run.
 			foreach (InstallationMonitoringLogEvent logEvent in installLog)
 			{
-				if (logEvent.Type == InstallationMonitoringLogEvent.LogType.Failed)
+				if (logEvent.Type == InstallationMonitoringLogEvent.LogType.Error)
 				{
 					HasError = true;
 					ErrorText = logEvent.Step;

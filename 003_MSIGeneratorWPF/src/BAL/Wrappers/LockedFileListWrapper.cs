@@ -239,7 +239,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         // This replaces the collection object, so the change handler attached in
                         // the constructor is not attached to the new one.
-                        Errlist = localdrives.GetLockedFiles(null, IncExcl.Included);
+                        Errlist = localdrives.GetLockedFiles(null, IncExcl.Include);
                     }
                 }
             );

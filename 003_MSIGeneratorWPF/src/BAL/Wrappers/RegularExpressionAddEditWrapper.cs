@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
 using BusinessLayer.Common;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
@@ -34,7 +33,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
 
             selectedRegExpType = (int)selected.Type;
-            selectedIncl = selected.Incl == "Inclusion" ? (int)ActionType.Inclusion : (int)ActionType.Exclusion;
+            selectedIncl = selected.Incl == ActionType.Inclusion.ToString() ? (int)ActionType.Inclusion : (int)ActionType.Exclusion;
             selectedAppliedTo = AppliedToIndex(selected.AppliedTo);
             regExp = selected.RegExp;
             description = selected.Description;
@@ -45,7 +44,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         public string[] RegExpTypes
         {
-            get { return ValueNames(typeof(RegExpType)); }
+            get { return Enum.GetNames(typeof(RegExpType)); }
         }
 
         /// <summary>
@@ -53,25 +52,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         public string[] Inclusions
         {
-            get { return ValueNames(typeof(ActionType)); }
+            get { return Enum.GetNames(typeof(ActionType)); }
         }
 
         /// <summary>
-        /// What a rule of the edited list can apply to. For shortcut rules the dialog saves the
-        /// entry of Enum.GetValues at the chosen index, so the list is that array; the other lists
-        /// save the name of the value equal to the index.
+        /// What a rule of the edited list can apply to, in value order. For shortcut rules the
+        /// dialog saves the entry of Enum.GetValues at the chosen index; the other lists save the
+        /// name of the value equal to the index.
         /// </summary>
         public string[] AppliedToTypes
         {
-            get
-            {
-                if (formType == RegExpType.Shortcuts)
-                {
-                    return Enum.GetValues(typeof(AppliedToTypeForShotcuts)).Cast<object>().Select(value => value.ToString()).ToArray();
-                }
-
-                return ValueNames(AppliedToEnum());
-            }
+            get { return Enum.GetNames(AppliedToEnum()); }
         }
 
         public int SelectedRegExpType
@@ -131,7 +122,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             switch (formType)
             {
-                case RegExpType.FileTypes:
+                case RegExpType.FileExtension:
                     return typeof(AppliedToTypeForFileExtension);
                 case RegExpType.Shortcuts:
                     return typeof(AppliedToTypeForShotcuts);
@@ -162,19 +153,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
 
             return Convert.ToInt32(value);
-        }
-
-        /// <summary>
-        /// One name per value of the enum, in value order: the name declared first, since the
-        /// enums also have other names for the same values.
-        /// </summary>
-        private static string[] ValueNames(Type enumType)
-        {
-            return enumType.GetFields(BindingFlags.Public | BindingFlags.Static)
-                .GroupBy(field => Convert.ToInt64(field.GetValue(null)))
-                .OrderBy(group => group.Key)
-                .Select(group => group.First().Name)
-                .ToArray();
         }
     }
 }

@@ -199,7 +199,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // open leaves the startup entry in place.
             this.RemoveRunOnceKey();
             GeneralConfiguration.DiffFileLocation = msiGenProjectPath;
-            Pools.Show(FormName.CreateMSI);
+            Pools.Show(FormName.CreateMSINew);
 
             Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
             selectModeNew.Hide();
@@ -403,7 +403,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     }
 
                     GeneralConfiguration.DiffFileLocation = ofd.FileName;
-                    Pools.Show(FormName.CreateMSI);
+                    Pools.Show(FormName.CreateMSINew);
 
                     Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
                     selectModeNew.Hide();
@@ -411,7 +411,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     this.UpdateDataAfterOpenCreateMsiForm(ofd.FileName);
 
                     // After UpdateDataAfterOpenCreateMsiForm only now we can get actual data from createMSiNewForm to update recent projects list 
-                    CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+                    CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSIWrapper;
                     if (createMsiNewWrapper == null)
                     {
                         return;
@@ -430,7 +430,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // If 'CreateMSiNew' form was left in bad state, then it's HomeScreen should be shown after opening it
             if (GeneralConfiguration.CreateMsiNewFormHasProblem)
             {
-                CreateMSIWrapper createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+                CreateMSIWrapper createMsiWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSIWrapper;
                 if (createMsiWrapper != null)
                 {
                     createMsiWrapper.HomeScreen(null);
@@ -476,7 +476,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 }
 
                 GeneralConfiguration.DiffFileLocation = SnapShotList[index].FullName;
-                Pools.Show(FormName.CreateMSI);
+                Pools.Show(FormName.CreateMSINew);
 
                 Window selectModeNew = Pools.Forms[FormName.SelectModeNew];
                 selectModeNew.Hide();
@@ -484,7 +484,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 this.UpdateDataAfterOpenCreateMsiForm(SnapShotList[index].FullName);
 
                 // After UpdateDataAfterOpenCreateMsiForm only now we can get actual data from createMSiNewForm to update recent projects list 
-                CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+                CreateMSIWrapper createMsiNewWrapper = Pools.GetWrapper(FormName.CreateMSINew) as CreateMSIWrapper;
                 if (createMsiNewWrapper == null)
                 {
                     return;

@@ -129,11 +129,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 // DiffFileLocation has to be set before the editor is shown, since the editor
                 // reads the current project from it.
                 GeneralConfiguration.DiffFileLocation = diffPath;
-                Pools.Show(FormName.CreateMSI);
+                Pools.Show(FormName.CreateMSI_v3_0);
                 Window forms = Pools.Forms[FormName.SelectPackagingMetod];
                 forms.Hide();
 
-                CreateMSIWrapper createMSIWrap = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+                CreateMSIWrapper_v3_0 createMSIWrap = Pools.GetWrapper(FormName.CreateMSI_v3_0) as CreateMSIWrapper_v3_0;
                 if (createMSIWrap == null)
                     return;
 

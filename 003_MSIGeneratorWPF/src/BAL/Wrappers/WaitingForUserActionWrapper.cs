@@ -880,7 +880,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 GeneralConfiguration.PackageName = value;
                 var mWrapper = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
-                if (mWrapper != null && ExternalSnapshotTool.PackagingMethod == ExternalSnapshotTool.PackagingMethodEnum.SD)
+                if (mWrapper != null && ExternalSnapshotTool.PackagingMethod == ExternalSnapshotTool.PackagingMethodEnum.Snapshotting)
                 {
                     mWrapper.CreateRunOnceKey("msi");
                 }
@@ -1356,7 +1356,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     this.transformUpdateAddRegistry = value;
                     ProfileSettingsHelper.SaveOneProperty(this.Profiles[this.SelectedProfile].Path, "TransformUpdateAddRegistry", value.ToString(CultureInfo.InvariantCulture));
-                    ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.AddReg] = value;
+                    ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.AddRegistry] = value;
                     this.OnPropertyChanged("TransformUpdateAddRegistry");
                 }
             }
@@ -1444,7 +1444,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     this.transformUpdateUpdateRegistry = value;
                     ProfileSettingsHelper.SaveOneProperty(this.Profiles[this.SelectedProfile].Path, "TransformUpdateUpdateRegistry", value.ToString(CultureInfo.InvariantCulture));
-                    ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.UpdateReg] = value;
+                    ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.UpdateRegistry] = value;
                     this.OnPropertyChanged("TransformUpdateUpdateRegistry");
                 }
             }
@@ -1464,9 +1464,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 switch (ExternalSnapshotTool.PackagingMethod)
                 {
-                    case ExternalSnapshotTool.PackagingMethodEnum.SD:
+                    case ExternalSnapshotTool.PackagingMethodEnum.Snapshotting:
                         return Messages.GetText("CreatePackageSnapshottingTitle");
-                    case ExternalSnapshotTool.PackagingMethodEnum.MF:
+                    case ExternalSnapshotTool.PackagingMethodEnum.Monitoring:
                         return Messages.GetText("CreatePackageMonitoringTitle");
                     default:
                         return Messages.GetText("CreatePackageCompareSnapshotsTitle");
@@ -2040,8 +2040,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             this.TransformUpdateFeatures = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.Features];
             this.TransformUpdateUpdateFiles = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.UpdateFiles];
             this.TransformUpdateAddFiles = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.AddFiles];
-            this.TransformUpdateAddRegistry = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.AddReg];
-            this.TransformUpdateUpdateRegistry = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.UpdateReg];
+            this.TransformUpdateAddRegistry = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.AddRegistry];
+            this.TransformUpdateUpdateRegistry = ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.UpdateRegistry];
 
             // Old profiles do not have Code Page property
             this.CodePage = ProfileConfiguration.CurrentProfile.CodePage.ToString(CultureInfo.InvariantCulture);

@@ -233,7 +233,7 @@ namespace MsiGenerator.Configuration
             ReplaceElement(root, new XElement("ShortcutRegExp",
                 profile.Shortcuts.Select(shortcut => new XElement("Shortcut",
                     new XAttribute("Type", shortcut.Type.ToString()),
-                    new XAttribute("Action", shortcut.Action == ActionType.Inclusion ? "Inclusion" : "Exclusion"),
+                    new XAttribute("Action", shortcut.Action.ToString()),
                     new XAttribute("AppliedTo", shortcut.AppliedTo ?? string.Empty),
                     new XAttribute("RegExp", shortcut.RegExp ?? string.Empty),
                     new XAttribute("Description", shortcut.Description ?? string.Empty)))));

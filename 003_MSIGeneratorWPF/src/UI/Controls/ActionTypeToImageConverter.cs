@@ -43,21 +43,21 @@ namespace MSIGeneratorWPF.UI.Controls
 
             // File and FolderLink nodes get folder-style icons; these three checks must run before
             // the generic state checks, or those would match first.
-            if ((nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.File || nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.FolderLink) && nodeState == State.Edited)
+            if ((nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.File || nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.FolderLink) && nodeState == State.Changed)
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_edited_16x16.png", UriKind.Relative));
 
 			if ((nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.File || nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.FolderLink) && nodeState == State.Added)
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_added_16x16.png", UriKind.Relative));
 
-			if ((nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.File || nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.FolderLink) && nodeState == State.Deleted)
+			if ((nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.File || nodeType == BusinessLayer.TreeProcessing.ImportExport.TNode.NodeType.FolderLink) && nodeState == State.Removed)
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_deleted_16x16.png", UriKind.Relative));
 
 			if ((nodeState == State.Added))
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_plus_16x16.png", UriKind.Relative));
-			if ((nodeState == State.Deleted))
+			if ((nodeState == State.Removed))
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_delete_16x16.png", UriKind.Relative));
 			// Replaced shares the edit icon.
-			if ((nodeState == State.Edited || nodeState == State.Replaced))
+			if ((nodeState == State.Changed || nodeState == State.Changed))
 				return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_edit_16x16.png", UriKind.Relative));
 
 			return null;

@@ -79,7 +79,7 @@ namespace MSIGeneratorWPF.UI.Settings
             // boxes update the item without code.
             this.DataContext = this.Item;
 
-            var actions = new DispatchedObservableCollection<ActionType> { ActionType.INCLUDE, ActionType.EXCLUDE };
+            var actions = new DispatchedObservableCollection<ActionType> { ActionType.Inclusion, ActionType.Exclusion };
 
             this.cmdAction.ItemsSource = actions;
             // The action is only read back from the combo box in btnOk_Click, so changing it and

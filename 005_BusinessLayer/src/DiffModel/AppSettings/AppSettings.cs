@@ -201,23 +201,23 @@ namespace BusinessLayer.DiffModel.AppSettings
 
             foreach (
                 var appSettingsRegExp in
-                    SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclude))
+                    SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclusion))
             {
                 // Any exclude expression matching makes the whole value yield nothing, whatever
                 // the include expressions say.
-                if (appSettingsRegExp.RegExp.IsMatch(appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.Name ? name : value))
+                if (appSettingsRegExp.RegExp.IsMatch(appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.ValueName ? name : value))
                 {
                     return result;
                 }
             }
 
-            foreach (var appSettingsRegExp in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Include))
+            foreach (var appSettingsRegExp in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Inclusion))
             {
                 MatchCollection matches =
-                    appSettingsRegExp.RegExp.Matches(appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.Name ? name : value);
+                    appSettingsRegExp.RegExp.Matches(appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.ValueName ? name : value);
                 // A name-based match takes the whole trimmed value as the setting; a value-based
                 // one takes each matched fragment.
-                if (appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.Name && matches.Count > 0)
+                if (appSettingsRegExp.AppliedTo == AppliedToTypeForAppSetting.ValueName && matches.Count > 0)
                 {
                     // Properties are deduplicated by trimmed value, so the same value found in
                     // several places shares one property and one ID.

@@ -336,7 +336,7 @@ namespace BusinessLayer.Tables.Core
                 {
                     // Set after AddRecord because the four-argument overload takes fixed
                     // attributes; AddedRecord is the row that was just created.
-                    AddedRecord.Attributes |= ComponentAttributes.Is64;
+                    AddedRecord.Attributes |= ComponentAttributes.Win64;
                 }
                 var f = DB.Feature.ContainsKey(new Identifier(ProfileConfiguration.CurrentProfile.UserPartFeatureName, false))
                             ? DB.Feature[ProfileConfiguration.CurrentProfile.UserPartFeatureName].Feature
@@ -373,7 +373,7 @@ namespace BusinessLayer.Tables.Core
                         new Identifier(directory, false),
                         (ComponentAttributes) attribute,
                         new Condition(condition),
-                        new Identifier(keyPath, false)) {PersistAction = RecordAction.Irrelevant};
+                        new Identifier(keyPath, false)) {PersistAction = RecordAction.Not};
 
                     Add(comp, newCompRecord);
                 }
@@ -538,7 +538,7 @@ namespace BusinessLayer.Tables.Core
 
                     // Only rows imported unchanged are promoted to Update; new or deleted rows
                     // keep their action.
-                    if (component.PersistAction == RecordAction.Irrelevant)
+                    if (component.PersistAction == RecordAction.Not)
                     {
                         component.PersistAction = RecordAction.Update;
                     }
@@ -561,7 +561,7 @@ namespace BusinessLayer.Tables.Core
                 {
                     component.KeyPath = matchRegistry.Registry;
 
-                    if (component.PersistAction == RecordAction.Irrelevant)
+                    if (component.PersistAction == RecordAction.Not)
                     {
                         component.PersistAction = RecordAction.Update;
                     }

@@ -39,7 +39,7 @@ namespace BusinessLayer.Tables.Core
         {
             // Level 0 and 32767 are excluded, so features that are disabled, or were disabled by
             // Parse, are never picked.
-            var featureRecords = Values.Where(el => !el.HasCondition && String.IsNullOrEmpty(el.Feature_Parent) && el.Level > 0 && el.Level < 32767 && el.PersistAction == RecordAction.None).ToList();
+            var featureRecords = Values.Where(el => !el.HasCondition && String.IsNullOrEmpty(el.Feature_Parent) && el.Level > 0 && el.Level < 32767 && el.PersistAction == RecordAction.Not).ToList();
             if (featureRecords.Count == 0)
             {
                 return null;
@@ -80,7 +80,7 @@ namespace BusinessLayer.Tables.Core
             // feature needed. isChild then makes the machine features its children.
             foreach (var item in DB.Registry.Where(item=>item.Value.PersistAction == RecordAction.Create))
             {
-                if (item.Value.PersistAction != RecordAction.None
+                if (item.Value.PersistAction != RecordAction.Not
                     && item.Value.Root == RegistryRoots.HKCU
                     && suitableFeature == null)
                 {
@@ -93,7 +93,7 @@ namespace BusinessLayer.Tables.Core
             {
                 foreach (var item in DB.File.Where(item => item.Value.PersistAction == RecordAction.Create))
                 {
-                    if (item.Value.PersistAction != RecordAction.None
+                    if (item.Value.PersistAction != RecordAction.Not
                         && DB.Directory.IsPerUser(DB.Component[item.Value.Component_].Directory)
                         && suitableFeature == null)
                     {
@@ -142,7 +142,7 @@ namespace BusinessLayer.Tables.Core
                 {
                    foreach (var fr in DB.Feature.Values)
                    {
-                       if (fr.PersistAction != RecordAction.None && fr.Feature != DB.Feature[userPartFeatureName].Feature)
+                       if (fr.PersistAction != RecordAction.Not && fr.Feature != DB.Feature[userPartFeatureName].Feature)
                        {
                            fr.Feature_Parent = DB.Feature[userPartFeatureName].Feature;
                        }
@@ -218,7 +218,7 @@ namespace BusinessLayer.Tables.Core
                     var directory = new Identifier(strDirectory);
                     var feaRec = new FeatureRecord(feature_, feature_parent, strTitle, strDescription, display ?? 0,
                                                    level, directory, (FeatureAttributes)attributes, hasCondition, componentCount);
-                    feaRec.PersistAction = RecordAction.None;
+                    feaRec.PersistAction = RecordAction.Not;
                     // Features the user disabled are marked for deletion and given level 32767,
                     // which also keeps them out of reuse.
                     if (ProfileConfiguration.CurrentProfile.TransformUpdateOptions[TransformUpdate.Features]

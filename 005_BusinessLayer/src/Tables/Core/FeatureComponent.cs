@@ -78,7 +78,7 @@ namespace BusinessLayer.Tables.Core
             }
             foreach (var component in DB.Component.Values)
             {
-                if (component.PersistAction != RecordAction.None
+                if (component.PersistAction != RecordAction.Not
                     && component.PersistAction != RecordAction.Delete)
                 {
 
@@ -95,7 +95,7 @@ namespace BusinessLayer.Tables.Core
                                     && DB.Registry[component.KeyPath] != null
                                     && DB.Registry[component.KeyPath].Root == RegistryRoots.HKCU));
                     bool isUserIni = DB.ODBCDataSource.GetRegistration(component.Component)
-                                                    == ODBCDataSourceRegistration.user;
+                                                    == ODBCDataSourceRegistration.User;
 
 
                     // Components whose id starts with "activesetup" are never placed in the
@@ -170,7 +170,7 @@ namespace BusinessLayer.Tables.Core
             {
                 foreach (var fr in DB.Feature.Values)
                 {
-                    if (fr.PersistAction != RecordAction.None 
+                    if (fr.PersistAction != RecordAction.Not 
                         && fr.Feature != DB.Feature[userPartFeatureName].Feature)
                     {
                         fr.Feature_Parent = DB.Feature[userPartFeatureName].Feature;
@@ -191,7 +191,7 @@ namespace BusinessLayer.Tables.Core
                     var feature = new Identifier(strFeature);
                     var component = new Identifier(strComponent);
                     var feacomprec = new FeatureComponentRecord(feature, component)
-                                         {PersistAction = RecordAction.None};
+                                         {PersistAction = RecordAction.Not};
                     var feacomprec_key = new FeatureComponentKey(feacomprec);
                     Add(feacomprec_key, feacomprec);
                 }

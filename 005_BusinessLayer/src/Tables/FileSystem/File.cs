@@ -219,7 +219,7 @@ namespace BusinessLayer.Tables.FileSystem
                     // A file already added to the database at the same destination path, compared
                     // case-insensitively, is not added again. With UpdateFiles enabled it is
                     // updated in place, and either way it is excluded from the new component.
-                    var restFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Add &&
+                    var restFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Create &&
                         item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase)).Value;
 
                     if (restFileRecord != null)
@@ -391,7 +391,7 @@ namespace BusinessLayer.Tables.FileSystem
 
                     var fileRecord = new FileRecord(fileId, componentId, fileName, fileSize, version, language,
                                                     attributes.HasValue ? attributes.Value : (short)0, sequence, realPath,
-                                                    RecordAction.Add, is64BitComponent);
+                                                    RecordAction.Create, is64BitComponent);
 
                     // An empty Language column is filled with the value returned for a null path.
                     if (string.IsNullOrEmpty(language))
@@ -419,7 +419,7 @@ namespace BusinessLayer.Tables.FileSystem
             {
                 // checking file and component
                 var destinationPath = parentFolder + "\\" + file.Name;
-                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Add &&
+                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Create &&
                     item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase));
 
                 if (existingFileRecord.Key != null)
@@ -465,7 +465,7 @@ namespace BusinessLayer.Tables.FileSystem
             foreach (var exec in execFiles)
             {
                 var destinationPath = parentFolder + "\\" + exec.Name;
-                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Add &&
+                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Create &&
                     item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase));
 
                 if (existingFileRecord.Key != null)
@@ -643,7 +643,7 @@ namespace BusinessLayer.Tables.FileSystem
             foreach (FileInfo fileInfo in manifestFiles)
             {
                 var destinationPath = parentFolder + "\\" + fileInfo.Name;
-                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Add &&
+                var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Create &&
                     item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase));
 
                 if (existingFileRecord.Key != null)
@@ -816,7 +816,7 @@ namespace BusinessLayer.Tables.FileSystem
                 foreach (var fileInfo in helpFileGroup)
                 {
                     var destinationPath = parentFolder + "\\" + fileInfo.Name;
-                    var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Add &&
+                    var existingFileRecord = DB.File.FirstOrDefault(item => item.Value.PersistAction == RecordAction.Create &&
                         item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase));
 
                     if (existingFileRecord.Value != null)

@@ -201,7 +201,7 @@ namespace BusinessLayer.Tables.FileSystem
 
 				// Only a change to Add refreshes the compression bits; other actions leave the
 				// current Attributes as they are.
-				if (persistAction == RecordAction.Add)
+				if (persistAction == RecordAction.Create)
 					UpdateCompressedAttributes();
 			}
 		}
@@ -416,7 +416,7 @@ namespace BusinessLayer.Tables.FileSystem
 				return msiAttributes;
 			}
 
-			msiAttributes |= (attributes & Native.FileAttributes.Readonly) != 0
+			msiAttributes |= (attributes & Native.FileAttributes.ReadOnly) != 0
 			                 	? FileAttributes.msidbFileAttributesReadOnly
 			                 	: FileAttributes.Empty;
 

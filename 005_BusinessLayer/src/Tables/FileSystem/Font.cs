@@ -43,7 +43,7 @@ namespace BusinessLayer.Tables.FileSystem
             if (checkRegistry)
             {
                 var fontsRegistryRecord = DB.Registry.Values
-                    .Where(rec => rec.Root == RegistryRoots.HKEY_LOCAL_MACHINE && string.Equals(rec.Key.ToString(),
+                    .Where(rec => rec.Root == RegistryRoots.HKLM && string.Equals(rec.Key.ToString(),
                         @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts", StringComparison.InvariantCultureIgnoreCase))
                     .FirstOrDefault(registryRecord => string.Equals(registryRecord.RealValueCut, file.SetPath, 
                         StringComparison.InvariantCultureIgnoreCase));
@@ -301,7 +301,7 @@ namespace BusinessLayer.Tables.FileSystem
             CabsSize = 0;
             // Work is needed only for added or modified files that go into a cabinet, or for files
             // extracted from merge modules.
-            if (DB.File.Any(row => ((row.Value.PersistAction == RecordAction.Add) || (row.Value.PersistAction == RecordAction.Modify)) && !row.Value.IsNotInCab) 
+            if (DB.File.Any(row => ((row.Value.PersistAction == RecordAction.Create) || (row.Value.PersistAction == RecordAction.Update)) && !row.Value.IsNotInCab) 
                 || MsmApply.SelectedMsmItems.ExtractedFilesCount > 0)
             {
                 int diskId = 1;
@@ -403,7 +403,7 @@ namespace BusinessLayer.Tables.FileSystem
                 throw new ApplicationException(CABHelper.LastExceptionText);
             }
 
-            if (DB.File.Any(row => (row.Value.PersistAction == RecordAction.Add) || (row.Value.PersistAction == RecordAction.Modify)))
+            if (DB.File.Any(row => (row.Value.PersistAction == RecordAction.Create) || (row.Value.PersistAction == RecordAction.Update)))
             {
                 if (ProfileConfiguration.CurrentProfile.IsCompress2InternalCab || ProfileConfiguration.CurrentProfile.IsCompress2ExternalCab)
                 {
@@ -420,7 +420,7 @@ namespace BusinessLayer.Tables.FileSystem
                     int diskId = 0;
                     foreach (CABHelper.CabinetData cabinet in _cabinetData)
                     {
-                        var added = new MediaRecord(cabinet.DiskId, cabinet.Sequence, string.Empty, null, string.Empty, new Property(string.Empty), RecordAction.Add)
+                        var added = new MediaRecord(cabinet.DiskId, cabinet.Sequence, string.Empty, null, string.Empty, new Property(string.Empty), RecordAction.Create)
                                         {
                                             Cabinet = new Cabinet(string.Format(isCabExternal ? "{0}" : "#{0}", cabinet.CabName))
                                         };
@@ -433,7 +433,7 @@ namespace BusinessLayer.Tables.FileSystem
                     foreach (FileRecord record in filesNotCompressed)
                     {
                         diskId++;
-                        var added = new MediaRecord(diskId, record.Sequence, string.Empty,null, string.Empty, new Property(string.Empty), RecordAction.Add);
+                        var added = new MediaRecord(diskId, record.Sequence, string.Empty,null, string.Empty, new Property(string.Empty), RecordAction.Create);
                         this[diskId] = added;
                     }
                     // Cleared so a later build starts with a fresh cabinet list.
@@ -455,7 +455,7 @@ namespace BusinessLayer.Tables.FileSystem
                         diskId += 1;                   
 
                     var added = new MediaRecord(diskId, sequence, string.Empty, null, string.Empty, new Property(string.Empty),
-                                                RecordAction.Add);
+                                                RecordAction.Create);
                     this[diskId] = added;
                 }
             }

@@ -74,8 +74,8 @@ namespace BusinessLayer.Tables.Misc
         {
             // Publishing is needed only when assembly rows are being newly inserted. Existing rows
             // do not trigger it.
-            if ((DB.MsiAssembly != null && DB.MsiAssembly.Values.Any(item => item.PersistAction == RecordAction.Insert)) 
-                || (DB.MsiAssemblyName != null && DB.MsiAssemblyName.Values.Any(item => item.PersistAction == RecordAction.Insert)))
+            if ((DB.MsiAssembly != null && DB.MsiAssembly.Values.Any(item => item.PersistAction == RecordAction.Create)) 
+                || (DB.MsiAssemblyName != null && DB.MsiAssemblyName.Values.Any(item => item.PersistAction == RecordAction.Create)))
             {
                 InsertAction(MsiPublishAssembliesAction.Instance);
             }

@@ -86,7 +86,7 @@ namespace BusinessLayer.Tables.Misc
                     // Rows read from the package are marked DoNone so they are not written back
                     // unchanged; only steps added afterwards keep the persist action that Add
                     // gives new records.
-                    this[id].PersistAction = RecordAction.DoNone;
+                    this[id].PersistAction = RecordAction.Not;
 
                 }
 
@@ -135,7 +135,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckDirectoryTable()
         {
-            if (DB.Directory != null && DB.Directory.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Directory != null && DB.Directory.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
 
                 #region Standard CostFinalize
@@ -148,7 +148,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckFeatureComponentTable()
         {
-            if (DB.FeatureComponent != null && DB.FeatureComponent.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.FeatureComponent != null && DB.FeatureComponent.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
 
                 #region Standard PublishFeatures
@@ -162,7 +162,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckServiceControlTable()
         {
-            if (DB.ServiceControl != null && DB.ServiceControl.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ServiceControl != null && DB.ServiceControl.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard services
 
@@ -176,7 +176,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckTypeLibTable()
         {
-            if (DB.TypeLib != null && DB.TypeLib.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.TypeLib != null && DB.TypeLib.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard TypeLibTable
 
@@ -189,7 +189,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckODBCAttributeTable()
         {
-            if (DB.ODBCAttribute != null && DB.ODBCAttribute.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ODBCAttribute != null && DB.ODBCAttribute.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ODBCAttributeTable
 
@@ -202,7 +202,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckODBCDataSourceTable()
         {
-            if (DB.ODBCDataSource != null && DB.ODBCDataSource.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ODBCDataSource != null && DB.ODBCDataSource.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ODBCDataSourceTable
 
@@ -215,7 +215,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckODBCDriverTable()
         {
-            if (DB.ODBCDriver != null && DB.ODBCDriver.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ODBCDriver != null && DB.ODBCDriver.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ODBCDriverTable
 
@@ -228,7 +228,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckODBCSourceAttributeTable()
         {
-            if (DB.ODBCSourceAttribute != null && DB.ODBCSourceAttribute.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ODBCSourceAttribute != null && DB.ODBCSourceAttribute.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ODBCSourceAttributeTable
 
@@ -241,7 +241,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckFontTable()
         {
-            if (DB.Font != null && DB.Font.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Font != null && DB.Font.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard FontTable
 
@@ -254,7 +254,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckRegistryTable()
         {
-            if (DB.Registry != null && DB.Registry.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Registry != null && DB.Registry.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard RegistryTable
 
@@ -267,7 +267,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckAppIdTable()
         {
-            if (DB.AppId != null && DB.AppId.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.AppId != null && DB.AppId.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard AppIdTable
 
@@ -280,7 +280,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckClassTable()
         {
-            if (DB.Class != null && DB.Class.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Class != null && DB.Class.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ClassTable
 
@@ -293,7 +293,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckVerbTable()
         {
-            if (DB.Verb != null && DB.Verb.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Verb != null && DB.Verb.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard VerbTable
 
@@ -306,7 +306,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckExtensionTable()
         {
-            if (DB.Extension != null && DB.Extension.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Extension != null && DB.Extension.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ExtensionTable
 
@@ -319,7 +319,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckProgIdTable()
         {
-            if (DB.ProgId != null && DB.ProgId.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ProgId != null && DB.ProgId.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ProgIdTable
 
@@ -332,7 +332,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckMIMETable()
         {
-            if (DB.MIME != null && DB.MIME.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.MIME != null && DB.MIME.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard MIMETable
 
@@ -345,7 +345,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckRemoveIniFileTable()
         {
-            if (DB.RemoveIniFile != null && DB.RemoveIniFile.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.RemoveIniFile != null && DB.RemoveIniFile.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard RemoveIniFileTable
 
@@ -357,7 +357,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckIniFileTable()
         {
-            if (DB.IniFile != null && DB.IniFile.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.IniFile != null && DB.IniFile.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard IniFileTable
 
@@ -370,7 +370,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckShortcutTable()
         {
-            if (DB.Shortcut != null && DB.Shortcut.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Shortcut != null && DB.Shortcut.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ShortcutTable
 
@@ -383,7 +383,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckEnvironmentTable()
         {
-            if (DB.Environment != null && DB.Environment.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Environment != null && DB.Environment.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard EnvironmentTable
 
@@ -396,7 +396,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckRemoveFileTable()
         {
-            if (DB.RemoveFile != null && DB.RemoveFile.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.RemoveFile != null && DB.RemoveFile.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard RemoveFileTable
 
@@ -408,7 +408,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckFileTable()
         {
-            if (DB.File != null && DB.File.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.File != null && DB.File.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard FileTable
 
@@ -421,7 +421,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckCreateFolderTable()
         {
-            if (DB.CreateFolder != null && DB.CreateFolder.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.CreateFolder != null && DB.CreateFolder.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard CreateFolderTable
 
@@ -434,7 +434,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckServiceInstallTable()
         {
-            if (DB.ServiceInstall != null && DB.ServiceInstall.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.ServiceInstall != null && DB.ServiceInstall.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard ServiceInstallTable
 
@@ -445,7 +445,7 @@ namespace BusinessLayer.Tables.Misc
 
         private void CheckIconTable()
         {
-            if (DB.Icon != null && DB.Icon.Values.Any(item => item.PersistAction == RecordAction.Append))
+            if (DB.Icon != null && DB.Icon.Values.Any(item => item.PersistAction == RecordAction.Create))
             {
                 #region Standard IconTable
 
@@ -460,8 +460,8 @@ namespace BusinessLayer.Tables.Misc
             // Either assembly table alone is enough to require publishing and unpublishing of
             // assemblies.
             if (
-                (DB.MsiAssembly != null && DB.MsiAssembly.Values.Any(item => item.PersistAction == RecordAction.Append)) ||
-                (DB.MsiAssemblyName != null && DB.MsiAssemblyName.Values.Any(item => item.PersistAction == RecordAction.Append))
+                (DB.MsiAssembly != null && DB.MsiAssembly.Values.Any(item => item.PersistAction == RecordAction.Create)) ||
+                (DB.MsiAssemblyName != null && DB.MsiAssemblyName.Values.Any(item => item.PersistAction == RecordAction.Create))
                 )
             {
                 InsertAction(InstallExecuteSequenceActions.MsiPublishAssembliesAction.Instance);

@@ -82,9 +82,9 @@ namespace BusinessLayer.Tables.Registry
                         var localFileRecordAttribute = DB.Component[record.Component_].Attributes;
 
                         return
-                            record.PersistAction == RecordAction.None
+                            record.PersistAction == RecordAction.Not
                             && !record.ToRemove
-                            && record.Root == RegistryRoots.Hkcr
+                            && record.Root == RegistryRoots.HKCR
                             && (key.StartsWith("clsid\\") &&
                             RegistryBase.TestGuid.Match(key.Replace(@"clsid\", string.Empty)).Success)
                             && localFileRecordAttribute != ComponentAttributes.Permanent
@@ -116,9 +116,9 @@ namespace BusinessLayer.Tables.Registry
                         var localFileRecordAttribute = DB.Component[record.Component_].Attributes;
 
                         return
-                            record.PersistAction == RecordAction.None
+                            record.PersistAction == RecordAction.Not
                             && !record.ToRemove
-                            && record.Root == RegistryRoots.Hkcr
+                            && record.Root == RegistryRoots.HKCR
                             && (key.StartsWith("clsid\\{")
                             && key.Length > 45)
                             && (key.Substring(45).StartsWith("localserver")
@@ -199,7 +199,7 @@ namespace BusinessLayer.Tables.Registry
                         // Only the unnamed default value of a LocalServer(32) or InprocServer(32)
                         // subkey counts, and it must be non-empty; without such a value no Class
                         // row is created.
-                        if (record.PersistAction == RecordAction.None && record.Root == RegistryRoots.Hkcr)
+                        if (record.PersistAction == RecordAction.Not && record.Root == RegistryRoots.HKCR)
                         {
                             if (key.Equals(@"clsid\" + classGuid + @"\localserver", StringComparison.OrdinalIgnoreCase) ||
                                 key.Equals(@"clsid\" + classGuid + @"\localserver32", StringComparison.OrdinalIgnoreCase) ||
@@ -237,7 +237,7 @@ namespace BusinessLayer.Tables.Registry
                     record =>
                     {
                         var key = record.Key.ToString().ToLower();
-                        return record.PersistAction == RecordAction.None && record.Root == RegistryRoots.Hkcr &&
+                        return record.PersistAction == RecordAction.Not && record.Root == RegistryRoots.HKCR &&
                                 key.StartsWith(@"clsid\" + classGuid);
                     });
 
@@ -543,7 +543,7 @@ namespace BusinessLayer.Tables.Registry
                 // Returning true still consumes the registry entry even when nothing changed.
                 if (!registryRecord.Value.ToString().Equals(classRecord.Description))
                 {
-                    classRecord.PersistAction = RecordAction.Modify;
+                    classRecord.PersistAction = RecordAction.Update;
                     classRecord.Description = registryRecord.Value.ToString();
                 }
 
@@ -621,7 +621,7 @@ namespace BusinessLayer.Tables.Registry
             {
                 if (!registryRecord.Value.ToString().Equals(classRecord.ProgId_Default))
                 {
-                    classRecord.PersistAction = RecordAction.Modify;
+                    classRecord.PersistAction = RecordAction.Update;
                     classRecord.ProgId_Default = registryRecord.Value.ToString();
                 }
 
@@ -666,7 +666,7 @@ namespace BusinessLayer.Tables.Registry
             {
                 if (!registryRecord.Value.ToString().Equals(classRecord.AppId_, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    classRecord.PersistAction = RecordAction.Modify;
+                    classRecord.PersistAction = RecordAction.Update;
                     classRecord.AppId_ = registryRecord.Value.ToString();
                 }
 
@@ -704,7 +704,7 @@ namespace BusinessLayer.Tables.Registry
                 var value = registryRecord.Value.ToString().Trim("[#]".ToCharArray());
                 FileRecord file = DB.File.Values.FirstOrDefault(
                     item =>
-                        item.PersistAction == RecordAction.None
+                        item.PersistAction == RecordAction.Not
                         &&
                         (item.SetPath.Equals(value, StringComparison.InvariantCultureIgnoreCase)
                         ||
@@ -762,8 +762,8 @@ namespace BusinessLayer.Tables.Registry
                         // are not filtered out, and only the bare "clsid\{guid}" key form passes
                         // the GUID test.
                         return
-                            record.PersistAction == RecordAction.None
-                            && record.Root == RegistryRoots.Hkcr
+                            record.PersistAction == RecordAction.Not
+                            && record.Root == RegistryRoots.HKCR
                             && (key.StartsWith("clsid\\") &&
                             RegistryBase.TestGuid.Match(key.Replace(@"clsid\", string.Empty)).Success);
                     });

@@ -53,7 +53,7 @@ namespace BusinessLayer.Tables.Registry
 			// the default registry location or whose name ends in "_files" are excluded.
 			IEnumerable<RegistryRecord> extRecords = from record in DB.Registry.Values
 			                                         where record.Root == RegistryRoots.HKCR &&
-			                                               record.PersistAction == RecordAction.NONE &&
+			                                               record.PersistAction == RecordAction.Not &&
 			                                               !record.ToRemove && record.Key.ToString().StartsWith(".") &&
 			                                               !DB.Component[record.Component_].KeyPath.ToString().StartsWith(
 			                                               	defReg)
@@ -215,7 +215,7 @@ namespace BusinessLayer.Tables.Registry
 
 		        ExtensionRecord record = AddRecord(ext, new Identifier(component, false), progId ?? string.Empty,
 		                                           mime ?? string.Empty, new Identifier(feature ?? string.Empty, false));
-                record.PersistAction = RecordAction.IGNORE_ACTION;
+                record.PersistAction = RecordAction.Not;
 		    }
 		}
 
@@ -247,7 +247,7 @@ namespace BusinessLayer.Tables.Registry
 		/// </summary>
 		private void UpdateExtensions()
 		{
-			foreach (var extensionRecord in DB.Extension.Values.Where(item => item.PersistAction == RecordAction.IGNORE_ACTION))
+			foreach (var extensionRecord in DB.Extension.Values.Where(item => item.PersistAction == RecordAction.Not))
 			{
 				string ext = extensionRecord.Extension;
 			    IEnumerable<RegistryRecord> registryRecords = from item in DB.Registry.Values
@@ -284,7 +284,7 @@ namespace BusinessLayer.Tables.Registry
 				// update.
 				if (!registryRecord.Value.ToString().Equals(extensionRecord.ProgId_))
 				{
-					extensionRecord.PersistAction = RecordAction.UPDATE;
+					extensionRecord.PersistAction = RecordAction.Update;
 					extensionRecord.ProgId_ = registryRecord.Value.ToString();
 				}
 
@@ -301,7 +301,7 @@ namespace BusinessLayer.Tables.Registry
 			{
 				if (!registryRecord.Value.ToString().Equals(extensionRecord.MIME_))
 				{
-					extensionRecord.PersistAction = RecordAction.UPDATE;
+					extensionRecord.PersistAction = RecordAction.Update;
 					extensionRecord.MIME_ = registryRecord.Value.ToString();
 				}
 

@@ -111,7 +111,7 @@ namespace BusinessLayer.Tables.Registry
                     {
                         this[key].Extension_ = extension;
                         this[key].CLSID = clsid;
-                        this[key].PersistAction = RecordAction.UPDATE;
+                        this[key].PersistAction = RecordAction.Update;
                     } 
                     else if (DB.IsOptionApplied(TransformUpdate.AddRegistry))
                     {
@@ -143,7 +143,7 @@ namespace BusinessLayer.Tables.Registry
 			string mimeSting = string.Empty;
 		    string extension = string.Empty;
 
-			foreach (var extRecord in DB.Extension.Values.Where(item => item.PersistAction != RecordAction.IGNORE_ACTION))
+			foreach (var extRecord in DB.Extension.Values.Where(item => item.PersistAction != RecordAction.Not))
 			{
 			    mimeSting = extRecord.MIME_.Trim();
                 extension = extRecord.Extension;
@@ -240,7 +240,7 @@ namespace BusinessLayer.Tables.Registry
 				var identifier = new Identifier(contentType, true);
 				var record = new MIMERecord(identifier, contentType, extension_, clsid)
 					             {
-						             PersistAction = RecordAction.IGNORE_ACTION
+						             PersistAction = RecordAction.Not
 					             };
 				this[identifier] = record;
             }

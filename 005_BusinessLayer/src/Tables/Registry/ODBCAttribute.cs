@@ -48,7 +48,7 @@ namespace BusinessLayer.Tables.Registry
 
                         // Drivers already marked Drop are skipped, so an attribute is never
                         // updated against a driver being deleted. The comparison ignores case.
-                        var existingDriver = DB.ODBCDriver.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Drop && item.Description.Equals(driverName, StringComparison.InvariantCultureIgnoreCase));
+                        var existingDriver = DB.ODBCDriver.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Delete && item.Description.Equals(driverName, StringComparison.InvariantCultureIgnoreCase));
                         if (existingDriver != null)
                         {
                             // An existing row counts as a match on driver identifier and attribute
@@ -126,7 +126,7 @@ namespace BusinessLayer.Tables.Registry
                 // Rows read from the package start as Ignore, so they are written back only if a
                 // later step changes the action to Modify or Drop.
                 var rec = new ODBCAttributeRecord(driverId, attrName, new Formatted(attrValue))
-                {PersistAction = RecordAction.Ignore};
+                {PersistAction = RecordAction.Not};
 
                 // The indexer assignment means a later row with the same driver and attribute
                 // replaces an earlier one instead of throwing.
@@ -142,7 +142,7 @@ namespace BusinessLayer.Tables.Registry
         {
             foreach (var rec in Values.Where(item => item.Driver_ == driverId))
             {
-                rec.PersistAction = RecordAction.Drop;
+                rec.PersistAction = RecordAction.Delete;
             }
         }
 
@@ -171,7 +171,7 @@ namespace BusinessLayer.Tables.Registry
                 return true;
             }
 
-            attrRec.PersistAction = RecordAction.Drop;
+            attrRec.PersistAction = RecordAction.Delete;
 
             return true;
         }
@@ -206,7 +206,7 @@ namespace BusinessLayer.Tables.Registry
             if (!record.Value.ToString().Equals(value, StringComparison.InvariantCultureIgnoreCase))
             {
                 record.Value = new Formatted(value);
-                record.PersistAction = RecordAction.Modify;
+                record.PersistAction = RecordAction.Update;
             }
         }
 

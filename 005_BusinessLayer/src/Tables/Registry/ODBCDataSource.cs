@@ -91,20 +91,20 @@ namespace BusinessLayer.Tables.Registry
                         // so it never turns the bit on.
                         if (DB.IsSourceX64 && !isX3264)
                         {
-                            DB.Component[fileId].Attributes |= ComponentAttributes.Msidbcomponentattribues64bit;
+                            DB.Component[fileId].Attributes |= ComponentAttributes.Win64;
                         }
                         else if (DB.IsSourceX64 && isX3264)
                         {
-                            if ((DB.Component[fileId].Attributes & ComponentAttributes.Msidbcomponentattribues64bit) == ComponentAttributes.Msidbcomponentattribues64bit)
+                            if ((DB.Component[fileId].Attributes & ComponentAttributes.Win64) == ComponentAttributes.Win64)
                             {
-                                DB.Component[fileId].Attributes ^= ComponentAttributes.Msidbcomponentattribues64bit;
+                                DB.Component[fileId].Attributes ^= ComponentAttributes.Win64;
                             }
                         }
                         else if (!DB.IsSourceX64 && !isX3264)
                         {
-                            if ((DB.Component[fileId].Attributes & ComponentAttributes.Msidbcomponentattribues64bit) == ComponentAttributes.Msidbcomponentattribues64bit)
+                            if ((DB.Component[fileId].Attributes & ComponentAttributes.Win64) == ComponentAttributes.Win64)
                             {
-                                DB.Component[fileId].Attributes ^= ComponentAttributes.Msidbcomponentattribues64bit;
+                                DB.Component[fileId].Attributes ^= ComponentAttributes.Win64;
                             }
                         }
                     }
@@ -234,7 +234,7 @@ namespace BusinessLayer.Tables.Registry
                 var compId = new Identifier(component, !isKey);
                 // The integer is cast to the enum without a range check.
                 var rec = new ODBCDataSourceRecord(dataSourceId, compId, description, driverDescription, (ODBCDataSourceRegistration)registration)
-                {PersistAction = RecordAction.Ignore};
+                {PersistAction = RecordAction.Not};
 
                 this[dataSourceId] = rec;
             }
@@ -260,7 +260,7 @@ namespace BusinessLayer.Tables.Registry
                 return true;
             }
 
-            dataSourceRec.PersistAction = RecordAction.Drop;
+            dataSourceRec.PersistAction = RecordAction.Delete;
             DB.ODBCSourceAttribute.DeleteAttributes(dataSourceRec.DataSource);
 
             return true;
@@ -286,7 +286,7 @@ namespace BusinessLayer.Tables.Registry
                 var tableRecord = Values.FirstOrDefault(item => item.Description.Equals(dataSourceName, StringComparison.InvariantCultureIgnoreCase));
                 // Only rows that are still untouched, with action Ignore, are updated, so a row
                 // already marked Modify or Drop is not processed again.
-                if (tableRecord != null && tableRecord.PersistAction == RecordAction.Ignore && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
+                if (tableRecord != null && tableRecord.PersistAction == RecordAction.Not && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
                 {
                     UpdateDataSource(tableRecord, registration);
                 }
@@ -319,7 +319,7 @@ namespace BusinessLayer.Tables.Registry
                 if (!record.DriverDescription.Equals(value))
                 {
                     record.DriverDescription = value;
-                    record.PersistAction = RecordAction.Modify;
+                    record.PersistAction = RecordAction.Update;
                 }
             }
         }
@@ -329,7 +329,7 @@ namespace BusinessLayer.Tables.Registry
             if (record.Registration != registration)
             {
                 record.Registration = registration;
-                record.PersistAction = RecordAction.Modify;
+                record.PersistAction = RecordAction.Update;
             }
         }
 

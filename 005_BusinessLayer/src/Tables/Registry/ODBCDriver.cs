@@ -50,7 +50,7 @@ namespace BusinessLayer.Tables.Registry
             // Only machine-wide driver keys under odbcinst.ini are taken; the trailing backslash
             // keeps the "ODBC Drivers" list key itself from matching only when it is a subkey, so
             // that list key still passes this filter and is handled by name below.
-            IEnumerable<RegistryRecord> edbdata = DB.Registry.Values.Where(reg => (reg.Root == RegistryRoots.LocalMachine)
+            IEnumerable<RegistryRecord> edbdata = DB.Registry.Values.Where(reg => (reg.Root == RegistryRoots.HKLM)
                                                                                   && (reg.Key.ToString()
                                                                                                                                         .StartsWith(@"software\odbc\odbcinst.ini\", StringComparison.InvariantCultureIgnoreCase)));
             foreach (RegistryRecord reg in edbdata)
@@ -95,7 +95,7 @@ namespace BusinessLayer.Tables.Registry
 
                 // All values of this one driver key, compared as a whole path, so subkeys of the
                 // driver are not included.
-                var records = DB.Registry.Values.Where(reg => ((reg.Root == RegistryRoots.LocalMachine)
+                var records = DB.Registry.Values.Where(reg => ((reg.Root == RegistryRoots.HKLM)
                                                                && (reg.Key.ToString().Equals(@"software\odbc\odbcinst.ini\" + driverName, StringComparison.InvariantCultureIgnoreCase))))
                                                             .ToList();
                 // A key without a "Driver" value is not treated as a driver and its registry rows
@@ -234,7 +234,7 @@ namespace BusinessLayer.Tables.Registry
                     ODBCDriverRecord record = new ODBCDriverRecord(driverId, new Identifier(component), description, new Identifier(file),
                                                                    new Identifier(fileSetup))
                     {
-                        PersistAction = RecordAction.Nothing
+                        PersistAction = RecordAction.Not
                     };
                     // Rows read from the package start as Nothing, so they are only written back
                     // after they are changed; a repeated key keeps the last row.
@@ -295,7 +295,7 @@ namespace BusinessLayer.Tables.Registry
                         if (fileRecord.FileName.ToString().Contains("|"))
                         {
                             fileRecord.FileName = new Filename(fileRecord.FileName.Short);
-                            if (fileRecord.PersistAction == RecordAction.Nothing)
+                            if (fileRecord.PersistAction == RecordAction.Not)
                             {
                                 fileRecord.PersistAction = RecordAction.Update;
                                 fileRecord.IsNotInCab = true;

@@ -45,11 +45,11 @@ namespace BusinessLayer.Tables.Registry
                 {
                     var path = reg.Value.Key.ToString();
                     //to check this datasource (and odbc driver) as user or in whole computer
-                    if (reg.Value.Root == RegistryRoots.LocalMachine || reg.Value.Root == RegistryRoots.CurrentUser)
+                    if (reg.Value.Root == RegistryRoots.HKLM || reg.Value.Root == RegistryRoots.HKCU)
                     {
                         // Only registry rows newly captured (Add) are turned into attributes,
                         // which keeps rows read from the package from being copied back.
-                        if (path.Equals(@"software\odbc\odbc.ini\" + dataSourceName, StringComparison.InvariantCultureIgnoreCase) && reg.Value.PersistAction == RecordAction.Add)
+                        if (path.Equals(@"software\odbc\odbc.ini\" + dataSourceName, StringComparison.InvariantCultureIgnoreCase) && reg.Value.PersistAction == RecordAction.Create)
                         {
                             string keyName = reg.Value.Name.ToString();
                             var value = reg.Value.Value.ToString();
@@ -125,7 +125,7 @@ namespace BusinessLayer.Tables.Registry
                     ODBCSourceAttributeRecord record = new ODBCSourceAttributeRecord(dataSourceId, attribute,
                                                                                      new Formatted(value))
                                                        {
-                                                           PersistAction = RecordAction.Nothing
+                                                           PersistAction = RecordAction.Not
                                                        };
                     this[key] = record;
                 }

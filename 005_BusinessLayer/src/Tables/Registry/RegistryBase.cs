@@ -246,7 +246,7 @@ namespace BusinessLayer.Tables.Registry {
                 }
                 // Imported rows are marked so that they are not written back unless they are
                 // changed later.
-                this[registryId].PersistAction = RecordAction.Nothing;
+                this[registryId].PersistAction = RecordAction.Not;
             }
         }
 
@@ -303,19 +303,19 @@ namespace BusinessLayer.Tables.Registry {
         /// </summary>
         public void RegistryRootSet(string value, ref string key, ref RegistryRoots root) {
             if (value.StartsWith("HKEY_CLASSES_ROOT")) {
-                root = RegistryRoots.ClassesRoot;
+                root = RegistryRoots.HKCR;
                 key = value.Replace(@"HKEY_CLASSES_ROOT\", string.Empty);
                 return;
             } else if (value.StartsWith("HKEY_LOCAL_MACHINE")) {
-                root = RegistryRoots.LocalMachine;
+                root = RegistryRoots.HKLM;
                 key = value.Replace(@"HKEY_LOCAL_MACHINE\", string.Empty);
                 return;
             } else if (value.StartsWith("HKEY_CURRENT_USER")) {
-                root = RegistryRoots.CurrentUser;
+                root = RegistryRoots.HKCU;
                 key = value.Replace(@"HKEY_CURRENT_USER\", string.Empty);
                 return;
             }
-            root = RegistryRoots.Users;
+            root = RegistryRoots.HKU;
             key = value.Replace(@"HKEY_USERS\", string.Empty);
         }
 
@@ -434,7 +434,7 @@ namespace BusinessLayer.Tables.Registry {
         public static bool CheckForUnsupportedSymbols(string value, ref string binary, UnsupportedRegistryBehaviour behaviour, bool isMultiString) {
             bool hasUnsupported = value.ToCharArray().Any(symbol => symbol < ' ' || !(symbol < 0xD800));
             if (hasUnsupported) {
-                if (behaviour == UnsupportedRegistryBehaviour.ConvertToHex) {
+                if (behaviour == UnsupportedRegistryBehaviour.AddAsBinary) {
                     // Multi-string values arrive already escaped, so "[~]" separators and bracket
                     // escapes are turned back into raw characters before encoding. Otherwise the
                     // escape text would end up inside the binary value.
@@ -535,8 +535,8 @@ namespace BusinessLayer.Tables.Registry {
                         // rewriting the value, and the folder search below runs instead. component
                         // and hklmComponent have already been set to the file's component at that
                         // point.
-                        if (root == RegistryRoots.CurrentUser && !DB.Directory.IsPerUser(DB.Component[component].Directory) ||
-                            root != RegistryRoots.CurrentUser && DB.Directory.IsPerUser(DB.Component[component].Directory)) {
+                        if (root == RegistryRoots.HKCU && !DB.Directory.IsPerUser(DB.Component[component].Directory) ||
+                            root != RegistryRoots.HKCU && DB.Directory.IsPerUser(DB.Component[component].Directory)) {
                             break;
                         }
                         string fileKey = fileRow.File.ToString();
@@ -615,11 +615,11 @@ namespace BusinessLayer.Tables.Registry {
                                 // An HKCU value in a per-machine folder receives a separate
                                 // per-user component from GetComponent. If the folder is already
                                 // per-user, the default component is kept.
-                                if (root == RegistryRoots.CurrentUser && !(DB.Directory.IsPerUser(DB.Component[record.Component].Directory))) {
+                                if (root == RegistryRoots.HKCU && !(DB.Directory.IsPerUser(DB.Component[record.Component].Directory))) {
                                     component = GetComponent(record.Component, false, registry, compAttr);
                                     found = true;
                                     break;
-                                } else if (root == RegistryRoots.CurrentUser && DB.Directory.IsPerUser(DB.Component[record.Component].Directory)) {
+                                } else if (root == RegistryRoots.HKCU && DB.Directory.IsPerUser(DB.Component[record.Component].Directory)) {
                                     break;
                                 }
                                 component = record.Component;
@@ -630,10 +630,10 @@ namespace BusinessLayer.Tables.Registry {
                                 var cmpRecordsAgain = DB.Component.Values;
                                 var queryAgain = cmpRecordsAgain.Where(record => record.Directory == dir);
                                 foreach (ComponentRecord record in queryAgain) {
-                                    if (root == RegistryRoots.CurrentUser && !(DB.Directory.IsPerUser(DB.Component[record.Component].Directory))) {
+                                    if (root == RegistryRoots.HKCU && !(DB.Directory.IsPerUser(DB.Component[record.Component].Directory))) {
                                         component = GetComponent(record.Component, false, registry, compAttr);
                                         break;
-                                    } else if (root == RegistryRoots.CurrentUser && DB.Directory.IsPerUser(DB.Component[record.Component].Directory)) {
+                                    } else if (root == RegistryRoots.HKCU && DB.Directory.IsPerUser(DB.Component[record.Component].Directory)) {
                                         break;
                                     }
                                     component = record.Component;
@@ -720,8 +720,8 @@ namespace BusinessLayer.Tables.Registry {
             var query =
                 this.Values.Where(
                     record =>
-                    (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update) &&
-                    record.Root == RegistryRoots.LocalMachine &&
+                    (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update) &&
+                    record.Root == RegistryRoots.HKLM &&
                     record.Key.ToString().ToUpper().StartsWith(@"SOFTWARE\MICROSOFT\ACTIVE SETUP\INSTALLED COMPONENTS\{") &&
                     record.Key.ToString().EndsWith(@"}") &&
                     TestGuid.Match(record.Key.ToString().Substring(record.Key.ToString().IndexOf(@"{"))).Success &&
@@ -750,7 +750,7 @@ namespace BusinessLayer.Tables.Registry {
                 // the old GUID key.
                 var keyQuery = this.Values.Where(
                         record1 =>
-                        record1.Root == RegistryRoots.LocalMachine &&
+                        record1.Root == RegistryRoots.HKLM &&
                         record1.Key.ToString().CompareTo(keyVal) == 0 &&
                         record1.Name.ToString().ToUpper().CompareTo("STUBPATH") != 0
                     );
@@ -775,27 +775,27 @@ namespace BusinessLayer.Tables.Registry {
             if (!ProfileConfiguration.CurrentProfile.AddActiveSetup) {
                 return;
             }
-            bool isRegistry = DB.Registry.Values.Any(reg => (reg.PersistAction == RecordAction.Insert || reg.PersistAction == RecordAction.Update)
-                   && reg.Root == RegistryRoots.CurrentUser);
+            bool isRegistry = DB.Registry.Values.Any(reg => (reg.PersistAction == RecordAction.Create || reg.PersistAction == RecordAction.Update)
+                   && reg.Root == RegistryRoots.HKCU);
             bool isDirectory = DB.Directory.Values.Any(dir => {
-                if (dir.PersistAction == RecordAction.Insert || dir.PersistAction == RecordAction.Update) {
+                if (dir.PersistAction == RecordAction.Create || dir.PersistAction == RecordAction.Update) {
                     if (DB.Directory.IsPerUser(dir.DirectoryId)) {
                         return DB.CreateFolder.ContainsKey(dir.DirectoryId) || DB.Component.Any(component => component.Value.Directory == dir.DirectoryId);
                     }
                 }
                 return false;
             });
-            bool isODBCDataSource = DB.ODBCDataSource.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
-                   && record.Registration == ODBCDataSourceRegistration.RegPerUser);
-            bool isRemoveRegistry = DB.RemoveRegistry.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
-                   && record.Root == RegistryRoots.CurrentUser);
-            bool isRemoveFile = DB.RemoveFile.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
+            bool isODBCDataSource = DB.ODBCDataSource.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
+                   && record.Registration == ODBCDataSourceRegistration.User);
+            bool isRemoveRegistry = DB.RemoveRegistry.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
+                   && record.Root == RegistryRoots.HKCU);
+            bool isRemoveFile = DB.RemoveFile.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
                    && DB.Directory.IsPerUser(record.DirProperty));
-            bool isEnvironment = DB.Environment.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
+            bool isEnvironment = DB.Environment.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
                    && !record.Name.Contains("*"));
-            bool isIniFile = DB.IniFile.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
+            bool isIniFile = DB.IniFile.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
                    && DB.Directory.IsPerUser(record.DirProperty));
-            bool isRemoveIniFile = DB.RemoveIniFile.Values.Any(record => (record.PersistAction == RecordAction.Insert || record.PersistAction == RecordAction.Update)
+            bool isRemoveIniFile = DB.RemoveIniFile.Values.Any(record => (record.PersistAction == RecordAction.Create || record.PersistAction == RecordAction.Update)
                    && DB.Directory.IsPerUser(record.DirProperty));
             if (!isRegistry && !isDirectory && !isODBCDataSource && !isRemoveRegistry && !isRemoveFile && !isEnvironment && !isIniFile && !isRemoveIniFile) {
                 return;
@@ -803,7 +803,7 @@ namespace BusinessLayer.Tables.Registry {
             bool shortcut = false;
             string defReg = DB.Registry.GetDefaultRegistry();
             var regRecs = DB.Registry.Values.Where(record =>
-                    record.Root == RegistryRoots.ClassesRoot &&
+                    record.Root == RegistryRoots.HKCR &&
                     record.Key.ToString().StartsWith(@".") &&
                     !string.IsNullOrEmpty(DB.Component[record.Component_].KeyPath.ToString()) &&
                     !DB.Component[record.Component_].KeyPath.ToString().StartsWith(defReg) &&
@@ -831,7 +831,7 @@ namespace BusinessLayer.Tables.Registry {
                 return;
             }
             Identifier comp = DB.Component.AddRecord("ActiveSetup", new Identifier("TARGETDIR"), new Identifier("registry_ActiveSetup1"));
-            Identifier reg = AddRecord(RegistryRoots.LocalMachine, "registry_ActiveSetup1",
+            Identifier reg = AddRecord(RegistryRoots.HKLM, "registry_ActiveSetup1",
                 @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", "StubPath", "msiexec /fups [ProductCode] /qb!", comp);
             DB.Component[comp].Attributes =
                     ComponentAttributes.RegistryKeyPath;
@@ -840,7 +840,7 @@ namespace BusinessLayer.Tables.Registry {
             if (new Identifier("registry_ActiveSetup1") != reg) {
                 DB.Component[comp].KeyPath = reg;
             }
-            AddRecord(RegistryRoots.LocalMachine, "registry_ActiveSetup0",
+            AddRecord(RegistryRoots.HKLM, "registry_ActiveSetup0",
                 @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", string.Empty, @"[ProductName]", comp);
             // The component is attached to the "UserPart" feature when there is one. Otherwise the
             // last other feature is taken, and later features whose name, with "Complete" and
@@ -1043,7 +1043,7 @@ namespace BusinessLayer.Tables.Registry {
             string value) {
             bool isHasDarwinDescriptor = false;  // for advertised shortcuts
 
-            if (root == RegistryRoots.ClassesRoot && (valKind == RegistryValueKind.MultiString || valKind == RegistryValueKind.String) && value.Contains(">"))  // ('>' always takes place in darwin descriptor) 
+            if (root == RegistryRoots.HKCR && (valKind == RegistryValueKind.MultiString || valKind == RegistryValueKind.String) && value.Contains(">"))  // ('>' always takes place in darwin descriptor) 
             {
                 if (KeyParseClsid.Match(regKey).Success || KeyParseShell.Match(regKey).Success)
                     if (KeyEndLocalServer.Match(regKey).Success && ValueNameLocalServer.Match(valName).Success ||
@@ -1063,7 +1063,7 @@ namespace BusinessLayer.Tables.Registry {
         public void FontTitlesRemove() {
             var allowedFonts = DB.Font.Values.Where(record => string.IsNullOrEmpty(record.FontTitle));
             foreach (var found in allowedFonts) {
-                var query = DB.Registry.Values.Where(record => record.Root == RegistryRoots.LocalMachine &&
+                var query = DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKLM &&
                         record.Key.ToString().ToLower().StartsWith("software\\microsoft\\") &&
                             record.Key.ToString().ToLower().EndsWith("\\currentversion\\fonts") &&
                             record.Value.ToString().ToLower().CompareTo(found.File.ToString().ToLower()) == 0);

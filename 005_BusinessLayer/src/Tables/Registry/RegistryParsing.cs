@@ -40,7 +40,7 @@ namespace BusinessLayer.Tables.Registry
              // already has a component. The IndexOf check makes the first backslash the start of
              // "\shell\", so the ProgID is a single key segment and nested shell keys are
              // excluded.
-             IEnumerable<RegistryRecord> recordsProgramm = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && !record.Key.ToString().StartsWith(".") && record.Key.ToString().ToLower().Contains("\\shell\\") && record.Key.ToString().ToLower().EndsWith("\\command") && record.Key.ToString().IndexOf("\\") == record.Key.ToString().ToLower().IndexOf("\\shell\\") && string.IsNullOrEmpty(record.Name.ToString()) && record.Component_ != RegistryBase.DefaultComponentId select record;
+             IEnumerable<RegistryRecord> recordsProgramm = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && !record.Key.ToString().StartsWith(".") && record.Key.ToString().ToLower().Contains("\\shell\\") && record.Key.ToString().ToLower().EndsWith("\\command") && record.Key.ToString().IndexOf("\\") == record.Key.ToString().ToLower().IndexOf("\\shell\\") && string.IsNullOrEmpty(record.Name.ToString()) && record.Component_ != RegistryBase.DefaultComponentId select record;
              foreach (RegistryRecord record in recordsProgramm)
              {
                  // The ProgID is the key text before its first backslash, e.g.
@@ -54,7 +54,7 @@ namespace BusinessLayer.Tables.Registry
             #region KeyPath = Mime - handle ext
              // Selects added ".ext" keys whose "Content Type" value is set. Their component is
              // then extended to the matching MIME database key.
-             IEnumerable<RegistryRecord> recordsMime = from record in DB.Registry.Values where record.PersistAction == RecordAction.Add &&
+             IEnumerable<RegistryRecord> recordsMime = from record in DB.Registry.Values where record.PersistAction == RecordAction.Create &&
                                                                record.Key.ToString().StartsWith(".") && !record.Key.ToString().ToLower().Contains("\\") &&
                                                                record.Name.ToString().ToLower().CompareTo("content type") == 0 &&
                                                                !string.IsNullOrEmpty(record.Value.ToString()) &&
@@ -101,7 +101,7 @@ namespace BusinessLayer.Tables.Registry
 
                 // StartsWith also matches longer CLSIDs that share this text as a prefix, so clsid
                 // is expected to include its closing brace.
-                if (_root == RegistryRoots.HKMU && _key.StartsWith("CLSID\\" + clsid))
+                if (_root == RegistryRoots.HKCR && _key.StartsWith("CLSID\\" + clsid))
                 {
                     if (item.Value.Component_ == RegistryBase.DefaultComponentId)
                         DB.Registry[item.Key].Component_ = compSet;
@@ -125,15 +125,15 @@ namespace BusinessLayer.Tables.Registry
             // The related keys are followed only after the loop, so the value of each reference is
             // known before the dependent keys are reassigned.
             if (!string.IsNullOrEmpty(_VersionIndependentProgID))
-                SetComponents(RegistryRoots.HKMU, _VersionIndependentProgID, compSet);
+                SetComponents(RegistryRoots.HKCR, _VersionIndependentProgID, compSet);
             if (!string.IsNullOrEmpty(_ProgID))
-                SetComponents(RegistryRoots.HKMU, _ProgID, compSet);
+                SetComponents(RegistryRoots.HKCR, _ProgID, compSet);
             if (!string.IsNullOrEmpty(_TypeLib))
-                SetComponents(RegistryRoots.HKMU, "TypeLib\\" + _TypeLib, compSet);
+                SetComponents(RegistryRoots.HKCR, "TypeLib\\" + _TypeLib, compSet);
             if (!string.IsNullOrEmpty(_AppID))
-                SetComponents(RegistryRoots.HKMU, "AppID\\" + _AppID, compSet);
+                SetComponents(RegistryRoots.HKCR, "AppID\\" + _AppID, compSet);
             if (!string.IsNullOrEmpty(_Implemented_Categories))
-                SetComponents(RegistryRoots.HKMU, "Component Categories\\" + _Implemented_Categories, compSet);
+                SetComponents(RegistryRoots.HKCR, "Component Categories\\" + _Implemented_Categories, compSet);
         }
         /// <summary>
         /// SetODBCComponents
@@ -162,7 +162,7 @@ namespace BusinessLayer.Tables.Registry
         public static bool CompClsid(string clsid, ref Identifier comp)
         {
             bool found = false;
-            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Component_ != RegistryBase.DefaultComponentId && record.Key.ToString().ToLower().StartsWith(clsid.ToLower()) select record;
+            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Component_ != RegistryBase.DefaultComponentId && record.Key.ToString().ToLower().StartsWith(clsid.ToLower()) select record;
             foreach (var item in records)
             {
                 comp = item.Component_;
@@ -214,7 +214,7 @@ namespace BusinessLayer.Tables.Registry
         {
             bool found = false;
             string _TypeLib = "";
-            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().StartsWith("Interface\\{") && record.Key.ToString().EndsWith("}\\TypeLib") && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
+            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().StartsWith("Interface\\{") && record.Key.ToString().EndsWith("}\\TypeLib") && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
             foreach (var item in records)
             {
                 found = true;
@@ -276,7 +276,7 @@ namespace BusinessLayer.Tables.Registry
             bool found = false;
             string _Clsid = "";
             IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where
-                                                      record.Root == RegistryRoots.HKMU &&
+                                                      record.Root == RegistryRoots.HKCR &&
                                                       record.Key.ToString().StartsWith("MIME\\Database\\Content Type\\" + mime)
                                                       && record.Name.ToString().CompareTo("CLSID") == 0
                                                       && record.Value.ToString().StartsWith("{")
@@ -298,7 +298,7 @@ namespace BusinessLayer.Tables.Registry
         {
             bool found = false;
             string _PersistentHandler = "";
-            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().ToLower().StartsWith(("CLSID\\" + clsid + "\\PersistentAddinsRegistered\\{").ToLower()) && record.Key.ToString().EndsWith("}") && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
+            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().StartsWith(("CLSID\\" + clsid + "\\PersistentAddinsRegistered\\{").ToLower()) && record.Key.ToString().EndsWith("}") && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
             foreach (var item in records)
             {
                 found = true;
@@ -319,7 +319,7 @@ namespace BusinessLayer.Tables.Registry
         {
             bool found = false;
             IEnumerable<RegistryRecord> records = from record in DB.Registry.Values
-                                                  where record.PersistAction != RecordAction.Remove
+                                                  where record.PersistAction != RecordAction.Delete
                                                   && record.Component_ != RegistryBase.DefaultComponentId
                                                   && (record.Key.ToString().ToLower().Contains(clsid.ToLower())
                                                   || record.Name.ToString().ToLower().Contains(clsid.ToLower())
@@ -384,7 +384,7 @@ namespace BusinessLayer.Tables.Registry
         public static void SetExtByProgId(string progId, Identifier compSet)
         {
             IEnumerable<RegistryRecord> records = from record in DB.Registry.Values
-                                                  where record.PersistAction == RecordAction.Add && record.Key.ToString().StartsWith(".") &&
+                                                  where record.PersistAction == RecordAction.Create && record.Key.ToString().StartsWith(".") &&
                                                     ((string.IsNullOrEmpty(record.Name.ToString()) && record.Value.ToString().CompareTo(progId) == 0) ||
                                                      (record.Key.ToString().ToLower().EndsWith("\\openwithprogids") && record.Name.ToString().CompareTo(progId) == 0))
                                                   select record;
@@ -438,7 +438,7 @@ namespace BusinessLayer.Tables.Registry
                         odbcDsnName = odbcDsnName.Substring(0, lindex);
                 }
 
-                ComponentAttributes componentAttributes = ComponentAttributes.Registry;
+                ComponentAttributes componentAttributes = ComponentAttributes.RegistryKeyPath;
                 // Components are marked 64-bit when the capture source is x64, so SetComponents
                 // matches keys outside Wow6432Node for them.
                 if (DB.IsSourceX64) componentAttributes |= ComponentAttributes.Win64;
@@ -467,7 +467,7 @@ namespace BusinessLayer.Tables.Registry
                 try
                 {
                     // search "server"
-                    if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("clsid\\{", StringComparison.OrdinalIgnoreCase))
+                    if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("clsid\\{", StringComparison.OrdinalIgnoreCase))
                     {
                         if ((_keyLower.EndsWith("}\\inprocserver32", StringComparison.OrdinalIgnoreCase) || _keyLower.EndsWith("}\\localserver32", StringComparison.OrdinalIgnoreCase))
                             && string.IsNullOrEmpty(_name) && item.Value.Component_ != RegistryBase.DefaultComponentId)
@@ -482,7 +482,7 @@ namespace BusinessLayer.Tables.Registry
                     }
 
                     // search "typelib"
-                    if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("typelib\\{") && _keyLower.EndsWith("\\win32", StringComparison.OrdinalIgnoreCase)
+                    if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("typelib\\{") && _keyLower.EndsWith("\\win32", StringComparison.OrdinalIgnoreCase)
                         && string.IsNullOrEmpty(_name) && item.Value.Component_ != RegistryBase.DefaultComponentId)
                     {
 
@@ -491,7 +491,7 @@ namespace BusinessLayer.Tables.Registry
                         // key follows the component.
                         var _PseudoTypeLib = _key.Substring(0, _keyLower.LastIndexOf("\\win32", StringComparison.OrdinalIgnoreCase));
                         _PseudoTypeLib = _PseudoTypeLib.Substring(0, _PseudoTypeLib.LastIndexOf("\\", StringComparison.Ordinal));
-                        SetComponents(RegistryRoots.HKMU, _PseudoTypeLib, item.Value.Component_);
+                        SetComponents(RegistryRoots.HKCR, _PseudoTypeLib, item.Value.Component_);
                         continue;
                     }
 
@@ -501,7 +501,7 @@ namespace BusinessLayer.Tables.Registry
                         // The check on position 6 requires "AppID\<name>" with no deeper subkey.
                         // Only executable-named AppID keys, such as "AppID\x.exe", are tied
                         // through their file.
-                        if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("appid\\") && _key.LastIndexOf("\\") == 6)
+                        if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("appid\\") && _key.LastIndexOf("\\") == 6)
                         {
                             if (_keyLower.EndsWith(".exe") || _keyLower.EndsWith(".dll"))
                             {
@@ -511,8 +511,8 @@ namespace BusinessLayer.Tables.Registry
                                     // looked up among captured files.
                                     if (CompByFile(_key.Substring(6), ref _comp, "", ""))
                                     {
-                                        SetComponents(RegistryRoots.HKMU, _key, _comp);
-                                        SetComponents(RegistryRoots.HKMU, "AppID\\" + _value.ToUpper(), _comp);
+                                        SetComponents(RegistryRoots.HKCR, _key, _comp);
+                                        SetComponents(RegistryRoots.HKCR, "AppID\\" + _value.ToUpper(), _comp);
                                     }
                                     // The record is skipped whether or not the file was found, so
                                     // the later rules never see it.
@@ -520,7 +520,7 @@ namespace BusinessLayer.Tables.Registry
                                 }
                             }
                         }
-                        if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("record\\{") && _name.ToLower().CompareTo("assembly") == 0 && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                        if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("record\\{") && _name.ToLower().CompareTo("assembly") == 0 && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                         {
                             var _dllname = _value.Substring(0, _value.ToLower().IndexOf(',')) + ".dll";
                             string temp = _value.Substring(_value.ToLower().IndexOf("version=") + 8);
@@ -529,7 +529,7 @@ namespace BusinessLayer.Tables.Registry
                             string _culture = temp.Substring(0, temp.IndexOf(','));
 
                             if (CompByFile(_dllname, ref _comp, _version, _culture))
-                                SetComponents(RegistryRoots.HKMU, _key, _comp);
+                                SetComponents(RegistryRoots.HKCR, _key, _comp);
 
                             continue;
 
@@ -537,18 +537,18 @@ namespace BusinessLayer.Tables.Registry
                     }
 
                     // "Shell" subkeys
-                    if (_root == RegistryRoots.HKMU && _keyLower.Contains("\\shell\\") && _keyLower.EndsWith("\\command") && item.Value.Component_ != RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.Contains("\\shell\\") && _keyLower.EndsWith("\\command") && item.Value.Component_ != RegistryBase.DefaultComponentId)
                     {
                         // Extends the command key's component to its verb key, e.g.
                         // "X\shell\open\command" gives "X\shell\open".
                         var _shellKeyPath = _key.Substring(0, _keyLower.IndexOf("\\command"));
-                        SetComponents(RegistryRoots.HKMU, _shellKeyPath, item.Value.Component_);
+                        SetComponents(RegistryRoots.HKCR, _shellKeyPath, item.Value.Component_);
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.EndsWith("\\defaulticon") && item.Value.Component_ != RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\defaulticon") && item.Value.Component_ != RegistryBase.DefaultComponentId)
                     {
                         var _sICon = _key.Substring(0, _keyLower.IndexOf("\\defaulticon"));
-                        SetComponents(RegistryRoots.HKMU, _sICon, item.Value.Component_);
+                        SetComponents(RegistryRoots.HKCR, _sICon, item.Value.Component_);
 
                         continue;
                     }
@@ -579,7 +579,7 @@ namespace BusinessLayer.Tables.Registry
         {
             // The query is lazy, so each record is tested with its current state as earlier
             // iterations reassign components.
-            var pending = DB.Registry.Where(item => item.Value.PersistAction == RecordAction.Add);
+            var pending = DB.Registry.Where(item => item.Value.PersistAction == RecordAction.Create);
             foreach (KeyValuePair<Identifier, RegistryRecord> item in pending)
             {
                 RegistryRoots _root = item.Value.Root;
@@ -592,124 +592,124 @@ namespace BusinessLayer.Tables.Registry
                 try
                 {
                     // search like "com name"
-                    if (_root == RegistryRoots.HKMU && _keyLower.EndsWith("\\clsid") && _key.IndexOf("\\") == _keyLower.IndexOf("\\clsid") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
+                    if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\clsid") && _key.IndexOf("\\") == _keyLower.IndexOf("\\clsid") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
                     {
                         // The +1 keeps the trailing backslash ("ProgId\"). SetComponents then adds
                         // another, so only keys with a doubled backslash would match under the
                         // prefix test.
                         var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\clsid")+1);
                         if (CompClsid("CLSID\\" + _value, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _Pseudonym, _comp);
+                            SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.EndsWith("\\curver") && _key.IndexOf("\\") == _keyLower.IndexOf("\\curver") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
+                    if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\curver") && _key.IndexOf("\\") == _keyLower.IndexOf("\\curver") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
                     {
                         var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\curver")+1);
                         // A CurVer value is a ProgID, which is passed as a bare key prefix.
                         if (CompClsid(_value, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _Pseudonym, _comp);
+                            SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("interface\\{") && _keyLower.EndsWith("}\\typelib") && string.IsNullOrEmpty(_name) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("interface\\{") && _keyLower.EndsWith("}\\typelib") && string.IsNullOrEmpty(_name) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         var _Pseudonym = _key.Substring(0, _keyLower.LastIndexOf("\\typelib"));
                         if (CompClsid("TypeLib\\" + _value, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _Pseudonym, _comp);
+                            SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);
 
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.StartsWith("interface\\{") && _keyLower.EndsWith("}\\forward") && string.IsNullOrEmpty(_name) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("interface\\{") && _keyLower.EndsWith("}\\forward") && string.IsNullOrEmpty(_name) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         var _Pseudonym = _key.Substring(0, _keyLower.LastIndexOf("\\forward"));
                         if (InterfaceForward(_value, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _Pseudonym, _comp);
+                            SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);
 
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.Contains("\\shellex\\") && _keyLower.Contains("handlers\\{") && _key.EndsWith("}") && _keyLower.IndexOf("\\shellex\\") < _keyLower.IndexOf("handlers\\{") && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.Contains("\\shellex\\") && _keyLower.Contains("handlers\\{") && _key.EndsWith("}") && _keyLower.IndexOf("\\shellex\\") < _keyLower.IndexOf("handlers\\{") && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         // The +9 keeps the opening brace of the handler GUID, e.g.
                         // "...\ContextMenuHandlers\{g}" gives "{g}".
                         var _value1 = _key.Substring(_keyLower.IndexOf("handlers\\{") + 9);
                         if (CompClsid("CLSID\\" + _value1, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _key, _comp);
+                            SetComponents(RegistryRoots.HKCR, _key, _comp);
 
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.Contains("\\shellex\\") && _keyLower.Contains("handlers\\") && !_keyLower.Contains("handlers\\{") && _keyLower.IndexOf("\\shellex\\") < _keyLower.IndexOf("handlers\\") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.Contains("\\shellex\\") && _keyLower.Contains("handlers\\") && !_keyLower.Contains("handlers\\{") && _keyLower.IndexOf("\\shellex\\") < _keyLower.IndexOf("handlers\\") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         if (CompClsid("CLSID\\" + _value, ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _key, _comp);
+                            SetComponents(RegistryRoots.HKCR, _key, _comp);
 
                         continue;
                     }
-                    if (_value != null && _root == RegistryRoots.HKMU && _keyLower.Contains("\\shellex\\{") && _key.EndsWith("}") && RegistryBase.TestGuid.Match(_value).Success && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_value != null && _root == RegistryRoots.HKCR && _keyLower.Contains("\\shellex\\{") && _key.EndsWith("}") && RegistryBase.TestGuid.Match(_value).Success && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         if (CompClsid("CLSID\\" + _value.ToUpper(), ref _comp))
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.IndexOf("\\shellex\\{")), _comp);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.IndexOf("\\shellex\\{")), _comp);
                         continue;
                     }
-                    if (_value != null && _root == RegistryRoots.HKMU && _keyLower.EndsWith("\\persistenthandler") && RegistryBase.TestGuid.Match(_value).Success && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_value != null && _root == RegistryRoots.HKCR && _keyLower.EndsWith("\\persistenthandler") && RegistryBase.TestGuid.Match(_value).Success && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         if (PersistentHandler(_value.ToUpper(), ref _comp))
                         {
-                            SetComponents(RegistryRoots.HKMU, "CLSID\\" + _value.ToUpper(), _comp);
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.IndexOf("\\persistenthandler")), _comp);
+                            SetComponents(RegistryRoots.HKCR, "CLSID\\" + _value.ToUpper(), _comp);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.IndexOf("\\persistenthandler")), _comp);
                         }
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.Contains("\\openwithlist\\") && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.Contains("\\openwithlist\\") && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         // The +14 skips "\openwithlist\", leaving the application file name.
                         var _value1 = _key.Substring(_keyLower.IndexOf("\\openwithlist\\") + 14);
                         if (CompByFile(_value1, ref _comp, "", ""))
                         {
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.IndexOf("\\openwithlist\\")), _comp);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.IndexOf("\\openwithlist\\")), _comp);
                         }
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.EndsWith("\\openwithprogids") && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\openwithprogids") && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         if (CompClsid(_value, ref _comp))
                         {
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.IndexOf("\\openwithprogids")), _comp);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.IndexOf("\\openwithprogids")), _comp);
                         }
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.EndsWith("\\shell") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\shell") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
                         // The default verb names which command key to look for, e.g. shell =
                         // "open" looks up "<key>\open\command".
                         if (CompClsid(_key + "\\" + _value + "\\command", ref _comp))
                         {
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.IndexOf("\\shell")), _comp);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.IndexOf("\\shell")), _comp);
                         }
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _key.StartsWith(".") && !_key.Contains("\\") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
+                    if (_root == RegistryRoots.HKCR && _key.StartsWith(".") && !_key.Contains("\\") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value) && item.Value.Component_ == RegistryBase.DefaultComponentId)
                     {
 
                         if (CompClsid(_value, ref _comp))
                         {
-                            SetComponents(RegistryRoots.HKMU, _key, _comp);
+                            SetComponents(RegistryRoots.HKCR, _key, _comp);
                         }
                         continue;
                     }
-                    if (_name != null && _root == RegistryRoots.HKMU && _key.StartsWith(".") && !_key.Contains("\\") && _name.ToLower().CompareTo("content type") == 0)
+                    if (_name != null && _root == RegistryRoots.HKCR && _key.StartsWith(".") && !_key.Contains("\\") && _name.ToLower().CompareTo("content type") == 0)
                     {
                         if (item.Value.Component_ != RegistryBase.DefaultComponentId)
-                            SetComponents(RegistryRoots.HKMU, "MIME\\Database\\Content Type\\" + _value, item.Value.Component_);
+                            SetComponents(RegistryRoots.HKCR, "MIME\\Database\\Content Type\\" + _value, item.Value.Component_);
                         else if (CompMime(_value, ref _comp))
                         {
-                            SetComponents(RegistryRoots.HKMU, _key, _comp);
-                            SetComponents(RegistryRoots.HKMU, "MIME\\Database\\Content Type\\" + _value, _comp);
+                            SetComponents(RegistryRoots.HKCR, _key, _comp);
+                            SetComponents(RegistryRoots.HKCR, "MIME\\Database\\Content Type\\" + _value, _comp);
                         }
                         continue;
                     }
-                    if (_root == RegistryRoots.HKMU && _keyLower.Contains("\\protocol\\") && _keyLower.EndsWith("\\server") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
+                    if (_root == RegistryRoots.HKCR && _keyLower.Contains("\\protocol\\") && _keyLower.EndsWith("\\server") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
                     {
                         if (item.Value.Component_ != RegistryBase.DefaultComponentId)
-                            SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.LastIndexOf("\\server")), item.Value.Component_);
+                            SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.LastIndexOf("\\server")), item.Value.Component_);
                         else
                         {
                             string valuefile = null;
@@ -722,13 +722,13 @@ namespace BusinessLayer.Tables.Registry
                                 valuefile = _value;
                             if (!string.IsNullOrEmpty(valuefile) && CompByFile(valuefile, ref _comp, "", ""))
                             {
-                                SetComponents(RegistryRoots.HKMU, _key.Substring(0, _keyLower.LastIndexOf("\\server")), _comp);
+                                SetComponents(RegistryRoots.HKCR, _key.Substring(0, _keyLower.LastIndexOf("\\server")), _comp);
                             }
                         }
                         continue;
                     }
 	                // Matches only the content-type key itself, with no subkey below it.
-	                if (_name != null && _value != null && _root == RegistryRoots.HKMU && _keyLower.StartsWith("mime\\database\\content type\\") && !_keyLower.Replace("mime\\database\\content type\\", "").Contains("\\"))
+	                if (_name != null && _value != null && _root == RegistryRoots.HKCR && _keyLower.StartsWith("mime\\database\\content type\\") && !_keyLower.Replace("mime\\database\\content type\\", "").Contains("\\"))
 	                {
 		                if (_name.ToLower().CompareTo("clsid") == 0 && RegistryBase.TestGuid.Match(_value).Success && item.Value.Component_ == RegistryBase.DefaultComponentId)
 		                {
@@ -736,13 +736,13 @@ namespace BusinessLayer.Tables.Registry
 			                // tried only if that finds nothing.
 			                if (CompClsid(_value.ToUpper(), ref _comp))
 			                {
-				                SetComponents(RegistryRoots.HKMU, _key, _comp);
+				                SetComponents(RegistryRoots.HKCR, _key, _comp);
 			                }
 			                else if (_value.StartsWith("{"))
 			                {
 				                if (CompClsid("CLSID\\" + _value.ToUpper(), ref _comp))
 				                {
-					                SetComponents(RegistryRoots.HKMU, _key, _comp);
+					                SetComponents(RegistryRoots.HKCR, _key, _comp);
 				                }
 			                }
 			                continue;
@@ -754,10 +754,10 @@ namespace BusinessLayer.Tables.Registry
 			                var _mime = re.Replace(_key, "");
 			                if (CompMime(_mime, ref _comp))
 			                {
-				                SetComponents(RegistryRoots.HKMU, _key, _comp);
+				                SetComponents(RegistryRoots.HKCR, _key, _comp);
 				                // The extension named by the MIME type is pulled into the same
 				                // component.
-				                SetComponents(RegistryRoots.HKMU, _value, _comp);
+				                SetComponents(RegistryRoots.HKCR, _value, _comp);
 			                }
 			                continue;
 		                }
@@ -785,7 +785,7 @@ namespace BusinessLayer.Tables.Registry
                                 }
                                 else if (CompByFile(_value, ref _comp, "", ""))
                                 {
-                                    SetComponents(RegistryRoots.HKMU, _key, _comp);
+                                    SetComponents(RegistryRoots.HKCR, _key, _comp);
                                     if (_name.ToLower().CompareTo("translator") == 0)
                                     {
                                         var re = new System.Text.RegularExpressions.Regex(@"SOFTWARE\\ODBC\\ODBCINST.INI\\", (System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
@@ -812,7 +812,7 @@ namespace BusinessLayer.Tables.Registry
                             var _value1 = _value.Substring(_value.LastIndexOf(@"\") + 1);
                             if (CompByFile(_value1, ref _comp, "", ""))
                             {
-                                SetComponents(RegistryRoots.HKMU, _key, _comp);
+                                SetComponents(RegistryRoots.HKCR, _key, _comp);
                             }
                         }
                         continue;
@@ -989,14 +989,14 @@ namespace BusinessLayer.Tables.Registry
 						        {
 							       
 							        _comp_ = DB.Component.AddRecord(_comp, Identifier.TARGETDIR, item.Key);
-							        DB.Component[_comp_].Attributes = ComponentAttributes.Registry | item.Value.ComponentAttributes;
+							        DB.Component[_comp_].Attributes = ComponentAttributes.RegistryKeyPath | item.Value.ComponentAttributes;
 						        }
 						        DB.Registry[item.Key].Component_ = _comp_;
 						        SetComponents(_root, _key1, _comp_);
 					        }
 				        }
 
-				        if (_root == RegistryRoots.HKMU)
+				        if (_root == RegistryRoots.HKCR)
 				        {
 					        // search like "typelib\"
 					        if (_keyLower.StartsWith(@"typelib\{") && _keyLower.Contains(@"}\") && _keyLower.IndexOf(@"typelib\{") < _keyLower.IndexOf(@"}\") && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
@@ -1084,7 +1084,7 @@ namespace BusinessLayer.Tables.Registry
 	        // only runs for an empty key.
 	        System.Text.RegularExpressions.Regex parseForProgId = new System.Text.RegularExpressions.Regex(@"^(.|CLSID|TypeLib|Interface).*$", (System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
 	        System.Text.RegularExpressions.Regex parseExt = new System.Text.RegularExpressions.Regex(@"^..*$", (System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
-	        IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Component_ == RegistryBase.DefaultComponentId && record.Root == RegistryRoots.HKMU && (!parseForProgId.Match(record.Key.ToString()).Success || parseExt.Match(record.Key.ToString()).Success && ! record.Key.ToString().Contains("\\")) select record;
+	        IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Component_ == RegistryBase.DefaultComponentId && record.Root == RegistryRoots.HKCR && (!parseForProgId.Match(record.Key.ToString()).Success || parseExt.Match(record.Key.ToString()).Success && ! record.Key.ToString().Contains("\\")) select record;
 	        foreach (RegistryRecord item in records)
 	        {
 		        RegistryRoots _root = item.Root;
@@ -1141,12 +1141,12 @@ namespace BusinessLayer.Tables.Registry
         /// </summary>
         static void SetComponentsSixthStage()
         {
-	        IEnumerable<RegistryRecord> recordCurverPath = from record in DB.Registry.Values where record.Component_ == RegistryBase.DefaultComponentId && record.Root == RegistryRoots.HKMU && !record.Key.ToString().StartsWith(".") && record.Key.ToString().Contains(@"\") && (record.Key.ToString().ToLower().EndsWith(@"\curver") || record.Key.ToString().ToLower().EndsWith(@"\clsid")) select record;
+	        IEnumerable<RegistryRecord> recordCurverPath = from record in DB.Registry.Values where record.Component_ == RegistryBase.DefaultComponentId && record.Root == RegistryRoots.HKCR && !record.Key.ToString().StartsWith(".") && record.Key.ToString().Contains(@"\") && (record.Key.ToString().ToLower().EndsWith(@"\curver") || record.Key.ToString().ToLower().EndsWith(@"\clsid")) select record;
 	        foreach (RegistryRecord item in recordCurverPath)
 	        {
 		        var _key = item.Key.ToString();
 		        var progid = _key.Substring(0, _key.IndexOf(@"\"));
-		        IEnumerable<RegistryRecord> recordCom1 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().CompareTo(progid) == 0 && record.Component_ != RegistryBase.DefaultComponentId select record;
+		        IEnumerable<RegistryRecord> recordCom1 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().CompareTo(progid) == 0 && record.Component_ != RegistryBase.DefaultComponentId select record;
 		        // A ProgID subkey follows its ProgID root key when that is assigned. For CurVer it
 		        // otherwise falls back to the sibling CLSID key.
 		        if (recordCom1.Count() > 0)
@@ -1154,31 +1154,31 @@ namespace BusinessLayer.Tables.Registry
 		        else
 			        if (_key.ToLower().EndsWith(@"\curver"))
 			        {
-				        IEnumerable<RegistryRecord> recordCom2 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().ToLower().CompareTo((progid + @"\clsid").ToLower()) == 0 && record.Component_ != RegistryBase.DefaultComponentId select record;
+				        IEnumerable<RegistryRecord> recordCom2 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().CompareTo((progid + @"\clsid").ToLower()) == 0 && record.Component_ != RegistryBase.DefaultComponentId select record;
 				        if (recordCom2.Count() > 0)
 					        item.Component_ = recordCom2.FirstOrDefault().Component_;
 			        }
 	        }
 
-	        IEnumerable<RegistryRecord> recordCom3 = from record in DB.Registry.Values where record.PersistAction == RecordAction.Add && record.Root == RegistryRoots.HKMU && record.Key.ToString().ToLower().StartsWith(@"clsid\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"clsid\", "")).Success && record.Component_ != RegistryBase.DefaultComponentId select record;
+	        IEnumerable<RegistryRecord> recordCom3 = from record in DB.Registry.Values where record.PersistAction == RecordAction.Create && record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().StartsWith(@"clsid\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"clsid\", "")).Success && record.Component_ != RegistryBase.DefaultComponentId select record;
 	        foreach (RegistryRecord item in recordCom3)
 	        {
 		        var keyProgId = item.Key.ToString();
 		        // Covers subkeys such as InprocServer32 and ProgID under the GUID key. The prefix
 		        // is case-sensitive and also matches longer keys that start with the same text.
-		        IEnumerable<RegistryRecord> recordCom5 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().StartsWith(keyProgId) && record.Component_ == RegistryBase.DefaultComponentId select record;
+		        IEnumerable<RegistryRecord> recordCom5 = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().StartsWith(keyProgId) && record.Component_ == RegistryBase.DefaultComponentId select record;
 		        foreach (RegistryRecord fd in recordCom5)
 		        {
 			        fd.Component_ = item.Component_;
 		        }
 	        }
 
-	        IEnumerable<RegistryRecord> recordsInt = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.PersistAction == RecordAction.Add && record.Key.ToString().ToLower().StartsWith(@"interface\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"interface\", String.Empty)).Success && record.Component_ != RegistryBase.DefaultComponentId select record;
+	        IEnumerable<RegistryRecord> recordsInt = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.PersistAction == RecordAction.Create && record.Key.ToString().ToLower().StartsWith(@"interface\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"interface\", String.Empty)).Success && record.Component_ != RegistryBase.DefaultComponentId select record;
 
 	        foreach (RegistryRecord found in recordsInt)
 	        {
 		        var keyProgId = found.Key.ToString();
-		        IEnumerable<RegistryRecord> recordsProg = from record in DB.Registry.Values where record.Root == RegistryRoots.HKMU && record.Key.ToString().StartsWith(keyProgId) && record.Component_ == RegistryBase.DefaultComponentId select record;
+		        IEnumerable<RegistryRecord> recordsProg = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().StartsWith(keyProgId) && record.Component_ == RegistryBase.DefaultComponentId select record;
 		        // Interface subkeys only inherit from the record in the same Wow6432Node view.
 		        foreach (RegistryRecord comp in recordsProg.Where(comp => found.IsUnderWow6432Node == comp.IsUnderWow6432Node))
 					comp.Component_ = found.Component_;
@@ -1190,9 +1190,9 @@ namespace BusinessLayer.Tables.Registry
 	        IEnumerable<RegistryRecord> recordEnd = from record in DB.Registry.Values where record.Component_ == RegistryBase.DefaultComponentId select record;
 	        foreach (RegistryRecord item in recordEnd)
 	        {
-		        // The catch-all name comes from the root: "Classes" for HKMU, "LocalMachine" for
+		        // The catch-all name comes from the root: "Classes" for HKCR, "LocalMachine" for
 		        // HKLM, and the profile's user-part name for any other root.
-		        if (item.Root == RegistryRoots.HKMU)
+		        if (item.Root == RegistryRoots.HKCR)
 			        key = "Classes";
 		        else
 					key = item.Root == RegistryRoots.HKLM ? "LocalMachine" : ProfileConfiguration.CurrentProfile.UserPartComponentName;
@@ -1202,7 +1202,7 @@ namespace BusinessLayer.Tables.Registry
 		        if (!DB.Component.ContainsKey(_comp))
 		        {
 			        _comp = DB.Component.AddRecord(key, Identifier.TARGETDIR, item.Registry);
-			        DB.Component[_comp].Attributes = ComponentAttributes.Registry;
+			        DB.Component[_comp].Attributes = ComponentAttributes.RegistryKeyPath;
 
 		        }
 		        item.Component_ = _comp;
@@ -1220,7 +1220,7 @@ namespace BusinessLayer.Tables.Registry
 			// DB.Component[...] throws if a record's component is missing, which would stop the
 			// whole query. Every record is expected to have a component once the sixth stage has
 			// run.
-			IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCU && !String.IsNullOrEmpty(DB.Component[record.Component_].KeyPath.ToString()) && !DB.Component[record.Component_].KeyPath.ToString().StartsWith(RegistryBase.DefaultRegistry) && !DB.Directory.IsPerUser(DB.Component[record.Component_].Directory) && record.PersistAction == RecordAction.Add select record;
+			IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCU && !String.IsNullOrEmpty(DB.Component[record.Component_].KeyPath.ToString()) && !DB.Component[record.Component_].KeyPath.ToString().StartsWith(RegistryBase.DefaultRegistry) && !DB.Directory.IsPerUser(DB.Component[record.Component_].Directory) && record.PersistAction == RecordAction.Create select record;
 			foreach (RegistryRecord item in records)
 			{
 				Identifier _comp = RegistryBase.DefaultComponentId;
@@ -1240,7 +1240,7 @@ namespace BusinessLayer.Tables.Registry
 				if (!localmachine)
 				{
 					_comp = DB.Component.AddRecord(vl1, Identifier.TARGETDIR, item.Registry);
-					DB.Component[_comp].Attributes = ComponentAttributes.Registry;
+					DB.Component[_comp].Attributes = ComponentAttributes.RegistryKeyPath;
 				}
 				
 				item.Component_ = _comp;

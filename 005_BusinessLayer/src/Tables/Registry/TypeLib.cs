@@ -56,9 +56,9 @@ namespace BusinessLayer.Tables.Registry
             // at most one further key level, and skips components whose key path is the default
             // registry location or whose name ends in "_files".
             var exRoots = from record in DB.Registry.Values
-                          where record.PersistAction == RecordAction.Add
+                          where record.PersistAction == RecordAction.Create
                                 && !record.ToRemove
-                                && record.Root == RegistryRoots.HKey_Classes_Root
+                                && record.Root == RegistryRoots.HKCR
                                  && ((record.Key.ToString().ToLower().StartsWith("clsid\\{")
                                      && record.Key.ToString().ToLower().EndsWith("}\\typelib")) ||
                                     (record.Key.ToString().ToLower().StartsWith("typelib\\{")
@@ -138,7 +138,7 @@ namespace BusinessLayer.Tables.Registry
                 RegistryRecord found;
                 IEnumerable<RegistryRecord> exRoots = from record in DB.Registry.Values
                                                       where
-                                                          record.Root == RegistryRoots.HKey_Classes_Root
+                                                          record.Root == RegistryRoots.HKCR
                                                           && record.Key.ToString().ToLower().StartsWith(("TypeLib\\" + libId + "\\").ToLower())
                                                       select record;
 
@@ -276,7 +276,7 @@ namespace BusinessLayer.Tables.Registry
                 // FLAGS entries equal to "0" and empty HELPDIR defaults carry nothing beyond the
                 // row itself, so they are marked for removal too.
                 var exFlagsHelp = from record in DB.Registry.Values
-                                  where record.Root == RegistryRoots.HKey_Classes_Root
+                                  where record.Root == RegistryRoots.HKCR
                                         && ((record.Key.ToString().ToLower().StartsWith(keyFlag)
                                              && string.IsNullOrEmpty(record.Name.ToString())
                                              && record.Value.ToString().CompareTo("0") == 0)
@@ -383,7 +383,7 @@ namespace BusinessLayer.Tables.Registry
                         new Identifier(featureId), cost.HasValue ? cost.Value.ToString(CultureInfo.InvariantCulture) : null);
                     // Rows read from the package are marked unchanged so they are not rewritten
                     // unless later updated.
-                    rec.PersistAction = RecordAction.Nochange;
+                    rec.PersistAction = RecordAction.Not;
                 }
             }
         }
@@ -410,8 +410,8 @@ namespace BusinessLayer.Tables.Registry
         {
             var roots = from record in DB.Registry.Values
                         let key = record.Key.ToString().ToLower()
-                        where record.PersistAction == RecordAction.Add
-                            && record.Root == RegistryRoots.HKey_Classes_Root
+                        where record.PersistAction == RecordAction.Create
+                            && record.Root == RegistryRoots.HKCR
                             && (key.StartsWith(@"typelib\") && RegistryBase.TestGuid.Match(key.Replace(@"typelib\", string.Empty)).Success)
                         select record;
 
@@ -435,7 +435,7 @@ namespace BusinessLayer.Tables.Registry
                 // Stored records keep Version as a decimal number, so the registry text must be
                 // converted before comparing; "1.0" becomes "256".
                 version = GetVersionHex(version);
-                if ((typelib = DB.TypeLib.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Remove
+                if ((typelib = DB.TypeLib.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Delete
                     && string.Equals(item.LibID, keyWork, StringComparison.InvariantCultureIgnoreCase)
                     && string.Equals(item.Version, version, StringComparison.InvariantCultureIgnoreCase))) == null
                     || !UpdateTypeLibRecord(typelib, root))
@@ -484,7 +484,7 @@ namespace BusinessLayer.Tables.Registry
                     {
                         string value = registryRecord.Value.ToString().Trim("[#%]".ToCharArray());
                         var file = DB.File.Values.FirstOrDefault(
-                                    item => item.PersistAction == RecordAction.Add
+                                    item => item.PersistAction == RecordAction.Create
                                             && (item.SetPath.Equals(value, StringComparison.InvariantCultureIgnoreCase)
                                                 || item.File.ToString().Equals(value, StringComparison.InvariantCultureIgnoreCase)));
                         if (file == null)
@@ -495,7 +495,7 @@ namespace BusinessLayer.Tables.Registry
                         // removal of the old row plus a new row.
                         if (!component.Equals(typeLibRecord.Component_))
                         {
-                            typeLibRecord.PersistAction = RecordAction.Remove;
+                            typeLibRecord.PersistAction = RecordAction.Delete;
                             AddRecord(typeLibRecord.LibID, typeLibRecord.Language, component, typeLibRecord.Version,
                                 typeLibRecord.Description, typeLibRecord.Directory_, typeLibRecord.Feature_, typeLibRecord.Cost);
                         }

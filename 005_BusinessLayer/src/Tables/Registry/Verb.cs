@@ -51,7 +51,7 @@ namespace BusinessLayer.Tables.Registry
 
                 var par = DB.Registry.Values.Where(
                     record => record.PersistAction == RecordAction.Create && record.ToRemove == false &&
-                              record.Root == RegistryRoots.HKeyLocalMachine && record.Key.ToString().StartsWith("."));
+                              record.Root == RegistryRoots.HKCR && record.Key.ToString().StartsWith("."));
                 foreach (var record in par)
                 {
                     id = record.Key.ToString();
@@ -106,7 +106,7 @@ namespace BusinessLayer.Tables.Registry
                 // Handle case write verb (Root=0, key=pngfile\shell\open\command, Name=, value="C:\Photos\photosea.exe" "%1")
                 var reg = DB.Registry.Values.Where(
                     record => record.PersistAction == RecordAction.Create && record.ToRemove == false &&
-                              record.Root == RegistryRoots.HKeyLocalMachine && !record.Key.ToString().StartsWith(".") &&
+                              record.Root == RegistryRoots.HKCR && !record.Key.ToString().StartsWith(".") &&
                               record.Key.ToString().ToLower().Contains("\\shell\\") &&
                               record.Key.ToString().ToLower().EndsWith("\\command"));
 
@@ -133,12 +133,12 @@ namespace BusinessLayer.Tables.Registry
                     // Get sequence
                     var shell = record.Key.ToString().Substring(0, vindex + 6).ToLower();
                     string ver = null;
-                    var tempRegistries = DB.Registry.Values.Where(registry => registry.Root == RegistryRoots.HKeyLocalMachine
+                    var tempRegistries = DB.Registry.Values.Where(registry => registry.Root == RegistryRoots.HKCR
                                                                           && registry.Key.ToString().ToLower().CompareTo(shell) == 0 && string.IsNullOrEmpty(registry.Name.ToString())
                                                                           && !string.IsNullOrEmpty(registry.Value.ToString()));
                     if (tempRegistries.Count() > 0)
                     {
-                        ver = DB.Registry.Values.Where(registry => registry.Root == RegistryRoots.HKeyLocalMachine
+                        ver = DB.Registry.Values.Where(registry => registry.Root == RegistryRoots.HKCR
                                                            && registry.Key.ToString().ToLower().CompareTo(shell) == 0 &&
                                                            string.IsNullOrEmpty(registry.Name.ToString()) && !string.IsNullOrEmpty(registry.Value.ToString())).FirstOrDefault().Value.ToString();
                     }
@@ -162,12 +162,12 @@ namespace BusinessLayer.Tables.Registry
                         // the registry.
                         var regToRemove = DB.Registry.Values.Where(
                             registry =>
-                            (registry.Root == RegistryRoots.HKeyLocalMachine &&
+                            (registry.Root == RegistryRoots.HKCR &&
                              registry.Key.ToString().ToLower() == $"{progId}\\shell".ToLower() &&
                              string.IsNullOrEmpty(registry.Name.ToString()) &&
                              string.IsNullOrEmpty(registry.Value.ToString()))
                             ||
-                            (registry.Root == RegistryRoots.HKeyLocalMachine &&
+                            (registry.Root == RegistryRoots.HKCR &&
                              registry.Key.ToString().ToLower() == $"{progId}\\shell\\{v}".ToLower() &&
                              string.IsNullOrEmpty(registry.Name.ToString()) &&
                              string.IsNullOrEmpty(registry.Value.ToString())));
@@ -196,7 +196,7 @@ namespace BusinessLayer.Tables.Registry
         {
             string id;
             var fileReg = DB.Registry.Values.Where(
-                record => record.Root == RegistryRoots.HKeyLocalMachine &&
+                record => record.Root == RegistryRoots.HKCR &&
                           record.Key.ToString().ToLower().StartsWith((("." + extension + "\\shell\\").ToLower())));
 
             if (
@@ -327,7 +327,7 @@ namespace BusinessLayer.Tables.Registry
 
             // Select * from registry where Root=0 and (key LIKE 'F.Document.1\shell\%' or Key='F.Document.1\shell')).
             var verbRegistry = DB.Registry.Values.Where(
-                record => record.Root == RegistryRoots.HKeyLocalMachine &&
+                record => record.Root == RegistryRoots.HKCR &&
                           (record.Key.ToString().ToLower().StartsWith((progId + "\\shell\\").ToLower()) ||
                            record.Key.ToString().ToLower().CompareTo((progId + "\\shell").ToLower()) == 0));
 
@@ -455,7 +455,7 @@ namespace BusinessLayer.Tables.Registry
         {
             bool result = false;
 
-            var verbRegistry = DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKeyLocalMachine &&
+            var verbRegistry = DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKCR &&
 
                                                                   // This is the file extension (.jpeg or .png).
                                                                   record.Key.ToString().StartsWith(".", StringComparison.Ordinal) &&
@@ -505,7 +505,7 @@ namespace BusinessLayer.Tables.Registry
 
                 // We need "shell" record (".png\OpenWithProgids" => "F.Document.1"; "F.Document.1\shell" => which will be photosea\photosea.exe "%1").
                 var shellRegistry = DB.Registry.Values.FirstOrDefault(
-                    record => record.Root == RegistryRoots.HKeyLocalMachine &&
+                    record => record.Root == RegistryRoots.HKCR &&
                               record.Key.ToString().Equals(progId + "\\shell\\" + verb, StringComparison.InvariantCultureIgnoreCase)
                               && record.Name.ToString() == string.Empty);
 
@@ -617,7 +617,7 @@ namespace BusinessLayer.Tables.Registry
                 {
                     var existedRegistry = DB.Registry.Values.FirstOrDefault(
                                   item => item.PersistAction == RecordAction.Create &&
-                                          item.Root == RegistryRoots.HKeyLocalMachine &&
+                                          item.Root == RegistryRoots.HKCR &&
                                           item.Key.ToString().Equals(extension.ProgId_ + "\\shell\\" + verb.Verb + "\\command") &&
                                           string.IsNullOrEmpty(item.Name.ToString()));
 
@@ -653,13 +653,13 @@ namespace BusinessLayer.Tables.Registry
             if (!verb.Command.ToString().Equals(command))
             {
                 verb.Command = new Formatted(command);
-                verb.PersistAction = RecordAction.Modify;
+                verb.PersistAction = RecordAction.Update;
             }
 
             if (!verb.Argument.ToString().Equals(argument))
             {
                 verb.Argument = new Formatted(argument);
-                verb.PersistAction = RecordAction.Modify;
+                verb.PersistAction = RecordAction.Update;
             }
             
             // The registry row is removed even when nothing changed, because the Verb record now

@@ -83,14 +83,14 @@ namespace BusinessLayer.Tables.Services
             // The seed keeps the leading backslash, e.g. "\Environment" from "...\Session
             // Manager\Environment".
             var regID = this.NewUniqueKey(regkey.Substring(regkey.LastIndexOf('\\')));
-            var r = DB.Registry.AddRecord(RegistryRoots.LocalMachine,
+            var r = DB.Registry.AddRecord(RegistryRoots.HKLM,
                 @"Software\[Manufacturer]\[ProductName]\Environment",
                 record.RealName,
                 "1", null);
             var c = DB.Component.AddRecord("Environment_" + record.RealName,
                 (Identifier)"TARGETDIR",
                 r,
-                ComponentAttributes.Registry32);
+                ComponentAttributes.RegistryKeyPath);
             DB.Registry[r].Component_ = c;
             // "*=-" makes a machine variable that is removed on uninstall; "[~];" appends the
             // value to the existing one.

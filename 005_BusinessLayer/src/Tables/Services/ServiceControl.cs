@@ -322,7 +322,7 @@ namespace BusinessLayer.Tables.Services
             Arguments = (argumentsString != null ? new Formatted(argumentsString) : new Formatted(String.Empty)),
             Wait = (wait.HasValue ? wait.Value : ServiceControl.DefaultWait),
             Component_ = new Identifier(componentId, false),
-            PersistAction = RecordAction.Changed //do not delete this record
+            PersistAction = RecordAction.Update //do not delete this record
           };
 
           // Add rather than the indexer, so duplicate ServiceControl ids in the package fail here.

@@ -58,7 +58,7 @@ namespace BusinessLayer.Tables.Services
             // This is a lazy query. It is re-evaluated on every use, so it reflects the registry
             // rows and ServiceRegistryKey as they are at the time of use, not at the time of
             // assignment.
-            KeyRecords = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.LocalMachine)
+            KeyRecords = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.HKLM)
                                                          && rec.Key.ToString().ToLower().StartsWith(ServiceRegistryKey));
             ImagePathRecord = KeyRecords.FirstOrDefault(rec => (rec.Name.ToString() == "ImagePath"));
 
@@ -208,7 +208,7 @@ namespace BusinessLayer.Tables.Services
                 Identifier serviceControlKey = new Identifier("ServiceControl_" + fromName, false);
                 if (!DB.Component.ContainsKey(serviceControlKey))
                 {
-                    component = DB.Component.CreateDummyKeyPath("ServiceControl_", fromName, RegistryRoots.LocalMachine,
+                    component = DB.Component.CreateDummyKeyPath("ServiceControl_", fromName, RegistryRoots.HKLM,
                                                                 @"Software\[Manufacturer]\[ProductName]\ServiceControl");
                 }
                 else
@@ -418,7 +418,7 @@ namespace BusinessLayer.Tables.Services
             // Re-evaluated here with the same case-insensitive prefix rule as AddRecord, so every
             // row under the service key is marked, subkeys included.
             ServiceRegistryKey = ("SYSTEM\\CurrentControlSet\\Services\\" + fromName).ToLower();
-            IEnumerable<RegistryRecord> records = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.LocalMachine)
+            IEnumerable<RegistryRecord> records = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.HKLM)
                                                              && rec.Key.ToString().ToLower().StartsWith(ServiceRegistryKey));
             foreach (RegistryRecord record in records)
             {
@@ -440,11 +440,11 @@ namespace BusinessLayer.Tables.Services
                 {
                     continue;
                 }
-                serviceRegKey = new[] { RegistryRoots.LocalMachine.ToString(), @"SYSTEM\CurrentControlSet\services\" + service.Name };
+                serviceRegKey = new[] { RegistryRoots.HKLM.ToString(), @"SYSTEM\CurrentControlSet\services\" + service.Name };
 
                 // Unlike the prefix queries, this matches only the service key itself, ignoring
                 // case, so values in subkeys are never edited.
-                List<RegistryRecord> records = DB.Registry.Values.Where(record => record.Root == RegistryRoots.LocalMachine
+                List<RegistryRecord> records = DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKLM
                                                                             && record.Key.ToString().Equals(serviceRegKey.Last(),
                                                                                                             StringComparison.
                                                                                                                 InvariantCultureIgnoreCase)).ToList();
@@ -637,7 +637,7 @@ namespace BusinessLayer.Tables.Services
                                                           Arguments = arguments == null ? new Formatted(string.Empty) : new Formatted(arguments),
                                                           Component = new Identifier(component, false),
                                                           Description = description == null ? new Formatted(string.Empty) : new Formatted(description),
-                                                          PersistAction = RecordAction.None
+                                                          PersistAction = RecordAction.Not
                                                       };
                     // PersistAction None marks rows loaded from the package as unchanged.
                     Add(record.ServiceInstall, record);

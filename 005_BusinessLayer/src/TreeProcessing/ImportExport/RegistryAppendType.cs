@@ -29,13 +29,5 @@ namespace BusinessLayer.TreeProcessing.ImportExport
     /// Decrement DWORD value.
     /// </summary>
     DwordDecremented = 4,
-
-    /// <summary>
-    /// The editor's names, after where the existing value ([~]) stands in the written value: Back
-    /// is "text[~]", Front is "[~]text".
-    /// </summary>
-    Back = StringAppendedToBegin,
-
-    Front = StringAppendedToEnd,
   }
 }

@@ -34,19 +34,6 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             RegKey = 3,
             RegValue = 4,
 
-            // Other names the editor code uses for the same kinds: drives are root Directory
-            // nodes and hives root RegKey nodes here; the file picker and the context menu call a
-            // file node driveLocalNotHard.
-            Dir = Directory,
-            folderNotRoot = Directory,
-            Drive = Directory,
-            Root = Directory,
-            driveLocalNotHard = File,
-            Key = RegKey,
-            regKey = RegKey,
-            Hive = RegKey,
-            regValue = RegValue,
-
             /// <summary>
             /// A kind the editor's exclusion-list step tests for beside Directory; no node of this
             /// model has it.

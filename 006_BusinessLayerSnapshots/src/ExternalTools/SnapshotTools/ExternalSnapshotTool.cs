@@ -31,11 +31,11 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
             /// <summary>
             /// Snapshots before and after the installation.
             /// </summary>
-            SD,
+            Snapshotting,
             /// <summary>
             /// Monitoring of the installation.
             /// </summary>
-            MF,
+            Monitoring,
             /// <summary>
             /// A vendor MSI is installed and captured.
             /// </summary>
@@ -47,12 +47,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
             /// <summary>
             /// Instrumentation with SysTracer monitoring.
             /// </summary>
-            InstrumentationAndSysTracerMonitoring,
-            /// <summary>
-            /// The names the home screen's commands pass for SD and MF.
-            /// </summary>
-            Snapshotting = SD,
-            Monitoring = MF
+            InstrumentationAndSysTracerMonitoring
         }
 
         public static PackagingMethodEnum PackagingMethod { get; set; }

@@ -6,10 +6,6 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
     public enum ExlusionListItemType
     {
         Exclusion,
-        Inclusion,
-        Exclude = Exclusion,
-        Include = Inclusion,
-        // The old wait screen's name for a rule that excludes what matches its pattern.
-        SimpleStringDependent = Exclusion
+        Inclusion
     }
 }

@@ -63,7 +63,7 @@ namespace MSIGenerator.Tests.Program.Build
             var drives = Capture(source, out file);
             File.Delete(source);
 
-            var locked = new LockedFile(drives.GetLockedFiles(null, IncExcl.Included).Single());
+            var locked = new LockedFile(drives.GetLockedFiles(null, IncExcl.Include).Single());
 
             Assert.Equal(@"C:\App\app.exe", locked.Path);
             Assert.True(locked.IsLocked());

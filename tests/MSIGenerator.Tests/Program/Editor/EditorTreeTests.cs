@@ -133,8 +133,8 @@ namespace MSIGenerator.Tests.Program.Editor
         {
             var diff = Project();
             var readme = diff.LocalDrives.Drives.Single().SubDirectories.Single().Files.Single(file => file.Name == "readme.txt");
-            readme.Included = IncExcl.Exclusive;
-            readme.State = State.F;
+            readme.Included = IncExcl.Exclude;
+            readme.State = State.Appended;
 
             var path = Save(diff);
             var element = XDocument.Load(path).Descendants().Single(el => (string)el.Attribute("name") == "readme.txt");

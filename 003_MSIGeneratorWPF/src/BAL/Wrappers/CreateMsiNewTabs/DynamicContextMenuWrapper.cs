@@ -67,7 +67,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
             // Registry import is offered for both registry keys and registry values, on any tab.
             if (!wrapper.IsAlwaysExcludeButtonPressed
-                && (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regValue || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey))
+                && (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegValue || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey))
             {
                 menu.Items.Add(new MenuItemCM(Messages.GetText("ImportRegBtn"), wrapper.ImportRegistryCommand, wrapper));
             }
@@ -76,7 +76,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             // Drive creation is limited to the file system tab; the other file items below check
             // only the node type.
             if (!wrapper.IsAlwaysExcludeButtonPressed &&
-                wrapper.CurrentTab == CreateMsiTabs.FileSystem &&
+                wrapper.CurrentTab == CreateMsiTabs.File &&
                 ((wrapper.InclTreeViewIsFocused && wrapper.TreeViewIsChecked) ||
                 (wrapper.TreeListIsChecked && !wrapper.InclTreeViewIsFocused && !wrapper.ExclTreeViewIsFocused) ||
                 (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)))
@@ -90,7 +90,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     (wrapper.TreeListIsChecked && !wrapper.InclTreeViewIsFocused && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)))
             {
-                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.driveLocalNotHard || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot)
+                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.File || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory)
                 {
                     menu.Items.Add(new MenuItemCM(Messages.GetText("CreateFld"), wrapper.CreateFolderCommand, wrapper));
                 }
@@ -104,7 +104,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)))
             {
-                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.driveLocalNotHard)
+                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.File)
                 {
                     menu.Items.Add(new MenuItemCM(Messages.GetText("ImportFld"), wrapper.ImportFolderCommand, wrapper));
                 }
@@ -115,7 +115,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)))
             {
-                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.driveLocalNotHard)
+                if (wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory || wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.File)
                 {
                     menu.Items.Add(new MenuItemCM(Messages.GetText("ImportFile"), wrapper.ImportFilesCommand, wrapper));
                 }
@@ -129,7 +129,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     ((wrapper.InclTreeViewIsFocused && wrapper.TreeViewIsChecked) ||
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)) &&
-                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot)
+                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory)
             {
                 var overrideDirectoryAppv = new MenuItemCM(Messages.GetText("Appv5_ctxMenuItemOverrideDirectory"), wrapper)
                 {
@@ -151,7 +151,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     ((wrapper.InclTreeViewIsFocused && wrapper.TreeViewIsChecked) ||
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)) &&
-                     wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot)
+                     wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory)
             {
                 var mergeDirectoryAppv = new MenuItemCM(Messages.GetText("Appv5_ctxMenuItemMergeDirectory"), wrapper)
                 {
@@ -170,7 +170,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     ((wrapper.InclTreeViewIsFocused && wrapper.TreeViewIsChecked) ||
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)) &&
-                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey)
+                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
             {
                 var overrideRegistryAppv = new MenuItemCM(Messages.GetText("Appv5_ctxMenuItemOverrideReg"), wrapper)
                 {
@@ -189,7 +189,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     ((wrapper.InclTreeViewIsFocused && wrapper.TreeViewIsChecked) ||
                     (wrapper.TreeListIsChecked && !wrapper.ExclTreeViewIsFocused) ||
                     (wrapper.ListViewIsChecked && wrapper.InclTreeViewIsFocused)) &&
-                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey)
+                    wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
             {
                 var mergeRegistryAppv = new MenuItemCM(Messages.GetText("Appv5_ctxMenuItemMergeReg"), wrapper)
                 {
@@ -230,7 +230,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             if (configurationViewModel.ConfigModel.ExcLists.Count == 0)
                 return;
 
-            if (wrapper.CurrentTab == CreateMsiTabs.FileSystem || wrapper.CurrentTab == CreateMsiTabs.Registry)
+            if (wrapper.CurrentTab == CreateMsiTabs.File || wrapper.CurrentTab == CreateMsiTabs.Registry)
             {
                 // One entry per configured exclusion list; each shares AddToExclusionListCommand,
                 // and the list name reaches it as the command parameter through the item header.
@@ -361,7 +361,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 get
                 {
                     return this.wrapper.SelectedItem != null && 
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot &&
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory &&
                         ((TDirectory)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode == AppVIsolationModeEnum.Merge;
                 }
                 // Clearing the flag does not leave the mode unset: false switches the node to the
@@ -369,7 +369,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 set
                 {
                     if (this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot)
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory)
                     {
                         ((TDirectory)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode =
                             value
@@ -384,14 +384,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 get
                 {
                     return this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot &&
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory &&
                         ((TDirectory)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode == AppVIsolationModeEnum.Override;
                 }
                 // False switches the node to Merge.
                 set
                 {
                      if (this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.folderNotRoot)
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory)
                     {
                         ((TDirectory)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode = 
                             value 
@@ -406,13 +406,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 get
                 {
                     return this.wrapper.SelectedItem != null && 
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey &&
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey &&
                         ((TRegKey)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode == AppVIsolationModeEnum.Merge;
                 }
                 set
                 {
                     if (this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey)
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
                     {
                         ((TRegKey)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode = 
                             value 
@@ -427,13 +427,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 get
                 {
                     return this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey &&
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey &&
                         ((TRegKey)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode == AppVIsolationModeEnum.Override;
                 }
                 set
                 {
                      if (this.wrapper.SelectedItem != null &&
-                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.regKey)
+                        this.wrapper.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
                     {
                         ((TRegKey)this.wrapper.SelectedItem.DiffFileNode).AppvIsolationMode = 
                             value 

@@ -7,11 +7,7 @@ namespace PACE.Common.Logging
     {
         Debug,
         Info,
-        Warn,
-        /// <summary>
-        /// The same level as <see cref="Warn"/>; callers use both names.
-        /// </summary>
-        Warning = Warn,
+        Warning,
         Error,
         Fatal
     }

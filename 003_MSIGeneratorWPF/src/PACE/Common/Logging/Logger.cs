@@ -86,7 +86,7 @@ namespace PACE.Common.Logging
                 case LogLevel.Info:
                     log.Info(message, exception);
                     break;
-                case LogLevel.Warn:
+                case LogLevel.Warning:
                     log.Warn(message, exception);
                     break;
                 case LogLevel.Error:

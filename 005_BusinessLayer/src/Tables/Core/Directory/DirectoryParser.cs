@@ -297,7 +297,7 @@ namespace BusinessLayer.Tables.Core.Directory
                                                        select e.Attribute(@"path").Value.TrimEnd('\\')).Reverse()).ToArray()).ToLower();
                     if (!fullDir.Contains(@"\"))
                         fullDir += @"\";
-                    var record = DB.Directory.Values.FirstOrDefault(item => item.PersistAction == RecordAction.NoChange
+                    var record = DB.Directory.Values.FirstOrDefault(item => item.PersistAction == RecordAction.Not
                                                                             && item.Path.Equals(fullDir, StringComparison.InvariantCultureIgnoreCase)
                                                                             && item.IsMsmDir == false);
                     if (record != null)

@@ -32,7 +32,7 @@ namespace BusinessLayer.Tables.Core.Property
         /// </summary>
         public static IEnumerable<Regex> keyPatterns
         {
-            get { return GetAppSettingPatterns(AppliedToTypeForAppSetting.SectionKey); }
+            get { return GetAppSettingPatterns(AppliedToTypeForAppSetting.ValueName); }
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace BusinessLayer.Tables.Core.Property
         /// </summary>
         public static IEnumerable<Regex> valuePatterns
         {
-            get { return GetAppSettingPatterns(AppliedToTypeForAppSetting.SectionValue); }
+            get { return GetAppSettingPatterns(AppliedToTypeForAppSetting.ValueContent); }
         }
 
         /// <summary>

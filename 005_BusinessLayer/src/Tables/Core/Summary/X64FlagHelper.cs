@@ -51,7 +51,7 @@ namespace BusinessLayer.Tables.Core.Summary
             // toward the total, while the thresholds below compare against every component.
             var x64Count =
                 DB.Component.Values.Count(
-                    comp => comp.Attributes.IsAttributeSet(ComponentAttributes.ComponentIs64Bit) && DB.File.ContainsKey(comp.KeyPath) && DB.File[comp.KeyPath].IsBinary);
+                    comp => comp.Attributes.IsAttributeSet(ComponentAttributes.Win64) && DB.File.ContainsKey(comp.KeyPath) && DB.File[comp.KeyPath].IsBinary);
             switch (ProfileConfiguration.CurrentProfile.X64CheckComponents)
             {
                 case (int)X64CheckComponents.AtLeastOneComponent:
@@ -116,7 +116,7 @@ namespace BusinessLayer.Tables.Core.Summary
                                     DB.File.Values.Count(f => f.FileName.ToString().ToLower().Contains(fileName) && f.Component_.Equals(c.Component)) > 0);
                             if (shortcutComp != null)
                             {
-                                isX64Shortcut = shortcutComp.Attributes.IsAttributeSet(ComponentAttributes.ComponentIs64Bit);
+                                isX64Shortcut = shortcutComp.Attributes.IsAttributeSet(ComponentAttributes.Win64);
                             }
                         }
                     }
@@ -126,7 +126,7 @@ namespace BusinessLayer.Tables.Core.Summary
                     var comp = shortcut.Component;
                     if (DB.Component.ContainsKey(comp))
                     {
-                        isX64Shortcut = DB.Component[comp].Attributes.IsAttributeSet(ComponentAttributes.ComponentIs64Bit);
+                        isX64Shortcut = DB.Component[comp].Attributes.IsAttributeSet(ComponentAttributes.Win64);
                     }
                 }
                 // A shortcut whose component can't be resolved has no vote and is skipped.
@@ -206,7 +206,7 @@ namespace BusinessLayer.Tables.Core.Summary
                     var valueType = 0;
                     var filetime = new FILETIME();
                     var ufResult = MSIAPI.MsiGetSummaryInformation(itm.Handle, msi, 0, ref msiHandle);
-                    if (ufResult != MSIERROR.OK)
+                    if (ufResult != MSIERROR.ERROR_SUCCESS)
                     {
                         msiCount++;
                         continue;
@@ -214,7 +214,7 @@ namespace BusinessLayer.Tables.Core.Summary
                     ufResult = MSIAPI.MsiSummaryInfoGetProperty(msiHandle, StandardSummaryProperty.Template, ref type,
                                                                    ref valueType,
                                                                    ref filetime, buf, ref bufSize);
-                    if (ufResult == MSIERROR.MORE_DATA)
+                    if (ufResult == MSIERROR.ERROR_MORE_DATA)
                     {
                         // MORE_DATA returns the length without the terminator, so one is added
                         // before the second call.
@@ -224,7 +224,7 @@ namespace BusinessLayer.Tables.Core.Summary
                                                                   ref filetime, buf, ref bufSize);
                     }
 
-                    if (ufResult == MSIERROR.OK && buf.Length > 0)
+                    if (ufResult == MSIERROR.ERROR_SUCCESS && buf.Length > 0)
                     {
                         var bufStr = buf.ToString();
                         // The Template property begins with the platform, and both of these

@@ -55,7 +55,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                 var component = row["Component_"] as string;
                 // Rows read from the package are marked Nothing so that, when a transform is
                 // saved, they are not written back as new or changed rows.
-                var record = new RemoveIniFileRecord(new Identifier(fileKey), fileName, new Identifier(dirProperty), new Formatted(section), new Formatted(iniFileKey), new Formatted(value), (IniFileActions)action, new Identifier(component)) { PersistAction = RecordAction.Nothing };
+                var record = new RemoveIniFileRecord(new Identifier(fileKey), fileName, new Identifier(dirProperty), new Formatted(section), new Formatted(iniFileKey), new Formatted(value), (IniFileActions)action, new Identifier(component)) { PersistAction = RecordAction.Not };
                 // Uses the key from the package as is; a duplicate key in the source table fails
                 // here instead of being renamed.
                 base.Add(record.RemoveIniFile, record);

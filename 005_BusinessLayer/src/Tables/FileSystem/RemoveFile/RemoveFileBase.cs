@@ -165,7 +165,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             // Matching is case-insensitive against the file's full target path, and only rows
             // already in the package (persist action Nothing) are considered.
             string destinationPath = dir + "\\" + file;
-            var fileItems = DB.File.FirstOrDefault(item => { return item.Value.PersistAction == RecordAction.Nothing && item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase); });
+            var fileItems = DB.File.FirstOrDefault(item => { return item.Value.PersistAction == RecordAction.Not && item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase); });
 
             if (fileItems.Value == null)
                 return false;

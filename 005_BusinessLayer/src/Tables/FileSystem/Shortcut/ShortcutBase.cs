@@ -229,7 +229,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
                                                            !ShowCmd.HasValue
                                                                ? null as ShortCutShowCmd?
                                                                : (ShortCutShowCmd)ShowCmd.Value, (Identifier)WkDir,
-                                                           isAdvShortcut) { PersistAction = RecordAction.Nothing };
+                                                           isAdvShortcut) { PersistAction = RecordAction.Not };
                     this[Shortcut_] = ds;
                 }
             }
@@ -399,7 +399,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
                     // FeatureComponent[componentId] throws if the component has no feature link.
                     return DB.FeatureComponent[componentId].Feature.ToString();
                 }
-                componentId = DB.Component.GetCurentUserComponent(DB.Component[componentId].Attributes.IsAttributeSet(ComponentAttributes.TransitiveComponent));
+                componentId = DB.Component.GetCurentUserComponent(DB.Component[componentId].Attributes.IsAttributeSet(ComponentAttributes.Transitive));
                 var key = "[#" + ((string.IsNullOrEmpty(targetFileRecord.FileName.Long)) ? targetFileRecord.FileName.Short : targetFileRecord.FileName.Long) + "]";
                 return PathParser.CorrectsKeys(key, componentId);
             }
@@ -495,7 +495,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
             // Permanent or no-key-path components have no single resolvable key file, so
             // resolution is abandoned. UpdateShortcutTarget then leaves the target unchanged.
             if ((component.Attributes & ComponentAttributes.Permanent) == ComponentAttributes.Permanent
-                || (component.Attributes & ComponentAttributes.NoKeyPath) == ComponentAttributes.NoKeyPath) return null;
+                || (component.Attributes & ComponentAttributes.ODBCDataSource) == ComponentAttributes.ODBCDataSource) return null;
             var file = DB.File.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Delete &&
                                                                     item.File == component.KeyPath);
             if (file == null) return null;
@@ -541,11 +541,11 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
             // Each enabled exclusion rejects the shortcut unless the profile's regex check for
             // that kind passes. The exe path and advertised flag are not consulted.
             if (ProfileConfiguration.CurrentProfile.IsExcludeDesktopShortcuts &&
-                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.DesktopShortcuts, lnkPath)) return false;
+                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.Desktop, lnkPath)) return false;
             if (ProfileConfiguration.CurrentProfile.IsExcludeQuickLaunchShortcuts &&
-                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.QuickLaunchShortcuts, lnkPath)) return false;
+                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.QuickLaunch, lnkPath)) return false;
             if (ProfileConfiguration.CurrentProfile.IsExcludeUninstallShortcuts &&
-                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.UninstallShortcut, lnkPath)) return false;
+                !ProfileConfiguration.CurrentProfile.CheckShortcutRegExp(AppliedToTypeForShotcuts.Uninstall, lnkPath)) return false;
             return true;
         }
 

@@ -37,7 +37,7 @@ namespace BusinessLayer.Tables.Registry.ComponentRules
                     comKeyId = DB.Component.AddRecord(comKey, Identifier.TARGETDIR, reg.Registry);
                     var com = DB.Component[comKeyId];
                     com.Attributes |= ComponentAttributes.RegistryKeyPath;
-                    com.Attributes |= ComponentAttributes.X64Component;
+                    com.Attributes |= ComponentAttributes.Win64;
                 }
                 
                 reg.Component_ = comKeyId;
@@ -50,10 +50,10 @@ namespace BusinessLayer.Tables.Registry.ComponentRules
             var result = "LocalMachine_x64";
             switch (reg.Root)
             {
-                case RegistryRoots.ClassesRoot:
+                case RegistryRoots.HKCR:
                     result = "Classes_x64";
                     break;
-                case RegistryRoots.CurrentUser:
+                case RegistryRoots.HKCU:
                     result = ProfileConfiguration.CurrentProfile.UserPartX64ComponentName;
                     break;
             }

@@ -70,12 +70,12 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             string val_name = "";
             RegistryValueKind val_kind = RegistryValueKind.String;
             // Rows from ModifiedItems also get MSIFILEHASH.
-            ComponentAttributes compAttributes = ComponentAttributes.REGISTRY;
+            ComponentAttributes compAttributes = ComponentAttributes.RegistryKeyPath;
             try
             {
                 if (path.EndsWith("/ModifiedItems"))
                 {
-                    compAttributes = ComponentAttributes.REGISTRY | ComponentAttributes.MSIFILEHASH;
+                    compAttributes = ComponentAttributes.RegistryKeyPath | ComponentAttributes.ComponentLocalOnly;
                 }
                 IEnumerable<XElement> root = document.Root.XPathSelectElements(path);
 
@@ -301,12 +301,12 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             string tab1 = "";
             string val_name = "";
             RegistryValueKind val_kind = RegistryValueKind.String;
-            ComponentAttributes compAttributes = ComponentAttributes.REGISTRY;
+            ComponentAttributes compAttributes = ComponentAttributes.RegistryKeyPath;
             try
             {
                 if (path.EndsWith("/ModifiedItems"))
                 {
-                    compAttributes = ComponentAttributes.REGISTRY | ComponentAttributes.MSIFILEHASH;
+                    compAttributes = ComponentAttributes.RegistryKeyPath | ComponentAttributes.ComponentLocalOnly;
                 }
                 IEnumerable<XElement> root = document.Root.XPathSelectElements(path);
 
@@ -557,16 +557,16 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             RegistryKey root1;
             switch (root)
             {
-                case RegistryRoots.rrHKCR:
+                case RegistryRoots.HKCR:
                     root1 = Microsoft.Win32.Registry.ClassesRoot;
                     break;
-                case RegistryRoots.rrHKCU:
+                case RegistryRoots.HKCU:
                     root1 = Microsoft.Win32.Registry.CurrentUser;
                     break;
-                case RegistryRoots.rrHKLM:
+                case RegistryRoots.HKLM:
                     root1 = Microsoft.Win32.Registry.LocalMachine;
                     break;
-                case RegistryRoots.rrHKU:
+                case RegistryRoots.HKU:
                     root1 = Microsoft.Win32.Registry.Users;
                     break;
                 default:

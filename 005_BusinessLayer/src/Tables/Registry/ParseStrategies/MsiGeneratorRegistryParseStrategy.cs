@@ -175,7 +175,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                     // Values in a 64-bit source are flagged 64-bit unless they came from
                     // Wow6432Node or belong to a shared key.
                     if (DB.IsSourceX64 && !isWow6432Node && !sharedKeysHelper.IsShared(registryKey))
-                        regAttributes |= ComponentAttributes.Is64Bit;
+                        regAttributes |= ComponentAttributes.Win64;
 
                     XAttribute attType = value.Attribute("type");
                     if (attType != null)
@@ -281,7 +281,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                         Identifier destComp = null;
                         string app = value.Attribute("app_param_id") != null ? value.Attribute("app_param_id").Value : null;
 
-                        var inRegistry = root == RegistryRoots.CurrentUser;
+                        var inRegistry = root == RegistryRoots.HKCU;
                         // Looks for a record with the same root, key and name (case-insensitive)
                         // that is pending deletion. If one is found, it is updated rather than
                         // added. An empty name matches only an empty name.
@@ -292,7 +292,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                 && item.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)
                                 && ((string.IsNullOrEmpty(valName) && string.IsNullOrEmpty(item.Name.ToString()))
                                 || (!string.IsNullOrEmpty(item.Name.ToString()) && item.Name.ToString().Equals(valName, StringComparison.InvariantCultureIgnoreCase)))
-                                && item.PersistAction == RecordAction.xrmDelete);
+                                && item.PersistAction == RecordAction.Delete);
 
                         _formattedHelper.SuppressCrossReferences = true;
 
@@ -308,7 +308,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                             {
                                 regValue = _formattedHelper.ParseString(regValue, app, inRegistry, out destComp, isMultiSz,
                                     sharedKeysHelper.IsShared(registryKey),
-                                    regAttributes.HasFlag(ComponentAttributes.Is64Bit));
+                                    regAttributes.HasFlag(ComponentAttributes.Win64));
                                 suppressedComponent
                                     = _formattedHelper.SuppressedComponent;
                                 // A value referencing a file key ([#...]) keeps the component
@@ -377,7 +377,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                             )
                         {
                             recordFromDb.Value = new Formatted(regValue);
-                            recordFromDb.PersistAction = RecordAction.xrmUpdate;
+                            recordFromDb.PersistAction = RecordAction.Update;
                         }
                     }
                 }
@@ -418,7 +418,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                          item =>
                             item.Root == root
                             && item.Key.ToString().Equals(key, StringComparison.InvariantCultureIgnoreCase)
-                            && item.PersistAction == RecordAction.xrmDelete);
+                            && item.PersistAction == RecordAction.Delete);
 
                 if (recordFromDb == null)
                 {
@@ -450,16 +450,16 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                 RegistryKey toplevel;
                 switch (root)
                 {
-                    case MSILayer.RegistryRoots.ClassesRoot:
+                    case MSILayer.RegistryRoots.HKCR:
                         toplevel = Microsoft.Win32.Registry.ClassesRoot;
                         break;
-                    case MSILayer.RegistryRoots.CurrentUser:
+                    case MSILayer.RegistryRoots.HKCU:
                         toplevel = Microsoft.Win32.Registry.CurrentUser;
                         break;
-                    case MSILayer.RegistryRoots.LocalMachine:
+                    case MSILayer.RegistryRoots.HKLM:
                         toplevel = Microsoft.Win32.Registry.LocalMachine;
                         break;
-                    case MSILayer.RegistryRoots.Users:
+                    case MSILayer.RegistryRoots.HKU:
                         toplevel = Microsoft.Win32.Registry.Users;
                         break;
                     default:

@@ -37,13 +37,13 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry
             bool b = DB.Registry.Values.Any(delegate(RegistryRecord record)
             {
                 return
-                    record.Root == RegistryRoots.rrHKLM &&
+                    record.Root == RegistryRoots.HKLM &&
                     record.Key.ToString().ToLower().CompareTo(regKey.ToLower()) == 0 &&
                     record.Value.ToString().ToLower().CompareTo(name.ToLower()) == 0;
             });
             if (!b)
             {
-                vcomponent = DB.Registry.AddRecord(RegistryRoots.rrHKLM, regKey, "RemoveRegistry", name, component);
+                vcomponent = DB.Registry.AddRecord(RegistryRoots.HKLM, regKey, "RemoveRegistry", name, component);
             }
             // There is one shared "RemoveRegistry" component, created the first time it is needed.
             if (!DB.Component.ContainsKey(component))
@@ -51,7 +51,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry
                 component = DB.Component.AddRecord("RemoveRegistry",
                                                    Identifier.TARGETDIR,
                                                    vcomponent);
-                DB.Component.AddedRecord.Attributes = ComponentAttributes.REGISTRY;
+                DB.Component.AddedRecord.Attributes = ComponentAttributes.RegistryKeyPath;
             }
 
             this[key] = new RemoveRegistryRecord(key, root, new RegPath(regKey), new Formatted(name), component);

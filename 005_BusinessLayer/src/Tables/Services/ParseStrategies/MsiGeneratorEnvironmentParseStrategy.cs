@@ -52,10 +52,10 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     Identifier regIDKey = null;
                     componentId = new Identifier("Environment_" + nodeId + "_CU");
                     if (!DB.Registry.Values.Any(
-                        record => record.Root == RegistryRoots.CurrentUser &&
+                        record => record.Root == RegistryRoots.HKCU &&
                             ((UniqueIdentifier)record.Key).ToString().CompareTo(@"Software\[Manufacturer]\[ProductName]\Environment") == 0 &&
                             ((UniqueIdentifier)record.Name).ToString().CompareTo(nodeId) == 0))
-                        regIDKey = DB.Registry.AddRecord(RegistryRoots.CurrentUser,
+                        regIDKey = DB.Registry.AddRecord(RegistryRoots.HKCU,
                           @"Software\[Manufacturer]\[ProductName]\Environment",
                           node.Attribute("id").Value, "1", null);
                     if (!DB.Component.ContainsKey(componentId))
@@ -64,13 +64,13 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         // looked up when it was not just added.
                         if (regIDKey == null)
                             regIDKey = DB.Registry.Values.FirstOrDefault(
-                                record => record.Root == RegistryRoots.CurrentUser &&
+                                record => record.Root == RegistryRoots.HKCU &&
                                   ((UniqueIdentifier)record.Key).ToString().CompareTo(@"Software\[Manufacturer]\[ProductName]\Environment") == 0 &&
                                   ((UniqueIdentifier)record.Name).ToString().CompareTo(nodeId) == 0).Registry;
                         componentId = DB.Component.AddRecord("Environment_" + nodeId + "_CU",
                             (Identifier)"TARGETDIR",
                             regIDKey,
-                            ComponentAttributes.Registry32);
+                            ComponentAttributes.RegistryKeyPath);
                         DB.Registry[regIDKey].Component_ = componentId;
                     }
                     else if (regIDKey != null)
@@ -147,7 +147,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             foreach (var node in nodes)
             {
                 var nameval = node.Attribute("name").Value;
-                DB.RemoveRegistry.AddRecord(RegistryRoots.LocalMachine,
+                DB.RemoveRegistry.AddRecord(RegistryRoots.HKLM,
                     @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment", nameval);
             }
         }

@@ -116,7 +116,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     // earlier in this run is not handled twice.
                     var existedServiceControlRecord =
                         DB.ServiceControl.Values.FirstOrDefault(
-                            item => item.ServiceControl.ToString().Equals(serviceName) && item.PersistAction != RecordAction.Insert && item.PersistAction != RecordAction.Drop);
+                            item => item.ServiceControl.ToString().Equals(serviceName) && item.PersistAction != RecordAction.Create && item.PersistAction != RecordAction.Delete);
 
                     if (existedServiceControlRecord == null)
                     {
@@ -181,7 +181,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                             {
                                 if (DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
                                 {
-                                    existedServiceInstallTableRecord.PersistAction = RecordAction.Drop;
+                                    existedServiceInstallTableRecord.PersistAction = RecordAction.Delete;
                                 }
                             }
                         }

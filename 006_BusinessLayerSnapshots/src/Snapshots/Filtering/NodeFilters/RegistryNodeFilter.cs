@@ -44,7 +44,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 		{
 			// The same routine serves both passes; the action only picks which rule list is
 			// tested.
-			List<ExclusionListFilterItem> list = action == ExlusionListItemType.Exclude ? this._exclusionItems : this._inclusionItems;
+			List<ExclusionListFilterItem> list = action == ExlusionListItemType.Exclusion ? this._exclusionItems : this._inclusionItems;
 			string text = this.CreateNodePath(parentPath, element);
 			// With no rules the path is still advanced so nested keys build their full path.
 			if (list.Count == 0)

@@ -25,7 +25,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 		}
 		public override NodeFilterResult Filter(XElement element, ref string parentPath, ExlusionListItemType action)
 		{
-			List<ExclusionListFilterItem> list = action == ExlusionListItemType.Exclude ? this._exclusionItems : this._inclusionItems;
+			List<ExclusionListFilterItem> list = action == ExlusionListItemType.Exclusion ? this._exclusionItems : this._inclusionItems;
 			if (list.Count == 0)
 			{
 				return NodeFilterResult.FilterEmpty;

@@ -157,25 +157,25 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             }
 
             string appFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-            exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(appFolder) + "$", string.Empty, string.Empty);
+            exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(appFolder) + "$", string.Empty, string.Empty);
 
             string snapshotFolder = !string.IsNullOrEmpty(SnapshotConfiguration.SnapShotFolder) ? ZlpPathHelper.GetFullPath(SnapshotConfiguration.SnapShotFolder) : string.Empty;
             if (!string.IsNullOrEmpty(snapshotFolder) && !snapshotFolder.StartsWith(appFolder))
             {
-                exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(snapshotFolder), string.Empty, string.Empty);
+                exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(snapshotFolder), string.Empty, string.Empty);
             }
 
             string logFolder = ZlpPathHelper.GetFullPath(Logger.PathToLog);
             if (!logFolder.StartsWith(appFolder) && (string.IsNullOrEmpty(snapshotFolder) || !logFolder.StartsWith(snapshotFolder)))
             {
-                exclusionList.Add("file", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(logFolder), "^" + Logger.GetLogFileName() + "$", string.Empty);
+                exclusionList.Add("file", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(logFolder), "^" + Logger.GetLogFileName() + "$", string.Empty);
             }
 
             string diffFolder = !string.IsNullOrEmpty(GeneralConfiguration.DiffFileLocation) ? ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) : string.Empty;
             if (!string.IsNullOrEmpty(diffFolder) && !diffFolder.StartsWith(appFolder) && !diffFolder.StartsWith(logFolder) &&
                 (string.IsNullOrEmpty(snapshotFolder) || !diffFolder.StartsWith(snapshotFolder)))
             {
-                exclusionList.Add("directory", ExlusionListItemType.Exclude, "^" + PathUtils.ReplaceRegexSpecialSymbols(diffFolder), string.Empty, string.Empty);
+                exclusionList.Add("directory", ExlusionListItemType.Exclusion, "^" + PathUtils.ReplaceRegexSpecialSymbols(diffFolder), string.Empty, string.Empty);
             }
 
             _exclusionList = exclusionList;

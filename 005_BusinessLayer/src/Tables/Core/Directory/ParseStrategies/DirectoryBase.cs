@@ -281,7 +281,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                                                      new Identifier(directoryParent),
                                                      new DefaultDir(defaultDir, false));
 
-                    record.PersistAction = RecordAction.Ignore;
+                    record.PersistAction = RecordAction.Not;
                     record.DirRealName = directory;
 
                     BusinessLayer.MsiParser.MsiDirectory md = msi.ParsedDirectories.FirstOrDefault(item => item.Id.Equals(directory));
@@ -1067,8 +1067,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
             foreach (var subDir in subDirs)
             {
-                Identifier registryId = DB.Registry.AddRecord(MSILayer.RegistryRoots.Local, @"Software\[Manufacturer]\[ProductName]\CU", subDir.DirectoryId.ToString(), "1", null);
-                Identifier componentId = DB.Component.AddRecord(subDir.DirectoryId + "_CU", subDir.DirectoryId, registryId, MSILayer.ComponentAttributes.REGISTRY_KEY_PATH);
+                Identifier registryId = DB.Registry.AddRecord(MSILayer.RegistryRoots.HKLM, @"Software\[Manufacturer]\[ProductName]\CU", subDir.DirectoryId.ToString(), "1", null);
+                Identifier componentId = DB.Component.AddRecord(subDir.DirectoryId + "_CU", subDir.DirectoryId, registryId, MSILayer.ComponentAttributes.RegistryKeyPath);
                 DB.Registry[registryId].Component_ = componentId;
                 DB.RemoveFile.AddRecord(subDir.DirectoryId.ToString(), componentId, subDir.DirectoryId);
 
@@ -1644,24 +1644,24 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             // ignored for it.
             if (IsPerUser(dirId))
             {
-                result = ComponentAttributes.REGISTRY_KEY_PATH;
+                result = ComponentAttributes.RegistryKeyPath;
             }
             else
             {
                 if ((attr & 8) == 8)
                 {
-                    result = result | ComponentAttributes.TRANSITIVE;
+                    result = result | ComponentAttributes.Transitive;
                 }
 
                 if ((attr & 16) == 16)
                 {
-                    result = result | ComponentAttributes.NEVEROVERWRITE;
+                    result = result | ComponentAttributes.NeverOverwrite;
                 }
             }
 
             if ((attr & 256) == 256)
             {
-                result = result | ComponentAttributes.FILE_ALWAYS64;
+                result = result | ComponentAttributes.Win64;
             }
 
             return result;

@@ -194,10 +194,10 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                     // A property is considered when either the key or a non-empty value matches
                     // the app-setting patterns. The value is checked only if the key did not
                     // match.
-                    bool addValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.SectionKey, sectionKey.ToString());
+                    bool addValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.ValueName, sectionKey.ToString());
                     if (!addValueProperty && !string.IsNullOrEmpty(value.ToString()))
                     {
-                        addValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.SectionValue, value.ToString());
+                        addValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.ValueContent, value.ToString());
                     }
                     List<Identifier> iniFileDirs = DB.Directory.GetDirectoriesByPath(ini.Path).Select(directoryRecord => directoryRecord.DirectoryId).ToList();
                     // An existing row counts as a match only if its directory is one of the
@@ -299,10 +299,10 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                 {
                     Formatted sectionKey = section.Key;
                     Formatted value = section.Value;
-                    bool deleteValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.SectionKey, sectionKey.ToString());
+                    bool deleteValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.ValueName, sectionKey.ToString());
                     if (!deleteValueProperty && !string.IsNullOrEmpty(value.ToString()))
                     {
-                        deleteValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.SectionValue, value.ToString());
+                        deleteValueProperty = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.ValueContent, value.ToString());
                     }
                     if (deleteValueProperty && !string.IsNullOrEmpty(value.ToString()) && DB.IsOptionApplied(TransformUpdate.Properties))
                     {
@@ -340,7 +340,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                             // The matching row is marked for removal rather than adding a
                             // RemoveIniFile entry, and `continue` skips the RemoveIniFile step for
                             // this section.
-                            record.Value.PersistAction = RecordAction.Remove;//IF corresponding undo IF exist - remove undo IF & keep component
+                            record.Value.PersistAction = RecordAction.Delete;//IF corresponding undo IF exist - remove undo IF & keep component
 
                             var references = DB.GetReferencesToComponent(record.Value.Component);
 
@@ -348,7 +348,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                             // GetReferencesToComponent returns nothing for it.
                             if (references.Any() == false) //IF no IFs associated, remove component
                             {
-                                DB.Component[record.Value.Component].PersistAction = RecordAction.Remove; //Remove RF&IF reference
+                                DB.Component[record.Value.Component].PersistAction = RecordAction.Delete; //Remove RF&IF reference
                             }
 
                             continue;
@@ -470,13 +470,13 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
             if (iniFileInMsi.Value.ToString() != value.ToString())
             {
                 iniFileInMsi.Value = value;
-                iniFileInMsi.PersistAction = RecordAction.Modify;
+                iniFileInMsi.PersistAction = RecordAction.Update;
                 result = true;
             }
             if (iniFileInMsi.Action != action)
             {
                 iniFileInMsi.Action = action;
-                iniFileInMsi.PersistAction = RecordAction.Modify;
+                iniFileInMsi.PersistAction = RecordAction.Update;
                 result = true;
             }
             return result;

@@ -82,7 +82,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                                 bool f = false;
                                                 var records = DB.Registry.Values.Where(
                                                     record =>
-                                                    record.Root == RegistryRoots.rrHKLM &&
+                                                    record.Root == RegistryRoots.HKLM &&
                                                     record.Key == m1);
                                                 foreach (var record in records)
                                                 {
@@ -92,7 +92,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                                 }
                                                 if (!f)
                                                 {
-                                                    reg = DB.Registry.AddRecord(RegistryRoots.rrHKLM,
+                                                    reg = DB.Registry.AddRecord(RegistryRoots.HKLM,
                                                                                 "Software\\[Manufacturer]\\[ProductName]\\RemoveRegistry",
                                                                                 "RemoveRegistry", "Virtual", component);
                                                 }
@@ -103,7 +103,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                                                                        new Identifier("TARGETDIR",
                                                                                                       false),
                                                                                        reg);
-                                                    DB.Component[component].Attributes = ComponentAttributes.REGISTRY;
+                                                    DB.Component[component].Attributes = ComponentAttributes.RegistryKeyPath;
                                                 }
                                             }
                                             this[tmp] =
@@ -134,17 +134,17 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
         {
             if (value.StartsWith("HKEY_CLASSES_ROOT"))
             {
-                root = RegistryRoots.rrHKCR;
+                root = RegistryRoots.HKCR;
                 key = value.Replace(@"HKEY_CLASSES_ROOT\", "");
             }
             else if (value.StartsWith("HKEY_LOCAL_MACHINE"))
             {
-                root = RegistryRoots.rrHKLM;
+                root = RegistryRoots.HKLM;
                 key = value.Replace(@"HKEY_LOCAL_MACHINE\", "");
             }
             else if (value.StartsWith("HKEY_CURRENT_USER"))
             {
-                root = RegistryRoots.rrHKCU;
+                root = RegistryRoots.HKCU;
                 key = value.Replace(@"HKEY_CURRENT_USER\", "");
             }
         }

@@ -117,7 +117,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                             // stays null after the first.
                             var reg =
                                 DB.Registry.Values.Any(
-                                    record => record.Root == RegistryRoots.LocalMachine
+                                    record => record.Root == RegistryRoots.HKLM
                                               && ((UniqueIdentifier)record.Key).ToString().Equals(
                                                   @"Software\[Manufacturer]\[ProductName]\RemoveRegistry",
                                                   StringComparison.InvariantCultureIgnoreCase)
@@ -126,7 +126,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                             if (!reg)
                             {
                                 f =
-                                    DB.Registry.AddRecord(RegistryRoots.LocalMachine,
+                                    DB.Registry.AddRecord(RegistryRoots.HKLM,
                                         @"Software\[Manufacturer]\[ProductName]\RemoveRegistry", "RemoveRegistry", "1", i);
                             }
 
@@ -136,7 +136,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                             {
                                 i = DB.Component.AddRecord("RemoveRegistry",
                                     Identifier.TARGETDIR, f);
-                                DB.Component.AddedRecord.Attributes = ComponentAttributes.Registry32;
+                                DB.Component.AddedRecord.Attributes = ComponentAttributes.RegistryKeyPath;
                             }
 
                             // A Name of "-" removes the whole key together with its values.
@@ -236,18 +236,18 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                             {
                                 // This check matches the marker key by ordinal, case-sensitive
                                 // comparison on key only, unlike the key loop above.
-                                var reg = DB.Registry.Values.Any(record => record.Root == RegistryRoots.LocalMachine
+                                var reg = DB.Registry.Values.Any(record => record.Root == RegistryRoots.HKLM
                                         && ((UniqueIdentifier)record.Key).ToString().CompareTo(@"Software\[Manufacturer]\[ProductName]\RemoveRegistry") == 0);
                                 if (!reg)
                                 {
-                                    f = DB.Registry.AddRecord(RegistryRoots.LocalMachine,
+                                    f = DB.Registry.AddRecord(RegistryRoots.HKLM,
                                         @"Software\[Manufacturer]\[ProductName]\RemoveRegistry", "RemoveRegistry", "1", i);
                                 }
 
                                 if (!DB.Component.ContainsKey(i))
                                 {
                                     i = DB.Component.AddRecord("RemoveRegistry", Identifier.TARGETDIR, f);
-                                    DB.Component.AddedRecord.Attributes = ComponentAttributes.Registry32;
+                                    DB.Component.AddedRecord.Attributes = ComponentAttributes.RegistryKeyPath;
                                 }
 
                                 this[id] = new RemoveRegistryRecord(id, root, key, regName, i);
@@ -277,17 +277,17 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
 
             if (key.StartsWith("HKEY_CLASSES_ROOT"))
             {
-                root = RegistryRoots.ClassesRoot;
+                root = RegistryRoots.HKCR;
                 sub = key.Replace(@"HKEY_CLASSES_ROOT\", string.Empty);
             }
             else if (key.StartsWith("HKEY_LOCAL_MACHINE"))
             {
-                root = RegistryRoots.LocalMachine;
+                root = RegistryRoots.HKLM;
                 sub = key.Replace(@"HKEY_LOCAL_MACHINE\", string.Empty);
             }
             else if (key.StartsWith("HKEY_CURRENT_USER"))
             {
-                root = RegistryRoots.CurrentUser;
+                root = RegistryRoots.HKCU;
                 sub = key.Replace(@"HKEY_CURRENT_USER\", string.Empty);
             }
 
