@@ -93,7 +93,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 case TNode.NodeType.File:
                     tabIndex = (int)ResourceType.File;
                     break;
-                case TNode.NodeType.Key:
+                case TNode.NodeType.RegKey:
                     tabIndex = (int)ResourceType.Registry;
                     break;
             }
@@ -107,7 +107,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             var nameText = string.Empty;
             switch (SelectedItem.DiffFileNode.ItemType)
             {
-                case TNode.NodeType.Key:
+                case TNode.NodeType.RegKey:
                 case TNode.NodeType.Directory:
                     locationText = SelectedItem.ParentFullPath;
                     // An empty name becomes the match-all pattern ".*", so a root key or folder
@@ -435,11 +435,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
                     GeneralConfiguration.DiffFileModel = diffModel;
 
-                    InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Incl);
-                    ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Excl);
+                    InclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Include);
+                    ExclFileInfo = diffModel.LocalDrives.FilesInfo(IncExcl.Exclude);
 
-                    InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Incl);
-                    ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Excl);
+                    InclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Include);
+                    ExclRegistryValueInfo = diffModel.Registry.RegistryValuesInfo(IncExcl.Exclude);
 
                     // Trees are built before the lists because both list sets are flattened from
                     // these trees.
