@@ -77,6 +77,35 @@ namespace MSIGenerator.Tests.Program.Editor
         }
 
         [Fact]
+        public void ExcludingTheFilePickedInTheTree_ExcludesThatFileOnly_AndTheSavedProjectKeepsIt()
+        {
+            // Opening a saved project: each drive becomes a tree item, every state shown.
+            var path = Save(Project());
+            var diff = new TSerializer<DiffFile>().Load(path);
+            var drive = DriveItem(diff);
+            drive.TreeViewItemShortNewVisible(true, true, true);
+            var app = drive.Children.Single();
+
+            // The pick (the tree hands its item to SetSelectedItemCommand), then Excl on it.
+            var picked = app.Children.Single(item => item.Name == "readme.txt");
+            picked.IsIncluded = false;
+            picked.SetInclOrExclForChild(picked.IsIncluded);
+            picked.TreeViewItemShortNewVisible(true, true, true);
+
+            Assert.True(picked.IsVisibleExcl);
+            Assert.False(picked.IsVisibleIncl);
+            // Its folder and drive stay included and show in both trees.
+            Assert.All(new[] { drive, app }, item => Assert.True(item.IsIncluded && item.IsVisibleIncl && item.IsVisibleExcl));
+
+            var saved = new TSerializer<DiffFile>().Load(Save(diff));
+            var savedApp = saved.LocalDrives.Drives.Single().SubDirectories.Single();
+            Assert.Equal(IncExcl.Exclude, savedApp.Files.Single(file => file.Name == "readme.txt").Included);
+            Assert.Equal(IncExcl.Include, savedApp.Files.Single(file => file.Name == "app.dll").Included);
+            Assert.Equal(IncExcl.Include, savedApp.Included);
+            Assert.Equal(IncExcl.Include, saved.LocalDrives.Drives.Single().Included);
+        }
+
+        [Fact]
         public void ExcludingAFolder_MovesItAndItsFilesToTheExcludedTree_AndTheSavedProjectKeepsThemExcluded()
         {
             var diff = Project();
