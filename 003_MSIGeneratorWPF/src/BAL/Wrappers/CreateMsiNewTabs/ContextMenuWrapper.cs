@@ -25,13 +25,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public ContextMenu Menu { get; private set; }
 
         /// <summary>
-        /// Builds the items of the menu again.
+        /// Builds the menu again, as a new menu: one already open (the "Always exclude" button's,
+        /// built while the button is pressed) keeps its items.
         /// </summary>
         public void Refresh()
         {
             if (menuItemsBuilder != null)
             {
-                menuItemsBuilder.GetMenuItems(Menu);
+                var menu = new ContextMenu();
+                menuItemsBuilder.GetMenuItems(menu);
+                Menu = menu;
+                OnPropertyChanged("Menu");
             }
         }
     }
