@@ -147,7 +147,6 @@ namespace MSIGeneratorWPF.Utils
 
                 if (direction == ListSortDirection.Ascending)
                 {
-                    // A missing resource key yields a null template, so no arrow is shown.
                     columnHeader.Column.HeaderTemplate = Application.Current.Resources["HeaderTemplateArrowUp"] as DataTemplate;
                 }
                 if (direction == ListSortDirection.Descending)

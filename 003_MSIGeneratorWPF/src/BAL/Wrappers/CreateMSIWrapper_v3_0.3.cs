@@ -495,6 +495,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     LvExclRegistryView.Refresh();
 
                     ApplicationWrapper = new CreateMsiNewTabs.ApplicationTabWrapper(diffModel);
+                    OnPropertyChanged("ApplicationWrapper");
                     OnPropertyChanged("WindowTitle");
                     ContextMenuWrapper = new CreateMsiNewTabs.ContextMenuWrapper(this);
                     PropertiesTabWrapper = new CreateMsiNewTabs.PropertiesTabWrapper(diffModel);

@@ -38,24 +38,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             UpdateProfileList();
             RefreshInstallDirList();
 
-            // The package goes next to the project, named after it, unless a path was chosen
-            // before.
-            if (string.IsNullOrEmpty(MsiFilePath))
-            {
-                MsiFilePath = !string.IsNullOrEmpty(GeneralConfiguration.MsiFileName)
-                                  ? GeneralConfiguration.MsiFileName
-                                  : Path.ChangeExtension(GeneralConfiguration.DiffFileLocation, Path.GetExtension(ProfileConfiguration.CurrentProfile.BasicMSIPath));
-            }
+            // The package goes next to each project the editor loads, named after it, unless the
+            // command line named it; the Package tab may change it for this project's build.
+            MsiFilePath = !string.IsNullOrEmpty(GeneralConfiguration.MsiFileName)
+                              ? GeneralConfiguration.MsiFileName
+                              : Path.ChangeExtension(GeneralConfiguration.DiffFileLocation, Path.GetExtension(ProfileConfiguration.CurrentProfile.BasicMSIPath));
 
-            // The App-V 5 package too, unless its name or folder was chosen before.
-            if (string.IsNullOrEmpty(Appv5PackageFolder))
-            {
-                Appv5PackageFolder = Path.GetDirectoryName(GeneralConfiguration.DiffFileLocation);
-            }
-            if (string.IsNullOrEmpty(Appv5PackageName))
-            {
-                Appv5PackageName = Path.GetFileNameWithoutExtension(GeneralConfiguration.DiffFileLocation);
-            }
+            // The App-V 5 package too; the App-V 5 panel may change its name and folder.
+            Appv5PackageFolder = Path.GetDirectoryName(GeneralConfiguration.DiffFileLocation);
+            Appv5PackageName = Path.GetFileNameWithoutExtension(GeneralConfiguration.DiffFileLocation);
 
             if (DetectedMsi.Any())
             {
