@@ -495,13 +495,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     LvExclRegistryView.Refresh();
 
                     ApplicationWrapper = new CreateMsiNewTabs.ApplicationTabWrapper(diffModel);
-                    OnPropertyChanged("ApplicationWrapper");
                     OnPropertyChanged("WindowTitle");
                     ContextMenuWrapper = new CreateMsiNewTabs.ContextMenuWrapper(this);
                     PropertiesTabWrapper = new CreateMsiNewTabs.PropertiesTabWrapper(diffModel);
                     PermissionsTabWrapper = new CreateMsiNewTabs.PermissionsTabWrapper(diffModel);
                     SystemResourcesTabWrapper = new CreateMsiNewTabs.SystemResourcesTabWrapper(diffModel);
                     ShortcutTabWrapper = new CreateMsiNewTabs.ShortcutTabWrapper(diffModel, this);
+                    // The tabs bind through these wrappers, so each project's new ones are announced.
+                    foreach (var tabWrapper in new[] { "ApplicationWrapper", "PropertiesTabWrapper", "PermissionsTabWrapper", "SystemResourcesTabWrapper", "ShortcutTabWrapper" })
+                    {
+                        OnPropertyChanged(tabWrapper);
+                    }
 
                     // Filter checkboxes are filled last, after visibility is known, since their
                     // counts depend on it.
