@@ -1200,7 +1200,7 @@ namespace BusinessLayer.Common.Configurations
                             isIncludedByName = true;
                         }
                         //разрешение конфликтов
-                        if (isIncludedByName && isIncludedByExt || !isIncludedByName && isIncludedByExt)
+                        if (!isIncludedByName && isIncludedByExt)
                         {
                             isIncluded = true;
                         }
@@ -1242,7 +1242,7 @@ namespace BusinessLayer.Common.Configurations
                         {
                             isIncludedByName = true;
                         }
-                        if (isIncludedByName && isIncludedByExt || !isIncludedByName && isIncludedByExt)
+                        if (!isIncludedByName && isIncludedByExt)
                         {
                             isIncluded = true;
                         }
@@ -1284,7 +1284,7 @@ namespace BusinessLayer.Common.Configurations
                             isIncludedByName = true;
                         }
                         //разрешение конфликтов
-                        if (isIncludedByName && isIncludedByExt || !isIncludedByName && isIncludedByExt)
+                        if (!isIncludedByName && isIncludedByExt)
                         {
                             isIncluded = true;
                         }
@@ -1309,6 +1309,10 @@ namespace BusinessLayer.Common.Configurations
             {
                 LoadScannedResourceList((XDocument)null);
 
+                if (!ZlpIOHelper.DirectoryExists(PerUserStorage))
+                {
+                    ZlpIOHelper.CreateDirectory(PerUserStorage);
+                }
                 SavePerUserConfig();
 
                 return;
@@ -1407,7 +1411,7 @@ namespace BusinessLayer.Common.Configurations
             }
             XElement appSettingRegExp = userConfiguration.Root.Element("AppSettingsRegExp");
             // An empty AppSettingsRegExp element keeps the default entries. The replaced list is
-            // not compiled again here.
+            // compiled again here.
             if (appSettingRegExp != null && appSettingRegExp.HasElements)
             {
                 if (AppSettingRegExp == null)
@@ -1423,6 +1427,7 @@ namespace BusinessLayer.Common.Configurations
                         AppSettingRegExp.Add(data);
                     }
                 }
+                ReloadAppSettingsRegExps();
             }
 
             // The per-user selection of drives, registry roots and the other steps is applied
@@ -1592,7 +1597,7 @@ namespace BusinessLayer.Common.Configurations
 
             // The compiled AppSettingsRegExps are built here from the default entries only. If
             // LoadPerUserConfig later replaces AppSettingRegExp, the compiled list still holds the
-            // defaults until ReloadAppSettingsRegExps is called again.
+            // defaults until ReloadAppSettingsRegExps is called again, which LoadPerUserConfig does.
             ReloadAppSettingsRegExps();
 
             //тут загружается таблица кодировок и исключаемые ключи реистров для принтеров
