@@ -9,7 +9,7 @@ namespace BusinessLayer.Common.Utils
     {
         /// <summary>
         /// GetMatchingCodePages reads each counter before incrementing it. A code page without an
-        /// entry throws KeyNotFoundException.
+        /// entry starts from zero.
         /// </summary>
         public static Dictionary<EncodingInfo, int> CodePageMatchCounters
         {
@@ -67,7 +67,7 @@ namespace BusinessLayer.Common.Utils
                 if (ContainsExtendedChars(str) && FitCodePage(str, info.CodePage))
                 {
                     result.Add(info);
-                    CodePageMatchCounters[info] = CodePageMatchCounters[info] + 1;
+                    CodePageMatchCounters[info] = (CodePageMatchCounters.ContainsKey(info) ? CodePageMatchCounters[info] : 0) + 1;
                 }
             }
 
