@@ -89,11 +89,15 @@ namespace BusinessLayer.Common.Utils
                     break;
                 }
             }
-            // Every component of path matched the start of basePath. This also holds when basePath
-            // goes deeper, e.g. C:\a against C:\a\c.
+            // Every component of path matched the start of basePath; a deeper basePath, e.g. C:\a
+            // against C:\a\c, gives one ".." for each extra component.
             if (index == length)
             {
-                return ".";
+                if (index == num2)
+                {
+                    return ".";
+                }
+                return new StringBuilder().Insert(0, @"..\", num2 - index).ToString().TrimEnd('\\');
             }
             StringBuilder builder = new StringBuilder();
             for (int i = index; i < (length - 1); i++)

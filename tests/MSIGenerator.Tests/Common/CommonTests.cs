@@ -20,7 +20,7 @@ namespace MSIGenerator.Tests.Common
         public void GetRelativePath_WalksUpFromBaseToPath()
         {
             Assert.Equal(@"..\b\f.txt", PathUtils.GetRelativePath("/a/b/f.txt", "/a/c"));
-            Assert.Equal(".", PathUtils.GetRelativePath("/a", "/a/c"));
+            Assert.Equal("..", PathUtils.GetRelativePath("/a", "/a/c"));
         }
 
         [Fact]
