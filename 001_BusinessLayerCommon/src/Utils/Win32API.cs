@@ -95,7 +95,7 @@ namespace BusinessLayer.Common.Utils
                 }
 
             }
-            DestroyIcon(shfi.IiIcon);
+            DestroyIcon(iconHandle);
 
             return true;
 
