@@ -104,10 +104,9 @@ namespace Logger
 			if (!ZlpIOHelper.DirectoryExists(logsFolder))
 				return;
 
-			var logFiles = ZlpIOHelper.GetFiles(logsFolder);
+			var logFiles = ZlpIOHelper.GetFiles(logsFolder, @"trace*.log");
 
-			// Files are counted and deleted without a name filter, so any file in the log folder
-			// counts toward the limit and may be removed. Deletion only starts at 10 files; with
+			// Only files matching the log name pattern are counted and deleted. Deletion only starts at 10 files; with
 			// 13 files the 3 oldest by creation time are removed.
 			if (logFiles.Length >= maxStoredLogsCount)
 			{
