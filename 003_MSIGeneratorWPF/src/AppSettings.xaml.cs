@@ -82,8 +82,8 @@ namespace MSIGeneratorWPF
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Fixed offsets leave room for the top and bottom panels; a window under 125 high
-            // would give a negative height.
-            ListView_1.Height = this.ActualHeight - 125;
+            // gives the list a height of zero.
+            ListView_1.Height = Math.Max(0, this.ActualHeight - 125);
             ListView_1.Width = this.ActualWidth - 22;
         }
 
