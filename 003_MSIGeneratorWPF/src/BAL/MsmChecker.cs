@@ -42,8 +42,8 @@ namespace MSIGeneratorWPF.BAL
 				Pools.BackgroundWorker.DoWork += BackgroundWorkerCheckForMsmDoWork;
 				showMsm = showMsmWindow;
 
-				Pools.BackgroundWorker.RunWorkerAsync();
 				Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerCheckForMsmRunWorkerCompleted;
+				Pools.BackgroundWorker.RunWorkerAsync();
 			}
 			catch (Exception e)
 			{
@@ -85,8 +85,8 @@ namespace MSIGeneratorWPF.BAL
 
 		/// <summary>
 		/// A null result means FindMsm saw a cancel request. It becomes e.Cancel so the completed
-		/// handler takes the cancelled branch. Exceptions here are logged and swallowed, so
-		/// completion then reports neither cancel nor error.
+		/// handler takes the cancelled branch. Exceptions here are logged and rethrown, so
+		/// completion then reports them as an error.
 		/// </summary>
 		private static void BackgroundWorkerCheckForMsmDoWork(object sender, DoWorkEventArgs e)
 		{
@@ -111,6 +111,7 @@ namespace MSIGeneratorWPF.BAL
 			catch (Exception ex)
 			{
 				Logger.Log(LogLevel.Error, ex.Message, ex);
+				throw;
 			}
 		}
 
