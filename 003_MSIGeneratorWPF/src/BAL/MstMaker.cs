@@ -155,8 +155,8 @@ namespace MSIGeneratorWPF.BAL
         /// </summary>
         private static void BackgroundWorkerBuildMstRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // DoWork catches all exceptions itself, so e.Error stays null and only cancellation
-            // takes this branch.
+            // DoWork logs and rethrows its exceptions, so both cancellation and a failed build
+            // take this branch.
             if (e.Cancelled || (e.Error != null))
             {
                 if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
@@ -333,12 +333,14 @@ namespace MSIGeneratorWPF.BAL
             catch (MsiColumnNotFoundException msiCol)
             {
                 // A missing column is logged with the package path and table name, and the run
-                // counts as completed rather than failed.
+                // counts as failed.
                 log.Error(string.Format(Messages.GetText("COLUMN_NOT_FOUND_IN_MSI"), msiCol.MsiPath, msiCol.Table));
+                throw;
             }
             catch (Exception ex)
             {
                 log.Error(ex.Message, ex);
+                throw;
             }
         }
     }
