@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Data;
@@ -115,7 +116,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         location = SelectedItem.ParentFullPath;
                         // An empty registry value name is turned into the pattern ".*", which is
                         // not escaped later, so it still acts as a wildcard.
-                        name = string.IsNullOrEmpty(SelectedItem.Name) ? ".*" : SelectedItem.Name;
+                        name = string.IsNullOrEmpty(SelectedItem.Name) ? ".*" : Regex.Escape(SelectedItem.Name.Trim());
                         break;
                     }
 
@@ -131,15 +132,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
 
             editForm.tab.SelectedIndex = tabIndex;
-            // Backslashes are doubled so the path is taken literally by the regex-based exclusion,
+            // The path is regex-escaped so it is taken literally by the regex-based exclusion,
             // and the leading "^" anchors it to the start. With no trailing "$", the location also
             // matches anything beneath it, e.g. C:\App becomes ^C:\\App and also matches
             // C:\App\bin.
-            var fullpath = string.IsNullOrEmpty(location.Trim()) ? string.Empty : "^" + location.Trim().Replace("\\", "\\\\");
+            var fullpath = string.IsNullOrEmpty(location.Trim()) ? string.Empty : "^" + Regex.Escape(location.Trim());
             // The name is anchored at both ends, so it must match the whole name. A registry value
             // with an empty name was replaced by ".*" above, which yields ^.*$ and matches every
             // value name under that key.
-            var regexName = string.IsNullOrEmpty(name.Trim()) ? string.Empty : "^" + name.Trim().Replace("\\", "\\\\") + "$";
+            var regexName = string.IsNullOrEmpty(name.Trim()) ? string.Empty : "^" + name.Trim() + "$";
             editForm.tbSetLocation.Text = fullpath;
             editForm.tbSetName.Text = regexName;
             // The Add button is pressed through its automation peer so the form's own click logic
