@@ -246,6 +246,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                 {
                                     sw = (item.DiffFileNode as TRegValue).Export(saveFileDialog.FileName, sw);
                                 }
+
+                                if (sw != null)
+                                {
+                                    sw.Dispose();
+                                }
                             }
                             else
                             {
