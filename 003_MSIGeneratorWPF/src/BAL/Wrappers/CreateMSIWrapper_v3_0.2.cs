@@ -890,9 +890,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 foreach (var item in TvItemsRegistry)
                 {
-                    item.TreeViewItemShortNewVisible((isIncl != null && (bool)isIncl) ? IsCheckCreatedIncl : IsCheckCreatedExcl,
-                                                     (isIncl != null && (bool)isIncl) ? IsCheckUpdatedIncl : IsCheckUpdatedExcl,
-                                                     (isIncl != null && (bool)isIncl) ? IsCheckDeletedIncl : IsCheckDeletedExcl,
+                    item.TreeViewItemShortNewVisible((isIncl != null && !(bool)isIncl) ? IsCheckCreatedExcl : IsCheckCreatedIncl,
+                                                     (isIncl != null && !(bool)isIncl) ? IsCheckUpdatedExcl : IsCheckUpdatedIncl,
+                                                     (isIncl != null && !(bool)isIncl) ? IsCheckDeletedExcl : IsCheckDeletedIncl,
                                                      isIncl);
                 }
 
