@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
@@ -125,11 +126,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             standAloneForm.tab.SelectedIndex = tabIndex;
 
-            // Backslashes are doubled and an anchor is added because the exclusion form takes
+            // Pattern characters are escaped and an anchor is added because the exclusion form takes
             // patterns, so a path like C:\Temp becomes ^C:\\Temp. Only the name is anchored at
             // both ends, so a location matches anything below it as well.
-            var locationValueText = string.IsNullOrEmpty(locationText.Trim()) ? string.Empty : "^" + locationText.Trim().Replace("\\", "\\\\");
-            var nameValueText = string.IsNullOrEmpty(nameText.Trim()) ? string.Empty : "^" + nameText.Trim().Replace("\\", "\\\\") + "$";
+            var locationValueText = string.IsNullOrEmpty(locationText.Trim()) ? string.Empty : "^" + Regex.Escape(locationText.Trim());
+            var nameValueText = string.IsNullOrEmpty(nameText.Trim()) ? string.Empty : "^" + (string.IsNullOrEmpty(SelectedItem.Name) ? nameText.Trim() : Regex.Escape(nameText.Trim())) + "$";
 
             standAloneForm.tbSetLocation.Text = locationValueText;
             standAloneForm.tbSetName.Text = nameValueText;
