@@ -59,10 +59,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     // never stays on a half-loaded file.
                     GeneralConfiguration.DiffFileLocation = previousDiffFileLocation;
 
-                    // The mutex is tried again for the same file name before the previous project
-                    // is reloaded; if it is not granted, the home screen is shown instead of
-                    // reloading.
-                    if (!GeneralConfiguration.TrySetDiffFileMutex(fileName))
+                    // The mutex is tried again for the restored project before it is reloaded; if
+                    // it is not granted, the home screen is shown instead of reloading.
+                    if (!GeneralConfiguration.TrySetDiffFileMutex(GeneralConfiguration.DiffFileLocation))
                     {
                         Log.WarnFormat(Messages.GetText("FILE_IS_OPENED"), GeneralConfiguration.DiffFileLocation);                        
                         MsgBoxWPFWrapper.ShowMessage(Messages.GetText("FILE_IS_OPENED_TITLE"), string.Format(Messages.GetText("FILE_IS_OPENED"), GeneralConfiguration.DiffFileLocation));
