@@ -237,13 +237,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
             else
             {
-                // Unlike Excl, a null selection does not return early. The later SelectedItem
-                // checks still run.
+                // As in Excl, a null selection returns before the later SelectedItem checks.
                 TreeViewItemShortNew item = selectedItem;
                 if (item != null)
                 {
                    SetInclExcl(item, true);   
                 }
+                else
+                    return;
             }
             
             if (SelectedItem.DiffFileNode is TFile || SelectedItem.DiffFileNode is TDirectory)
