@@ -470,6 +470,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                         // file.
                                         streamWriter = (((TRegValue)setItem.DiffFileNode).Export(exportDialog.FileName, streamWriter));
                                     }
+                                    if (streamWriter != null)
+                                    {
+                                        streamWriter.Close();
+                                    }
                                 }
                                 else
                                 {
