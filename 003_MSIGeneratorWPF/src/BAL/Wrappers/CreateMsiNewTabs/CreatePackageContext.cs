@@ -210,7 +210,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				// When a path already exists, its file name part is swapped for the new name,
 				// keeping the directory; for example "C:\\out\\old.mst" with name "new" becomes
 				// "C:\\out\\new.mst".
-				if (!string.IsNullOrEmpty(this.MstFilePath))
+				if (!string.IsNullOrEmpty(this.MstFilePath) && !string.IsNullOrEmpty(this.mstFileName))
 				{
 					this.MstFilePath = Path.Combine(ZlpPathHelper.GetDirectoryPathNameFromFilePath(this.MstFilePath), this.mstFileName);
 				}
