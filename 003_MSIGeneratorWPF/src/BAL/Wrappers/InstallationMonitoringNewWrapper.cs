@@ -836,7 +836,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             if (Pools.Forms.ContainsKey(FormName.InstallationMonitoringNew))
             {
-                var window = Pools.Forms[FormName.InstallationMonitoringNew] as InstallationMonitoring;
+                var window = Pools.Forms[FormName.InstallationMonitoringNew] as InstallationMonitoringNew;
                 if (window != null)
                 {
                     window.Hide();
