@@ -821,7 +821,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 if (this.hasNoInfFileNameValidationError != value)
                 {
                     this.hasNoInfFileNameValidationError = value;
-                    this.OnPropertyChanged("HasNoSavingError");
+                    this.OnPropertyChanged("HasNoInfFileNameValidationError");
                 }
             }
         }
