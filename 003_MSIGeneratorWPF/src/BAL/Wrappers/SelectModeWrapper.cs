@@ -480,11 +480,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			{
 				using (new OverrideCursor(Cursors.Wait))
 				{
-					if (GeneralConfiguration.TrySetDiffFileMutex(GeneralConfiguration.DiffFileLocation))
+					if (GeneralConfiguration.TrySetDiffFileMutex(pathToFile))
 					{
 						Pools.Show(FormName.CreateMSI);
 						Pools.Forms[FormName.SelectMode].Hide();
-						UpdateDataAfterOpenCreateMsiForm(GeneralConfiguration.DiffFileLocation);
+						UpdateDataAfterOpenCreateMsiForm(pathToFile);
 						CreateMSIWrapper wrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
 						if (wrapper == null) return;
 						wrapper.UpdateRecentProjectsList();
