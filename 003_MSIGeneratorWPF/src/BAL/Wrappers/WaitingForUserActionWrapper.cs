@@ -1924,7 +1924,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         // exception still returns true, so the caller does not go on to select a
                         // profile.
                         ZlpIOHelper.CopyFile(file.FullName, ZlpPathHelper.Combine(GeneralConfiguration.ProfilesFolder, nameOfFile), true);
-                        this.Profiles.Add(new Profile(file.FullName));
+                        this.Profiles.Add(new Profile(ZlpPathHelper.Combine(GeneralConfiguration.ProfilesFolder, nameOfFile)));
                         this.SelectedProfile = 0; ////default profile
                         return true;
                     }
