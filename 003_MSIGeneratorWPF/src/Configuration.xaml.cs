@@ -282,7 +282,7 @@ namespace MSIGeneratorWPF
         private void btnRemoveProfile_Click(object sender, RoutedEventArgs e)
         {
             ConfigurationWrapper_v3_0 wrapper = Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper_v3_0;
-            if (wrapper == null)
+            if (wrapper == null || wrapper.SelectedProfile == null)
                 return;
             ZlpDirectoryInfo directory = new ZlpDirectoryInfo(wrapper.ProfileFolder);
             if (!directory.Exists)
