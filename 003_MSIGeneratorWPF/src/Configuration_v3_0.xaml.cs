@@ -400,6 +400,11 @@ namespace MSIGeneratorWPF
                 return;
             }
 
+            if (configWrapper.SelectedProfile == null)
+            {
+                return;
+            }
+
             // Nothing is deleted unless the user confirms with OK; cancel or closing the box
             // leaves the profile untouched.
             MsgBoxWPFWrapper.Result result = MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"), Messages.GetText("CONFIRMATIO_REQUEST"), isCancel: true);
