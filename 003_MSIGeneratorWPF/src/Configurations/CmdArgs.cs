@@ -100,7 +100,7 @@ namespace MSIGeneratorWPF.Configurations
                             var path = GetArgOrDefault(++i, args);
                             // The snapshot folder is compared without regard to case and is only
                             // replaced when it differs.
-                            if (SnapshotConfiguration.SnapShotFolder.ToLower().CompareTo(path.ToLower()) != 0)
+                            if (path != null && SnapshotConfiguration.SnapShotFolder.ToLower().CompareTo(path.ToLower()) != 0)
                             {
                                 SnapshotConfiguration.SnapShotFolder = path;
                             }
@@ -387,20 +387,6 @@ namespace MSIGeneratorWPF.Configurations
                                 throw new ArgumentOutOfRangeException();
                             }
 
-                            // The markers are removed from the snapshot folder as it was before
-                            // the arguments were read, not from the folders set below.
-                            var pathOk = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.ok");
-                            var pathFail = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.failed");
-
-                            if (ZlpIOHelper.FileExists(pathOk))
-                            {
-                                ZlpIOHelper.DeleteFile(pathOk);
-                            }
-                            if (ZlpIOHelper.FileExists(pathFail))
-                            {
-                                ZlpIOHelper.DeleteFile(pathFail);
-                            }
-
                             // Reads args[1]. The snapshot folder is replaced again if an MSI path
                             // is given, so the MSI's folder wins.
                             var diff = GetArgOrDefault(i, args);
@@ -415,6 +401,20 @@ namespace MSIGeneratorWPF.Configurations
                             {
                                 GeneralConfiguration.MsiFileName = msi;
                                 SnapshotConfiguration.SnapShotFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.MsiFileName);
+                            }
+
+                            // The markers are removed from the snapshot folder set from the
+                            // arguments above.
+                            var pathOk = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.ok");
+                            var pathFail = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.failed");
+
+                            if (ZlpIOHelper.FileExists(pathOk))
+                            {
+                                ZlpIOHelper.DeleteFile(pathOk);
+                            }
+                            if (ZlpIOHelper.FileExists(pathFail))
+                            {
+                                ZlpIOHelper.DeleteFile(pathFail);
                             }
 
                             GeneralConfiguration.AutoMode = true;

@@ -90,13 +90,14 @@ namespace MSIGenerator.Tests.Program
         public void A3_BuildsIntoTheMsiFolderAndDropsTheOldResultMarker()
         {
             var old = Directory.CreateDirectory(In("old")).FullName;
-            File.WriteAllText(Path.Combine(old, "result.ok"), "");
+            var output = Directory.CreateDirectory(In("out")).FullName;
+            File.WriteAllText(Path.Combine(output, "result.ok"), "");
             SnapshotConfiguration.SnapShotFolder = old;
 
             var command = CmdArgs.Parse(new[] { "-a3", In("in", "app.xml"), In("out", "app.msi") });
 
             Assert.IsType<AutoCreateMSI>(command);
-            Assert.False(File.Exists(Path.Combine(old, "result.ok")));
+            Assert.False(File.Exists(Path.Combine(output, "result.ok")));
             Assert.Equal(In("in", "app.xml"), GeneralConfiguration.DiffFileLocation);
             Assert.Equal(In("out", "app.msi"), GeneralConfiguration.MsiFileName);
             Assert.Equal(In("out"), SnapshotConfiguration.SnapShotFolder);
