@@ -796,7 +796,8 @@ namespace MSIGeneratorWPF
         /// Writes result.ok or result.failed next to the result file. The decision comes from text
         /// in the application log copied there, and the isOk argument is always replaced by that
         /// check. An MSI succeeds on COMPLETED_OK. An MST succeeds on CREATE_MST or
-        /// ERR_MST_NO_DATA. If any step throws, the argument value decides how the window closes.
+        /// ERR_MST_NO_DATA. If any step throws, result.failed is written and the argument value
+        /// decides how the window closes.
         /// </summary>
         public void AutoClose(bool isOk)
         {
@@ -812,7 +813,7 @@ namespace MSIGeneratorWPF
                 var appLogSequence = Path.Combine(ProfileConfiguration.CurrentProfile.PathToLog, GeneralConfiguration.AppLogFileName);
                 var appLogSequenceAfter = Path.Combine(Path.GetDirectoryName(GeneralConfiguration.MsiFileName), GeneralConfiguration.AppLogFileName);
                 // Any earlier copy is deleted first, so a failed copy leaves no stale log to read.
-                // ReadAllText then throws, and the marker is skipped.
+                // ReadAllText then throws, and result.failed is written.
                 if (File.Exists(appLogSequenceAfter))
                 {
                     File.Delete(appLogSequenceAfter);
@@ -838,8 +839,17 @@ namespace MSIGeneratorWPF
                 }
                 using (var result = File.Create(isOk ? name : desName)) { }
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                Log.Error(ex.Message, ex);
+                try
+                {
+                    using (File.Create(Path.Combine(Path.GetDirectoryName(GeneralConfiguration.MsiFileName), "result.failed"))) { }
+                }
+                catch (Exception)
+                {
+                }
+            }
 
             if (isOk)
             {
@@ -1136,15 +1146,18 @@ namespace MSIGeneratorWPF
         }
 
         /// <summary>
-        /// Changing the selected vendor MSI updates both the configuration and the wrapper, and
-        /// loads its properties again.
+        /// Changing the selected vendor MSI updates the wrapper and loads its properties again. The
+        /// configuration is updated too, except in silent mode when a vendor MSI is already set.
         /// </summary>
         private void CbDetectedMsiSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (cbDetectedMsi.SelectedItem != null && cbDetectedMsi.SelectedItem is MonitoringFile)
             {
                 var msim = cbDetectedMsi.SelectedItem as MonitoringFile;
-                GeneralConfiguration.VendorMsiFileName = msim.FoundMsiFile.TempPath;
+                if (!GeneralConfiguration.IsSilenceMode || string.IsNullOrEmpty(GeneralConfiguration.VendorMsiFileName))
+                {
+                    GeneralConfiguration.VendorMsiFileName = msim.FoundMsiFile.TempPath;
+                }
                 msim.LoadProperties(false);
 
                 var createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
