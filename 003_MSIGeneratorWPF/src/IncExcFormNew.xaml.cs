@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -415,13 +416,13 @@ namespace MSIGeneratorWPF
                 
             }
 
-            // Backslashes are doubled so the path is matched literally as a regex. For example,
+            // Regex metacharacters are escaped so the path is matched literally as a regex. For example,
             // the location C:\App becomes ^C:\\App, prefix-anchored with no end anchor, so
             // subpaths also match.
-            var matchLocation = string.IsNullOrEmpty(location.Trim()) ? string.Empty : "^" + location.Trim().Replace("\\", "\\\\");
-            // The name is anchored at both ends, so the file name a.txt becomes ^a.txt$ and
-            // matches only that whole name.
-            var matchName = string.IsNullOrEmpty(name.Trim()) ? string.Empty : "^" + name.Trim().Replace("\\", "\\\\") + "$";
+            var matchLocation = string.IsNullOrEmpty(location.Trim()) ? string.Empty : "^" + Regex.Escape(location.Trim());
+            // The name is anchored at both ends, so the file name a.txt becomes ^a\.txt$ and
+            // matches only that whole name. An empty value name comes as ".*" and stays a wildcard.
+            var matchName = string.IsNullOrEmpty(name.Trim()) ? string.Empty : "^" + (name == ".*" ? name : Regex.Escape(name.Trim())) + "$";
             frm.tbSetLocation.Text = matchLocation;
             frm.tbSetName.Text = matchName;
             // Pressing Add through UI Automation runs the editor's own click logic, so its
