@@ -193,10 +193,16 @@ namespace MSIGeneratorWPF
 
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
-
+                Log.Error(ex.Message, ex);
+                try
+                {
+                    using (File.Create(Path.Combine(BusinessLayer.Common.Configurations.SnapshotConfiguration.SnapShotFolder, "result.failed"))) { }
+                }
+                catch (Exception)
+                {
+                }
             }
             Pools.Close();
 
@@ -305,9 +311,16 @@ namespace MSIGeneratorWPF
                
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log.Error(ex.Message, ex);
+                try
+                {
+                    using (File.Create(Path.Combine(Path.GetDirectoryName(GeneralConfiguration.DiffFileLocation), "result.failed"))) { }
+                }
+                catch (Exception)
+                {
+                }
             }
             Pools.Close();
 
