@@ -124,6 +124,7 @@ namespace MSIGeneratorWPF
                 {
                     _success = true;
                     Close();
+                    return;
                 }
                 btnRetry.IsEnabled = true;
 
