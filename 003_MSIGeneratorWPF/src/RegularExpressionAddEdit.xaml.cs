@@ -53,7 +53,8 @@ namespace MSIGeneratorWPF
             {
                 // Editing is done as remove-then-add: the selected rule is taken out of its list
                 // here, and a new one is appended below.
-                if (listWrapper.SelectedRegExp != null)
+                var addEditWrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
+                if (listWrapper.SelectedRegExp != null && (addEditWrapper == null || !(string.IsNullOrEmpty(addEditWrapper.RegExp) || string.IsNullOrEmpty(addEditWrapper.RegExp.Trim()))))
                 {
                     switch (listWrapper.FormType)
                     {
@@ -78,8 +79,8 @@ namespace MSIGeneratorWPF
                 var wrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
                 if (wrapper != null)
                 {
-                    // This check runs after the removal above, so an empty value on an edit
-                    // returns with the old rule already taken out of the list.
+                    // An empty value skips the removal above, so an edit returns here with the
+                    // old rule still in the list.
                     if (string.IsNullOrEmpty(wrapper.RegExp) || string.IsNullOrEmpty(wrapper.RegExp.Trim()))
                     {
                         MsgBoxWPFWrapper.ShowMessage("No value name for RegExp", Messages.GetText("No_value_for_RegExp"), false, false, null, null, null, null, null, null, null, null);
