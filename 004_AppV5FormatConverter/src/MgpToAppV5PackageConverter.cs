@@ -348,7 +348,7 @@ namespace AppV5FormatConverter
 
         private void FindProjectFilesDirectory(DiffFile diff)
         {
-            TDirectory firstDir = diff.LocalDrives.Drives.Select(FindFirstDirectoryWithFilesIncluded).FirstOrDefault();
+            TDirectory firstDir = diff.LocalDrives.Drives.Select(FindFirstDirectoryWithFilesIncluded).FirstOrDefault(dir => dir != null);
             if (firstDir != null)
             {
                 List<TFile> filesIncluded = GetFilesIncluded(firstDir);
