@@ -682,7 +682,7 @@ namespace BusinessLayer.Configurations
 
             newParameterElement = new XElement("add");
             newParameterElement.Add(new XAttribute("key", "DefaultProfileName"));
-            newParameterElement.Add(new XAttribute("value", DefaultProfileName));
+            newParameterElement.Add(new XAttribute("value", DefaultProfileName ?? string.Empty));
             configurationElement.Add(newParameterElement);
 
             newParameterElement = new XElement("add");
@@ -1053,7 +1053,16 @@ namespace BusinessLayer.Configurations
                 return;
             }
 
-            var settingsFile = XDocument.Load(path);
+            XDocument settingsFile;
+            try
+            {
+                settingsFile = XDocument.Load(path);
+            }
+            catch (System.Xml.XmlException)
+            {
+                CopyPerUserData(false);
+                return;
+            }
             if (settingsFile.Root == null) return;
             XElement configurationElement = settingsFile.Root.Element("appSettings");
             if (configurationElement == null) return;
