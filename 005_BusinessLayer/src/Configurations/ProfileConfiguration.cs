@@ -777,9 +777,11 @@ namespace BusinessLayer.Configurations
 
 					#region Permissions
 
-					// The Permissions element is dereferenced without a null check. A profile
-					// without it throws here, and everything after this point stays unread.
-					IEnumerable<XElement> permissions = root.Element("Permissions").Elements();
+					// A profile without the Permissions element leaves the permission settings unset.
+					XElement permissionsElement = root.Element("Permissions");
+					IEnumerable<XElement> permissions = permissionsElement != null
+						? permissionsElement.Elements()
+						: Enumerable.Empty<XElement>();
 					foreach (XElement element in permissions)
 					{
 						switch (element.Name.ToString())
