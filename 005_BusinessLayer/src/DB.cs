@@ -406,10 +406,6 @@ namespace BusinessLayer
         referenceRecords.AddRange(IniFile.Values
           .Where(item => item.Component == component));
 
-      if (IniFile != null && IniFile.Any())
-        referenceRecords.AddRange(IniFile.Values
-          .Where(item => item.Component == component));
-
       if (MsiAssembly != null && MsiAssembly.Any())
         referenceRecords.AddRange(MsiAssembly.Values
           .Where(item => item.Component_ == component));
