@@ -187,7 +187,7 @@ namespace BusinessLayer.DiffModel.AppSettings
                 // Unnamed properties are never substituted. Replacement is literal and in list
                 // order, e.g. value "C:\App" named INSTALL turns "C:\App\bin" into
                 // "[INSTALL]\bin".
-                if (!string.IsNullOrEmpty(appSetting.Name) && link.ParamIDs.Contains(appSetting.ID))
+                if (!string.IsNullOrEmpty(appSetting.Name) && !string.IsNullOrEmpty(appSetting.Value) && link.ParamIDs.Contains(appSetting.ID))
                 {
                     result = result.Replace(appSetting.Value, "[" + appSetting.Name + "]");
                 }
