@@ -170,11 +170,13 @@ namespace BusinessLayer.DiffModel
         {
             List<TDirectory> nonStandardSubdirs = new List<TDirectory>();
 
-            int nextDepth = depth + 1;
+            int nextDepth;
 
             foreach (TDirectory directory in dir.SubDirectories
                 .Where(directory => directory.IsIncluded && directory.State != State.Removed))
             {
+                nextDepth = depth + 1;
+
                 // A directory counts as standard when some custom directory path starts with its
                 // path, so ancestors of a known folder are standard too, compared
                 // case-insensitively.
@@ -184,8 +186,7 @@ namespace BusinessLayer.DiffModel
                 }
                 else
                 {
-                    // Reaching a standard folder resets the depth budget to 1 for it and, since
-                    // nextDepth is shared by the loop, for the siblings after it as well.
+                    // Reaching a standard folder resets the depth budget to 1 for it only.
                     nextDepth = 1;
                 }
 
