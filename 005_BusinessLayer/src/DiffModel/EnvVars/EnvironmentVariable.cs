@@ -74,6 +74,12 @@ namespace BusinessLayer.DiffModel.EnvVars
             }
 
             int currdepth = reader.Depth;
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
+
             while (reader.Read() && reader.Depth > currdepth)
             {
                 if (reader.Name == "case")
@@ -105,8 +111,6 @@ namespace BusinessLayer.DiffModel.EnvVars
                                 break;
                         }
                     }
-
-                    reader.Read();
                 }
             }
 
