@@ -10,8 +10,8 @@ namespace BusinessLayer.MsiParser
             FullMsiName = fullMsiName;
             if (FullMsiName.Contains(":"))
             {
-                Target = FullMsiName.Split(':')[1];
-                Source = FullMsiName.Split(':')[0];
+                Target = FullMsiName.Split(':')[0];
+                Source = FullMsiName.Split(':')[1];
             }
             else
             {
