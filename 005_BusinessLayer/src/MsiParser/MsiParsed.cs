@@ -717,8 +717,13 @@ namespace BusinessLayer.MsiParser
 			var resolvedItems = new List<IMsiFileItem>();
 
 			MsiTable fileTable = Msi.GetTable("file");
+			if (fileTable == null)
+			{
+				Files = resolvedItems;
+				return;
+			}
 
-			// Throws when the package has no File table. A file is skipped when its component is
+			// A package with no File table yields an empty list. A file is skipped when its component is
 			// unknown or its directory was never placed, and a file with an empty component looks
 			// up a directory with an empty Id.
 			foreach (MsiRow fileRow in fileTable.Rows)
