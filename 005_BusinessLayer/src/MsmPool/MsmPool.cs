@@ -352,6 +352,8 @@ namespace BusinessLayer.MsmPool {
     }
 
     private void LoadFromCache() {
+      registries = null;
+      Msms = new List<IMsmItem>();
       try {
         using (var reader = XmlReader.Create(MsmPoolCachePath)) {
           ReadXml(reader);
@@ -512,7 +514,7 @@ namespace BusinessLayer.MsmPool {
 
       // A value is merged only when both its full path and its data are equal; otherwise it is
       // added as a separate entry.
-      var item = createdKey.Values.Find(namItem => (namItem.FullPath.Equals(regValue.FullPath, StringComparison.InvariantCultureIgnoreCase)) && namItem.Value.Equals(regValue.Value));
+      var item = createdKey.Values.Find(namItem => (namItem.FullPath.Equals(regValue.FullPath, StringComparison.InvariantCultureIgnoreCase)) && object.Equals(namItem.Value, regValue.Value));
       if (item != null) {
         item.Msms.AddRange(regValue.Msms);
         item.Msms = item.Msms.Distinct().ToList();
@@ -606,6 +608,9 @@ namespace BusinessLayer.MsmPool {
       // Both trees are replaced so that a reload does not mix with the previous state.
       rootDirectoryContainer = new DirectoryItem();
       rootKeyContainer = new RegistryKeyItem();
+      files = null;
+      registries = null;
+      Msms = new List<IMsmItem>();
 
       try {
         foreach (var file in ZlpIOHelper.GetFiles(MsmPoolPath, "*.msm")) {
@@ -674,7 +679,13 @@ namespace BusinessLayer.MsmPool {
       foreach (var reg in foundRegs) {
         if (reg.Msms.Count == 1) {
           if (reg is RegistryKeyItem) {
-            reg.Parrent.Keys.Remove(reg as RegistryKeyItem);
+            var key = (IRegistryKeyItem) reg;
+            if (key.Keys.Count > 0 || key.Values.Count > 0) {
+              key.IsMsmKey = false;
+              key.Msms.Remove(msmItem.PackageCode);
+            } else {
+              reg.Parrent.Keys.Remove(reg as RegistryKeyItem);
+            }
           } else {
             reg.Parrent.Values.Remove(reg as RegistryValueItem);
           }
