@@ -111,6 +111,7 @@ namespace BusinessLayer.MsmPool
                 Key = FullPath;
 
             // Steps past the start tag so child elements can be inspected.
+            if (reader.IsEmptyElement) { reader.Read(); return; }
             reader.Read();
 
             if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName == "msm")
@@ -150,9 +151,9 @@ namespace BusinessLayer.MsmPool
                         var guid = new Guid(reader["id"]);
                         var value = reader["value"];
 
-                        // Values here all share valueName, so after the first module every further
-                        // module joins that one item and its data is not read.
-                        var foundItem = values.Find(item => item.Name.Equals(valueName, StringComparison.InvariantCultureIgnoreCase));
+                        // Values here all share valueName, so a module whose data matches an earlier
+                        // item joins that item; different data gets its own item.
+                        var foundItem = values.Find(item => item.Name.Equals(valueName, StringComparison.InvariantCultureIgnoreCase) && string.Equals(item.Value, value));
                         if (foundItem != null)
                             foundItem.Msms.Add(guid);
                         else
