@@ -181,7 +181,10 @@ namespace BusinessLayer.Permissions
                 {
                     try
                     {
-                        node.AddRange(GetRightsList(key.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadSubTree)));
+                        using (var child = key.OpenSubKey(subKey, RegistryKeyPermissionCheck.ReadSubTree))
+                        {
+                            node.AddRange(GetRightsList(child));
+                        }
                     }
                     catch { }
                 }
