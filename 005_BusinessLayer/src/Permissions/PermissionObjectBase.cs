@@ -25,7 +25,7 @@ namespace BusinessLayer.Permissions
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Type.GetHashCode() ^ (Path == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Path));
         }
     }
 }
