@@ -43,7 +43,13 @@ namespace BusinessLayer.Permissions
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = Inherit.GetHashCode();
+                hash = (hash * 397) ^ Propagate.GetHashCode();
+                hash = (hash * 397) ^ (SID != null ? SID.GetHashCode() : 0);
+                return hash;
+            }
         }
     }
 
