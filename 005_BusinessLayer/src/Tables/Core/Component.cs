@@ -466,9 +466,9 @@ namespace BusinessLayer.Tables.Core
             var currentComponent = this[componentId];
             if (currentComponent.IsRegistryKeyPath)
             {
-                // Continues only when the key path value is both marked for deletion and flagged
+                // Continues when the key path value is either marked for deletion or flagged
                 // ToRemove; otherwise the current key path stays valid.
-                if (DB.Registry[currentComponent.KeyPath].PersistAction != RecordAction.Delete || !DB.Registry[currentComponent.KeyPath].ToRemove)
+                if (DB.Registry[currentComponent.KeyPath].PersistAction != RecordAction.Delete && !DB.Registry[currentComponent.KeyPath].ToRemove)
                 {
                     return false;
                 }
