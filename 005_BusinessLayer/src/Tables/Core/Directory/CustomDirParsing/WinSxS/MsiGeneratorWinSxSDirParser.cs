@@ -277,7 +277,7 @@ namespace BusinessLayer.Tables.Core.Directory.CustomDirParsing.WinSxS
                                                                 });
 
                     if (fusionDll.Count() != assembyInfo.FileNamesLowercase.Count)
-                        return;
+                        continue;
                 }
                 var assmDir = DirectoryParser.UniqueName(assemblyName);
                 // The new folder's parent is the store folder itself, identified by its
