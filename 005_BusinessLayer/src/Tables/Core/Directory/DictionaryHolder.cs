@@ -305,15 +305,16 @@ namespace BusinessLayer.Tables.Core.Directory
             var directoryId = values.Max();
             foreach (var key in values)
             {
-                if (directoryId.Length < Environment.ExpandEnvironmentVariables(key).Length)
+                if (Environment.ExpandEnvironmentVariables(directoryId).Length < Environment.ExpandEnvironmentVariables(key).Length)
                     directoryId = key;
             }
 
             if (directoryId != null)
             {
-                // The cut length is taken from the expanded key. When the match was on the literal
-                // key instead, both forms have the same length only if the key holds no variables.
-                return MsiDirs[directoryId] + path.Substring(Environment.ExpandEnvironmentVariables(directoryId).Length);
+                // The cut length is taken from the expanded key when that form matched, and from
+                // the literal key otherwise.
+                return MsiDirs[directoryId] + path.Substring(path.ToLower().StartsWith(Environment.ExpandEnvironmentVariables(directoryId).ToLower())
+                    ? Environment.ExpandEnvironmentVariables(directoryId).Length : directoryId.Length);
             }
             else
             {
