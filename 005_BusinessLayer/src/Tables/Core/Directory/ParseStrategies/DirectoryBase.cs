@@ -62,12 +62,12 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         /// <summary>
         /// Кэш данных о путях для директорий
         /// </summary>
-        private static readonly Dictionary<Identifier, string> PathCache = new Dictionary<Identifier, string>();
+        private readonly Dictionary<Identifier, string> PathCache = new Dictionary<Identifier, string>();
 
         /// <summary>
         /// Кэш рутовых дисков
         /// </summary>
-        private static readonly Dictionary<Identifier, string> RootDrives = new Dictionary<Identifier, string>();
+        private readonly Dictionary<Identifier, string> RootDrives = new Dictionary<Identifier, string>();
 
         /// <summary>
         /// Дерево директорий. Имеет искусственный корневой элемент для того, чтобы создавать директории не только ниже [TargetDir]
@@ -160,8 +160,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
         public string GetFullPath(Identifier dirId)
         {
-            // Results are cached in a static dictionary keyed only by the identifier, so a path
-            // stays fixed for the process lifetime even after the table changes. Paths returned
+            // Results are cached per table instance keyed by the identifier, so a path stays
+            // fixed for this table's lifetime even after the table changes. Paths returned
             // early for TARGETDIR, special folders and MSI dirs are never cached.
             if (PathCache.ContainsKey(dirId))
             {
@@ -932,9 +932,9 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             {
                 var key = new Identifier(Root.Folders[treeItem.Name].Name);
 
-                // Root files go to the existing identifier when present, otherwise to a freshly
-                // generated key.
-                Identifier uniqueKey = ContainsKey(key) ? key : NewUniqueKey(Root.Folders[treeItem.Name].Name);
+                // Root files go to the existing identifier when present, otherwise to the
+                // directory the root was resolved to.
+                Identifier uniqueKey = ContainsKey(key) ? key : parentId;
 
                 DB.File.AddFiles(Root.Folders[treeItem.Name].Files, uniqueKey);
             }
@@ -1229,9 +1229,9 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                 string uniqueKey;
                 Identifier dirId = dir.DirectoryId;
 
-                // A directory counts as fileless when it has no component, or when its component
-                // owns no File rows. The second test indexes Component by the directory id.
-                if (DB.Component.Values.Where(row => row.Directory == dirId).Count() == 0 || DB.File.Values.Where(file => file.Component_ == DB.Component[dirId].Component).Count() == 0)
+                // A directory counts as fileless when it has no component, or when none of its
+                // components owns a File row.
+                if (DB.Component.Values.Where(row => row.Directory == dirId).Count() == 0 || !DB.Component.Values.Any(row => row.Directory == dirId && DB.File.Values.Any(file => file.Component_ == row.Component)))
                 {
                     uniqueKey = dirId.ToString();
 
@@ -1713,6 +1713,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             Identifier result = Identifier.NULL;
             Identifier parentKey = Identifier.NULL;
             var existingPaths = new List<DirIdPath>();
+            string currentPath = "";
 
             foreach (DirectoryRecord record in Values)
             {
@@ -1736,10 +1737,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                 parentKey = longest.Id;
                 // Replace removes every occurrence of the prefix, not just the leading one.
                 path = path.Replace(longest.Path, string.Empty).TrimStart('\\');
+                currentPath = longest.Path.ToLower();
             }
 
             string[] parts = path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            string currentPath = "";
 
             foreach (string part in parts)
             {
