@@ -346,12 +346,16 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
             while (badDirs.Any())
             {
-                var dirParentTemp = DB.Directory.Values.FirstOrDefault(dir =>
+                var dirParentTemp = DB.Directory.Values.Where(dir =>
                 {
                     Identifier parentTemp = dir.Directory_Parent;
                     return parentTemp != emptyDir &&
                            !DB.Directory.Values.Any(dirP => dirP.DirectoryId == parentTemp);
-                });
+                }).OrderBy(dir => !SystemData.MsiTemplate.Descendants("msi_dir").Any(dirT =>
+                {
+                    var id = dirT.Attribute("Directory_id");
+                    return id != null && new Identifier(id.Value, false) == dir.Directory_Parent;
+                })).FirstOrDefault();
                 
                 if (dirParentTemp == null)
                     break;
