@@ -65,9 +65,9 @@ namespace BusinessLayer.Tables.Core.Directory
                     parentDir = ZlpPathHelper.Combine(ShellFoldersResolver.WinDir, "System");
                     break;
                 case "FontsFolder":
-                    // This case assigns fullPath, not parentDir, so the incoming relative part is
-                    // dropped and the result is the Fonts folder under the parent.
-                    fullPath = ZlpPathHelper.Combine(ShellFoldersResolver.WinDir, "Fonts");
+                    // The incoming relative part is placed under the Fonts folder of the Windows
+                    // directory.
+                    parentDir = ZlpPathHelper.Combine(ShellFoldersResolver.WinDir, "Fonts");
                     break;
                 case "GAC":
                     parentDir = ZlpPathHelper.Combine(ZlpPathHelper.Combine(ShellFoldersResolver.WinDir, "assembly"), "GAC");
