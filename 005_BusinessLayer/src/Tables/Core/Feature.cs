@@ -152,13 +152,13 @@ namespace BusinessLayer.Tables.Core
         }
 
         /// <summary>
-        /// The level comes from the INSTALLLEVEL property, or 3 when it is absent, so new features
+        /// The level comes from the INSTALLLEVEL property, or 1 when it is absent, so new features
         /// install at the default level; a non-numeric value makes Convert throw.
         /// </summary>
         public Identifier AddRecord(string key)
         {
             FeatureRecord record = new FeatureRecord(NewUniqueKey(key),
-                                                     Convert.ToInt32(DB.Property.ContainsKey("INSTALLLEVEL") ? DB.Property["INSTALLLEVEL"].Value : "3"),
+                                                     Convert.ToInt32(DB.Property.ContainsKey("INSTALLLEVEL") ? DB.Property["INSTALLLEVEL"].Value : "1"),
                                                      FeatureAttributes.None);
             this[record.Feature] = record;
             return record.Feature;
