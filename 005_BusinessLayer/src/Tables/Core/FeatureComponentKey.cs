@@ -51,11 +51,11 @@ namespace BusinessLayer.Tables.Core
         }
 
         /// <summary>
-        /// Equality is decided by comparing the hash of the joined feature and component text.
+        /// Equality is decided by comparing the joined feature and component text.
         /// </summary>
         public bool Equals(FeatureComponentKey other)
         {
-            return (GetHashCode() == other.GetHashCode());
+            return string.Equals(feature + "\n" + component, other.feature + "\n" + other.component);
         }
 
         public override int GetHashCode()
