@@ -92,7 +92,7 @@ namespace BusinessLayer.Tables.Core
                                 new DataHelper.SqlConstructor {Field = "MinValue", IsKey = false, Type = "Num", Value = MinValue.ToString()},
                                 new DataHelper.SqlConstructor {Field = "MaxValue", IsKey = false, Type = "Num", Value = MaxValue.ToString()},
                                 new DataHelper.SqlConstructor {Field = "KeyTable", IsKey = false, Type = "Str", Value = KeyTable.ToString()},
-                                new DataHelper.SqlConstructor {Field = "KeyColumn", IsKey = false, Type = "Str", Value = KeyColumn.ToString()},
+                                new DataHelper.SqlConstructor {Field = "KeyColumn", IsKey = false, Type = "Num", Value = KeyColumn.ToString()},
                                 new DataHelper.SqlConstructor {Field = "Category", IsKey = false, Type = "Str", Value = Category},
                                 new DataHelper.SqlConstructor {Field = "Set", IsKey = false, Type = "Str", Value = Set},
                                 new DataHelper.SqlConstructor {Field = "Description", IsKey = false, Type = "Str", Value = Description},
