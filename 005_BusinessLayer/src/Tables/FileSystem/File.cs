@@ -573,8 +573,8 @@ namespace BusinessLayer.Tables.FileSystem
             }
 
             // Cp is made relative by stripping leading backslashes before the disk check. A null
-            // Cp throws here.
-            string physicalPath = fileInDiff.Cp.TrimStart(new[] { '\\' });
+            // Cp falls back to the record's path.
+            string physicalPath = (fileInDiff.Cp ?? fileInMsi.SetPath ?? string.Empty).TrimStart(new[] { '\\' });
             if (!ZlpIOHelper.FileExists(physicalPath))
             {
                 Log.WarnFormat("File \"{0}\" doesn't exists", fileInDiff.Cp);
