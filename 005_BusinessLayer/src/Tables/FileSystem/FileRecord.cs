@@ -336,6 +336,10 @@ namespace BusinessLayer.Tables.FileSystem
 
 		private void UpdateCompressedAttributes()
 		{
+			// A file too large for a cab keeps its noncompressed bit.
+			if ((ulong)FileSize > GeneralConfiguration.CabMaxSize &&
+			    Attributes.HasFlag(FileAttributes.msidbFileAttributesNoncompressed))
+				return;
 
 			var attr = Attributes;
 
