@@ -418,7 +418,7 @@ namespace BusinessLayer.Tables.FileSystem
                     }
 
                     int diskId = 0;
-                    foreach (CABHelper.CabinetData cabinet in _cabinetData)
+                    foreach (CABHelper.CabinetData cabinet in _cabinetData ?? new List<CABHelper.CabinetData>())
                     {
                         var added = new MediaRecord(cabinet.DiskId, cabinet.Sequence, string.Empty, null, string.Empty, new Property(string.Empty), RecordAction.Create)
                                         {
