@@ -162,8 +162,9 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                             {
                                 var paths = DB.Directory.GetPath(dir.DirectoryId).ToLower();
                                 // A directory with SubDir must match the path exactly; any other
-                                // directory matches as a prefix of the path.
-                                return dir.SubDir && paths.Equals(result.ToLower()) || !dir.SubDir && result.ToLower().StartsWith(paths);
+                                // directory (whose subfolders' files are installed into it) matches
+                                // the path or a folder below it.
+                                return dir.SubDir && paths.Equals(result.ToLower()) || !dir.SubDir && (result.ToLower() + "\\").StartsWith(paths.TrimEnd('\\') + "\\");
                             });
 
                             if (dirs.Any())
