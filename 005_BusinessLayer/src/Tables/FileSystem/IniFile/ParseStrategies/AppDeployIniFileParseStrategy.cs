@@ -59,8 +59,9 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                 foreach (var section in ini.Sections)
                 {
                     var key = section.Key;
+                    var value = section.Value;
 
-                    // A key that matches a pattern is moved into a new property, and the INI line
+                    // The value of a key that matches a pattern is moved into a new property, and the INI line
                     // refers to it through "[PROPERTY]".
                     foreach (var pattern in PropertyBase.keyPatterns)
                     {
@@ -76,7 +77,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                             var newPropertyKey = NewUniqueKey(propertyKey.ToUpper());
                             // Add the to be replaced as a property instead of hard-coding it
                             DB.Property.AddRecord(newPropertyKey, section.Value.ToString());
-                            key = new Formatted(string.Format("[{0}]", newPropertyKey));
+                            value = new Formatted(string.Format("[{0}]", newPropertyKey));
                             break;
                         }
                     }
@@ -94,16 +95,15 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                             // Add the to be replaced as a property instead of hard-coding it
                             DB.Property.AddRecord(newPropertyKey, section.Value.ToString());
                             // Only the first matching pattern in each list is applied; a value
-                            // match sets the property from the value but overwrites key.
-                            key = new Formatted(string.Format("[{0}]", newPropertyKey));
+                            // match sets the property from the value and replaces the value.
+                            value = new Formatted(string.Format("[{0}]", newPropertyKey));
                             break;
                         }
                     }
 
                     var complexFileName = ShortNamesHelper.GetComplexFileName(ini.FileName, (string)directoryKey);
-                    // The key after replacement goes into the Value column, and the section's
-                    // original key is kept as the Key.
-                    var rec = new IniFileRecord(NewUniqueKey(ini.FileName), complexFileName, DB.Component[componentKey].Directory, section.Name, RemoveReservedSymbols(section.Key.ToString()), RemoveReservedSymbols(key.ToString()), IniFileActions.CreateLine, componentKey);
+                    // The key and value after replacement go into the Key and Value columns.
+                    var rec = new IniFileRecord(NewUniqueKey(ini.FileName), complexFileName, DB.Component[componentKey].Directory, section.Name, RemoveReservedSymbols(key.ToString()), RemoveReservedSymbols(value.ToString()), IniFileActions.CreateLine, componentKey);
                     // The indexer overwrites any record with the same identifier, whereas Parse
                     // uses Add.
                     base[rec.IniFile] = rec;
