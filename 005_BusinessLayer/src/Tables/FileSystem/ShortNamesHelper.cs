@@ -66,7 +66,7 @@ namespace BusinessLayer.Tables.FileSystem
             string extensionShort = info.Extension.Length > 4 ? info.Extension.Substring(0, 4) : info.Extension;
             string shortName = shortNameInvalidCharsRe.Replace(info.Name, string.Empty);
             string shortNameWithCounter = GetShortNameWithCounter(shortName.Substring(0, shortName.Length > 8 ? 8 : shortName.Length), extensionShort, info.DirectoryName);
-            string res = shortNameWithCounter + extensionShort;
+            string res = shortNameWithCounter;
             return res;
         }
 
