@@ -228,14 +228,14 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 				// index makes Convert.ToInt32 throw FormatException.
 				if (shortCutIconPath.Contains(","))
 				{
-					icon = shortCutIconPath.Substring(0, shortCutIconPath.IndexOf(","));
+					icon = shortCutIconPath.Substring(0, shortCutIconPath.LastIndexOf(","));
 					if (String.IsNullOrEmpty(icon))
 					{
 						icon = !string.IsNullOrEmpty(shortcutTarget)
 							   ? shortcutTarget : "";
 					}
 
-					iconIndex = Convert.ToInt32(shortCutIconPath.Substring(shortCutIconPath.IndexOf(",") + 1));
+					iconIndex = Convert.ToInt32(shortCutIconPath.Substring(shortCutIconPath.LastIndexOf(",") + 1));
 				}
 				#endregion
 
@@ -411,9 +411,9 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
 						if (dirId != null)
 						{
-							var dir = DB.File[exe].SetPath.ToLower();
+							var dir = ZlpPathHelper.GetDirectoryPathNameFromFilePath(DB.File[exe].SetPath).ToLower();
 
-							// A file is kept only when its set path equals that directory's path.
+							// A file is kept only when the folder of its set path equals that directory's path.
 							// When no directory matched, it is kept unconditionally.
 							if (DB.Directory.GetPath(dirId).ToLower().CompareTo(dir) == 0)
 							{
