@@ -66,11 +66,13 @@ namespace BusinessLayer.Tables.Registry
         #region IEquatable<ClassKey> Members
 
         /// <summary>
-        /// Equality is decided by comparing hash codes alone, so other must not be null.
+        /// Equality is decided by comparing CLSID, context and component; a null other is not equal.
         /// </summary>
         public bool Equals(ClassKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            if (ReferenceEquals(other, null))
+                return false;
+            return clsid == other.clsid && object.Equals(context, other.context) && object.Equals(component, other.component);
         }
 
         #endregion
@@ -78,8 +80,8 @@ namespace BusinessLayer.Tables.Registry
         #region Object overrides
 
         /// <summary>
-        /// XOR of the three part hashes; swapping context and component gives the same hash, so
-        /// such keys compare equal.
+        /// XOR of the three part hashes; swapping context and component gives the same hash, but
+        /// such keys do not compare equal.
         /// </summary>
         public override int GetHashCode()
         {
