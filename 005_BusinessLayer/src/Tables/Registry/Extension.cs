@@ -114,8 +114,8 @@ namespace BusinessLayer.Tables.Registry
 					{
 						string key = registry.Value.Key.ToString();
 						// Only the extension key itself is searched, not its subkeys. StartsWith
-						// also matches longer extensions such as ".txt2" for "txt", but only the
-						// content type test below accepts those.
+						// also matches longer extensions such as ".txt2" for "txt", but the tests
+						// below accept only the exact extension key.
 						if (key.StartsWith("." + ext) && !key.Contains("\\"))
 						{
 							string name = registry.Value.Name.ToString();
@@ -135,7 +135,8 @@ namespace BusinessLayer.Tables.Registry
 							}
 
 							// finding ContentType/MIME
-							if (name.Equals("content type", StringComparison.InvariantCultureIgnoreCase))
+							if (String.Equals(key, "." + ext, StringComparison.OrdinalIgnoreCase)
+								&& name.Equals("content type", StringComparison.InvariantCultureIgnoreCase))
 							{
 								contentType = value;
 								DB.Registry[registry.Key].ToRemove = true;
