@@ -113,7 +113,7 @@ namespace BusinessLayer.Tables.Registry
                         this[key].CLSID = clsid;
                         this[key].PersistAction = RecordAction.Update;
                     } 
-                    else if (DB.IsOptionApplied(TransformUpdate.AddRegistry))
+                    else if (!ContainsKey(key) && DB.IsOptionApplied(TransformUpdate.AddRegistry))
                     {
                         AddRecord(mime, extension, clsid);
                     }
