@@ -60,8 +60,8 @@ namespace BusinessLayer.Tables.Registry
 		/// </returns>
 		public bool Equals(ODBCAttributeKey other)
 		{
-			// Equality compares hash codes only; other must not be null.
-			return this.GetHashCode() == other.GetHashCode();
+			// Equality compares driver and attribute; other must not be null.
+			return object.Equals(this.driver, other.driver) && string.Equals(this.attribute, other.attribute);
 		}
 		#endregion
 
