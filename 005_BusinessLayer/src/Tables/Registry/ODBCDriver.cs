@@ -120,13 +120,11 @@ namespace BusinessLayer.Tables.Registry
                                 // match.
                                 fileId = value.Substring(2, value.IndexOf(']') - 2).ToLower();
                             }
-                            reg.ToRemove = true;
                         }
                         else
                         {
-                            // Every value of the driver key is marked for removal, as it is
-                            // represented by the driver and attribute tables instead.
-                            reg.ToRemove = true;
+                            // Every value of the driver key is marked for removal once the driver
+                            // row is added, as it is represented by the driver and attribute tables instead.
                             if (name.Equals("setup", StringComparison.InvariantCultureIgnoreCase)
                                 && value.StartsWith("[#"))
                             {
@@ -163,6 +161,7 @@ namespace BusinessLayer.Tables.Registry
                             }
                             var record = new ODBCDriverRecord(driver, component, driverName, file, fileSetup);
                             this[driver] = record;
+                            foreach (RegistryRecord registryRecord in records) registryRecord.ToRemove = true;
                             // The driver's entry in the "ODBC Drivers" list key is removed only
                             // once the driver row exists.
                             RemoveRegistryGarbage(driverName);
