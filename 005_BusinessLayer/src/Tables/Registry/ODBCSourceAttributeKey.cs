@@ -60,8 +60,8 @@ namespace BusinessLayer.Tables.Registry
 		/// </returns>
 		public bool Equals(ODBCSourceAttributeKey other)
 		{
-			// Equality compares hash codes only; other must not be null.
-			return this.GetHashCode() == other.GetHashCode();
+			// Equality compares data source and attribute; other must not be null.
+			return object.Equals(this.dataSource, other.dataSource) && string.Equals(this.attribute, other.attribute);
 		}
 		#endregion
 
