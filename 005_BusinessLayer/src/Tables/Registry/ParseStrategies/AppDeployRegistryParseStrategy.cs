@@ -634,8 +634,8 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                 break;
 
                             default:
-                                tmpString = (string)tmpRegKey.GetValue(value_name);
-                                realValue = tmpString;
+                                tmpString = tmpRegKey.GetValue(value_name) as string;
+                                realValue = tmpString ?? String.Empty;
                                 break;
 
                         }
