@@ -489,9 +489,11 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                 realValue = hexBuilder.ToString();
                                 break;
                             case RegistryValueKind.DWord:
+                                realValue = subKey.GetValue(valueName).ToString();
                                 value = "#" + realValue;
                                 break;
                             case RegistryValueKind.QWord:
+                                realValue = subKey.GetValue(valueName).ToString();
                                 value = "#" + realValue;
                                 break;
                             case RegistryValueKind.ExpandString:
@@ -504,7 +506,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                 {
                                     // Brackets inside each string are escaped so they are not read
                                     // as formatted references. Strings are joined with [~].
-                                    var s = multVal[i].Replace("[", @"[\[]").Replace("]", @"[\]]");
+                                    var s = Regex.Replace(multVal[i], @"[\[\]]", m => m.Value == "[" ? @"[\[]" : @"[\]]");
                                     if (i != 0) value += "[~]";
                                     value += s;
                                 }
@@ -613,7 +615,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             if (upperKey.Contains(@"\WOW6432NODE"))
             {
                 upperKey = upperKey.Replace(@"\WOW6432NODE", string.Empty);
-                key = key.Replace(@"\Wow6432Node", string.Empty);
+                key = Regex.Replace(key, @"\\Wow6432Node", string.Empty, RegexOptions.IgnoreCase);
                 isMoved = true;
                 isWow6432Node = true;
             }
