@@ -733,12 +733,15 @@ namespace BusinessLayer.Tables.Registry {
                 string keyVal = record.Key.ToString();
                 record.Key = new RegPath(@"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]");
                 // Keeps the command text before the first "{" and after the first "}", so the
-                // first GUID in the command becomes [ProductCode]. This assumes the value contains
-                // a "{". For example, "msiexec /fu {GUID} /qn" becomes "msiexec /fu [ProductCode]
+                // first GUID in the command becomes [ProductCode]. A value without a braced code
+                // is kept as it is. For example, "msiexec /fu {GUID} /qn" becomes "msiexec /fu [ProductCode]
                 // /qn".
-                string approxVal = record.Value.ToString().Substring(0, record.Value.ToString().IndexOf(@"{"));
-                string guidCode = record.Value.ToString().Substring(record.Value.ToString().IndexOf(@"}") + 1);
-                approxVal = approxVal + "[ProductCode]" + guidCode;
+                string approxVal = record.Value.ToString();
+                int openBrace = approxVal.IndexOf(@"{");
+                if (openBrace >= 0 && approxVal.IndexOf(@"}") > openBrace) {
+                    string guidCode = approxVal.Substring(approxVal.IndexOf(@"}") + 1);
+                    approxVal = approxVal.Substring(0, openBrace) + "[ProductCode]" + guidCode;
+                }
                 record.Value = new Formatted(approxVal);
                 // Each matching StubPath gets its own component with a registry key path. The
                 // other values of the old key are then moved to the new key and the new component.
