@@ -63,6 +63,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry
             string tmpString = "";
 
             value = value.Replace("\\\\", "\\");
+            value = value.Replace("file:///", "");
             value = value.Replace("//", @"\");
             value = value.Replace('"', ' ');
             value = value.Trim();
