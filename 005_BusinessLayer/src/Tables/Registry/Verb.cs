@@ -93,12 +93,12 @@ namespace BusinessLayer.Tables.Registry
                     else if (!id.Contains("\\"))
                     {
                         // Here the key has no backslash, so it is the extension key itself, and
-                        // its default Name is taken as the ProgId. Only this record is flagged,
+                        // its default value is taken as the ProgId. Only this record is flagged,
                         // through the loop variable, while the branches above flag the dictionary
                         // entry.
                         string ext = id.Substring(1);
                         // Convert to verb
-                        if (ProgId(ext, record.Name.ToString()))
+                        if (ProgId(ext, record.Value.ToString()))
                             record.ToRemove = true;
                     }
                 }
@@ -265,10 +265,10 @@ namespace BusinessLayer.Tables.Registry
                 //"%1" "%l" %*
                 if (id.ToLower().EndsWith("\\command") && string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
                 {
-                    // Everything after the first space becomes the argument. For "a.exe "%1" %*"
-                    // that is ""%1" %*". With no space, IndexOf returns -1, so the whole value is
-                    // kept.
-                    string argument = value.Substring(value.IndexOf(" ") + 1).TrimStart();
+                    // Everything after the leading executable, quoted or not, becomes the argument.
+                    // For "a.exe "%1" %*" that is ""%1" %*". When no executable token matches, the
+                    // whole value is kept.
+                    string argument = value.Remove(0, Regex.Match(value, "^(([^\"][^\\s]+)|(\"[^\"]+\"))").Length).Trim();
 
                     // .jpg\Shell\OpenWithPaint\Command
                     int contIndex = id.ToLower().IndexOf(("." + extension + "\\shell\\").ToLower());
@@ -337,6 +337,7 @@ namespace BusinessLayer.Tables.Registry
                 // still converted.
                 try
                 {
+                    version = string.Empty;
                     string id = registry.Key.ToString();
                     string name = registry.Name.ToString();
                     string value = registry.Value.ToString();
@@ -376,7 +377,7 @@ namespace BusinessLayer.Tables.Registry
                     // photosea.exe "%1" %*
                     if (id.ToLower().StartsWith((progId + "\\shell\\").ToLower()) && id.ToLower().EndsWith("\\command") && string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
                     {
-                        string argument = value.Substring(value.IndexOf(" ") + 1).TrimStart();
+                        string argument = value.Remove(0, Regex.Match(value, "^(([^\"][^\\s]+)|(\"[^\"]+\"))").Length).Trim();
 
                         // F.Document.1\shell\print\command
                         int contIndex = id.ToLower().IndexOf((progId + "\\shell\\").ToLower());
@@ -415,8 +416,7 @@ namespace BusinessLayer.Tables.Registry
                     if (id.ToLower().CompareTo((progId + "\\shell").ToLower()) == 0 && string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
                     {
                         verb = value;
-                        // Setting version here also carries over to records created later in this
-                        // loop, since version is declared outside it.
+                        // version is reset for each row, so this value applies only to this record.
                         version = "0";
                         var verbKey = new VerbKey(extension, verb);
                         registry.ToRemove = true;
@@ -471,6 +471,7 @@ namespace BusinessLayer.Tables.Registry
 
                 // .png or .jpeg.
                 var ext = registry.Key.ToString().Substring(1);
+                if (ext.Contains("\\")) ext = ext.Substring(0, ext.IndexOf("\\"));
 
                 // Find extension but ignore the case (For example could be .JPEG or .jpeg).
                 var foundExtension = DB.Extension.Keys.FirstOrDefault(extensionKey => extensionKey.Extension.Equals(ext, StringComparison.InvariantCultureIgnoreCase));
