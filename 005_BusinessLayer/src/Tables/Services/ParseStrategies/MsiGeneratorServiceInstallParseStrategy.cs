@@ -74,9 +74,10 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     KeyRecords = DB.Registry.Values.Where(rec =>
                     {
                         string key = rec.Key.ToString().ToLower();
-                        // The match is a prefix on the lowercased key, so a service named "abc"
-                        // also picks up keys of "abcd".
-                        return rec.Root == RegistryRoots.HKLM && key.StartsWith(@"system\currentcontrolset\services\" + serviceName.ToLower());
+                        // The match is on the lowercased key: the service key itself or any of
+                        // its subkeys.
+                        string serviceKey = @"system\currentcontrolset\services\" + serviceName.ToLower();
+                        return rec.Root == RegistryRoots.HKLM && (key == serviceKey || key.StartsWith(serviceKey + @"\"));
                     });
 
                     ImagePathRecord = KeyRecords.FirstOrDefault(rec => rec.Name.ToString() == "ImagePath");
