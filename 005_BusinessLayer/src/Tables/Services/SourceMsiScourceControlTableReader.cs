@@ -82,7 +82,8 @@ namespace BusinessLayer.Tables.Services
                                             Name = new Formatted(Name),
                                             Event = (short)Event,
                                             Arguments = new Formatted(Arguments),
-                                            Wait = (short)Wait,
+                                            // A null Wait (int.MinValue) means the same as 1, so the control still waits.
+                                            Wait = (short)(Wait == int.MinValue ? 1 : Wait),
                                             Component_ = new Identifier(Component_, false)
                                         }
                                     );
