@@ -101,6 +101,9 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 			catch (System.IO.DirectoryNotFoundException)
 			{
 			}
+			catch (UnauthorizedAccessException)
+			{
+			}
 		}
 
 		/// <summary>
