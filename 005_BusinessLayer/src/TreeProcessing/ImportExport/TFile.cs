@@ -266,7 +266,7 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
 			if ( CopyTo(targetFile, overwrite, errlist) )
 			{
-				if (removesource && SourcePathExpanded.ToLower() != targetFileExpanded.ToLower()) ZlpIOHelper.DeleteFile(SourcePath);
+				if (removesource && SourcePathExpanded.ToLower() != targetFileExpanded.ToLower()) ZlpIOHelper.DeleteFile(SourcePathExpanded);
 				SourcePath = targetFile;
 				return true;
 			}
