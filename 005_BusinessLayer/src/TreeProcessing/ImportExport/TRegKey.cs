@@ -328,9 +328,10 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             if (State == State.Removed)
             {
                 State = State.Changed;
-                // When ParentKey is null, SetChangeState dereferences null, so a removed root key
-                // must not receive values this way.
-                SetChangeState(ParentKey);
+                // A root key has no ancestors to mark, so SetChangeState is only called with a
+                // parent.
+                if (ParentKey != null)
+                    SetChangeState(ParentKey);
             }
 
             value.ParentKey = this;
