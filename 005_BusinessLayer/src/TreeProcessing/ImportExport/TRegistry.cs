@@ -95,10 +95,10 @@ namespace BusinessLayer.TreeProcessing.ImportExport
                     {
                         // When the file ends, the last key is stored. A key that has values is
                         // marked Changed unless it was already Added, and a key with no values is
-                        // marked Added.
+                        // marked Added unless it was marked Removed.
                         if (key.Values.Count > 0 && key.State != State.Added)
                             key.State = State.Changed;
-                        else
+                        else if (key.State != State.Removed)
                             key.State = State.Added;
 
                         AddKey(key.Root);
