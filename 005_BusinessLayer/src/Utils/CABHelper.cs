@@ -91,7 +91,7 @@ namespace BusinessLayer.Utils
 
         /// <summary>
         /// Builds one or more cabinets from the File table and the extracted merge-module files. It
-        /// returns false only if the last cabinet fails. "disk" enters as the first disk ID and
+        /// returns false if any cabinet fails. "disk" enters as the first disk ID and
         /// leaves as the last one used. Every cabinet built, except a failed final one, is added to
         /// cabNames.
         /// </summary>
@@ -184,7 +184,7 @@ namespace BusinessLayer.Utils
                         filelist.Flush();
                         filelist.Close();
                         ddfFileStream.Close();
-                        MakeCab(cabName);
+                        if (!MakeCab(cabName)) result = false;
                         // The cabinet is recorded with the sequence of the last file written into
                         // it, which is the highest sequence that cabinet holds.
                         cabNames.Add(new CabinetData(cabName, lastSequence, disk));
@@ -334,7 +334,7 @@ namespace BusinessLayer.Utils
                             filelist.Flush();
                             filelist.Close();
                             ddfFileStream.Close();
-                            MakeCab(cabName);
+                            if (!MakeCab(cabName)) result = false;
                             cabNames.Add(new CabinetData(cabName, lastSequence, disk));
                             disk++;
                             cabFilesCount = 1;
@@ -374,8 +374,7 @@ namespace BusinessLayer.Utils
             filelist.Flush();
             filelist.Close();
             ddfFileStream.Close();
-            // Only the final cabinet's success decides the result. The return values of the
-            // intermediate MakeCab calls are ignored.
+            // A failed cabinet, intermediate or final, makes the result false.
             if (MakeCab(cabName))
             {
                 cabNames.Add(new CabinetData(cabName, lastSequence, disk));
@@ -652,8 +651,8 @@ namespace BusinessLayer.Utils
 
         /// <summary>
         /// Runs makecab from the package folder with the short form of the path. On a non-zero
-        /// exit, the parsed error line is stored in LastExceptionText. An exception is logged, but
-        /// the result stays true. Cleanup runs either way.
+        /// exit, the parsed error line is stored in LastExceptionText. An exception is logged, and
+        /// the result is false. Cleanup runs either way.
         /// </summary>
         public static bool MakeCab(string cabName)
         {
@@ -696,6 +695,7 @@ namespace BusinessLayer.Utils
             }
             catch (Exception e)
             {
+                result = false;
                 Log.Fatal(e.Message, e);
             }
             finally
@@ -817,8 +817,7 @@ namespace BusinessLayer.Utils
 
         /// <summary>
         /// Resets the directive file name and removes the old disk folder, cabinet, MSI and makecab
-        /// reports before a new cabinet is built. The ddf name is checked relative to the current
-        /// directory, not the package folder.
+        /// reports before a new cabinet is built. The ddf name is checked in the package folder.
         /// </summary>
         private static void FileListPrepare(string diskId, string cabName)
         {
@@ -826,9 +825,9 @@ namespace BusinessLayer.Utils
             string packagepath = CreatePackagePath();
             string newPath = ZlpPathHelper.Combine(packagepath, "disk" + diskId);
             string oldCab = ZlpPathHelper.Combine(packagepath, cabName);
-            if (ZlpIOHelper.FileExists(_ddfFileName))
+            if (ZlpIOHelper.FileExists(ZlpPathHelper.Combine(packagepath, _ddfFileName)))
             {
-                FileSystemHelper.DeletingFile(_ddfFileName);
+                FileSystemHelper.DeletingFile(ZlpPathHelper.Combine(packagepath, _ddfFileName));
             }
             if (ZlpIOHelper.DirectoryExists(newPath))
             {
