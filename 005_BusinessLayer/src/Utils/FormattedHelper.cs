@@ -459,11 +459,11 @@ namespace BusinessLayer.Utils
 
                     if (!foundDir)
                     {
-                        // Without a match on root folder, the first file with the same name is
-                        // taken.
+                        // Without a match on root folder, the first file with the same name and
+                        // a fitting bitness is taken.
                         if (files.Any(record => isShared || record.IsX64 == is64))
                         {
-                            FileRecord f = files.First();
+                            FileRecord f = files.First(record => isShared || record.IsX64 == is64);
                             component = f.Component_;
                             foundDir = true;
                             reference = "#" + f.File.ToString();
@@ -583,7 +583,7 @@ namespace BusinessLayer.Utils
                                     var pred = new Predicate<MachineDirectory>(defdir => defdir.DirId.ToLower() == parent.ToLower());
                                     // Walks up Directory_Parent until an existing directory or an
                                     // empty parent is reached, or the parent is not configured in
-                                    // defaultDirList.
+                                    // defaultDirList or has no row in the template.
                                     while (!DB.Directory.ContainsKey(new Identifier(parent, false)))
                                     {
                                         if (string.IsNullOrEmpty(parent))
@@ -593,6 +593,7 @@ namespace BusinessLayer.Utils
                                             var parentMachineDir = defaultDirList.CustomDirectories.Find(pred);
                                             if (parentMachineDir != null)
                                             {
+                                                var oldParent = parent;
                                                 foreach (var u in dirElements)
                                                 {
                                                     if (u.Attribute("Directory_id").Value.ToLower() == parent.ToLower())
@@ -606,6 +607,8 @@ namespace BusinessLayer.Utils
                                                         break;
                                                     }
                                                 }
+                                                if (parent == oldParent)
+                                                    break;
                                             }
                                             else
                                                 break;
