@@ -963,10 +963,10 @@ namespace BusinessLayer.Utils
         {
             var firstParts = firstData.Split(new[] { '=' }, 2);
             var firstKeyKey = firstParts[0];
-            var firstValueKey = firstParts[1];
+            var firstValueKey = firstParts[1].Replace(",", "[~,]").Replace(";", "[~;]");
 
             var secondParts = secondData.Split(new[] { '=' }, 2);
-            var secondValueKey = secondParts[1];
+            var secondValueKey = secondParts[1].Replace(",", "[~,]").Replace(";", "[~;]");
 
             if (firstValueKey == secondValueKey)
             {
