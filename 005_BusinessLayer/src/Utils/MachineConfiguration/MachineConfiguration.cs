@@ -87,19 +87,19 @@ namespace BusinessLayer.Utils.MachineConfiguration
         {
             if (String.IsNullOrEmpty(msiPath))
                 throw new ArgumentException("msiPath can not be null or empty", "msiPath");
-            // The index is found in the trimmed string but then used on the untrimmed one, so
-            // leading backslashes shift the split point.
-            int firstSection = msiPath.TrimStart(new char[] { '\\' }).IndexOf('\\');
+            // Leading backslashes are removed first, and the split is made on that same string.
+            string trimmedPath = msiPath.TrimStart(new char[] { '\\' });
+            int firstSection = trimmedPath.IndexOf('\\');
             string firstElement;
             string remainig;
             if (firstSection != -1)
             {
-                firstElement = msiPath.Substring(0, firstSection);
-                remainig = msiPath.Substring(firstSection + 1, msiPath.Length - firstSection - 1);
+                firstElement = trimmedPath.Substring(0, firstSection);
+                remainig = trimmedPath.Substring(firstSection + 1, trimmedPath.Length - firstSection - 1);
             }
             else
             {
-                firstElement = msiPath;
+                firstElement = trimmedPath;
                 remainig = String.Empty;
             }
             // Directory ids are compared case-sensitively here.
