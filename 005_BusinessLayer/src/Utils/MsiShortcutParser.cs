@@ -239,14 +239,14 @@ namespace BusinessLayer.Utils
         /// </returns>
         public static MSIERROR GetShortcutTarget(string shortcutTarget, out string productCode, out string featureId, out string componentCode)
         {
-            var product = string.Empty;
-            var feature = string.Empty;
-            var component = string.Empty;
-            MSIERROR returnVal = MSIAPI.MsiGetShortcutTarget(shortcutTarget, product, feature, component);
+            var product = new StringBuilder(MaxGuidLength + 1);
+            var feature = new StringBuilder(MaxFeatureLength + 1);
+            var component = new StringBuilder(MaxGuidLength + 1);
+            MSIERROR returnVal = (MSIERROR)MSIAPI.MsiGetShortcutTarget(shortcutTarget, product, feature, component);
 
-            productCode = product;
-            featureId = feature;
-            componentCode = component;
+            productCode = product.ToString();
+            featureId = feature.ToString();
+            componentCode = component.ToString();
             return returnVal;
         }
 
@@ -292,10 +292,10 @@ namespace BusinessLayer.Utils
         public static uint GetComponentPath(string product, string component, out string path)
         {
             int pathLength = MaxPathLength;
-            string output = "";
-            uint result = MSIAPI.MsiGetComponentPath(product, component, output, ref pathLength);
+            var output = new StringBuilder(pathLength);
+            uint result = (uint)MSIAPI.MsiGetComponentPath(product, component, output, ref pathLength);
 
-            path = output;
+            path = output.ToString();
 
             return result;
         }
@@ -504,11 +504,11 @@ namespace BusinessLayer.Utils
         {
             // Any exception leaves the row unchanged, and the caller then tries the next way to
             // resolve it.
+            var temp = IntPtr.Zero;
             try
             {
                 var sourcePath = new StringBuilder(100);
                 uint bufferLength = 0;
-                var temp = IntPtr.Zero;
                 MSIERROR result = MSIAPI.MsiOpenPackage(product, out temp);
                 if (result == MSIERROR.ERROR_SUCCESS)
                 {
@@ -547,6 +547,13 @@ namespace BusinessLayer.Utils
                 }
             }
             catch (Exception) { }
+            finally
+            {
+                if (temp != IntPtr.Zero)
+                {
+                    MSIAPI.MsiCloseHandle(temp);
+                }
+            }
         }
 
         /// <summary>
@@ -657,6 +664,8 @@ namespace BusinessLayer.Utils
                     }
                     // Every fetched record is added, even when some of its fields stayed empty.
                     table.Add(row);
+                    MSIAPI.MsiCloseHandle(hRec);
+                    hRec = IntPtr.Zero;
                 }
 
                 MSIAPI.MsiCloseHandle(viewHandle);
@@ -764,6 +773,8 @@ namespace BusinessLayer.Utils
                         }
                     }
                     table.Add(row);
+                    MSIAPI.MsiCloseHandle(hRec);
+                    hRec = IntPtr.Zero;
                 }
 
                 MSIAPI.MsiCloseHandle(viewHandle);
@@ -846,6 +857,8 @@ namespace BusinessLayer.Utils
                         }
                     }
                     table.Add(row);
+                    MSIAPI.MsiCloseHandle(hRec);
+                    hRec = IntPtr.Zero;
                 }
 
                 MSIAPI.MsiCloseHandle(viewHandle);
