@@ -66,7 +66,7 @@ namespace BusinessLayer.Utils
                 }
                 if (dr.EndsWith(Constants.BackSlash))
                 {
-                    dr = dr.Substring(0, dr.LastIndexOf(Constants.BackSlash) - 1);
+                    dr = dr.Substring(0, dr.LastIndexOf(Constants.BackSlash));
                 }
                 if (isFileName)
                 {
@@ -112,11 +112,11 @@ namespace BusinessLayer.Utils
                             result = foursqarebracket4 + Constants.OpenSquareBracket + dir.DirectoryId +
                                      Constants.CloseSquareBracket + fn + foursqarebracket4;
                             hasRightParth = true;
+                            dirFound = true;
                             break;
                         }
                     }
-                    // dirFound is only ever cleared here and never set, so the caller's starting
-                    // value decides the success case.
+                    // dirFound is set on a match above and cleared here when no directory matches.
                     if (hasRightParth == false)
                     {
                         dirFound = false;
@@ -268,7 +268,7 @@ namespace BusinessLayer.Utils
             {
                 // The regex is applied to the incoming arguments, while the quote test is made on
                 // value.
-                var regex = new System.Text.RegularExpressions.Regex(@"(\"".*?\"")|(\S+)");
+                var regex = new System.Text.RegularExpressions.Regex(@"(\S*\"".*?\""\S*)|(\S+)");
                 var collection = regex.Matches(arguments);
 
                 arguments = "";
@@ -278,8 +278,7 @@ namespace BusinessLayer.Utils
                     string currentStr = collection[i].Value;
                     if (currentStr.Contains('"'))
                     {
-                        currentStr = currentStr.Substring(1);
-                        currentStr = currentStr.Substring(0, currentStr.Length - 1);
+                        currentStr = currentStr.Replace("\"", "");
                     }
                     if (string.IsNullOrEmpty(arguments))
                     {
