@@ -271,7 +271,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                 {
                     string matchStr = Environment.GetEnvironmentVariable(match.Groups["name"].Value);
                     // Variable values are regex-escaped. With windir=C:\Windows, "%windir%"
-                    // becomes "C:\\Windows". An undefined variable is replaced with nothing.
+                    // becomes "C:\\Windows". An undefined variable empties the whole field.
+                    if (matchStr == null)
+                        return string.Empty;
                     ret = ret.Replace(match.Value, Regex.Escape(matchStr ?? string.Empty));
                 }
             }
@@ -343,9 +345,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
 
             foreach (Match match in matches)
             {
-                string dirId = match.Groups[1].Value;
-                // The lowercased Directory_id is compared with the id as written in the rule, so
-                // only lowercase ids in a rule can match.
+                string dirId = match.Groups[1].Value.ToLower();
+                // The lowercased Directory_id is compared with the lowercased id from the rule, so
+                // ids match regardless of case.
                 var msiDir =
                     from dir in SystemData.MsiTemplate.Descendants("msi_dir")
                     where dir.Attribute("Directory_id") != null && dir.Attribute("Directory_id").Value.ToLower().CompareTo(dirId) == 0
