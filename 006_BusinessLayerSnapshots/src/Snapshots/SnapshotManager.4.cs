@@ -175,7 +175,7 @@ namespace BusinessLayer.Snapshots.Snapshots
                             // example, old "A;B" and new "A;B;C" give "[~];C", and old "B;C" with
                             // new "A;B;C" give "A;;[~]". When neither holds, no case element is
                             // added and "si" is left at 3.
-                            if (cutOffCaseValue.Contains(varCaseValue))
+                            if (!string.IsNullOrEmpty(varCaseValue) && cutOffCaseValue.Contains(varCaseValue))
                             {
                                 if (cutOffCaseValue.StartsWith(varCaseValue))
                                 {
