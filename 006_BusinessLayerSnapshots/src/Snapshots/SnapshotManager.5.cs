@@ -256,7 +256,7 @@ namespace BusinessLayer.Snapshots.Snapshots
             regs.Attribute("incl").Value = incl;
 
             // set parents
-            if (incl.CompareTo("1") == 0 && regs.Parent.Attribute("incl").Value.CompareTo(incl) != 0)
+            if (incl.CompareTo("1") == 0 && regs.Parent != null && regs.Parent.Attribute("incl") != null && regs.Parent.Attribute("incl").Value.CompareTo(incl) != 0)
                 for (XElement parent = regs.Parent; parent.Attribute("incl") != null && parent.Attribute("incl").Value.CompareTo(incl) != 0; parent = parent.Parent)
                 {
                     parent.Attribute("incl").Value = incl;
@@ -330,8 +330,8 @@ namespace BusinessLayer.Snapshots.Snapshots
         }
 
         /// <summary>
-        /// Renames each file in the folder whose name without extension ends in a digit so that
-        /// digit becomes the snapshot id. Example: "reg1.xml" with id 7 becomes "reg7.xml".
+        /// Renames each file in the folder whose name without extension ends in digits so those
+        /// digits become the snapshot id. Example: "reg12.xml" with id 7 becomes "reg7.xml".
         /// </summary>
         private void ActualizeSnapshotFileNames(string folderPath, int snapshotId)
         {
@@ -355,8 +355,8 @@ namespace BusinessLayer.Snapshots.Snapshots
                 int digitInt;
                 if (int.TryParse(digit.ToString(CultureInfo.InvariantCulture), out digitInt))
                 {
-                    // Replace changes every copy of that digit in the name, not just the last one.
-                    fileName = fileName.Replace(digit.ToString(CultureInfo.InvariantCulture), snapshotId.ToString(CultureInfo.InvariantCulture));
+                    // The whole run of trailing digits is replaced by the snapshot id.
+                    fileName = Regex.Replace(fileName, @"\d+$", snapshotId.ToString(CultureInfo.InvariantCulture));
                     string newFilePath = ZlpPathHelper.Combine(folderPath, fileName + extension);
                     // The move fails if a file with the new name is already there.
                     ZlpIOHelper.MoveFile(fileInfo.FullName, newFilePath);
