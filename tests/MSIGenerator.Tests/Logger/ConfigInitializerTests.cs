@@ -17,12 +17,13 @@ namespace MSIGenerator.Tests.Logger
         [Fact]
         public void Initialize_WritesItsLogIntoTheLogFolder_AfterKeepingTheTenNewestLogs()
         {
-            // The folder holds nothing but logs; the test starts it empty and removes it.
+            // The folder holds logs and an older package; the test starts it empty and removes it.
             var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Packages");
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
             var old = Enumerable.Range(0, 12).Select(age => Path.Combine(folder, "trace_old" + age + ".log")).ToList();
+            var package = Path.Combine(folder, "App.msi");
             try
             {
                 for (int age = 0; age < old.Count; age++)
@@ -32,6 +33,8 @@ namespace MSIGenerator.Tests.Logger
                     // so the write time sets the age.
                     File.SetLastWriteTime(old[age], DateTime.Now.AddDays(-1 - age));
                 }
+                File.WriteAllText(package, "a package");
+                File.SetLastWriteTime(package, DateTime.Now.AddDays(-30));
 
                 ConfigInitializer.Initialize();
                 log4net.LogManager.Flush(1000);
@@ -40,7 +43,8 @@ namespace MSIGenerator.Tests.Logger
                 var log = Path.Combine(folder, GeneralConfiguration.AppLogFileName);
                 Assert.Matches(@"^trace\d{8}_\d{6}\.log$", GeneralConfiguration.AppLogFileName);
                 Assert.Contains("Logger.ConfigInitializer - CommandLine: '", ReadShared(log));
-                Assert.Equal(11, Directory.GetFiles(folder).Length);
+                Assert.True(File.Exists(package));
+                Assert.Equal(12, Directory.GetFiles(folder).Length);
             }
             finally
             {
