@@ -66,7 +66,8 @@ namespace MSIGenerator.Tests.AppV
             {
                 Architecture = MachineArchitecture.x64,
                 InstallDir = InstallDir,
-                LocalDrives = new TLocalDrives { Drives = { drive } },
+                // A first drive where the installation left no files.
+                LocalDrives = new TLocalDrives { Drives = { new TDirectory("D:"), drive } },
                 Registry = new TRegistry { RootKeys = { machine } },
             };
             diff.Products.Add(new ProductInfo { Name = "App", Publisher = "Vendor" });
