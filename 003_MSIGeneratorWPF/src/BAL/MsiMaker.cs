@@ -224,8 +224,8 @@ namespace MSIGeneratorWPF.BAL
             // exclusions straight into the capture file.
             IncludeTemporaryExcludedResources(GeneralConfiguration.DiffFileLocation);
 
-            // The worker catches its own exceptions, so e.Error is normally null and a failed
-            // build still takes the success path below; only a cancel reaches this branch.
+            // The worker logs and rethrows its exceptions, so both a cancel and a failed build
+            // reach this branch.
             if (e.Cancelled || e.Error != null)
             {
                 if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
@@ -418,6 +418,7 @@ namespace MSIGeneratorWPF.BAL
             catch (Exception ex)
             {
                 log.Error(ex.Message, ex);
+                throw;
             }
         }
 
