@@ -87,6 +87,17 @@ namespace MSIGenerator.Tests.Program
         }
 
         [Fact]
+        public void S2_WithOnlyAWorkflowKeepsTheSnapshotFolder()
+        {
+            SnapshotConfiguration.SnapShotFolder = In("snap");
+
+            var command = CmdArgs.Parse(new[] { "-s2", "msi" });
+
+            Assert.IsType<WaitingUserAction>(command);
+            Assert.Equal(In("snap"), SnapshotConfiguration.SnapShotFolder);
+        }
+
+        [Fact]
         public void A3_BuildsIntoTheMsiFolderAndDropsTheOldResultMarker()
         {
             var old = Directory.CreateDirectory(In("old")).FullName;
