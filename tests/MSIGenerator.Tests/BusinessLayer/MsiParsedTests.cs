@@ -78,5 +78,37 @@ namespace MSIGenerator.Tests.BusinessLayer
             Assert.Equal(@"Software\Manufacturer\ProductName", value.ResolvedKey);
             Assert.Equal(@"C:\Program Files\My App\", value.ResolvedValue);
         }
+
+        [Fact]
+        public void MsiParsed_NamesADirectoryByTheTargetPartOfItsDefaultDir()
+        {
+            var path = MakePackage();
+            using (var facade = Facade.CreateFacade(path))
+            {
+                Row(facade.Handle, "Directory", "Directory", "DOCS", "Directory_Parent", "INSTALLDIR", "DefaultDir", "docs:srcdocs");
+                Assert.Equal(MSIERROR.ERROR_SUCCESS, facade.Commit());
+            }
+            var config = new MachineConfiguration();
+            config.CustomDirectories.Add(new MachineDirectory("ProgramFilesFolder", @"C:\Program Files"));
+
+            var docs = ParseWithoutCom(path, config).ParsedDirectories.Single(dir => dir.Id == "DOCS");
+            Assert.Equal(@"ProgramFilesFolder\My App\docs", docs.MsiPath);
+            Assert.Equal(@"C:\Program Files\My App\docs", docs.ResolvedPath);
+        }
+
+        [Fact]
+        public void MsiParsed_ParsesAPackageWithoutAFileTable()
+        {
+            var path = MakePackage();
+            using (var facade = Facade.CreateFacade(path))
+            {
+                Sql(facade.Handle, "DROP TABLE `File`");
+                Assert.Equal(MSIERROR.ERROR_SUCCESS, facade.Commit());
+            }
+
+            var parsed = ParseWithoutCom(path, new MachineConfiguration());
+            Assert.Empty(parsed.Files);
+            Assert.Single(parsed.RegKeys);
+        }
     }
 }
