@@ -36,7 +36,7 @@ namespace BusinessLayer.Tables.Core
 
         public bool Equals(ValidationKey other)
         {
-            return (GetHashCode() == other.GetHashCode());
+            return Table == other.Table && Column == other.Column;
         }
 
         public override int GetHashCode()
