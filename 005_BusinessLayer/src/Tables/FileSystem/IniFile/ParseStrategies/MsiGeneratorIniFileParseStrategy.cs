@@ -278,10 +278,10 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                 string iniDir = ini.Path.ToLower();
 
                 // A directory matches in one of two ways. If it has SubDir set, its full path must
-                // equal the ini path. If it does not, the ini path only has to start with its
-                // path. The first match in enumeration order is used.
+                // equal the ini path. If it does not, the ini path only has to be its path or a
+                // folder below it. The first match in enumeration order is used.
                 var directories = DB.Directory.Values.Where(dir => dir.SubDir && DB.Directory.GetPath(dir.DirectoryId).ToLower().CompareTo(iniDir) == 0 ||
-                                                                   (!dir.SubDir && iniDir.StartsWith(DB.Directory.GetPath(dir.DirectoryId).ToLower())));
+                                                                   (!dir.SubDir && (iniDir + "\\").StartsWith(DB.Directory.GetPath(dir.DirectoryId).ToLower().TrimEnd('\\') + "\\")));
                 Identifier directoryId;
                 if (directories.Any())
                 {
