@@ -176,5 +176,27 @@ namespace MSIGenerator.Tests.BusinessLayer
             Assert.Equal((short)ComponentAttributes.RegistryKeyPath, component["Attributes"]);
             Assert.Empty(Rows(msi, "File"));
         }
+
+        [Fact]
+        public void DiffFile_WhoseShortcutIconLiesInAFolderWithAComma_IsParsedByTheStrategies()
+        {
+            var xml = WriteDiffFile();
+            var captured = XDocument.Load(xml);
+            captured.Descendants("shortcut").Single().SetAttributeValue("icon_path", @"C:\Program Files\App, Inc\app.ico,0");
+            captured.Save(xml);
+            SystemData.MsiTemplate = null;
+            GeneralConfiguration.PackageType = PackageType.Msi;
+            GeneralConfiguration.DiffFileModel = null;
+            GeneralConfiguration.DiffFileLocation = xml;
+            TargetConfig.Load(xml);
+            AssertStopsAt("BusinessLayer.Configurations.ProfileConfiguration", () => new TablesManager().Parse(xml, null, null));
+
+            // The shortcut strategy comes before the registry's.
+            var document = XDocument.Load(xml);
+            DirectoryParser.Parsing(document);
+            foreach (var strategy in DB.ParseStrategies.SkipWhile(item => item != DB.Directory).Skip(1).Where(item => item != null))
+                strategy.Parse(document);
+            Assert.Equal(2, DB.Registry.Count);
+        }
     }
 }
