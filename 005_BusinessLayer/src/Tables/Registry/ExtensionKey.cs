@@ -61,8 +61,8 @@ namespace BusinessLayer.Tables.Registry
         /// </returns>
         public bool Equals(VerbKey other)
         {
-            // Equality is decided by comparing hash codes alone, so other must not be null.
-            return GetHashCode() == other.GetHashCode();
+            // Equality compares extension and verb; other must not be null.
+            return extension == other.extension && verb == other.verb;
         }
         #endregion
 
@@ -77,7 +77,7 @@ namespace BusinessLayer.Tables.Registry
         public override int GetHashCode()
         {
             // XOR is symmetric, so extension "a" with verb "b" hashes the same as extension "b"
-            // with verb "a" and the two compare equal.
+            // with verb "a", but the two do not compare equal.
             return extension.GetHashCode() ^ verb.GetHashCode();
         }
         #endregion
@@ -152,8 +152,8 @@ namespace BusinessLayer.Tables.Registry
         /// </returns>
         public bool Equals(TypeLibKey other)
         {
-            // Equality compares hash codes only; other must not be null.
-            return GetHashCode() == other.GetHashCode();
+            // Equality compares library id, language and component; other must not be null.
+            return libid == other.libid && language == other.language && component == other.component;
         }
         #endregion
         #region Object overrides
@@ -228,8 +228,8 @@ namespace BusinessLayer.Tables.Registry
         /// </returns>
         public bool Equals(ExtensionKey other)
         {
-            // Equality is decided by comparing hash codes alone, so other must not be null.
-            return GetHashCode() == other.GetHashCode();
+            // Equality compares extension and component; other must not be null.
+            return extension == other.extension && component == other.component;
         }
         #endregion
 
