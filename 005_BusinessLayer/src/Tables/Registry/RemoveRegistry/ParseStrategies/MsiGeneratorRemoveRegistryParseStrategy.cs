@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using BusinessLayer.Configurations;
 using BusinessLayer.Utils;
@@ -79,7 +80,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                         Identifier f = null;
                         // Wow6432Node is stripped only for the ODBC prefix checks below; the row
                         // itself keeps the original key.
-                        var p = key.Replace("\\Wow6432Node", string.Empty);
+                        var p = Regex.Replace(key, @"\\Wow6432Node", string.Empty, RegexOptions.IgnoreCase);
 
                         // When an ODBC driver with this name is deleted from its own table, no
                         // RemoveRegistry row is written for the key.
@@ -193,7 +194,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                             var i = new Identifier("RemoveRegistry");
                             Identifier f = null;
 
-                            var p = key.Replace("\\Wow6432Node", string.Empty);
+                            var p = Regex.Replace(key, @"\\Wow6432Node", string.Empty, RegexOptions.IgnoreCase);
                             if (p.StartsWith(@"software\odbc\odbcinst.ini\", StringComparison.InvariantCultureIgnoreCase)
                                 && DB.ODBCAttribute.DeleteAttribute(n, regName))
                             {
