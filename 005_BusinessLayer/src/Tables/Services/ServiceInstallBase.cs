@@ -51,15 +51,14 @@ namespace BusinessLayer.Tables.Services
             Identifier key = NewUniqueKey(fromName);
             FromName = fromName;
             // The key is lower-cased, and the filter below lower-cases the registry keys too, so
-            // the prefix match ignores case. Because it is a prefix, subkeys such as
-            // ...\Services\Name\Parameters are included, and so is any other service whose name
-            // begins with this one.
+            // the match ignores case. Subkeys such as ...\Services\Name\Parameters are included,
+            // but not another service whose name begins with this one.
             ServiceRegistryKey = ("SYSTEM\\CurrentControlSet\\Services\\" + fromName).ToLower();
             // This is a lazy query. It is re-evaluated on every use, so it reflects the registry
             // rows and ServiceRegistryKey as they are at the time of use, not at the time of
             // assignment.
             KeyRecords = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.HKLM)
-                                                         && rec.Key.ToString().ToLower().StartsWith(ServiceRegistryKey));
+                                                         && (rec.Key.ToString().ToLower() + "\\").StartsWith(ServiceRegistryKey + "\\"));
             ImagePathRecord = KeyRecords.FirstOrDefault(rec => (rec.Name.ToString() == "ImagePath"));
 
             // ServiceType throws when the service key has no Type value or the value is empty, so
@@ -419,7 +418,7 @@ namespace BusinessLayer.Tables.Services
             // row under the service key is marked, subkeys included.
             ServiceRegistryKey = ("SYSTEM\\CurrentControlSet\\Services\\" + fromName).ToLower();
             IEnumerable<RegistryRecord> records = DB.Registry.Values.Where(rec => (rec.Root == RegistryRoots.HKLM)
-                                                             && rec.Key.ToString().ToLower().StartsWith(ServiceRegistryKey));
+                                                             && (rec.Key.ToString().ToLower() + "\\").StartsWith(ServiceRegistryKey + "\\"));
             foreach (RegistryRecord record in records)
             {
                 record.ToRemove = true;
