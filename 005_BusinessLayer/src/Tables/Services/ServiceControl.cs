@@ -309,7 +309,7 @@ namespace BusinessLayer.Tables.Services
         {
           string serviceControlId = row["ServiceControl"] as string;
           string nameString = row["Name"] as string;
-          // Missing Name or Arguments become empty strings and a missing Wait becomes DefaultWait.
+          // Missing Name or Arguments become empty strings; a missing Wait means the same as 1, so the control still waits.
           int setEvent = ParseMsiHelper.GetInteger(row, serviceControl.Columns["Event"]);
           string argumentsString = row["Arguments"] as string;
           short? wait = row["Wait"] as short?;
@@ -320,7 +320,7 @@ namespace BusinessLayer.Tables.Services
             Name = (nameString != null ? new Formatted(nameString) : new Formatted(String.Empty)),
             Event = (Int16)setEvent,
             Arguments = (argumentsString != null ? new Formatted(argumentsString) : new Formatted(String.Empty)),
-            Wait = (wait.HasValue ? wait.Value : ServiceControl.DefaultWait),
+            Wait = (wait.HasValue ? wait.Value : (short)1),
             Component_ = new Identifier(componentId, false),
             PersistAction = RecordAction.Update //do not delete this record
           };
