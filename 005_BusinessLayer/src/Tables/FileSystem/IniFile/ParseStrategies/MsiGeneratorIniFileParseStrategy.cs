@@ -99,15 +99,15 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
                             var attribute = ini.Attribute("actionType");
 
                             // A value goes to the delete list if it was deleted, or if it changed
-                            // with actionType "subtracted". For subtracted values, newValue is
-                            // recorded. Everything else goes to the add list.
+                            // with actionType "subtracted". For subtracted values, the removed
+                            // part (difference) is recorded. Everything else goes to the add list.
                             if (action.Equals("deleted", StringComparison.InvariantCultureIgnoreCase) ||
                                 (action.Equals("changed", StringComparison.InvariantCultureIgnoreCase) &&
                                 attribute != null && attribute.Value.Equals("subtracted", StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 delBlock = true;
 
-                                string value = action.Equals("changed", StringComparison.InvariantCultureIgnoreCase) ? ini.Attribute("newValue").Value : ini.Attribute("value").Value;
+                                string value = action.Equals("changed", StringComparison.InvariantCultureIgnoreCase) ? ini.Attribute("difference").Value : ini.Attribute("value").Value;
                                 SectionInfo sectionInfo = new SectionInfo
                                                               {
                                                                   Name = new Formatted(ini.Attribute("section").Value),
