@@ -428,7 +428,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                 if (arguments.Contains('\"'))
                 {
                     // разделение по \"[^\"]+\"|[^\s]+ аргументы разделяем по пробелу, но в ковычках, если ковычки стоят в аргументах
-                    var re = new Regex(@"(\"".*?\"")|(\S+)");
+                    var re = new Regex(@"(\S*\"".*?\""\S*)|(\S+)");
                     MatchCollection matches = re.Matches(arguments);
 
                     arguments = string.Empty;
@@ -437,11 +437,8 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         var match = matches[i].Value;
                         if (match.Contains('\"'))
                         {
-                            // Only the surrounding quotes are stripped; a token holding a quote
-                            // anywhere but at both ends loses its first and last characters
-                            // instead.
-                            match = match.Substring(1);
-                            match = match.Substring(0, match.Length - 1);
+                            // The quotes are stripped wherever they stand in the token.
+                            match = match.Replace("\"", "");
                         }
 
                         // Items are joined with [~] as the separator, e.g. /a "x y" gives /a[~]x
