@@ -670,7 +670,7 @@ namespace BusinessLayer.Utils
             }
 
             // The path is re-escaped so it matches the escaped text in parsed.
-            workString = workString.Replace("[", @"[\[]").Replace("]", @"[\]]");
+            workString = replaceSquareBracers.Replace(workString, @"[\$1]");
             if (workString.Length != 0)
                 parsed = parsed.Replace(workString, "[" + reference + "]");
             return true;
