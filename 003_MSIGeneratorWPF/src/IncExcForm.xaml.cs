@@ -97,11 +97,11 @@ namespace MSIGeneratorWPF
             {
                 var parent = VisualTreeHelper.GetParent(item);
 
-                var item1 = parent as TreeViewItem;
+                var parentItem = parent as TreeViewItem;
 
                 // Steps over intermediate visuals that are not TreeViewItems; returns null above
                 // the root item.
-                return item1 ?? GetParentTreeViewItem(parent);
+                return parentItem ?? GetParentTreeViewItem(parent);
             }
 
             return null;

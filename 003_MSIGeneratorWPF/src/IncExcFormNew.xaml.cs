@@ -1002,8 +1002,8 @@ namespace MSIGeneratorWPF
             if (folderName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 // The message names the first invalid character found in the folder name.
-                var str1 = String.Format(Messages.GetText("ONE_MORE_WRONG_CHARACTER"), folderName[folderName.IndexOfAny(Path.GetInvalidFileNameChars())]);
-                MessageBox.Show(str1);
+                var message = String.Format(Messages.GetText("ONE_MORE_WRONG_CHARACTER"), folderName[folderName.IndexOfAny(Path.GetInvalidFileNameChars())]);
+                MessageBox.Show(message);
                 return;
             }
 

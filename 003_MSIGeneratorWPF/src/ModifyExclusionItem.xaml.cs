@@ -211,18 +211,18 @@ namespace MSIGeneratorWPF
 		private bool ExpresionsValidation()
 		{
 			var retval = true;
-			var str = "";
-			var str2 = "";
+			var pattern = "";
+			var expandedPattern = "";
 
 			if (this._usedLoc && !String.IsNullOrEmpty(txbLocation.Text.Trim()))
 			{
-				str = txbLocation.Text.Trim();
-				str2 = FilterManager.EnvironmentVariableParsing(str.ToLower());
+				pattern = txbLocation.Text.Trim();
+				expandedPattern = FilterManager.EnvironmentVariableParsing(pattern.ToLower());
 				try
 				{
 					// The Regex is built only to see whether the pattern compiles; a parse error
 					// lands in the catch.
-					new Regex(str2);
+					new Regex(expandedPattern);
 					imgFailLoc.Visibility = Visibility.Collapsed;
 					imgOkLoc.Visibility = Visibility.Visible;
 				}
@@ -237,12 +237,12 @@ namespace MSIGeneratorWPF
 
 			if (this._usedName && !String.IsNullOrEmpty(txbName.Text.Trim()))
 			{
-				str = txbName.Text.Trim();
-				str2 = FilterManager.EnvironmentVariableParsing(str.ToLower());
+				pattern = txbName.Text.Trim();
+				expandedPattern = FilterManager.EnvironmentVariableParsing(pattern.ToLower());
 
 				try
 				{
-					new Regex(str2);
+					new Regex(expandedPattern);
 					imgFailName.Visibility = Visibility.Collapsed;
 					imgOkName.Visibility = Visibility.Visible;
 				}
@@ -257,11 +257,11 @@ namespace MSIGeneratorWPF
 
 			if (this._usedValue && !String.IsNullOrEmpty(txbValue.Text.Trim()))
 			{
-				str = txbValue.Text.Trim();
-				str2 = FilterManager.EnvironmentVariableParsing(str.ToLower());
+				pattern = txbValue.Text.Trim();
+				expandedPattern = FilterManager.EnvironmentVariableParsing(pattern.ToLower());
 				try
 				{
-					new Regex(str2);
+					new Regex(expandedPattern);
 					imgFailValue.Visibility = Visibility.Collapsed;
 					imgOkValue.Visibility = Visibility.Visible;
 				}

@@ -128,23 +128,23 @@ namespace BusinessLayer.Common.Utils
             }
 
             StringBuilder builder = new StringBuilder();
-            int num = 0;
+            int replacements = 0;
             foreach (char ch in id.ToCharArray())
             {
-                char ch2 = ch;
+                char normalized = ch;
                 if (!_reNextLetter.Match(ch.ToString()).Success)
                 {
-                    ch2 = '_';
-                    num++;
+                    normalized = '_';
+                    replacements++;
                 }
-                builder.Append(ch2);
+                builder.Append(normalized);
             }
-            int num2 = builder.Length - 2;
-            if (num2 < 0)
+            int allowedReplacements = builder.Length - 2;
+            if (allowedReplacements < 0)
             {
-                num2 = 0;
+                allowedReplacements = 0;
             }
-            if (num > num2)
+            if (replacements > allowedReplacements)
             {
                 return defaultId;
             }

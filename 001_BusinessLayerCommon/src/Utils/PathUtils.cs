@@ -76,42 +76,42 @@ namespace BusinessLayer.Common.Utils
             }
             // Components are compared ordinally, so case matters. Example: path C:\a\b\f.txt with
             // base C:\a\c shares 2 components and gives "..\b\f.txt".
-            string[] strArray = path.Split(new char[] { Path.DirectorySeparatorChar });
-            string[] strArray2 = basePath.Split(new char[] { Path.DirectorySeparatorChar });
-            int length = strArray.Length;
-            int num2 = strArray2.Length;
-            int num3 = (length > num2) ? num2 : length;
+            string[] pathParts = path.Split(new char[] { Path.DirectorySeparatorChar });
+            string[] baseParts = basePath.Split(new char[] { Path.DirectorySeparatorChar });
+            int pathCount = pathParts.Length;
+            int baseCount = baseParts.Length;
+            int commonCount = (pathCount > baseCount) ? baseCount : pathCount;
             int index = 0;
-            for (index = 0; index < num3; index++)
+            for (index = 0; index < commonCount; index++)
             {
-                if (!strArray[index].Equals(strArray2[index]))
+                if (!pathParts[index].Equals(baseParts[index]))
                 {
                     break;
                 }
             }
             // Every component of path matched the start of basePath; a deeper basePath, e.g. C:\a
             // against C:\a\c, gives one ".." for each extra component.
-            if (index == length)
+            if (index == pathCount)
             {
-                if (index == num2)
+                if (index == baseCount)
                 {
                     return ".";
                 }
-                return new StringBuilder().Insert(0, @"..\", num2 - index).ToString().TrimEnd('\\');
+                return new StringBuilder().Insert(0, @"..\", baseCount - index).ToString().TrimEnd('\\');
             }
             StringBuilder builder = new StringBuilder();
-            for (int i = index; i < (length - 1); i++)
+            for (int i = index; i < (pathCount - 1); i++)
             {
-                builder.AppendFormat(@"{0}\", strArray[i]);
+                builder.AppendFormat(@"{0}\", pathParts[i]);
             }
-            builder.Append(strArray[length - 1]);
-            string arg = builder.ToString();
+            builder.Append(pathParts[pathCount - 1]);
+            string pathTail = builder.ToString();
             builder = new StringBuilder();
-            for (int j = index; j < num2; j++)
+            for (int j = index; j < baseCount; j++)
             {
                 builder.Append(@"..\");
             }
-            return (builder.ToString() + arg);
+            return (builder.ToString() + pathTail);
         }
 
         [Obsolete("Use Regex.Escape() instead")]

@@ -1281,9 +1281,9 @@ namespace BusinessLayer.Configurations
 					#region x64
 
 					XElement x64 = root.Element("X64SetFlag");
-					bool flag;
-					X64SetFlag = x64 != null && !string.IsNullOrEmpty(x64.Value) && bool.TryParse(x64.Value, out flag)
-									? flag
+					bool setFlag;
+					X64SetFlag = x64 != null && !string.IsNullOrEmpty(x64.Value) && bool.TryParse(x64.Value, out setFlag)
+									? setFlag
 									: true;
 
 					// The valid range is 0 to 2. Out-of-range values are clamped to the default: 2

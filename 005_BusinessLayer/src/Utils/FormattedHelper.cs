@@ -406,29 +406,29 @@ namespace BusinessLayer.Utils
                 }
                 else
                 {
-                    var str1 = workString.Substring(workString.LastIndexOf('\\') + 1);
-                    lookupName.Add(str1);
-                    if (str1.LastIndexOf(' ') != -1)
+                    var candidateName = workString.Substring(workString.LastIndexOf('\\') + 1);
+                    lookupName.Add(candidateName);
+                    if (candidateName.LastIndexOf(' ') != -1)
                     {
                         // Trailing space-separated words are dropped until an existing file is
                         // found, e.g. "app.exe arg1" tries "app.exe". Every candidate is kept for
                         // the name lookup.
                         do
                         {
-                            str1 = str1.Substring(0, str1.LastIndexOf(' '));
-                            workStringFileInfo = new ZlpFileInfo(rootPath + str1);
+                            candidateName = candidateName.Substring(0, candidateName.LastIndexOf(' '));
+                            workStringFileInfo = new ZlpFileInfo(rootPath + candidateName);
                             exists = workStringFileInfo.Exists;
                             if (exists)
                                 rootPath = workStringFileInfo.Directory.FullName.ToLower();
-                            lookupName.Add(str1);
-                        } while (!exists && str1.LastIndexOf(' ') > -1);
+                            lookupName.Add(candidateName);
+                        } while (!exists && candidateName.LastIndexOf(' ') > -1);
                     }
                     // Once a shortened name exists on disk, only that name is looked up.
                     if (exists)
                     {
-                        var str3 = lookupName[lookupName.Count - 1];
+                        var existingName = lookupName[lookupName.Count - 1];
                         lookupName.Clear();
-                        lookupName.Add(str3);
+                        lookupName.Add(existingName);
                     }
                 }
 

@@ -869,7 +869,7 @@ namespace BusinessLayer.Utils
                 {
                     var secondElement = secondCnt;
                     var i = firstCnt + 1;
-                    var flag = true;
+                    var keyNotFound = true;
                     var firstElement = 0;
                     var secondGlobalElement = 0;
 
@@ -887,7 +887,7 @@ namespace BusinessLayer.Utils
                                     var secondKeyValue = secondParts[0];
                                     if (firstKeyValue == secondKeyValue)
                                     {
-                                        flag = false;
+                                        keyNotFound = false;
                                         firstElement = i;
                                         secondGlobalElement = secondElement;
                                     }
@@ -895,12 +895,12 @@ namespace BusinessLayer.Utils
                             }
                         }
                     }
-                    if (flag && (addedMode != false))
+                    if (keyNotFound && (addedMode != false))
                     {
                         resultValues.Add(DoWriteAddedDeletedKey(firstFileContent[firstCnt].Content.Replace("[", "").Replace("]", ""),
                                                  secondFileContent[secondCnt].Content, "added", element));
                     }
-                    else if (!addedMode && !flag)
+                    else if (!addedMode && !keyNotFound)
                     {
                         resultValues.Add(DoWriteChangedKey(firstFileContent[firstCnt].Content.Replace("[", "").Replace("]", ""),
                                                 firstFileContent[firstElement].Content,
@@ -928,7 +928,7 @@ namespace BusinessLayer.Utils
                 if (firstFileContent[firstCnt].ContentType != IniElement.Comment)
                 {
                     var i = secondCnt + 1;
-                    var flag = true;
+                    var keyNotFound = true;
 
                     for (;
                          ((i < secondFileContent.Count) && (secondFileContent[i].ContentType != IniElement.Section));
@@ -942,11 +942,11 @@ namespace BusinessLayer.Utils
                             var secondKeyValue = secondParts[0];
                             if (firstKeyValue == secondKeyValue)
                             {
-                                flag = false;
+                                keyNotFound = false;
                             }
                         }
                     }
-                    if (flag)
+                    if (keyNotFound)
                     {
                         DoWriteAddedDeletedKey(secondFileContent[secondCnt].Content.Replace("[", "").Replace("]", ""),
                                                 firstFileContent[firstCnt].Content, "deleted", element);

@@ -141,7 +141,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // AddDirectory may hand back an existing node with the same ID. Any tree item already
             // showing that ID is removed first, so the folder is never listed twice. Remove does
             // nothing when FirstOrDefault finds no match and returns null.
-            item.Children.Remove(item.Children.FirstOrDefault(item1 => item1.DiffFileNode.ID.Equals(addDir.ID, StringComparison.OrdinalIgnoreCase)));
+            item.Children.Remove(item.Children.FirstOrDefault(child => child.DiffFileNode.ID.Equals(addDir.ID, StringComparison.OrdinalIgnoreCase)));
 
             item.Children.Add(newTreeItem);
 

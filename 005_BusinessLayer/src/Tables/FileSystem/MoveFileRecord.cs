@@ -76,9 +76,9 @@ namespace BusinessLayer.Tables.FileSystem
         /// </summary>
         public override bool IsCorrectConvert(int codePage)
         {
-            String s1 = SourceName;
-            String s2 = DestName != null ? DestName.ToString() : String.Empty;
-            String all = s1 + s2;
+            String sourceName = SourceName;
+            String destName = DestName != null ? DestName.ToString() : String.Empty;
+            String all = sourceName + destName;
 
             // SourceName and DestName are checked together as one string.
             if (CodePageChecker.FitCodePage(all, codePage)) return true;

@@ -75,13 +75,13 @@ namespace BusinessLayer.Tables.FileSystem
         /// </summary>
         public override bool IsCorrectConvert(int codePage)
         {
-            String s1 = Name.ToString();
-            String s2 = Target.ToString();
-            String s3 = Arguments != null ? Arguments.ToString() : String.Empty;
-            String s4 = Description;
+            String name = Name.ToString();
+            String target = Target.ToString();
+            String arguments = Arguments != null ? Arguments.ToString() : String.Empty;
+            String description = Description;
             // The four text columns are checked as one string; a single character outside the code
             // page fails the whole row.
-            String all = s1 + s2 + s3 + s4;
+            String all = name + target + arguments + description;
 
             if (CodePageChecker.FitCodePage(all, codePage)) return true;
             else return false;

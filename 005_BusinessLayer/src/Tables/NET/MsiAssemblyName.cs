@@ -136,11 +136,11 @@ namespace BusinessLayer.Tables.NET
     /// </summary>
     public override bool IsCorrectConvert(Int32 codePage)
     {
-      String str1 = Name;
-      String str2 = Value;
-      String str = str1 + str2;
+      String name = Name;
+      String value = Value;
+      String all = name + value;
 
-      if (CodePageChecker.FitCodePage(str, codePage))
+      if (CodePageChecker.FitCodePage(all, codePage))
         return true;
 
       return false;

@@ -54,13 +54,13 @@ namespace BusinessLayer.Tables.Registry
         /// </summary>
         public override bool IsCorrectConvert(int codePage)
         {
-            String s1 = ProgId;
-            String s2 = ProgId_Parent;
-            String s3 = Class_;
-            String s4 = Description;
+            String progId = ProgId;
+            String parentProgId = ProgId_Parent;
+            String classId = Class_;
+            String description = Description;
             // String concatenation treats a null part as empty, so missing optional columns do not
             // throw here.
-            String all = s1 + s2 + s3 + s4;
+            String all = progId + parentProgId + classId + description;
 
             if (CodePageChecker.FitCodePage(all, codePage)) return true;
             else return false;

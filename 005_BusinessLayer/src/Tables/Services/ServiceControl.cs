@@ -352,11 +352,11 @@ namespace BusinessLayer.Tables.Services
 
     public override bool IsCorrectConvert(Int32 codePage)
     {
-      String str1 = Name.ToString();
-      String str2 = Arguments != null ? Arguments.ToString() : String.Empty;
-      String str = str1 + str2;
+      String name = Name.ToString();
+      String arguments = Arguments != null ? Arguments.ToString() : String.Empty;
+      String all = name + arguments;
 
-      if (CodePageChecker.FitCodePage(str, codePage))
+      if (CodePageChecker.FitCodePage(all, codePage))
         return true;
 
       return false;

@@ -45,27 +45,27 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 			// The same routine serves both passes; the action only picks which rule list is
 			// tested.
 			List<ExclusionListFilterItem> list = action == ExlusionListItemType.Exclusion ? this._exclusionItems : this._inclusionItems;
-			string text = this.CreateNodePath(parentPath, element);
+			string nodePath = this.CreateNodePath(parentPath, element);
 			// With no rules the path is still advanced so nested keys build their full path.
 			if (list.Count == 0)
 			{
-				parentPath = text;
+				parentPath = nodePath;
 				return NodeFilterResult.FilterEmpty;
 			}
 			foreach (ExclusionListFilterItem exclusionListFilterItem in list)
 			{
-				bool flag = false;
+				bool locationMatches = false;
 				if (exclusionListFilterItem.Location.IsValid)
 				{
 					// Rules whose location refers to a parent cannot match a location here and are
 					// treated as not matching.
 					if (exclusionListFilterItem.Location.HasParentRef)
 					{
-						flag = false;
+						locationMatches = false;
 					}
 					else
 					{
-						flag = exclusionListFilterItem.Location.IsMatch(text);
+						locationMatches = exclusionListFilterItem.Location.IsMatch(nodePath);
 					}
 				}
 				switch (element.Name.LocalName)
@@ -73,21 +73,21 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 				case "key":
 					// The key's path becomes the parent path for its children even when no rule
 					// matches.
-					parentPath = text;
+					parentPath = nodePath;
 					// A key matches as a whole only when the rule names no value and has no
 					// concrete data pattern.
-					if (flag && !exclusionListFilterItem.Name.IsValid && (!exclusionListFilterItem.Value.IsValid || exclusionListFilterItem.Value.HasParentRef))
+					if (locationMatches && !exclusionListFilterItem.Name.IsValid && (!exclusionListFilterItem.Value.IsValid || exclusionListFilterItem.Value.HasParentRef))
 					{
 						return NodeFilterResult.ContainerMatch;
 					}
 					break;
 				case "value":
 					// A rule with a location only applies to values under a matching key.
-					if (!flag && exclusionListFilterItem.Location.IsValid)
+					if (!locationMatches && exclusionListFilterItem.Location.IsValid)
 					{
 						continue;
 					}
-					bool flag2 = !exclusionListFilterItem.Name.IsValid;
+					bool nameMatches = !exclusionListFilterItem.Name.IsValid;
 					if (exclusionListFilterItem.Name.IsValid)
 					{
 						if (exclusionListFilterItem.Name.HasParentRef)
@@ -98,19 +98,19 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 						}
 						if (exclusionListFilterItem.Name.IsValid)
 						{
-							flag2 = exclusionListFilterItem.Name.IsMatch(element.Attribute("name").Value);
+							nameMatches = exclusionListFilterItem.Name.IsMatch(element.Attribute("name").Value);
 						}
 						else
 						{
-							flag2 = true;
+							nameMatches = true;
 						}
 					}
-					bool flag3 = !exclusionListFilterItem.Value.IsValid;
+					bool dataMatches = !exclusionListFilterItem.Value.IsValid;
 					if (exclusionListFilterItem.Value.IsValid)
 					{
 						if (exclusionListFilterItem.Value.HasParentRef)
 						{
-							flag3 = true;
+							dataMatches = true;
 						}
 						else if (exclusionListFilterItem.Value.IsBinPath)
 						{
@@ -118,7 +118,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 							// type "3", without reading the data.
 							if (element.Attribute("cs") != null || (element.Attribute("type") != null && element.Attribute("type").Value.Equals("3")))
 							{
-								flag3 = true;
+								dataMatches = true;
 							}
 						}
 						else
@@ -129,17 +129,17 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 							{
 								continue;
 							}
-							string text2 = element.Value;
+							string data = element.Value;
 							if (element.Attribute("enc") != null)
 							{
 								// Encoded data is Base64 of UTF-16 text and must be decoded before
 								// matching.
-								text2 = Encoding.Unicode.GetString(Convert.FromBase64String(text2));
+								data = Encoding.Unicode.GetString(Convert.FromBase64String(data));
 							}
-							flag3 = exclusionListFilterItem.Value.IsMatch(text2);
+							dataMatches = exclusionListFilterItem.Value.IsMatch(data);
 						}
 					}
-					if (flag2 && flag3)
+					if (nameMatches && dataMatches)
 					{
 						return NodeFilterResult.LeafMatch;
 					}
