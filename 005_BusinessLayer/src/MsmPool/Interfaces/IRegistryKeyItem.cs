@@ -1,9 +1,9 @@
 namespace BusinessLayer.MsmPool.Interfaces
 {
     /// <summary>
-    /// Marker for registry keys. It adds nothing beyond IRegistryItem.
+    /// Marker for registry keys; its tree members are in IRegistryKeyItem.Tree.cs.
     /// </summary>
-    public interface IRegistryKeyItem : IRegistryItem
+    public partial interface IRegistryKeyItem : IRegistryItem
     {
     }
 }

@@ -7,7 +7,7 @@ namespace BusinessLayer.MsmPool.Interfaces
   /// <summary>
   /// Registry key node in a merge-module pool tree; child keys and values form the tree below it.
   /// </summary>
-  public interface IRegistryKeyItem : IRegistryItem, IMsmPoolItem
+  public partial interface IRegistryKeyItem : IRegistryItem, IMsmPoolItem
   {
     string Id { get; }
     List<IRegistryKeyItem> Keys { get; set; }
