@@ -8,8 +8,8 @@ gcc -shared -fPIC -O2 -Wall -o bin/libmsidll.so stubs/msi/msi.c $(pkg-config --c
 cp bin/libmsidll.so bin/Tests/
 dotnet build MSIGenerator.sln -nologo -v:minimal
 # The template MSI that a profile's BasicMSIPath names, built from its .idt tables.
-005_BusinessLayer/Templates/make-template.sh bin/Templates/BasicClean.msi
-005_BusinessLayer/Templates/make-template.sh bin/Tests/Templates/BasicClean.msi
+BusinessLayer/Templates/make-template.sh bin/Templates/BasicClean.msi
+BusinessLayer/Templates/make-template.sh bin/Tests/Templates/BasicClean.msi
 # Stand-ins for the tools the program runs: 7z.exe where SevenZip looks for it, MsmApply.exe in the program
 # folder, makecab.exe on PATH.
 for dir in bin bin/Tests; do

@@ -39,11 +39,11 @@ namespace MSIGenerator.Tests.Program
             // StandardExclusionFileEdit adds a rule of the kind (ResourceType)tab.SelectedIndex; its
             // callers select the tab of the kind they mean by that index.
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "003_MSIGeneratorWPF")))
+            while (!Directory.Exists(Path.Combine(folder, "MSIGeneratorWPF")))
             {
                 folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
             }
-            XDocument window = XDocument.Load(Path.Combine(folder, "003_MSIGeneratorWPF", "src", "StandardExclusionFileEdit.xaml"));
+            XDocument window = XDocument.Load(Path.Combine(folder, "MSIGeneratorWPF", "src", "StandardExclusionFileEdit.xaml"));
 
             var headers = window.Descendants().Where(element => element.Name.LocalName == "TabItem").Select(tab => (string)tab.Attribute("Header"));
 

@@ -8,7 +8,7 @@ using log4net;
 namespace PACE.Common.Logging
 {
     /// <summary>
-    /// The program's log: every line goes to log4net, which the Logger part (002) sets up from
+    /// The program's log: every line goes to log4net, which the Logger project sets up from
     /// log4net.config the first time a line is written.
     /// </summary>
     public static class Logger
@@ -18,7 +18,7 @@ namespace PACE.Common.Logging
         private static ILog log;
 
         /// <summary>
-        /// The folder the log file is written to, as 002's ConfigInitializer set it (with a
+        /// The folder the log file is written to, as Logger's ConfigInitializer set it (with a
         /// trailing backslash).
         /// </summary>
         public static string PathToLog
