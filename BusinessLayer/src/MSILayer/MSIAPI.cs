@@ -103,16 +103,10 @@ namespace MSILayer
         public static extern MSIERROR MsiGetFileHash(string szFilePath, uint dwOptions, ref MSIFILEHASHINFO pHash);
 
         [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetShortcutTargetW")]
-        public static extern MSIERROR MsiGetShortcutTarget(string szShortcutTarget, string szProductCode, string szFeatureId, string szComponentCode);
-
-        [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetShortcutTargetW")]
         public static extern int MsiGetShortcutTarget(string szShortcutTarget, StringBuilder szProductCode, StringBuilder szFeatureId, StringBuilder szComponentCode);
 
         [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetComponentPathW")]
         public static extern InstallState MsiGetComponentPath(string szProduct, string szComponent, StringBuilder lpPathBuf, ref int pcchBuf);
-
-        [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetComponentPathW")]
-        public static extern uint MsiGetComponentPath(string szProduct, string szComponent, string lpPathBuf, ref int pcchBuf);
 
         [DllImport(MsiDll, CharSet = CharSet.Unicode, EntryPoint = "MsiGetProductInfoW")]
         public static extern MSIERROR MsiGetProductInfo(string szProduct, string szProperty, StringBuilder lpValueBuf, ref int pcchValueBuf);
