@@ -274,7 +274,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                     // becomes "C:\\Windows". An undefined variable empties the whole field.
                     if (matchStr == null)
                         return string.Empty;
-                    ret = ret.Replace(match.Value, Regex.Escape(matchStr ?? string.Empty));
+                    ret = ret.Replace(match.Value, Regex.Escape(matchStr));
                 }
             }
 
