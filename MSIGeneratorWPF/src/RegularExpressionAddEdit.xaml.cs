@@ -53,8 +53,8 @@ namespace MSIGeneratorWPF
             {
                 // Editing is done as remove-then-add: the selected rule is taken out of its list
                 // here, and a new one is appended below.
-                var addEditWrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
-                if (listWrapper.SelectedRegExp != null && (addEditWrapper == null || !(string.IsNullOrEmpty(addEditWrapper.RegExp) || string.IsNullOrEmpty(addEditWrapper.RegExp.Trim()))))
+                var wrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
+                if (listWrapper.SelectedRegExp != null && (wrapper == null || !string.IsNullOrWhiteSpace(wrapper.RegExp)))
                 {
                     switch (listWrapper.FormType)
                     {
@@ -76,7 +76,6 @@ namespace MSIGeneratorWPF
                     }
                 }
 
-                var wrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
                 if (wrapper != null)
                 {
                     // An empty value skips the removal above, so an edit returns here with the
