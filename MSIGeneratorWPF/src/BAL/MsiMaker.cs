@@ -255,8 +255,9 @@ namespace MSIGeneratorWPF.BAL
             }
 
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
-            // Finish mode is set even when the CreateMSI form is missing or is not a CreateMSI.
-            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MSICreated;
+            // Finish mode is set only for a build that ended without error or cancel; the other
+            // windows than CreateMSI reach this line after a failed build too.
+            if (!e.Cancelled && e.Error == null) GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MSICreated;
             if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
             {
                 var form = Pools.Forms[FormName.CreateMSI] as CreateMSI;

@@ -190,7 +190,7 @@ namespace MSIGeneratorWPF.BAL
             // The worker has finished by now, so IsBusy is false and the wrapper is enabled.
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
 
-            GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MstCreated;
+            if (!e.Cancelled && e.Error == null) GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MstCreated;
 
             if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
             {

@@ -209,7 +209,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                 {
                     if (e.PropertyName == "CreatePackageIsRunning" && !editor.CreatePackageIsRunning)
                     {
-                        (Pools.Forms[FormName.InstallationMonitoring] as InstallationMonitoring)?.AutoClose1(true);
+                        (Pools.Forms[FormName.InstallationMonitoring] as InstallationMonitoring)?.AutoClose1(GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.MSICreated || GeneralConfiguration.CurrentMode == GeneralConfiguration.ModeType.MstCreated);
                     }
                 };
                 new AutoCreateMSI().Execute();
