@@ -237,9 +237,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     }
                     else
                     {
-                        // This replaces the collection object, so the change handler attached in
-                        // the constructor is not attached to the new one.
-                        Errlist = localdrives.GetLockedFiles(null, IncExcl.Include);
+                        // Locked files are added to Errlist itself, so its change handler lists
+                        // each one as it is found.
+                        Errlist = localdrives.GetLockedFiles(Errlist, IncExcl.Include);
                     }
                 }
             );
