@@ -353,11 +353,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				this.CurrentTab = CreateMsiTabs.File;
 				if (this.SelectedItem != null)
 				{
-					// Drive and hive nodes are top-level entries, and a registry node cannot stay
-					// selected on the Files tab, so the selection falls back to the first included
-					// file item.
+					// Drive (directory) nodes are top-level entries, and registry key and value
+					// nodes cannot stay selected on the Files tab, so the selection falls back to
+					// the first included file item.
 					if (this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.Directory || 
-						this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey)
+						this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegKey ||
+						this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.RegValue)
 					{
 						this.SelectedItem = null;
 					}
