@@ -547,6 +547,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         private void CaptureNewPackage(object args)
         {
+            //ask user to save the current package
+			if (!AskAndSave()) return;
+
 			//Change View
             SelectPackagingMetodWrapper wrapper = Pools.GetWrapper(FormName.SelectPackagingMetod) as SelectPackagingMetodWrapper;
             if (wrapper == null) return;
