@@ -108,8 +108,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
         private bool CanExecuteSelectFileCommand(object obj)
         {
-            // Selection is only allowed for nodes of type driveLocalNotHard.
-            return (this.SelectedItem != null) && (this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.driveLocalNotHard);
+            // Selection is only allowed for file nodes.
+            return (this.SelectedItem != null) && (this.SelectedItem.DiffFileNode.ItemType == TNode.NodeType.File);
         }
 
         private void SelectFile(object obj)
