@@ -316,7 +316,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
             foreach (TreeViewItem item in this.TvItems)
             {
-                if (item.Children.Contains(tv))
+                if (item.Children != null && item.Children.Contains(tv))
                 {
                     if (!item.IsChecked)
                         item.IsChecked = true;
