@@ -327,11 +327,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// <summary>
         /// The write goes through XDocument and then back into _xmlDocument, so the file on disk
         /// and the in-memory document stay identical. It does nothing if FillTvItems never loaded
-        /// the document.
+        /// the document or built no items.
         /// </summary>
         override public void Persist()
         {
-            if (_xmlDocument == null)
+            if (_xmlDocument == null || _xmlDocument.DocumentElement == null || _tvItems == null)
                 return;
             XDocument file = XDocument.Parse(_xmlDocument.OuterXml);
             string nodeType = "";
