@@ -11,10 +11,10 @@ namespace MSIGeneratorWPF
 		public ModifiedProperties(DispatchedObservableCollection<MsiProperty> properties)
 		{
 			this.InitializeComponent();
-			// DataContext is the window itself, so the list binds to Properties; setting it after
-			// the context still updates because the binding is resolved lazily on layout.
-			this.DataContext = this;
+			// DataContext is the window itself, so the list binds to Properties; Properties raises
+			// no change notice, so it is set before the context.
 			this.Properties = properties;
+			this.DataContext = this;
 		}
 
 		private void BtnSaveClick(object sender, RoutedEventArgs e)
