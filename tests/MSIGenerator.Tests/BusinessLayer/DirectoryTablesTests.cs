@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BusinessLayer;
 using BusinessLayer.Tables.Core.Property.ParseStrategies;
 using BusinessLayer.Tables.Registry.ParseStrategies;
@@ -9,7 +10,8 @@ using Xunit;
 namespace MSIGenerator.Tests.BusinessLayer
 {
     /// <summary>
-    /// The core tables (Component, Feature) as the editing and building steps change them.
+    /// The core tables (Component, Feature, CreateFolder) as the editing and building steps change
+    /// them.
     /// </summary>
     public class DirectoryTablesTests : IDisposable
     {
@@ -17,6 +19,7 @@ namespace MSIGenerator.Tests.BusinessLayer
         {
             DB.Component.Clear();
             DB.Feature.Clear();
+            DB.CreateFolder.Clear();
         }
 
         [Fact]
@@ -43,6 +46,17 @@ namespace MSIGenerator.Tests.BusinessLayer
             DB.Property = new MsiGeneratorPropertyParseStrategy();
             var feature = DB.Feature.AddRecord("Main");
             Assert.Equal(1, DB.Feature[feature].Level);
+        }
+
+        [Fact]
+        public void CreateFolder_AddRecord_ForTwoComponentsOfOneDirectory_KeepsARowForEach()
+        {
+            DB.CreateFolder.Clear();
+            var folder = new Identifier("DataFolder");
+            DB.CreateFolder.AddRecord(folder, new Identifier("DataA"));
+            DB.CreateFolder.AddRecord(folder, new Identifier("DataB"));
+            Assert.Equal(new[] { "DataA", "DataB" },
+                DB.CreateFolder.Values.Where(row => row.Directory == folder).Select(row => row.Component.ToString()).OrderBy(name => name));
         }
     }
 }

@@ -18,14 +18,14 @@ namespace BusinessLayer.Tables.FileSystem
         #region Method
 
         /// <summary>
-        /// Keyed by directory alone, so a second component for the same directory overwrites the
-        /// first record.
+        /// Keyed by directory; a second component for the same directory gets a key of its own,
+        /// so each directory and component pair stays a row.
         /// </summary>
         public void AddRecord(
             Identifier directoryId,
             Identifier componentId)
         {
-            this[directoryId] = new CreateFolderRecord(
+            this[ContainsKey(directoryId) && this[directoryId].Component != componentId ? NewUniqueKey(directoryId) : directoryId] = new CreateFolderRecord(
                 directoryId,
                 componentId);
         }
