@@ -60,7 +60,7 @@ namespace BusinessLayer.Tables
 
 		#region Private properties
 
-		private X64FlagHelper _x64Helper;
+		private X64FlagHelper _x64Helper = new X64FlagHelper(new MsiGeneratorSourceMsiParseStrategy());
 
 		#endregion Private properties
 
@@ -446,8 +446,8 @@ namespace BusinessLayer.Tables
 						return;
 					}
 
-					// _x64Helper is assigned only in ResolveStrategy. If Parse received an
-					// explicit strategy, it is still null at this point.
+					// ResolveStrategy gives _x64Helper the source packages of the capture. If Parse
+					// received an explicit strategy, or only ParseMsi ran, it has none to ask.
 					var is64X = _x64Helper.GetMsiX64Flag();
 					if (DB.SummaryInfo != null)
 					{
