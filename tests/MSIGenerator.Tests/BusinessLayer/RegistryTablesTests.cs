@@ -8,10 +8,14 @@ using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 using BusinessLayer.Tables;
 using BusinessLayer.Tables.Core.Directory;
+using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Tables.Interfaces;
+using BusinessLayer.Tables.Registry;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using MSILayer;
+using DataLayer;
+using MSILayer.ColumnDataTypes;
 using Xunit;
 
 namespace MSIGenerator.Tests.BusinessLayer
@@ -22,7 +26,7 @@ namespace MSIGenerator.Tests.BusinessLayer
     /// </summary>
     public class RegistryTablesTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "msigen-registry-" + Guid.NewGuid().ToString("N"));
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "msigen-registry-" + System.Guid.NewGuid().ToString("N"));
 
         public RegistryTablesTests()
         {
@@ -70,6 +74,44 @@ namespace MSIGenerator.Tests.BusinessLayer
             var record = DB.Registry.Values.Single(item => item.Name.ToString() == "Count");
             Assert.Equal(@"SOFTWARE\Vendor", record.Key.ToString());
             Assert.True(record.IsUnderWow6432Node);
+        }
+
+        /// <summary>
+        /// The second stage ties an executable's AppID key, an ODBC driver key and a service key
+        /// to the component of the captured file that each names.
+        /// </summary>
+        [Fact]
+        public void SetComponents_GivesAppIdOdbcDriverAndServiceKeysTheirFilesComponent()
+        {
+            var diff = new DiffFile();
+            diff.LocalDrives = new TLocalDrives();
+            diff.LocalDrives.CreateDriveNew('C');
+            diff.Registry = new TRegistry();
+            var xml = Path.Combine(_folder, "capture.mgp");
+            new TSerializer<DiffFile>().Save(diff, xml);
+            SystemData.MsiTemplate = null;
+            GeneralConfiguration.PackageType = PackageType.Msi;
+            GeneralConfiguration.DiffFileModel = null;
+            GeneralConfiguration.DiffFileLocation = xml;
+            TargetConfig.Load(xml);
+            Assert.Throws<TypeInitializationException>(() => new TablesManager().Parse(xml, null, null));
+
+            // The captured files, as the File strategy adds them, and the captured values, as the
+            // registry strategy adds them before it calls SetComponents.
+            var components = new[] { "app.exe", "drv.dll", "svc.exe" }.ToDictionary(name => name, name =>
+            {
+                var component = DB.Component.AddRecord(name, new Identifier("TARGETDIR", false), null, ComponentAttributes.ComponentLocalOnly);
+                DB.File[name] = new FileRecord(name, component, name, 0, null, null, 0, 1, string.Empty, RecordAction.Not);
+                return component;
+            });
+            var appId = DB.Registry.AddRecord("reg1", RegistryRoots.HKCR, @"AppID\app.exe", "AppID", "{11111111-2222-3333-4444-555555555555}", RegistryBase.DefaultComponentId, 0);
+            var driver = DB.Registry.AddRecord("reg2", RegistryRoots.HKLM, @"SOFTWARE\ODBC\ODBCINST.INI\App Driver", "Driver", "drv.dll", RegistryBase.DefaultComponentId, 0);
+            var service = DB.Registry.AddRecord("reg3", RegistryRoots.HKLM, @"SYSTEM\CurrentControlSet\Services\AppSvc", "ImagePath", @"C:\App\svc.exe", RegistryBase.DefaultComponentId, 0);
+            RegistryParsing.SetComponents();
+
+            Assert.Equal(components["app.exe"], DB.Registry[appId].Component_);
+            Assert.Equal(components["drv.dll"], DB.Registry[driver].Component_);
+            Assert.Equal(components["svc.exe"], DB.Registry[service].Component_);
         }
     }
 }

@@ -498,10 +498,10 @@ namespace BusinessLayer.Tables.Registry
                     // search "File"
                     if (_name != null && _value != null)
                     {
-                        // The check on position 6 requires "AppID\<name>" with no deeper subkey.
+                        // The check on position 5 requires "AppID\<name>" with no deeper subkey.
                         // Only executable-named AppID keys, such as "AppID\x.exe", are tied
                         // through their file.
-                        if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("appid\\") && _key.LastIndexOf("\\") == 6)
+                        if (_root == RegistryRoots.HKCR && _keyLower.StartsWith("appid\\") && _key.LastIndexOf("\\") == 5)
                         {
                             if (_keyLower.EndsWith(".exe") || _keyLower.EndsWith(".dll"))
                             {
@@ -785,7 +785,7 @@ namespace BusinessLayer.Tables.Registry
                                 }
                                 else if (CompByFile(_value, ref _comp, "", ""))
                                 {
-                                    SetComponents(RegistryRoots.HKCR, _key, _comp);
+                                    SetComponents(RegistryRoots.HKLM, _key, _comp);
                                     if (_name.ToLower().CompareTo("translator") == 0)
                                     {
                                         var re = new System.Text.RegularExpressions.Regex(@"SOFTWARE\\ODBC\\ODBCINST.INI\\", (System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
@@ -812,7 +812,7 @@ namespace BusinessLayer.Tables.Registry
                             var _value1 = _value.Substring(_value.LastIndexOf(@"\") + 1);
                             if (CompByFile(_value1, ref _comp, "", ""))
                             {
-                                SetComponents(RegistryRoots.HKCR, _key, _comp);
+                                SetComponents(RegistryRoots.HKLM, _key, _comp);
                             }
                         }
                         continue;
