@@ -71,8 +71,8 @@ namespace BusinessLayer.Tables.Registry
 
             string clsid;
 
-            // First pass: entries whose key is exactly "clsid\{guid}" under HKCR, with no further
-            // subkey, because the whole remainder after "clsid\" must match the GUID test. Entries
+            // First pass: entries under "clsid\{guid}" in HKCR. The GUID test is not anchored, so
+            // subkey entries pass it too, but AddRecord builds no row from their longer key. Entries
             // of permanent or all-users components are left in the Registry table.
             IEnumerable<RegistryRecord> query =
                 DB.Registry.Values.Where(
@@ -97,15 +97,17 @@ namespace BusinessLayer.Tables.Registry
                 // of the GUID, for example "CLSID\{...}" gives "{...}".
                 clsid = record.Key.ToString().Substring(6);
 
-                if (AddRecord(clsid.ToLower(), record.Component_))
+                if (AddRecord(clsid.ToLower(), record.Component_) && string.IsNullOrEmpty(record.Name.ToString()))
                 {
-                    // The GUID key itself is marked for removal only when a Class row was built
-                    // from it; otherwise it stays in the Registry table.
+                    // The GUID key itself (its unnamed entry) is marked for removal only when a
+                    // Class row was built from it; otherwise it stays in the Registry table. Its
+                    // named values stay too, unless AddRecord took them (AppID).
                     DB.Registry[record.Registry].ToRemove = true;
                 }
             }
 
-            // Second pass: server subkeys whose GUID key was not consumed by the first pass.
+            // Second pass: the default values of server subkeys whose GUID key was not consumed
+            // by the first pass; a named value such as ThreadingModel holds no path or arguments.
             // Offset 45 is 6 for "clsid\", 38 for a braced GUID and 1 for the backslash, so the
             // server subkey name starts at index 45.
             query =
@@ -123,6 +125,7 @@ namespace BusinessLayer.Tables.Registry
                             && key.Length > 45)
                             && (key.Substring(45).StartsWith("localserver")
                             || key.Substring(45).StartsWith("inprocserver"))
+                            && string.IsNullOrEmpty(record.Name.ToString())
                             && localFileRecordAttribute != ComponentAttributes.Permanent
                             && localFileRecordAttribute != ComponentAttributes.AddToAllUsersProfile;
                     });
@@ -759,8 +762,8 @@ namespace BusinessLayer.Tables.Registry
                         var key = record.Key.ToString().ToLower();
 
                         // Unlike Fill, entries already flagged ToRemove and permanent components
-                        // are not filtered out, and only the bare "clsid\{guid}" key form passes
-                        // the GUID test.
+                        // are not filtered out. The GUID test is not anchored, so the server,
+                        // ProgID and other subkeys of "clsid\{guid}" pass it too.
                         return
                             record.PersistAction == RecordAction.Not
                             && record.Root == RegistryRoots.HKCR
