@@ -255,8 +255,8 @@ namespace MSIGeneratorWPF.BAL
             }
 
             Pools.GetWrapper(FormName.CreateMSI).IsEnabled = !Pools.BackgroundWorker.IsBusy;
-            // Finish mode is set only for a build that ended without error or cancel; the other
-            // windows than CreateMSI reach this line after a failed build too.
+            // Without the CreateMSI form, a failed or cancelled build reaches this line too, so
+            // finish mode is set only for a build that succeeded.
             if (!e.Cancelled && e.Error == null) GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.MSICreated;
             if (Pools.Forms[FormName.CreateMSI] is CreateMSI)
             {

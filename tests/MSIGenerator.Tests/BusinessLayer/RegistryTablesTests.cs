@@ -15,7 +15,6 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using MSILayer;
 using DataLayer;
-using MSILayer.ColumnDataTypes;
 using Xunit;
 
 namespace MSIGenerator.Tests.BusinessLayer
@@ -26,7 +25,7 @@ namespace MSIGenerator.Tests.BusinessLayer
     /// </summary>
     public class RegistryTablesTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "msigen-registry-" + System.Guid.NewGuid().ToString("N"));
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "msigen-registry-" + Guid.NewGuid().ToString("N"));
 
         public RegistryTablesTests()
         {
@@ -39,6 +38,30 @@ namespace MSIGenerator.Tests.BusinessLayer
             Directory.Delete(_folder, true);
         }
 
+        private static DiffFile NewCapture()
+        {
+            var diff = new DiffFile();
+            diff.LocalDrives = new TLocalDrives();
+            diff.LocalDrives.CreateDriveNew('C');
+            diff.Registry = new TRegistry();
+            return diff;
+        }
+
+        /// <summary>
+        /// Saves the capture and points the configuration at it, as opening it for a build does.
+        /// </summary>
+        private string Load(DiffFile diff)
+        {
+            var xml = Path.Combine(_folder, "capture.mgp");
+            new TSerializer<DiffFile>().Save(diff, xml);
+            SystemData.MsiTemplate = null;
+            GeneralConfiguration.PackageType = PackageType.Msi;
+            GeneralConfiguration.DiffFileModel = null;
+            GeneralConfiguration.DiffFileLocation = xml;
+            TargetConfig.Load(xml);
+            return xml;
+        }
+
         private static TRegKey AddKey(TRegKey parent, string name)
         {
             var key = new TRegKey(name) { ParentKey = parent };
@@ -49,22 +72,12 @@ namespace MSIGenerator.Tests.BusinessLayer
         [Fact]
         public void RegistryParse_FoldsTheRedirectionSegmentSpelledInCapitals()
         {
-            var diff = new DiffFile();
-            diff.LocalDrives = new TLocalDrives();
-            diff.LocalDrives.CreateDriveNew('C');
-            diff.Registry = new TRegistry();
+            var diff = NewCapture();
             var hklm = new TRegKey("HKEY_LOCAL_MACHINE");
             diff.Registry.RootKeys.Add(hklm);
             var vendor = AddKey(AddKey(AddKey(hklm, "SOFTWARE"), "WOW6432NODE"), "Vendor");
             vendor.Values.Add(new TRegValue { Name = "Count", ID = "count", RegType = RegistryDataType.REG_DWORD, XmlValue = "5" });
-            var xml = Path.Combine(_folder, "capture.mgp");
-            new TSerializer<DiffFile>().Save(diff, xml);
-
-            SystemData.MsiTemplate = null;
-            GeneralConfiguration.PackageType = PackageType.Msi;
-            GeneralConfiguration.DiffFileModel = null;
-            GeneralConfiguration.DiffFileLocation = xml;
-            TargetConfig.Load(xml);
+            var xml = Load(diff);
             var manager = new TablesManager();
             Assert.Throws<TypeInitializationException>(() => manager.Parse(xml, null, null));
             var document = XDocument.Load(xml);
@@ -83,24 +96,14 @@ namespace MSIGenerator.Tests.BusinessLayer
         [Fact]
         public void SetComponents_GivesAppIdOdbcDriverAndServiceKeysTheirFilesComponent()
         {
-            var diff = new DiffFile();
-            diff.LocalDrives = new TLocalDrives();
-            diff.LocalDrives.CreateDriveNew('C');
-            diff.Registry = new TRegistry();
-            var xml = Path.Combine(_folder, "capture.mgp");
-            new TSerializer<DiffFile>().Save(diff, xml);
-            SystemData.MsiTemplate = null;
-            GeneralConfiguration.PackageType = PackageType.Msi;
-            GeneralConfiguration.DiffFileModel = null;
-            GeneralConfiguration.DiffFileLocation = xml;
-            TargetConfig.Load(xml);
+            var xml = Load(NewCapture());
             Assert.Throws<TypeInitializationException>(() => new TablesManager().Parse(xml, null, null));
 
             // The captured files, as the File strategy adds them, and the captured values, as the
             // registry strategy adds them before it calls SetComponents.
             var components = new[] { "app.exe", "drv.dll", "svc.exe" }.ToDictionary(name => name, name =>
             {
-                var component = DB.Component.AddRecord(name, new Identifier("TARGETDIR", false), null, ComponentAttributes.ComponentLocalOnly);
+                var component = DB.Component.AddRecord(name, "TARGETDIR", null, ComponentAttributes.ComponentLocalOnly);
                 DB.File[name] = new FileRecord(name, component, name, 0, null, null, 0, 1, string.Empty, RecordAction.Not);
                 return component;
             });
