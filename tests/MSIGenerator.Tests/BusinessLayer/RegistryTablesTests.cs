@@ -116,5 +116,35 @@ namespace MSIGenerator.Tests.BusinessLayer
             Assert.Equal(components["drv.dll"], DB.Registry[driver].Component_);
             Assert.Equal(components["svc.exe"], DB.Registry[service].Component_);
         }
+
+        /// <summary>
+        /// The second stage ties a ProgID to its class through its CLSID and CurVer values, and a
+        /// forwarded interface to the type library of the interface it names.
+        /// </summary>
+        [Fact]
+        public void SetComponents_FollowsProgIdAndInterfaceForwardReferences()
+        {
+            var xml = Load(NewCapture());
+            Assert.Throws<TypeInitializationException>(() => new TablesManager().Parse(xml, null, null));
+
+            var app = DB.Component.AddRecord("app", "TARGETDIR", null, ComponentAttributes.ComponentLocalOnly);
+            var lib = DB.Component.AddRecord("lib", "TARGETDIR", null, ComponentAttributes.ComponentLocalOnly);
+            DB.Registry.AddRecord("reg1", RegistryRoots.HKCR, @"CLSID\{C1}", string.Empty, "App", app, 0);
+            DB.Registry.AddRecord("reg2", RegistryRoots.HKCR, @"Viewer.1", string.Empty, "Viewer", app, 0);
+            DB.Registry.AddRecord("reg3", RegistryRoots.HKCR, @"TypeLib\{T1}", string.Empty, "One", app, 0);
+            DB.Registry.AddRecord("reg4", RegistryRoots.HKCR, @"TypeLib\{T2}", string.Empty, "Two", lib, 0);
+            var progId = DB.Registry.AddRecord("reg5", RegistryRoots.HKCR, @"App.Doc", string.Empty, "Doc", RegistryBase.DefaultComponentId, 0);
+            DB.Registry.AddRecord("reg6", RegistryRoots.HKCR, @"App.Doc\CLSID", string.Empty, "{C1}", RegistryBase.DefaultComponentId, 0);
+            var curVer = DB.Registry.AddRecord("reg7", RegistryRoots.HKCR, @"App.Ver", string.Empty, "Doc", RegistryBase.DefaultComponentId, 0);
+            DB.Registry.AddRecord("reg8", RegistryRoots.HKCR, @"App.Ver\CurVer", string.Empty, "Viewer.1", RegistryBase.DefaultComponentId, 0);
+            DB.Registry.AddRecord("reg9", RegistryRoots.HKCR, @"Interface\{I1}\TypeLib", string.Empty, "{T1}", RegistryBase.DefaultComponentId, 0);
+            DB.Registry.AddRecord("reg10", RegistryRoots.HKCR, @"Interface\{I2}\TypeLib", string.Empty, "{T2}", RegistryBase.DefaultComponentId, 0);
+            var forward = DB.Registry.AddRecord("reg11", RegistryRoots.HKCR, @"Interface\{I3}\Forward", string.Empty, "{I2}", RegistryBase.DefaultComponentId, 0);
+            RegistryParsing.SetComponents();
+
+            Assert.Equal(app, DB.Registry[progId].Component_);
+            Assert.Equal(app, DB.Registry[curVer].Component_);
+            Assert.Equal(lib, DB.Registry[forward].Component_);
+        }
     }
 }

@@ -214,7 +214,7 @@ namespace BusinessLayer.Tables.Registry
         {
             bool found = false;
             string _TypeLib = "";
-            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().StartsWith("Interface\\{") && record.Key.ToString().EndsWith("}\\TypeLib") && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
+            IEnumerable<RegistryRecord> records = from record in DB.Registry.Values where record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower() == ("Interface\\" + clsid + "\\TypeLib").ToLower() && string.IsNullOrEmpty(record.Name.ToString()) && !string.IsNullOrEmpty(record.Value.ToString()) select record;
             foreach (var item in records)
             {
                 found = true;
@@ -594,17 +594,14 @@ namespace BusinessLayer.Tables.Registry
                     // search like "com name"
                     if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\clsid") && _key.IndexOf("\\") == _keyLower.IndexOf("\\clsid") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
                     {
-                        // The +1 keeps the trailing backslash ("ProgId\"). SetComponents then adds
-                        // another, so only keys with a doubled backslash would match under the
-                        // prefix test.
-                        var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\clsid")+1);
+                        var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\clsid"));
                         if (CompClsid("CLSID\\" + _value, ref _comp))
                             SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);
                         continue;
                     }
                     if (_root == RegistryRoots.HKCR && _keyLower.EndsWith("\\curver") && _key.IndexOf("\\") == _keyLower.IndexOf("\\curver") && item.Value.Component_ == RegistryBase.DefaultComponentId && string.IsNullOrEmpty(_name) && !string.IsNullOrEmpty(_value))
                     {
-                        var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\curver")+1);
+                        var _Pseudonym = _key.Substring(0, _keyLower.IndexOf("\\curver"));
                         // A CurVer value is a ProgID, which is passed as a bare key prefix.
                         if (CompClsid(_value, ref _comp))
                             SetComponents(RegistryRoots.HKCR, _Pseudonym, _comp);

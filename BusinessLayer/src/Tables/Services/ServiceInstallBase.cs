@@ -311,8 +311,8 @@ namespace BusinessLayer.Tables.Services
         /// <summary>
         /// Builds the Dependencies column in the [~]-delimited list form. For example,
         /// DependOnService "A\nB" gives A[~][~]B[~]. The empty piece appears because Split on CR
-        /// and LF separately yields one. Each group gets a + prefix, and the group list ends in
-        /// [~][~].
+        /// and LF separately yields one. The groups, one to a line or [~]-separated as a captured
+        /// multi-string holds them, each get a + prefix and a [~], and the group list ends in [~][~].
         /// </summary>
         public static Formatted Dependency
         {
@@ -340,9 +340,8 @@ namespace BusinessLayer.Tables.Services
                     StringBuilder sb = new StringBuilder("");
                     if (!string.IsNullOrEmpty(dependOnGroupRecord.RealValue))
                     {
-                        List<string> dependenciesList = dependOnGroupRecord.RealValue.Split(new[] { '\r', '\n' }).ToList();
-                        dependenciesList.ForEach(s => sb.AppendFormat("{0}{1}", "+", s));
-                        sb.Append("[~]");
+                        List<string> dependenciesList = dependOnGroupRecord.RealValue.Split(new[] { "\r", "\n", "[~]" }, StringSplitOptions.None).ToList();
+                        dependenciesList.ForEach(s => sb.AppendFormat("{0}{1}{2}", "+", s, "[~]"));
                     }
 
                     // The group part is appended to the service part. Without a DependOnService

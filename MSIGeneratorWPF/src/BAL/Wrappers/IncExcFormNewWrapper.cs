@@ -932,7 +932,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 				}
 			}
 
-			if (lastItem != null && lastItem.Children == null)
+			if (lastItem != null && (lastItem.Children == null || lastItem.Children.Count == 0))
 			{
 				return lastItem;
 			}
@@ -953,7 +953,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 			// The siblings are taken to be sorted by name. It returns the first sibling of the
 			// same node kind whose lowercase name is not below the target, or the last one when
 			// the target sorts after all of them. If no sibling is of that kind, the first item is
-			// returned, which throws on an empty list.
+			// returned.
 			var siblings = searcheditems.Where(el => el.NodeName == nodeName);
 			if (!siblings.Any())
 			{

@@ -367,16 +367,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         XDocument file1 = XDocument.Load(reader);
                         var regValues = file1.Root.Descendants("value");
                         createMSIWrapper.IsEnableRegistry = regValues.Count() > 0;
-                        // Counts assume every value element has an incl attribute, since a missing
-                        // one throws here.
-                        createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; 
+                        // A value element without an incl attribute counts as Yes, as in the tree.
+                        createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; 
                     }
              }
         }
 
         /// <summary>
         /// Refreshes the CreateMSI summary for the current section. Enabled means at least one
-        /// entry exists, and the count is entries with incl equal to Yes, for example "(3)".
+        /// entry exists, and the count is entries with incl equal to Yes or absent, for example "(3)".
         /// </summary>
         private void SetResultsToCreateMSIWrapper(XContainer root)
         {
@@ -390,35 +389,35 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                      case DiffType.File:
                          var files = root.Descendants("file");
                          createMSIWrapper.IsEnableFile = files.Count() > 0;
-                         createMSIWrapper.InclFile = "(" + files.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclFile = "(" + files.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Registry:
                          var regValues = root.Descendants("value");
                          createMSIWrapper.IsEnableRegistry = regValues.Count() > 0;
-                         createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclRegistry = "(" + regValues.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.EnvVar:
                          var envVars = root.Descendants("var");
                          createMSIWrapper.IsEnableEnvVars = envVars.Count() > 0;
-                         createMSIWrapper.InclEnvVars = "(" + envVars.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclEnvVars = "(" + envVars.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.NetworkDrive:
                          var drives = root.Descendants("drive");
                          createMSIWrapper.IsEnableNetDrives = drives.Count() > 0;
-                         createMSIWrapper.InclNetDrives = "(" + drives.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclNetDrives = "(" + drives.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Service:
                          var services = root.Descendants("service");
                          createMSIWrapper.IsEnableServices = services.Count() > 0;
-                         createMSIWrapper.InclServices = "(" + services.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
+                         createMSIWrapper.InclServices = "(" + services.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count() + ")"; ;
                          break;
                      case DiffType.Printer:
                          var printers = root.Descendants("printer");
                          var printersDrivers = root.Descendants("printer_driver");
 
                          createMSIWrapper.IsEnablePrinters = printers.Count() + printersDrivers.Count() > 0;
-                         int inclPrinters = printers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
-                         int inclPrintDrivers = printersDrivers.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
+                         int inclPrinters = printers.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
+                         int inclPrintDrivers = printersDrivers.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count();
                          createMSIWrapper.InclPrinters = "(" + (inclPrinters + inclPrintDrivers) + ")"; ;
                          break;
                      case DiffType.NetworkCon:
@@ -428,8 +427,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                          var netAdapters = root.Descendants("netAdapter");
 
                          createMSIWrapper.IsEnableNetConns = netConnections.Count() + netAdapters.Count() > 0;
-                         createMSIWrapper.InclNetConns = "(" + (netConnections.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()
-                             + netAdapters.Where(el => el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()) + ")"; ;
+                         createMSIWrapper.InclNetConns = "(" + (netConnections.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()
+                             + netAdapters.Where(el => el.Attribute("incl") == null || el.Attribute("incl").Value.CompareTo(((int)ActionType.Inclusion).ToString()) == 0).Count()) + ")"; ;
                          break;   
                  }
         }       

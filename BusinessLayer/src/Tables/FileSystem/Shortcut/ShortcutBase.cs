@@ -63,13 +63,14 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
                         workingDir = workingDir.Substring(0, workingDir.Length - 1);
 
                     // A SubDir directory must equal the shortcut folder. Any other directory
-                    // counts when it is a prefix of the folder, so a short root path can win over
-                    // a deeper match. The first hit is taken.
+                    // counts when the folder is its path or lies below it. The deepest hit is
+                    // taken.
                     List<DirectoryRecord> allExistingDically =
                         (from dir in DB.Directory.Values
                          where
                              (dir.SubDir && DB.Directory.GetPath(dir.DirectoryId).ToLower().CompareTo(shortcutDir) == 0) ||
-                             (!dir.SubDir && shortcutDir.StartsWith(DB.Directory.GetPath(dir.DirectoryId).ToLower()))
+                             (!dir.SubDir && (shortcutDir + "\\").StartsWith(DB.Directory.GetPath(dir.DirectoryId).ToLower().TrimEnd('\\') + "\\"))
+                         orderby DB.Directory.GetPath(dir.DirectoryId).Length descending
                          select dir).ToList();
 
                     if (allExistingDically == null || !allExistingDically.Any())
@@ -518,7 +519,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
             }
             var directory = DB.Directory.Values.FirstOrDefault(
                     dir => (dir.SubDir && dir.AllPaths.Any(item => item.Equals(newWkDir, StringComparison.OrdinalIgnoreCase)) ||
-                           (!dir.SubDir && dir.AllPaths.Any(item => newWkDir.StartsWith(item, StringComparison.OrdinalIgnoreCase)) && dir.PersistAction != RecordAction.Delete)));
+                           (!dir.SubDir && dir.AllPaths.Any(item => (newWkDir + "\\").StartsWith(item.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) && dir.PersistAction != RecordAction.Delete)));
             
             // A virtual directory is created when nothing matches, so this method always returns
             // an identifier.
