@@ -310,7 +310,7 @@ namespace BusinessLayer.Tables.Services
 
         /// <summary>
         /// Builds the Dependencies column in the [~]-delimited list form. For example,
-        /// DependOnService "A\nB" gives A[~][~]B[~]. The empty piece appears because Split on CR
+        /// DependOnService "A\r\nB" gives A[~][~]B[~]. The empty piece appears because Split on CR
         /// and LF separately yields one. The groups, one to a line or [~]-separated as a captured
         /// multi-string holds them, each get a + prefix and a [~], and the group list ends in [~][~].
         /// </summary>
